@@ -1,0 +1,13 @@
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
+using System.Net.Mail;
+using VelriLia.DataModel;
+using VelriLia.Services;
+using VelriLia.Models;
+using VelriLia.ViewModels;
+
+namespace VelriLia;
+
+public partial class MainPage : ContentPage
+{
+}

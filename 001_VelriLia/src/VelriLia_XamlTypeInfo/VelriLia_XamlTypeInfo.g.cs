@@ -1,0 +1,19 @@
+using System;
+using System.Xml.Schema;
+using System.Collections.Concurrent;
+using Microsoft.Maui.Controls.Xaml;
+using Microsoft.Maui.Controls;
+using System.Runtime.CompilerServices;
+using Microsoft.Maui.Controls.Primitives;
+
+namespace VelriLia.VelriLia_XamlTypeInfo
+{
+    internal delegate object Activator();
+    internal delegate void AddToCollection(object instance, object item);
+    internal delegate void AddToDictionary(object instance, object key, object item);
+    internal delegate object BoxInstanceMethod(object instance);
+    internal delegate object CreateFromStringMethod(string args);
+    internal delegate object Getter(object instance);
+    internal delegate void Setter(object instance, object value);
+    internal delegate void StaticInitializer();
+}
