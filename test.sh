@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Installs what is needed, builds the three programs and runs every test.
+set -euo pipefail
+cd "$(dirname "$0")"
+need=()
+command -v mono >/dev/null || need+=(mono-complete)
+command -v xvfb-run >/dev/null || need+=(xvfb xauth)
+if ((${#need[@]})); then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+dotnet build -v q -nologo 001_VelriLia/VelriLia.csproj
+dotnet build -v q -nologo tests/Maintenance.Tests/Maintenance.Tests.csproj
+# The installer and the uninstaller run under Mono with a scratch HOME: their data folder and
+# Mono's registry live there.
+export MONO_IOMAP=all
+HOME="$(mktemp -d)" xvfb-run -a mono tests/Maintenance.Tests/bin/Debug/net48/Maintenance.Tests.exe
