@@ -1,9 +1,6 @@
 using System.IO.Compression;
-using VelriLia.Logic;
 using VelriLia.Models;
 using VelriLia.Services;
-using VelriLia.Views.Calendar;
-using VelriLia.Views.Pages;
 
 namespace VelriLia;
 
@@ -22,7 +19,7 @@ public partial class MainPage : ContentPage
     /// Einzel-Absender bei aktiver Gruppierung das Kind-Template,
     /// Einzel-Absender ohne Gruppierung das normale DataTemplate.
     /// </summary>
-    private sealed class SenderTemplateSelector : DataTemplateSelector
+    private sealed class LegacySenderTemplateSelector : DataTemplateSelector
     {
         private readonly DataTemplate normal;
         private readonly DataTemplate child;
@@ -36,7 +33,7 @@ public partial class MainPage : ContentPage
         /// <summary>
         /// All three templates should be non-null, because the selector hands them back unchecked.
         /// </summary>
-        public SenderTemplateSelector(DataTemplate normal, DataTemplate child, DataTemplate group, Func<bool> enabled)
+        public LegacySenderTemplateSelector(DataTemplate normal, DataTemplate child, DataTemplate group, Func<bool> enabled)
         {
             this.normal = normal;
             this.child = child;

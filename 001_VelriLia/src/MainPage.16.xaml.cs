@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using VelriLia.Modals;
 using VelriLia.ViewModels;
 using VelriLia.Views.DocumentClouds;
 

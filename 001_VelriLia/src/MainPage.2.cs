@@ -33,7 +33,7 @@ public partial class MainPage
             {
                 LeaveAssistant();
                 LeaveDocuments();
-                CloseMessageDetail(animated: true);
+                CloseMessageDetail(resizeWindow: true);
                 MailPanel.IsVisible = MorePanel.IsVisible = false;
                 CalendarPanel.IsVisible = true;
                 _isCalendarOpen = true;
@@ -50,7 +50,7 @@ public partial class MainPage
             }
             catch (Exception ex)
             {
-                await ErrorLogService.LogAsync(ex, "home.open-calendar", showToast: true);
+                await ErrorLogService.LogAsync(ex, "home.open-calendar", offerReport: true);
             }
         };
         HomeDashboard.CompleteRequested += async entry =>
@@ -76,7 +76,7 @@ public partial class MainPage
             }
             catch (Exception ex)
             {
-                await ErrorLogService.LogAsync(ex, "home.complete-task", showToast: true);
+                await ErrorLogService.LogAsync(ex, "home.complete-task", offerReport: true);
             }
             finally
             {
@@ -120,15 +120,15 @@ public partial class MainPage
     private async Task RefreshHomeSafelyAsync()
     {
         try { await RefreshHomeAsync(); }
-        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "ui.home.background", showToast: true); }
+        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "ui.home.background", offerReport: true); }
     }
     private async void ShowHome()
     {
         DiagnosticTrail.Record(DiagnosticAction.OpenHome);
         LeaveAssistant();
         LeaveDocuments();
-        CloseMessageDetail(animated: true);
-        CloseCalendarDetail(animated: true);
+        CloseMessageDetail(resizeWindow: true);
+        CloseCalendarDetail(resizeWindow: true);
         _isCalendarOpen = _isMoreOpen = false;
         MailPanel.IsVisible = CalendarPanel.IsVisible = MorePanel.IsVisible = false;
         CalendarEntryEditorPanel.IsVisible = CalendarMonthPickerPanel.IsVisible = SettingsSelectOverlay.IsVisible = false;
@@ -145,7 +145,7 @@ public partial class MainPage
             var accounts = await WidgetAccountsAsync();
             await Navigation.PushModalAsync(new HomeWidgetsPage(accounts));
         }
-        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "home.settings", showToast: true); }
+        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "home.settings", offerReport: true); }
     }
 
     private async Task OpenWidgetSettingsEmbeddedAsync()
@@ -173,8 +173,8 @@ public partial class MainPage
         {
             LeaveAssistant();
             LeaveDocuments();
-            CloseMessageDetail(animated: true);
-            CloseCalendarDetail(animated: true);
+            CloseMessageDetail(resizeWindow: true);
+            CloseCalendarDetail(resizeWindow: true);
             _isCalendarOpen = _isMoreOpen = false;
             MailPanel.IsVisible = true;
             CalendarPanel.IsVisible = CalendarEntryEditorPanel.IsVisible = CalendarMonthPickerPanel.IsVisible = MorePanel.IsVisible = false;
@@ -189,7 +189,7 @@ public partial class MainPage
             UpdateFolderSelection();
             await ReloadSelectedFolderFromCacheAsync();
         }
-        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "home.open-mail", showToast: true); }
+        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "home.open-mail", offerReport: true); }
     }
     private Task RefreshHomeAsync() => _homeRefresh.RequestAsync();
     private async Task RefreshHomeOnUiThreadAsync()
@@ -295,21 +295,21 @@ public partial class MainPage
             // Clearing the snapshot forces the next refresh to render fully, even if its data
             // equals what was last committed before the failure.
             _homeSnapshot.Invalidate();
-            await ErrorLogService.LogAsync(ex, "home.widgets", showToast: true);
+            await ErrorLogService.LogAsync(ex, "home.widgets", offerReport: true);
             try
             {
                 // The error view is shown only if this pass is still current and visible, so a
                 // stale failure cannot replace a newer successful render.
                 if (generation == _homeGeneration && _homeAttached && HomeDashboard.IsVisible) HomeDashboard.Failure();
             }
-            catch (Exception fallbackEx) { await ErrorLogService.LogAsync(fallbackEx, "home.widgets.error-view", showToast: true); }
+            catch (Exception fallbackEx) { await ErrorLogService.LogAsync(fallbackEx, "home.widgets.error-view", offerReport: true); }
         }
     }
     private void OnCloseDetailTapped(object sender, EventArgs e)
     {
-        CloseMessageDetail(animated: false);
+        CloseMessageDetail(resizeWindow: false);
         if (_isAssistantOpen) LayoutAssistant();
-        else { if (_isCalendarOpen) _rememberCalendarDetail = false; CloseCalendarDetail(animated: true); }
+        else { if (_isCalendarOpen) _rememberCalendarDetail = false; CloseCalendarDetail(resizeWindow: true); }
     }
     private async Task<List<MailCacheService.UnreadTarget>> CurrentUnreadAsync(string folder, int? localFolder)
     {
@@ -342,7 +342,7 @@ public partial class MainPage
                 MarkAllReadBanner.IsVisible = !_markAllBusy && !_bulkBusy && _bulkSelection.Count == 0 && rows.Count > 0;
             });
         }
-        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "mail.bulk-read.count", showToast: true); }
+        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "mail.bulk-read.count", offerReport: true); }
     }
     private void StartMailBodyPrefetch(MailProviderSettings provider, string email, string password)
     {
@@ -389,10 +389,10 @@ public partial class MainPage
                         // A transient network error ends the whole run rather than retrying each
                         // remaining message against a failing connection; other errors skip only
                         // that message.
-                        await ErrorLogService.LogAsync(ex, "mail.body-prefetch.network", showToast: false);
+                        await ErrorLogService.LogAsync(ex, "mail.body-prefetch.network", offerReport: false);
                         return;
                     }
-                    catch (Exception ex) { await ErrorLogService.LogAsync(ex, "mail.body-prefetch.message", showToast: false); }
+                    catch (Exception ex) { await ErrorLogService.LogAsync(ex, "mail.body-prefetch.message", offerReport: false); }
                 }
                 // Limits are enforced after the batch so newly saved bodies count against the
                 // cache size.
@@ -401,7 +401,7 @@ public partial class MainPage
             catch (OperationCanceledException) when (_mailLifetimeCancellation.IsCancellationRequested) { }
             catch (Exception ex)
             {
-                await ErrorLogService.LogAsync(ex, "mail.body-prefetch", showToast: false);
+                await ErrorLogService.LogAsync(ex, "mail.body-prefetch", offerReport: false);
             }
             finally
             {

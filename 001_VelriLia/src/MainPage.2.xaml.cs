@@ -4,16 +4,11 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Dispatching;
 using QRCoder;
-using VelriLia.Localization;
 using VelriLia.Models;
 using VelriLia.Services;
 using VelriLia.ViewModels;
-using VelriLia.A11y;
-using VelriLia.Layout;
 using VelriLia.Views;
 using static VelriLia.Views.AppDialogs;
-using VelriLia.Views.Mail;
-using VelriLia.Views.Signature;
 
 namespace VelriLia;
 

@@ -142,7 +142,7 @@ public partial class MainPage
         catch (OperationCanceledException) when (_mailLifetimeCancellation.IsCancellationRequested)
         { }
         catch (Exception error)
-        { await ErrorLogService.LogAsync(error, "mail.folders.background-refresh", silent: true); }
+        { await ErrorLogService.LogAsync(error, "mail.folders.background-refresh", offerReport: false); }
     }
 
     /// <summary>
@@ -253,7 +253,7 @@ public partial class MainPage
                 catch (Exception error)
                 {
                     status.Text = L.Get("S0749");
-                    await ErrorLogService.LogAsync(error, "mail.folders.discovery", silent: true);
+                    await ErrorLogService.LogAsync(error, "mail.folders.discovery", offerReport: false);
                 }
             }
         }

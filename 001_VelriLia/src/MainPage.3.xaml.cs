@@ -607,7 +607,7 @@ public partial class MainPage
             // Recorded in the trail before logging. The finally entry below marks the end of every
             // attempt, failed or not.
             DiagnosticTrail.Record(DiagnosticAction.UiOperationFailed);
-            _ = ErrorLogService.LogAsync(error, "ui.mail.rows", show: true);
+            _ = ErrorLogService.LogAsync(error, "ui.mail.rows", offerReport: true);
         }
         finally { DiagnosticTrail.Record(DiagnosticAction.SenderRowsRebuildEnd); }
     }

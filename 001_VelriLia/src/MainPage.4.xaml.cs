@@ -5,10 +5,7 @@ using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Controls.Shapes;
 using VelriLia.Behaviors;
 using VelriLia.Services;
-using VelriLia.Services.DocumentEditors;
 using VelriLia.Views;
-using VelriLia.Views.AiDocuments;
-using VelriLia.Views.MacOnboarding;
 
 namespace VelriLia;
 

@@ -520,7 +520,7 @@ public partial class MainPage
         await RefreshMarkAllReadBannerAsync();
         if (FolderMenuPanel.IsVisible)
         {
-            await RefreshLocalFolderMenuAsync(forceRebuild: true);
+            await RefreshLocalFolderMenuAsync(refreshBadge: true);
         }
         EnsureForegroundMailConnectionsAsync();
         DiagnosticTrail.Record(DiagnosticAction.MailCacheReloadEnd);

@@ -116,7 +116,7 @@ public partial class MainPage
             }
         }
         catch (OperationCanceledException) when (_mailLifetimeCancellation.IsCancellationRequested) { }
-        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "mail.foreground-connection", toast: false); }
+        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "mail.foreground-connection", offerReport: false); }
         finally { _foregroundMailConnectionGate.Release(); }
     }
 
@@ -142,7 +142,7 @@ public partial class MainPage
         try { await RefreshConnectedAccountsAsync(); }
         catch (Exception error) when (!_mailLifetimeCancellation.IsCancellationRequested && MailConnectionRecovery.IsTransient(error))
         {
-            await ErrorLogService.LogAsync(error, "mail.resume-retry", toast: false);
+            await ErrorLogService.LogAsync(error, "mail.resume-retry", offerReport: false);
             // The delay uses the lifetime token, so closing the window ends the wait instead of
             // retrying.
             await Task.Delay(1_000, _mailLifetimeCancellation.Token);
@@ -319,7 +319,7 @@ public partial class MainPage
         {
             await ReloadSelectedFolderFromCacheAsync();
         }
-        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "mail.cache.accounts", toast: false); }
+        catch (Exception ex) { await ErrorLogService.LogAsync(ex, "mail.cache.accounts", offerReport: false); }
     }
 
     private void AttachWindowLifecycle()

@@ -9,7 +9,7 @@ namespace VelriLia;
 public partial class MainPage : ContentPage
 {
     private static readonly string[] RuleAttachmentNames = [L.Get("S0228"), L.Get("S1550"), L.Get("S1546")];
-    private static readonly (string Label, string Color)[] CalendarColors =
+    private static readonly (string Name, string Hex)[] CalendarColors =
     [
         (L.Get("S1652"), "#6750A4"), (L.Get("S1393"), "#3478F6"), (L.Get("S0499"), "#2E9B61"), (L.Get("S0947"), "#E9852D"),
         (L.Get("S0615"), "#C94A58"), (L.Get("S0518"), "#635BE8"), (L.Get("S0334"), "#169BE8"), (L.Get("S0834"), "#40B9EE"),

@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using System.Net.Mail;
-using VelriLia.DataModel;
 using VelriLia.Services;
 using VelriLia.Models;
 using VelriLia.ViewModels;

@@ -198,7 +198,7 @@ public partial class MainPage
                                 message.IsBulkSelected = false;
                                 await _mailCacheService.DeleteMessageAsync(message.AccountEmail, message.FolderId, message.RemoteUid);
                                 ((InboxViewModel)BindingContext).RemoveMessage(message);
-                                if (_selectedMessage is not null && BulkKey(_selectedMessage) == BulkKey(message)) CloseMessageDetail(preserveAttachmentFolder: false);
+                                if (_selectedMessage is not null && BulkKey(_selectedMessage) == BulkKey(message)) CloseMessageDetail();
                             }
                         }, token);
                 }
@@ -380,7 +380,7 @@ public partial class MainPage
             // Advance receives only the time since the previous tick, not the total elapsed time,
             // so `previous` must be updated on every tick, including ticks where the list is
             // hidden.
-            var finished = countdown.Advance(current - previous, restartAfterInteraction: false);
+            var finished = countdown.Advance(current - previous, paused: false);
             previous = current;
             // While the list is hidden, the countdown keeps running but the bar is not redrawn.
             if (IsMailListVisible)

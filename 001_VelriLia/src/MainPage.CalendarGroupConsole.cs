@@ -77,7 +77,7 @@ public partial class MainPage
             _bulkUndoMoves.AddRange(receipts.Skip(attempted));
             if (ex is not OperationCanceledException)
             {
-                await ErrorLogService.LogAsync(ex, "mail.bulk.undo", showToast: true);
+                await ErrorLogService.LogAsync(ex, "mail.bulk.undo", offerReport: true);
             }
             _bulkStatus.Text = L.F("S0233", restored, receipts.Length);
         }
@@ -98,7 +98,7 @@ public partial class MainPage
                 }
                 catch (Exception ex)
                 {
-                    await ErrorLogService.LogAsync(ex, "mail.bulk.undo.refresh", showToast: true);
+                    await ErrorLogService.LogAsync(ex, "mail.bulk.undo.refresh", offerReport: true);
                 }
             }
             _bulkBusy = false;
@@ -354,7 +354,7 @@ public partial class MainPage
 
     private async Task CalendarGroupError(Exception ex)
     {
-        await ErrorLogService.LogAsync(ex, "calendar.group", showToast: true);
+        await ErrorLogService.LogAsync(ex, "calendar.group", offerReport: true);
         await AppDialogs.AlertAsync(this, L.Get("S0339"),
             ex is InvalidOperationException ? ex.Message : L.Get("S0814"), L.Get("S0463"));
     }

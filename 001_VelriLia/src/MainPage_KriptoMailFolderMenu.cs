@@ -106,7 +106,7 @@ public partial class MainPage
  {
   // Reopen the folder surface explicitly so Back returns to the folders instead of
   // leaving the user at the mail-settings menu.
-  await OpenMailTabAsync(refresh: false);
+  await OpenMailTabAsync(resetToInbox: false);
   // The folder menu is reopened as if tapped, after the mail tab is shown without reloading.
   OnFolderMenuTapped(this, new TappedEventArgs(null));
 }
@@ -381,7 +381,7 @@ async Task LoadSenderSuggestionsAsync(string prefix, CancellationToken cancellat
 
 void OnSearchIconTapped(object? sender, TappedEventArgs e)
  {
-  CloseMessageDetail(focusList: true);
+  CloseMessageDetail();
  InboxHeader.IsVisible = false;
  SearchHeader.IsVisible = true;
  MarkAllReadBanner.IsVisible = false;
@@ -511,7 +511,7 @@ async Task ApplySearchAsync(bool more = false)
 
  void OnAddAccountClicked(object? sender, EventArgs e)
  {
- CloseMessageDetail(focusList: true);
+ CloseMessageDetail();
  AccountsPanel.IsVisible = false;
  AddAccountPanel.IsVisible = true;
  SelectProvider(MailProviders.Get(_selectedProviderKey));

@@ -32,6 +32,14 @@ public sealed class AssistantPlan
     public string[] Words(string key) => Parameters.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Array
         ? v.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).Take(10).ToArray()
         : Array.Empty<string>();
+    public string? Text(string key) => Get(key)?.Trim() is { Length: > 0 } s ? s : null;
+    public bool Bool(string key, bool fallback) => Flag(key) ?? fallback;
+    /// <summary>A known member name, any case, with "_" ignored; "any", unknown or missing give null.</summary>
+    public T? Enum<T>(string key) where T : struct, System.Enum =>
+        System.Enum.TryParse<T>(Get(key)?.Replace("_", ""), true, out var v) && System.Enum.IsDefined(v) && !int.TryParse(Get(key), out _) ? v : null;
+    public string[] StringArray(string key) => Parameters.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Array
+        ? v.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToArray()
+        : Array.Empty<string>();
     /// <summary>
     /// A blank term matches everything, so an unset filter does not exclude any value. A null value
     /// is treated as empty text.

@@ -1,6 +1,6 @@
 namespace VelriLia.Models;
 
-public enum CalendarEntryKind { Task, DayMark }
+public enum CalendarEntryKind { Task, DayMark, Note = DayMark, UserEvent = Task, UnreadMail = DayMark }
 
 /// <summary>
 /// How often a calendar entry repeats.
@@ -8,6 +8,7 @@ public enum CalendarEntryKind { Task, DayMark }
 public enum CalendarRecurrence
 {
     Once,
+    None = Once,
     EveryNDays,
     Yearly,
     Weekly,

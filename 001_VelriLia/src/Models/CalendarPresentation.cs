@@ -5,9 +5,11 @@ namespace VelriLia.Models;
 public sealed class CalendarMonthOption
 {
     public required int Month { get; init; }
-    public required string Name { get; init; }
-    public required int EntryCount { get; init; }
-    public required bool IsSelected { get; init; }
+    public string Name { get; init; } = "";
+    public string Title { get => Name; init => Name = value; }
+    public int EntryCount { get; init; }
+    public int EventCount { get => EntryCount; init => EntryCount = value; }
+    public bool IsSelected { get; init; }
     public bool HasEntries => EntryCount > 0;
     public string EntryCountText => HasEntries ? EntryCount.ToString("N0") : string.Empty;
 }

@@ -9,5 +9,6 @@ public enum MailAntivirusStatus
     Scanning,
     Clean,
     Threat,
+    Infected = Threat,
     Failed
 }

@@ -105,6 +105,8 @@ public sealed class MailMessageSummary : INotifyPropertyChanged
     public required string ProviderColor { get; init; }
     public uint RemoteUid { get; init; }
     public uint SearchUidValidity { get; set; }
+    /// <summary>Messages from the same sender in the grouped list, set by MailSenderGroup.</summary>
+    public int ConversationCount { get; set; } = 1;
     /// <summary>
     /// The setters below raise a change notice only when the value actually changes.
     /// </summary>

@@ -24,7 +24,10 @@ public static class AccessHistory
     // Запись соответствует строке на сервере.
     public sealed record Entry(long Id, long Created, string Action, int Success, string Source, string Device, string Ip, string Account, string SessionId = "");
     // Страница событий; Next — курсор для следующего запроса.
-    public sealed record Page(Entry[] Events, long? Next);
+    public sealed record Page(Entry[] Events, long? Next)
+    {
+        public bool More => Next is not null;
+    }
     // Сеансы пользователя; Current отличает устройство, в котором открыт экран.
     public sealed record Session(string Id, string Device, string Ip, long? LastSeen, long Expires, bool Current);
     sealed record SessionResponse(Session[] Sessions);
@@ -107,7 +110,7 @@ public static class AccessHistory
     /// <summary>
     /// before takes Page.Next from the previous page. Leaving it null returns the newest events.
     /// </summary>
-    public static Task<Page> GetPageAsync(long? before = null) => CallAsync<Page>(HttpMethod.Get, "api/access/events" + (before is null ? "" : $"?before={before}"));
+    public static Task<Page> GetEventsPageAsync(long? before = null) => CallAsync<Page>(HttpMethod.Get, "api/access/events" + (before is null ? "" : $"?before={before}"));
 
     public static async Task<Session[]> GetSessionsAsync() => (await CallAsync<SessionResponse>(HttpMethod.Get, "api/access/sessions")).Sessions;
 

@@ -4,7 +4,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Maui.Storage;
-using L = VelriLia.LocalizationService;
+using L = VelriLia.Services.L;
 
 namespace VelriLia.Services;
 

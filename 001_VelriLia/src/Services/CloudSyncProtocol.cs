@@ -73,6 +73,7 @@ public static class CloudDataGate
 // cosym: FM-3.2-11 — optimistic conflict stops the whole sync transaction.
 public sealed partial class CloudSyncConflictException : InvalidOperationException
 {
+    public CloudSyncConflictException(string category) : base("cloud-sync-conflict category=" + category) => Category = category;
     public string Category { get; }
 }
 

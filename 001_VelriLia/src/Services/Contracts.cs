@@ -1,8 +1,8 @@
 namespace VelriLia.Services;
 
 public enum DisplayFormat { Mobile, Tablet }
-public enum ErrorReportingMode { Disabled, Ask, Automatic }
-public enum MailAntivirusMode { Disabled, Suspicious, All }
+public enum ErrorReportingModeDuplicate { Disabled, Ask, Automatic }
+public enum MailAntivirusMode { Disabled, Suspicious, All, Off = Disabled }
 public enum MailBodyBackground { Auto, Light, Dark }
 public enum MailNotificationMode { Disabled, All, Folders, Senders }
 public enum NotificationSound { Owl, Chime, DoubleBeep }

@@ -2,7 +2,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using VelriLia.Services.AccessHistory;
+using static VelriLia.Services.AccessHistory;
 
 namespace VelriLia.Services;
 
@@ -24,7 +24,7 @@ public static class DeviceLogin
 
 	public static string ParseCode(string value)
 	{
-		if (value.StartsWith("elratra-id:login:", StringComparison.Ordinal)) value = value[14..];
+		if (value.StartsWith("elratra-id:login:", StringComparison.Ordinal)) value = value["elratra-id:login:".Length..];
 		value = value.Replace("-", "").Replace(" ", "").Trim().ToUpperInvariant();
 		// After dashes and spaces are removed and letters uppercased, the code must be 10
 		// characters from A-Z and 2-9.

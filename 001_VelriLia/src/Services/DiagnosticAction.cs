@@ -32,5 +32,11 @@ public enum DiagnosticAction
     SenderRowsRebuildEnd,
     BackgroundSyncStart,
     BackgroundSyncEnd,
-    UiOperationFailed
+    UiOperationFailed,
+    StartingLogin,
+    StartedLinking,
+    AccountConnecting,
+    AccountSufficient,
+    AccountInsufficient,
+    AccountConnected
 }

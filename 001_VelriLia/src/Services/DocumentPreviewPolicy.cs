@@ -1,6 +1,11 @@
 namespace VelriLia.Services;
 
-public sealed class DocumentPreviewException(string code, string message) : Exception(message) { public string Code { get; } = code; }
+public sealed class DocumentPreviewException(string code, string message) : Exception(message)
+{
+    public string Code { get; } = code;
+    /// <summary>HTTP status of a provider answer, read from codes such as "CLOUD-429"; null for other codes.</summary>
+    public int? ProviderStatus => Code.StartsWith("CLOUD-", StringComparison.Ordinal) && int.TryParse(Code.AsSpan(6), out var status) ? status : null;
+}
 
 public static class DocumentPreviewPolicy
 {

@@ -332,7 +332,7 @@ public sealed class MailOperationService
         // Only implicit TLS is used, so the provider's port must be an SSL port, not a STARTTLS
         // one.
         await client.ConnectAsync(provider.SmtpHost, provider.SmtpPort, SecureSocketOptions.SslOnConnect, cancellationToken);
-        await YandexOAuthService.AuthenticateAsync(client, provider, email, appPassword, cancellationToken, interactive: false);
+        await YandexOAuthService.AuthenticateAsync(client, provider, email, appPassword, cancellationToken, validateNewCredentials: false);
         await client.SendAsync(message, cancellationToken);
         audit.Complete();
         await client.DisconnectAsync(true, cancellationToken);
@@ -606,7 +606,7 @@ public sealed class MailOperationService
         using var smtp = MailTlsPolicy.Configure(new SmtpClient());
         using var audit = AccessHistory.Begin("mail.send", email);
         await smtp.ConnectAsync(provider.SmtpHost, provider.SmtpPort, SecureSocketOptions.SslOnConnect, cancellationToken);
-        await YandexOAuthService.AuthenticateAsync(smtp, provider, email, appPassword, cancellationToken, interactive: false);
+        await YandexOAuthService.AuthenticateAsync(smtp, provider, email, appPassword, cancellationToken, validateNewCredentials: false);
         await smtp.SendAsync(message, cancellationToken, progress is null ? null : new TransferProgress(progress));
         audit.Complete();
         await smtp.DisconnectAsync(true, cancellationToken);
@@ -681,7 +681,7 @@ public sealed class MailOperationService
         try
         {
             await client.ConnectAsync(provider.ImapHost, provider.ImapPort, SecureSocketOptions.SslOnConnect, connect.Token);
-            await YandexOAuthService.AuthenticateAsync(client, provider, email, appPassword, connect.Token, interactive: false);
+            await YandexOAuthService.AuthenticateAsync(client, provider, email, appPassword, connect.Token, validateNewCredentials: false);
             audit.Complete();
             return client;
         }

@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
-using VelriLia.Helpers;
 
 namespace VelriLia.Services;
 public sealed record MailServerSearchResult(

@@ -13,7 +13,7 @@ internal static class SupportLogSender
 
     internal static async Task<(int pending, int total, bool complete)> SendAsync(HashSet<string> sent)
     {
-        if (ErrorReportingSettings.Mode == ErrorReportingMode.Disabled)
+        if (ErrorReportingSettings.Mode == ErrorReportingMode.Off)
             throw new InvalidOperationException(L.Get("PrivacyReportsBlocked"));
         // Collect unique reports across the rotated log files
         var reports = new Dictionary<string, ErrorReport>();
@@ -49,7 +49,7 @@ internal static class SupportLogSender
         foreach (var report in reports.Values)
         {
             // Checked before every post so turning reporting off stops a send part way.
-            if (ErrorReportingSettings.Mode == ErrorReportingMode.Disabled)
+            if (ErrorReportingSettings.Mode == ErrorReportingMode.Off)
                 return (pending, reports.Count, false);
             if (sent.Contains(report.Id))
                 continue;

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Controls;
 using System.Runtime.CompilerServices;
-using Microsoft.Maui.Controls.Primitives;
 
 namespace VelriLia.VelriLia_XamlTypeInfo
 {

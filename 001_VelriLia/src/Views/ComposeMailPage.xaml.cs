@@ -40,6 +40,12 @@ public partial class ComposeMailPage : ContentPage
     {
     }
 
+    /// <summary>A new message from the given account, starting an empty draft.</summary>
+    public ComposeMailPage(MailProviderSettings provider, string email, string password)
+        : this(provider, email, password, new MailDraft { AccountEmail = email, ProviderKey = provider.Key }, null, null, Get("S0886"))
+    {
+    }
+
     private readonly MailDraftService _draftService = new();
     private readonly MailOperationQueueService _operationQueue = new();
     private readonly MailQueueProcessor _queueProcessor = new();

@@ -102,10 +102,16 @@ internal static class DocumentUi
             Color.FromArgb(raised ? "#243440" : "#1A232B"));
     }
 
-    public static Label Text(string text, double size = 14, bool bold = false, bool muted = false)
+    /// <summary>strong and semibold are bold; secondary, dim, isMuted and small are muted; wrap
+    /// breaks long text into lines; selectable text is left to the platform's label.</summary>
+    public static Label Text(string text = "", double size = 14, bool bold = false, bool muted = false,
+        bool strong = false, bool semibold = false, bool secondary = false, bool dim = false, bool isMuted = false,
+        bool small = false, bool selectable = false, bool wrap = false)
     {
-        var label = new Label { Text = text, FontSize = size, FontAttributes = bold ? FontAttributes.Bold : FontAttributes.None, VerticalOptions = LayoutOptions.Center };
-        label.SetAppThemeColor(Label.TextColorProperty, Colors.Black, Colors.White);
+        var label = new Label { Text = text, FontSize = size, FontAttributes = bold || strong || semibold ? FontAttributes.Bold : FontAttributes.None, VerticalOptions = LayoutOptions.Center };
+        if (muted || secondary || dim || isMuted || small) label.SetAppThemeColor(Label.TextColorProperty, Color.FromArgb("#405F87"), Color.FromArgb("#B8CEE0"));
+        else label.SetAppThemeColor(Label.TextColorProperty, Colors.Black, Colors.White);
+        if (wrap) label.LineBreakMode = LineBreakMode.WordWrap;
         return label;
     }
 

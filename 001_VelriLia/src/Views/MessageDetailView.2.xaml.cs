@@ -13,7 +13,7 @@ namespace VelriLia.Views;
 public partial class MessageDetailView : ContentView
 {
     private readonly MailTranslationService _translationService = new();
-    private readonly List<(MailTranslationEngine Engine, string Image)> _translationEngines = new();
+    private readonly List<(MailTranslationEngine Engine, string Label)> _translationEngines = new();
 
     public MessageDetailView()
     {

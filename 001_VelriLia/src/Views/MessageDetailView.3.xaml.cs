@@ -11,7 +11,7 @@ public partial class MessageDetailView : ContentView
     /// Each entry pairs a language code with its display name; "auto" leaves source detection to
     /// the translator, and only the first three names come from localized strings.
     /// </summary>
-    private static readonly (string Код, string Имя)[] TranslationLanguages =
+    private static readonly (string Code, string Label)[] TranslationLanguages =
     [
         ("auto", L.Get("TranslationAutoShort")), ("ru", L.Get("TranslationRussian")), ("en", L.Get("TranslationEnglish")),
         ("de", "Deutsch"), ("fr", "Français"), ("es", "Español"), ("it", "Italiano"), ("pt", "Português"),

@@ -138,7 +138,7 @@ public partial class MessageDetailView : ContentView
         var owner = Message;
         var choice = await AppDialogs.ActionSheetAsync(Application.Current!.Windows[0].Page!, L.Get("S1655"), L.Get("S0994"), null, L.Get("S0118"), L.Get("S1367"), L.Get("S1554"));
         if (!ReferenceEquals(owner, Message) || (choice != L.Get("S0118") && choice != L.Get("S1367") && choice != L.Get("S1554"))) return;
-        _bodyBackground = choice == L.Get("S1367") ? MailBodyBackground.Light : choice == L.Get("S1554") ? MailBodyBackground.Dark : MailBodyBackground.Adaptive;
+        _bodyBackground = choice == L.Get("S1367") ? MailBodyBackground.Light : choice == L.Get("S1554") ? MailBodyBackground.Dark : MailBodyBackground.Auto;
         UpdateMessageBody();
     }
 

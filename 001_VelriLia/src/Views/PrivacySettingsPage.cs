@@ -280,7 +280,7 @@ public sealed class PrivacySettingsPage : EmbeddedSettingsPage
                 PrivacyPreferences.AI ||
                 PrivacyPreferences.SaveLogs ||
                 MailContentSettings.LoadExternalImages ||
-                ErrorReportingSettings.Mode != ErrorReportingMode.Disabled ||
+                ErrorReportingSettings.Mode != ErrorReportingMode.Off ||
                 PerformanceSettings.Mode != PerformanceMode.Disabled))
             PrivacyPreferences.PermissionGranted();
         _updating = true;
@@ -298,7 +298,7 @@ public sealed class PrivacySettingsPage : EmbeddedSettingsPage
             ["Logs"] = PrivacyPreferences.SaveLogs,
             ["Reports"] =
                 ErrorReportingSettings.Mode !=
-                    ErrorReportingMode.Disabled,
+                    ErrorReportingMode.Off,
             ["Performance"] =
                 PerformanceSettings.Mode ==
                     PerformanceMode.Send
@@ -441,7 +441,7 @@ public sealed class PrivacySettingsPage : EmbeddedSettingsPage
                 PrivacyPreferences.SaveLogs = false;
                 MailContentSettings.LoadExternalImages = false;
                 ErrorReportingSettings.Mode =
-                    ErrorReportingMode.Disabled;
+                    ErrorReportingMode.Off;
                 ErrorReportPrompt.SettingsChanged();
                 PerformanceSettings.Mode =
                     PerformanceMode.Disabled;
@@ -547,15 +547,15 @@ public sealed class PrivacySettingsPage : EmbeddedSettingsPage
                     if (!enabled)
                     {
                         ErrorReportingSettings.Mode =
-                            ErrorReportingMode.Disabled;
+                            ErrorReportingMode.Off;
                         ErrorReportPrompt.SettingsChanged();
                     }
                 }
                 else if (name == "Reports")
                 {
                     ErrorReportingSettings.Mode = enabled
-                        ? ErrorReportingMode.Send
-                        : ErrorReportingMode.Disabled;
+                        ? ErrorReportingMode.Automatic
+                        : ErrorReportingMode.Off;
                     // Reporting needs logs, so enabling it turns log saving on too.
                     if (enabled)
                         PrivacyPreferences.SaveLogs = true;

@@ -18,5 +18,6 @@ public enum ThinIcon
     ShieldCheck = 1000,
     Eraser,
     BottomPanel,
-    Pause
+    Pause,
+    ExternalLink
 }

@@ -500,6 +500,11 @@ public sealed class ThinIconView : GraphicsView, IDrawable
                 Line(canvas, 8, 13, 16, 13);
                 Line(canvas, 8, 17, 16, 17);
                 break;
+            case ThinIcon.ExternalLink:
+                Polyline(canvas, (11, 4), (4, 4), (4, 20), (20, 20), (20, 13));
+                Line(canvas, 10, 14, 20, 4);
+                Polyline(canvas, (14, 4), (20, 4), (20, 10));
+                break;
             case ThinIcon.Download:
                 Line(canvas, 12, 3, 12, 15);
                 Polyline(canvas, (7, 10), (12, 15), (17, 10));

@@ -1,0 +1,6 @@
+namespace VelriLia.Models;
+
+public enum CalendarPriority { Low, Normal, High }
+
+/// <summary>Completion state of a calendar task.</summary>
+public enum CalendarStatus { Pending, Completed }

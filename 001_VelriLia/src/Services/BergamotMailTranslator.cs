@@ -1,0 +1,5 @@
+namespace VelriLia.Services;
+
+public sealed class BergamotMailTranslator
+{
+}

@@ -1,0 +1,319 @@
+// Stands in for the Windows app host: starts VelriLia as the Windows platform does (dispatcher,
+// Essentials, MauiProgram.CreateMauiApp(), the app's window and its lifecycle) and delivers a user's
+// input as typed commands acting on the live element tree. Tests drive the app through this class.
+using System.Globalization;
+using System.Reflection;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Handlers;
+using Microsoft.Maui.Hosting;
+
+namespace VelriLia.WindowsHost;
+
+public sealed class Host : IDisposable
+{
+    private static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
+    private readonly UiLoop _loop = new();
+    private readonly Queue<string> _pickedFiles = new();
+    private readonly StringBuilder _printed = new();
+    private readonly List<string> _errors = new();
+    private readonly UiTree _tree;
+    private VisualElement? _focused;
+
+    public Host() => _tree = new UiTree(() => Window);
+
+    public Window? Window { get; private set; }
+    public UiTree Tree => _tree;
+    public bool Quit { get; private set; }
+    /// <summary>Exceptions that reached the UI thread's top, as the platform would report them.</summary>
+    public IReadOnlyList<string> Errors { get { lock (_errors) return _errors.ToArray(); } }
+    /// <summary>Echoes what the host prints (launcher, browser, share, errors) as it happens.</summary>
+    public Action<string>? Echo { get; set; }
+
+    public void Start(string dataFolder)
+    {
+        var folders = new HostFolders(dataFolder);
+        folders.Apply();
+        WindowsSurface.RegistryStore.DataFolder = folders.Registry;
+        Essentials.Install(_loop, folders, Print, NextFile);
+        _loop.Unhandled += Unhandled;
+        _loop.Idle += _tree.Sync;
+        _loop.Invoke(() =>
+        {
+            DispatcherProvider.SetCurrent(new UiDispatcherProvider(_loop));
+            var app = MauiProgram.CreateMauiApp();
+            var context = new MauiContext(app.Services);
+            var application = app.Services.GetRequiredService<IApplication>();
+            var window = (Window)application.CreateWindow(new ActivationState(context));
+            var handler = new SurfaceWindowHandler();
+            handler.SetMauiContext(context);
+            window.Handler = handler;
+            Window = window;
+            IWindow platform = window;
+            platform.Created();
+            platform.Activated();
+            return 0;
+        });
+        Settle();
+    }
+
+    /// <summary>Runs one command line and returns what it printed.</summary>
+    public string Run(string line)
+    {
+        line = line.Trim();
+        if (line.Length == 0 || line.StartsWith('#')) return "";
+        var space = line.IndexOf(' ');
+        var verb = space < 0 ? line : line[..space];
+        var rest = space < 0 ? "" : line[(space + 1)..].Trim();
+        string result;
+        try
+        {
+            result = verb switch
+            {
+                "show" => _loop.Invoke(_tree.Show),
+                "click" => _loop.Invoke(() => Click(rest)),
+                "type" => _loop.Invoke(() => Type(rest)),
+                "toggle" => _loop.Invoke(() => Toggle(rest)),
+                "pick" => _loop.Invoke(() => Pick(rest)),
+                "wait" => Wait(rest),
+                "back" => _loop.Invoke(Back),
+                "file" => File(rest),
+                "quit" => _loop.Invoke(Close),
+                _ => "unknown command: " + verb,
+            };
+        }
+        catch (CommandException ex) { result = ex.Message; }
+        catch (Exception ex)
+        {
+            // An input handler's exception reaches the platform's top, as on Windows.
+            Unhandled(ex is TargetInvocationException { InnerException: { } inner } ? inner : ex);
+            result = "";
+        }
+        if (verb is not ("show" or "quit")) Settle();
+        lock (_printed)
+        {
+            var printed = _printed.ToString();
+            _printed.Clear();
+            return string.Join('\n', new[] { printed.TrimEnd(), result }.Where(t => t.Length > 0));
+        }
+    }
+
+    public void Settle() => _loop.Settle(TimeSpan.FromMilliseconds(150), TimeSpan.FromSeconds(5));
+
+    private void Unhandled(Exception exception)
+    {
+        lock (_errors) _errors.Add(exception.ToString());
+        Print("unhandled: " + exception);
+    }
+
+    private void Print(string text)
+    {
+        lock (_printed) _printed.AppendLine(text);
+        Echo?.Invoke(text);
+    }
+
+    private string? NextFile()
+    {
+        lock (_pickedFiles) return _pickedFiles.TryDequeue(out var path) ? path : null;
+    }
+
+    private (Element Element, Span? Span) Target(string target) =>
+        _tree.Find(target) ?? throw new CommandException("not found: " + target);
+
+    /// <summary>Splits "TARGET TEXT"; a TARGET with spaces is written in double quotes.</summary>
+    private static (string Target, string Text) Split(string rest)
+    {
+        if (rest.StartsWith('"') && rest.IndexOf('"', 1) is var end and > 0)
+            return (rest[1..end], rest[(end + 1)..].TrimStart());
+        var space = rest.IndexOf(' ');
+        return space < 0 ? (rest, "") : (rest[..space], rest[(space + 1)..]);
+    }
+
+    private static string Unquote(string text) => text.Length > 1 && text[0] == '"' && text[^1] == '"' ? text[1..^1] : text;
+
+    private string Click(string rest)
+    {
+        var (element, span) = Target(Unquote(rest));
+        if (span is not null) return Tap(span.GestureRecognizers, (View)element) ? "clicked " + span.Text : "nothing to click";
+        for (Element? e = element; e is not null and not Page; e = e.Parent)
+        {
+            if (e is VisualElement { IsEnabled: false }) return "disabled";
+            var done = e switch
+            {
+                IButton button => Press(button),
+                CheckBox box => Set(() => box.IsChecked = !box.IsChecked),
+                Switch toggle => Set(() => toggle.IsToggled = !toggle.IsToggled),
+                RadioButton radio => Set(() => radio.IsChecked = true),
+                InputView or Picker or DatePicker => Focus((VisualElement)e),
+                View view => Tap(view.GestureRecognizers, view),
+                _ => false,
+            };
+            var item = _tree.ItemOf(e);
+            if (item is { View: SelectableItemsView selectable } && ReferenceEquals(e.Parent, selectable)) done |= Select(selectable, item.Value.Item);
+            if (done) return "clicked " + Describe(e);
+        }
+        return "nothing to click: " + Describe(element);
+    }
+
+    private static bool Press(IButton button)
+    {
+        button.Pressed();
+        button.Released();
+        button.Clicked();
+        return true;
+    }
+
+    private static bool Set(Action change) { change(); return true; }
+
+    /// <summary>Fires the single-tap recognizers of the element (double taps when it has only those).</summary>
+    private static bool Tap(IList<IGestureRecognizer> taps, View sender)
+    {
+        var recognizers = taps.OfType<TapGestureRecognizer>().Where(t => t.NumberOfTapsRequired <= 1).ToList();
+        if (recognizers.Count == 0) recognizers = taps.OfType<TapGestureRecognizer>().ToList();
+        foreach (var tap in recognizers) SendTapped.Invoke(tap, [sender, null]);
+        return recognizers.Count > 0;
+    }
+
+    private static bool Select(SelectableItemsView view, object? item)
+    {
+        if (view.SelectionMode == SelectionMode.Single) view.SelectedItem = item;
+        else if (view.SelectionMode == SelectionMode.Multiple && !view.SelectedItems.Remove(item!)) view.SelectedItems.Add(item!);
+        return view.SelectionMode != SelectionMode.None;
+    }
+
+    private bool Focus(VisualElement element)
+    {
+        if (ReferenceEquals(_focused, element)) return true;
+        if (_focused is IView old) old.IsFocused = false;
+        _focused = element;
+        ((IView)element).IsFocused = true;
+        return true;
+    }
+
+    private string Type(string rest)
+    {
+        var (target, text) = Split(rest);
+        var (element, _) = Target(target);
+        var complete = text.EndsWith("\\n", StringComparison.Ordinal);
+        if (complete) text = text[..^2];
+        text = Unquote(text);
+        if (element is VisualElement { IsEnabled: false }) return "disabled";
+        switch (element)
+        {
+            case InputView input when !input.IsReadOnly:
+                Focus(input);
+                input.Text = text;
+                if (complete && input is Entry entry) ((IEntry)entry).Completed();
+                if (complete && input is SearchBar search) ((ISearchBar)search).SearchButtonPressed();
+                return "typed into " + Describe(input);
+            case DatePicker date when DateTime.TryParse(text, CultureInfo.InvariantCulture, out var day):
+                date.Date = day;
+                return "set " + Describe(date);
+            default:
+                return "cannot type into " + Describe(element);
+        }
+    }
+
+    private string Toggle(string rest)
+    {
+        var (element, _) = Target(Unquote(rest));
+        if (element is VisualElement { IsEnabled: false }) return "disabled";
+        switch (element)
+        {
+            case Switch toggle: toggle.IsToggled = !toggle.IsToggled; return $"{Describe(toggle)} {(toggle.IsToggled ? "on" : "off")}";
+            case CheckBox box: box.IsChecked = !box.IsChecked; return $"{Describe(box)} {(box.IsChecked ? "checked" : "unchecked")}";
+            case RadioButton radio: radio.IsChecked = true; return Describe(radio) + " checked";
+            default: return "cannot toggle " + Describe(element);
+        }
+    }
+
+    private string Pick(string rest)
+    {
+        var (target, item) = Split(rest);
+        item = Unquote(item);
+        var (element, _) = Target(target);
+        if (element is VisualElement { IsEnabled: false }) return "disabled";
+        switch (element)
+        {
+            case Picker picker:
+                var index = picker.Items.IndexOf(item);
+                if (index < 0) return $"no item {item} in {Describe(picker)}";
+                picker.SelectedIndex = index;
+                return $"picked {item}";
+            case SelectableItemsView view:
+                var realized = _tree.Children(view).FirstOrDefault(c => _tree.ItemOf(c) is { } found && (found.Item?.ToString() == item || Texts(c).Contains(item)));
+                if (realized is null) return $"no item {item} in {Describe(view)}";
+                Select(view, _tree.ItemOf(realized)!.Value.Item);
+                return $"picked {item}";
+            default:
+                return "cannot pick in " + Describe(element);
+        }
+    }
+
+    private IEnumerable<string> Texts(Element element) =>
+        new[] { UiTree.TextOf(element) }.Concat(_tree.Children(element).SelectMany(Texts));
+
+    private string Wait(string rest)
+    {
+        if (!double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) || seconds < 0) return "wait SECONDS";
+        Thread.Sleep(TimeSpan.FromSeconds(seconds));
+        return "";
+    }
+
+    /// <summary>The window's back: the top modal or navigation page goes back unless it handles the press.</summary>
+    private string Back()
+    {
+        if (Window?.Page is not { } main) return "no page";
+        if (main.Navigation.ModalStack.LastOrDefault() is { } modal)
+        {
+            if (!modal.SendBackButtonPressed()) _ = main.Navigation.PopModalAsync();
+            return "back";
+        }
+        return ((IWindow)Window).BackButtonClicked() ? "back" : "nothing to go back to";
+    }
+
+    private string File(string rest)
+    {
+        var path = Path.GetFullPath(Unquote(rest));
+        lock (_pickedFiles) _pickedFiles.Enqueue(path);
+        WindowsSurface.PickerAnswers.Next = path;
+        return "next picker answers " + path;
+    }
+
+    /// <summary>Closes the window as the platform does: deactivated, stopped, destroyed.</summary>
+    private string Close()
+    {
+        if (Window is IWindow window && !Quit)
+        {
+            window.Deactivated();
+            window.Stopped();
+            window.Destroying();
+            Quit = true;
+        }
+        return "closed";
+    }
+
+    private string Describe(Element element)
+    {
+        var text = UiTree.TextOf(element);
+        return element.GetType().Name + (text.Length > 0 ? " \"" + text + "\"" : "");
+    }
+
+    public void Dispose()
+    {
+        if (!Quit) _loop.Invoke(Close);
+        _loop.Settle(TimeSpan.FromMilliseconds(150), TimeSpan.FromSeconds(5));
+        _loop.Stop();
+    }
+
+    private sealed class CommandException(string message) : Exception(message);
+
+    /// <summary>The window's handler, whose PlatformView is the native window the code parents its pickers to.</summary>
+    private sealed class SurfaceWindowHandler() : ElementHandler<IWindow, Microsoft.UI.Xaml.Window>(ElementMapper)
+    {
+        protected override Microsoft.UI.Xaml.Window CreatePlatformElement() => new();
+    }
+}

@@ -1,0 +1,228 @@
+// Stands in for what the WinUI platform does with MAUI's element tree: realizes the item templates of
+// collection views, raises Loaded/Unloaded as elements enter and leave the shown tree, and finds
+// what a user points at (by x:Name or visible text) for the host's commands.
+using System.Collections;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
+
+namespace VelriLia.WindowsHost;
+
+public sealed class UiTree(Func<Window?> window)
+{
+    private const int MaximumItems = 300;
+    private static readonly MethodInfo SendLoaded = typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!;
+    private static readonly MethodInfo SendUnloaded = typeof(VisualElement).GetMethod("SendUnloaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!;
+    private static readonly FieldInfo ScopeNames = typeof(NameScope).GetField("_names", BindingFlags.Instance | BindingFlags.NonPublic)!;
+    private readonly ConditionalWeakTable<ItemsView, List<(object? Item, View View)>> _realized = new();
+    private HashSet<VisualElement> _loaded = new(ReferenceEqualityComparer.Instance);
+
+    /// <summary>The pages on screen, bottom first: the window's page chain, then each modal's.</summary>
+    public IEnumerable<Page> ShownRoots()
+    {
+        if (window()?.Page is not { } main) yield break;
+        yield return main;
+        foreach (var modal in main.Navigation.ModalStack) yield return modal;
+    }
+
+    /// <summary>The page the user sees and acts on: the top modal, or the window's current page.</summary>
+    public Page? Top => ShownRoots().LastOrDefault() is { } root ? Current(root) : null;
+
+    private static Page Current(Page page) => page switch
+    {
+        NavigationPage { CurrentPage: { } current } => Current(current),
+        FlyoutPage { Detail: { } detail } => Current(detail),
+        _ => page,
+    };
+
+    /// <summary>The platform's pass after work: item templates realized, Loaded/Unloaded raised.</summary>
+    public void Sync()
+    {
+        var now = new List<VisualElement>();
+        foreach (var root in ShownRoots()) Collect(root, now, false);
+        var next = new HashSet<VisualElement>(now, ReferenceEqualityComparer.Instance);
+        var old = _loaded;
+        _loaded = next;
+        foreach (var element in old.Where(e => !next.Contains(e)).Reverse()) SendUnloaded.Invoke(element, null);
+        foreach (var element in now.Where(e => !old.Contains(e))) SendLoaded.Invoke(element, null);
+    }
+
+    /// <summary>Children as the platform shows them: a navigation page shows its current page only.</summary>
+    public IEnumerable<Element> Children(Element element) => element switch
+    {
+        NavigationPage navigation => navigation.CurrentPage is { } page ? [page] : [],
+        FlyoutPage flyout => new Element?[] { flyout.Flyout, flyout.Detail }.OfType<Element>(),
+        ItemsView items => Realize(items),
+        IVisualTreeElement tree => tree.GetVisualChildren().OfType<Element>(),
+        _ => [],
+    };
+
+    private void Collect(Element element, List<VisualElement> into, bool onlyVisible)
+    {
+        if (element is VisualElement visual)
+        {
+            if (onlyVisible && !visual.IsVisible) return;
+            into.Add(visual);
+        }
+        foreach (var child in Children(element)) Collect(child, into, onlyVisible);
+    }
+
+    private IEnumerable<Element> Realize(ItemsView view)
+    {
+        var entries = new List<(object? Item, DataTemplate? Template)>();
+        var header = view is StructuredItemsView s ? (s.Header as View, s.Footer as View) : (null, null);
+        if (view.ItemsSource is IEnumerable source)
+        {
+            if (view is GroupableItemsView { IsGrouped: true } grouped)
+                foreach (var group in source)
+                {
+                    entries.Add((group, grouped.GroupHeaderTemplate));
+                    if (group is IEnumerable members) foreach (var item in members) entries.Add((item, view.ItemTemplate));
+                    if (entries.Count >= MaximumItems) break;
+                }
+            else
+                foreach (var item in source) { entries.Add((item, view.ItemTemplate)); if (entries.Count >= MaximumItems) break; }
+        }
+        var old = _realized.GetOrCreateValue(view);
+        var views = new List<(object? Item, View View)>();
+        foreach (var (item, template) in entries)
+        {
+            var index = old.FindIndex(o => Equals(o.Item, item));
+            if (index >= 0) { views.Add(old[index]); old.RemoveAt(index); continue; }
+            var chosen = template is DataTemplateSelector selector ? selector.SelectTemplate(item, view) : template;
+            // Without a template the platform shows the item itself, or its text.
+            var content = chosen?.CreateContent() as View ?? item as View ?? new Label { Text = item?.ToString() };
+            view.AddLogicalChild(content);
+            content.BindingContext = item;
+            views.Add((item, content));
+        }
+        foreach (var (_, gone) in old) if (gone.Parent == view) view.RemoveLogicalChild(gone);
+        old.Clear();
+        old.AddRange(views);
+        var shown = views.Select(v => (Element)v.View).ToList();
+        if (shown.Count == 0 && view.EmptyView is { } empty)
+            shown.Add(empty as View ?? (view.EmptyViewTemplate?.CreateContent() as View) ?? new Label { Text = empty.ToString() });
+        if (header.Item1 is { } top) shown.Insert(0, top);
+        if (header.Item2 is { } bottom) shown.Add(bottom);
+        return shown;
+    }
+
+    /// <summary>The data item a realized item view stands for, and its collection view.</summary>
+    public (ItemsView View, object? Item)? ItemOf(Element element)
+    {
+        for (var e = element; e?.Parent is { } parent; e = parent)
+            if (parent is ItemsView items && _realized.TryGetValue(items, out var list) && list.FirstOrDefault(v => v.View == e) is { View: not null } found)
+                return (items, found.Item);
+        return null;
+    }
+
+    /// <summary>x:Names of the shown tree, and the fields the code keeps its views in.</summary>
+    private Dictionary<Element, string> Names(Page page)
+    {
+        var names = new Dictionary<Element, string>(ReferenceEqualityComparer.Instance);
+        var all = new List<VisualElement>();
+        Collect(page, all, false);
+        foreach (var owner in all)
+        {
+            if (NameScope.GetNameScope(owner) is NameScope scope && ScopeNames.GetValue(scope) is Dictionary<string, object> scoped)
+                foreach (var (name, value) in scoped) if (value is Element named) names.TryAdd(named, name);
+            if (owner is not (Page or ContentView or TemplatedView)) continue;
+            for (var type = owner.GetType(); type is not null && type.Assembly != typeof(Element).Assembly; type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (typeof(Element).IsAssignableFrom(field.FieldType) && field.GetValue(owner) is Element value)
+                        names.TryAdd(value, field.Name);
+        }
+        return names;
+    }
+
+    public static string TextOf(Element element) => element switch
+    {
+        Label label => label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? "",
+        Button button => button.Text ?? "",
+        InputView input => input.Text ?? "",
+        Picker picker => picker.SelectedItem is { } selected ? picker.ItemDisplayBinding is null ? selected.ToString() ?? "" : picker.Items.ElementAtOrDefault(picker.SelectedIndex) ?? "" : "",
+        DatePicker date => date.Date?.ToString(date.Format) ?? "",
+        TimePicker time => time.Time?.ToString() ?? "",
+        RadioButton radio => radio.Content?.ToString() ?? "",
+        Page page => page.Title ?? "",
+        _ => "",
+    };
+
+    private static string State(Element element)
+    {
+        var state = new List<string>();
+        if (element is VisualElement { IsEnabled: false }) state.Add("disabled");
+        switch (element)
+        {
+            case Switch s: state.Add(s.IsToggled ? "on" : "off"); break;
+            case CheckBox c: state.Add(c.IsChecked ? "checked" : "unchecked"); break;
+            case RadioButton r: state.Add(r.IsChecked ? "checked" : "unchecked"); break;
+            case InputView { Text: null or "", Placeholder: { Length: > 0 } placeholder }:
+                state.Add("placeholder " + Quote(placeholder)); break;
+            case Picker p: state.Add($"{p.Items.Count} items"); break;
+            case ProgressBar b: state.Add($"progress {b.Progress:0.##}"); break;
+            case ActivityIndicator { IsRunning: true }: state.Add("running"); break;
+            case Image { Source: FileImageSource file }: state.Add("image " + file.File); break;
+            case SelectableItemsView v when v.SelectionMode != SelectionMode.None: state.Add("selectable"); break;
+        }
+        if (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) state.Add("tap");
+        if (element is Label { FormattedText: { } text } && text.Spans.Any(s => s.GestureRecognizers.Count > 0)) state.Add("links");
+        return state.Count == 0 ? "" : " [" + string.Join(", ", state) + "]";
+    }
+
+    private static string Quote(string text) => "\"" + text.Replace("\n", "\\n") + "\"";
+
+    private static bool Interactive(Element element) => element is Button or ImageButton or InputView or Switch or CheckBox or RadioButton
+        or Picker or DatePicker or TimePicker or ItemsView or Page or Image
+        || element is View view && view.GestureRecognizers.Count > 0;
+
+    /// <summary>The visible tree of the top page: type, x:Name, text and state, one element a line.</summary>
+    public string Show()
+    {
+        if (Top is not { } page) return "(no page)";
+        var names = Names(page);
+        var output = new StringBuilder();
+        var stack = ShownRoots().Select(r => r.GetType().Name + (r is NavigationPage n ? $" ({n.Navigation.NavigationStack.Count} pages)" : ""));
+        output.AppendLine("window: " + string.Join(" > ", stack));
+        void Write(Element element, int depth)
+        {
+            if (element is VisualElement { IsVisible: false }) return;
+            var text = TextOf(element);
+            var named = names.TryGetValue(element, out var name);
+            if (named || text.Length > 0 || Interactive(element))
+            {
+                output.Append(' ', depth * 2).Append(element.GetType().Name);
+                if (named) output.Append(" #").Append(name);
+                if (text.Length > 0) output.Append(' ').Append(Quote(text));
+                output.AppendLine(State(element));
+                depth++;
+            }
+            foreach (var child in Children(element)) Write(child, depth);
+        }
+        Write(page, 0);
+        return output.ToString().TrimEnd();
+    }
+
+    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.</summary>
+    public (Element Element, Span? Span)? Find(string target)
+    {
+        if (Top is not { } page) return null;
+        var visible = new List<VisualElement>();
+        Collect(page, visible, true);
+        var names = Names(page);
+        if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
+        foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
+        {
+            foreach (var element in visible)
+            {
+                if (element is Label { FormattedText: { } text } label && text.Spans.FirstOrDefault(s => s.GestureRecognizers.Count > 0 && comparison(s.Text ?? "")) is { } span)
+                    return (label, span);
+                if (comparison(TextOf(element)) && TextOf(element).Length > 0) return (element, null);
+            }
+        }
+        return null;
+    }
+}
