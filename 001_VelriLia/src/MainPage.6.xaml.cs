@@ -643,6 +643,7 @@ public partial class MainPage
         if (loadVersion != _calendarMonthPickerLoadVersion)
             return;
         var culture = L.Culture;
+        CalendarMonthPickerCollection.ItemTemplate ??= new DataTemplate(new CalendarMonthTemplate(this).CreateContent);
         // Take(12) skips the thirteenth, usually empty, month name that .NET cultures supply; a
         // missing count shows as 0.
         CalendarMonthPickerCollection.ItemsSource = culture.DateTimeFormat.MonthNames.Take(12).Select((name, index)

@@ -107,6 +107,9 @@ public partial class MainPage : ContentPage
 
         // Any command not handled above ends here as an error shown on the card.
         throw new InvalidOperationException(L.Get("S1685"));
+
+        bool IsAssistantCurrent() => !token.IsCancellationRequested && IsAssistantRequestCurrent(generation, owner);
+        async Task ConfirmCreateAsync() => await AddAssistantCalendarEntryAsync(generation, owner, plan, await ResolveAssistantGroupAsync(plan) ?? "");
     }
 
     private async Task ShowAssistantResultsAsync(View content, string title, string subtitle)

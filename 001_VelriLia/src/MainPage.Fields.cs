@@ -61,7 +61,6 @@ public partial class MainPage
     private string[] _initialStartArguments = Environment.GetCommandLineArgs().Skip(1).ToArray();
     private Window? _applicationWindow;
     private bool _isWindowActive;
-    private DesktopMailUxPreference? _desktopMailUxPreference;
 
     // Mail list, folders, selection and search.
     private string _selectedFolderId;
@@ -157,7 +156,7 @@ public partial class MainPage
     private bool _cloudSettingsFromDocuments;
     private bool _mailSettingsFromMail;
     private bool _refreshingGeneralSettings;
-    private bool _refreshingPerformanceSettings;
+    private bool _refreshingPerformanceSettings = true;
     private bool _updatingExternalMailImages;
     private bool _changingUnreadFilter;
 

@@ -63,7 +63,7 @@ public partial class MainPage
                 SemanticProperties.SetDescription(check,L.F("S1212",account.AccountEmail));
                 // Tapping the name toggles the checkbox, which raises CheckedChanged like a direct
                 // tap.
-                check.CheckedChanged+=OnAccountVisibilityChanged; var gesture=new TapGestureRecognizer();gesture.Tapped+=(_,_)=>check.IsChecked=!check.IsChecked;name.GestureRecognizers.Add(gesture);Behaviors.ClickableHover.SetIsEnabled(name,true);row.Add(check,2);FolderAccountsList.Add(row);
+                check.CheckedChanged+=OnAccountVisibilityChanged; var gesture=new TapGestureRecognizer();gesture.Tapped+=(_,_)=>check.IsChecked=!check.IsChecked;name.GestureRecognizers.Add(gesture);global::VelriLia.Behaviors.ClickableHover.SetIsEnabled(name,true);row.Add(check,2);FolderAccountsList.Add(row);
             }
             // With no connected accounts a muted placeholder row is shown instead of an empty
             // list.

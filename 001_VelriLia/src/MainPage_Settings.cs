@@ -192,7 +192,7 @@ public partial class MainPage
 	{
 		// The layout is recomputed whenever a main panel's visibility changes, because the column
 		// widths depend on which panel is showing.
-		foreach (View panel in new[] { MailPanel, CalendarPanel, MorePanel, HomeDashboard })
+		foreach (View panel in new View[] { MailPanel, CalendarPanel, MorePanel, HomeDashboard })
 			panel.PropertyChanged += (_, change) =>
 			{
 				if (change.PropertyName == VisualElement.IsVisibleProperty.PropertyName) ApplyTabletLayout();

@@ -8,7 +8,8 @@ S=/var/lib/velrilia-servers; LOG=/var/log/velrilia-servers; RUN=$S/run; HERE=$(c
 [ "$(id -u)" = 0 ] || { echo "start.sh: run as root" >&2; exit 1; }
 running() { [ -f "$RUN/$1.pid" ] && kill -0 "$(cat "$RUN/$1.pid")" 2>/dev/null; }
 if [ "${1:-}" = stop ]; then
-  for p in "$RUN"/*.pid; do [ -f "$p" ] && { kill "$(cat "$p")" 2>/dev/null || true; rm -f "$p"; }; done; echo "servers stopped"; exit 0
+  running postfix && postfix stop >/dev/null 2>&1
+  for p in "$RUN"/*.pid; do [ -f "$p" ] && { kill -- "-$(cat "$p")" 2>/dev/null || true; rm -f "$p"; }; done; echo "servers stopped"; exit 0
 fi
 mkdir -p "$RUN" "$LOG"; chmod 755 "$S"
 
@@ -24,7 +25,7 @@ ALL=$(echo $MAIL_HOSTS $DAV_HOSTS $APP_HOSTS $FILE_HOSTS)
 
 # --- packages (Debian only; services are kept from starting during the install)
 PKGS="dovecot-imapd dovecot-lmtpd postfix radicale nginx libnginx-mod-http-dav-ext openssh-server vsftpd openssl ca-certificates curl"
-need=$(for p in $PKGS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
+need=$(for p in $PKGS; do dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q ' installed' || echo "$p"; done)
 if [ -n "$need" ]; then
   echo "installing:" $need
   nopol=; [ -e /usr/sbin/policy-rc.d ] || { printf '#!/bin/sh\nexit 101\n' >/usr/sbin/policy-rc.d; chmod +x /usr/sbin/policy-rc.d; nopol=1; }
@@ -53,12 +54,16 @@ CRT=$S/ca/server.crt KEY=$S/ca/server.key
 
 # --- /etc/hosts (one marked block, rewritten in place so a bind-mounted file works)
 hosts=$(sed '/^# velrilia-servers begin/,/^# velrilia-servers end/d' /etc/hosts)
-printf '%s\n# velrilia-servers begin\n%s# velrilia-servers end\n' "$hosts" "$(printf '127.0.0.1 %s\n' $ALL)" >/etc/hosts
+printf '%s\n# velrilia-servers begin\n%s\n# velrilia-servers end\n' "$hosts" "$(printf '127.0.0.1 %s\n' $ALL)" >/etc/hosts
 
 # --- users: vmail owns every mailbox; "velrilia" is the SFTP/FTP test user
 id vmail >/dev/null 2>&1 || useradd -r -U -d "$S/mail" -s /usr/sbin/nologin vmail
-id velrilia >/dev/null 2>&1 || useradd -m -d "$S/files" -s /bin/sh velrilia
+id velrilia >/dev/null 2>&1 || useradd -M -d "$S/files" -s /bin/sh velrilia
 echo velrilia:velrilia-pass | chpasswd
+if [ ! -d "$S/files/Documents" ]; then
+  mkdir -p "$S/files/Documents"; echo "Plan for the quarter." >"$S/files/Documents/plan.txt"; echo "Shared readme." >"$S/files/readme.txt"
+  chown -R velrilia:velrilia "$S/files"
+fi
 mkdir -p "$S/mail" && chown vmail:vmail "$S/mail"
 
 start() { # name command...: runs a foreground program in the background unless its pid file is live
@@ -70,7 +75,7 @@ reload() { running "$1" && kill -HUP "$(cat "$RUN/$1.pid")"; }
 port_up() { for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/$1) 2>/dev/null && return 0; sleep 0.5; done; return 1; }
 
 # --- dovecot: IMAP 993 for the three providers, SASL and LMTP for postfix
-printf '%s\n' 'ann@yandex.ru:{PLAIN}ann-app-pass' 'bob@gmail.com:{PLAIN}bob-app-pass' 'eve@mail.ru:{PLAIN}eve-app-pass' >"$S/dovecot.passwd"
+for u in ann@yandex.ru bob@gmail.com eve@mail.ru; do echo "$u:{PLAIN}${u%@*}-app-pass:$(id -u vmail):$(id -g vmail)::$S/mail/${u#*@}/${u%@*}::"; done >"$S/dovecot.passwd"
 cat >"$S/dovecot.conf" <<EOF
 # Stands in for the IMAP servers imap.yandex.ru, imap.gmail.com and imap.mail.ru (and postfix's SASL and delivery).
 protocols = imap lmtp
@@ -93,7 +98,6 @@ passdb {
 userdb {
   driver = passwd-file
   args = $S/dovecot.passwd
-  default_fields = uid=vmail gid=vmail home=$S/mail/%d/%n
 }
 namespace inbox {
   inbox = yes
@@ -144,15 +148,17 @@ protocol lmtp {
 EOF
 start dovecot dovecot -F -c "$S/dovecot.conf" || reload dovecot
 port_up 993 || echo "dovecot: not listening on 993, see $LOG/dovecot.log" >&2
-seed_mail() { # user, sender: a plain, an HTML and an attached message in INBOX
-  local u=$1 f=$2 d; d=$(date -R)
-  printf 'From: %s\nTo: %s\nSubject: Welcome to your test mailbox\nDate: %s\nMessage-ID: <welcome.%s>\nContent-Type: text/plain; charset=utf-8\n\nHello, this mailbox belongs to %s.\n' "$f" "$u" "$d" "$u" "$u"
-  echo; printf 'From: %s\nTo: %s\nSubject: Weekly digest\nDate: %s\nMessage-ID: <digest.%s>\nMIME-Version: 1.0\nContent-Type: text/html; charset=utf-8\n\n<html><body><h1>Digest</h1><p>Three <b>new</b> documents are waiting.</p></body></html>\n' "$f" "$u" "$d" "$u"
-  echo; printf 'From: %s\nTo: %s\nSubject: Report attached\nDate: %s\nMessage-ID: <report.%s>\nMIME-Version: 1.0\nContent-Type: multipart/mixed; boundary="b1"\n\n--b1\nContent-Type: text/plain; charset=utf-8\n\nThe report is attached.\n--b1\nContent-Type: text/csv; name="report.csv"\nContent-Disposition: attachment; filename="report.csv"\nContent-Transfer-Encoding: base64\n\n%s\n--b1--\n' "$f" "$u" "$d" "$u" "$(printf 'month,total\nJanuary,42\nFebruary,17\n' | base64 -w 76)"
+msg() { # kind, user, sender: one seeded message
+  local h="From: $3\nTo: $2\nDate: $(date -R)\nMessage-ID: <$1.$2>\nMIME-Version: 1.0\n"
+  case $1 in
+    welcome) printf '%bSubject: Welcome to your test mailbox\nContent-Type: text/plain; charset=utf-8\n\nHello, this mailbox belongs to %s.\n' "$h" "$2" ;;
+    digest) printf '%bSubject: Weekly digest\nContent-Type: text/html; charset=utf-8\n\n<html><body><h1>Digest</h1><p>Three <b>new</b> documents are waiting.</p></body></html>\n' "$h" ;;
+    report) printf '%bSubject: Report attached\nContent-Type: multipart/mixed; boundary="b1"\n\n--b1\nContent-Type: text/plain; charset=utf-8\n\nThe report is attached.\n--b1\nContent-Type: text/csv; name="report.csv"\nContent-Disposition: attachment; filename="report.csv"\nContent-Transfer-Encoding: base64\n\n%s\n--b1--\n' "$h" "$(printf 'month,total\nJanuary,42\nFebruary,17\n' | base64 -w 76)" ;;
+  esac
 }
 for u in ann@yandex.ru:eve@mail.ru bob@gmail.com:ann@yandex.ru eve@mail.ru:bob@gmail.com; do
-  [ -d "$S/mail/${u%%:*}" ] || [ -d "$S/mail/$(echo "${u%%:*}" | sed 's|\(.*\)@\(.*\)|\2/\1|')" ] && continue
-  seed_mail "${u%%:*}" "${u#*:}" | awk -v RS= -v u="${u%%:*}" -v c="doveadm -c $S/dovecot.conf save -u" '{ p = c " " u; print $0 | p; close(p) }' ORS='\n'
+  to=${u%%:*}; [ -d "$S/mail/${to#*@}/${to%@*}" ] && continue
+  for k in welcome digest report; do msg $k "$to" "${u#*:}" | doveadm -c "$S/dovecot.conf" save -u "$to" || echo "dovecot: seeding $to failed" >&2; done
 done
 
 # --- postfix: SMTPS 465 with SASL through dovecot, delivering the three domains to dovecot over LMTP
@@ -173,7 +179,7 @@ for c in "ann@yandex.ru:Ann (Yandex):#FC3F1D" "eve@mail.ru:Eve (Mail.ru):#168DE2
   [ -d "$dir" ] && continue; mkdir -p "$dir"
   printf '{"tag": "VCALENDAR", "D:displayname": "%s", "ICAL:calendar-color": "%s", "C:supported-calendar-component-set": "VEVENT"}' "$name" "$color" >"$dir/.Radicale.props"
   day=$(date -u -d tomorrow +%Y%m%d)
-  printf 'BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//velrilia-servers//EN\r\nBEGIN:VEVENT\r\nUID:welcome@%s\r\nDTSTAMP:%sT080000Z\r\nDTSTART:%sT100000Z\r\nDTEND:%sT110000Z\r\nSUMMARY:Planning meeting\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n' "$u" "$day" "$day" "$day" >"$dir/welcome.ics"
+  printf 'BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//velrilia-servers//EN\r\nBEGIN:VEVENT\r\nUID:welcome-%s@velrilia-servers\r\nDTSTAMP:%sT080000Z\r\nDTSTART:%sT100000Z\r\nDTEND:%sT110000Z\r\nSUMMARY:Planning meeting\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n' "${u%@*}" "$day" "$day" "$day" >"$dir/welcome.ics"
 done
 chown -R radicale:radicale "$S/radicale"; chown radicale "$S/radicale.users"
 cat >"$S/radicale.conf" <<EOF
@@ -301,30 +307,27 @@ vsftpd_log_file=$LOG/vsftpd.log
 EOF
 echo velrilia >"$S/vsftpd.users"; mkdir -p /var/run/vsftpd/empty
 start ftp vsftpd "$S/vsftpd.conf" || true
-if [ ! -d "$S/files/Documents" ]; then
-  mkdir -p "$S/files/Documents"; echo "Plan for the quarter." >"$S/files/Documents/plan.txt"; echo "Shared readme." >"$S/files/readme.txt"
-  chown -R velrilia:velrilia "$S/files"
-fi
 
 # --- moto_server: S3 with TLS on https://s3.example:9000, bucket velrilia-docs
-if MOTO=$(command -v moto_server); then
-  if S3_IGNORE_SUBDOMAIN_BUCKETNAME=true start s3 "$MOTO" -H 127.0.0.1 -p 9000 -c "$CRT" -k "$KEY"; then
-    port_up 9000 && curl -sf -X PUT https://s3.example:9000/velrilia-docs >/dev/null \
-      && printf 'Stored in S3.\n' | curl -sf -X PUT --data-binary @- https://s3.example:9000/velrilia-docs/Documents/s3-note.txt >/dev/null \
+MOTO=$(command -v moto_server || true); [ -n "$MOTO" ] || ! python3 -c 'import moto.server' 2>/dev/null || MOTO="python3 -m moto.server"
+if [ -n "$MOTO" ]; then
+  if S3_IGNORE_SUBDOMAIN_BUCKETNAME=true start s3 $MOTO -H 127.0.0.1 -p 9000 -c "$CRT" -k "$KEY"; then
+    s3=(curl -sf --aws-sigv4 aws:amz:us-east-1:s3 --user velrilia:velrilia-secret -X PUT https://s3.example:9000/velrilia-docs)
+    port_up 9000 && "${s3[@]}" >/dev/null && "${s3[@]}/Documents/s3-note.txt" -H 'Content-Type: text/plain' --data-binary 'Stored in S3.' >/dev/null \
       || echo "s3: bucket not created, see $LOG/s3.log" >&2
   fi
 else echo "s3: moto_server not found (pip package moto), S3 skipped" >&2; fi
 
 # --- CloudStandIn (ASP.NET Core) on 127.0.0.1:8088 for every other HTTPS host
-proj=$(ls "$HERE"/CloudStandIn/*.csproj 2>/dev/null | head -1 || true)
-if [ -n "$proj" ]; then
-  if ! running cloud; then
-    dotnet build -nologo -v q -c Release -o "$S/cloud-bin" "$proj" >"$LOG/cloud-build.log" 2>&1 || { echo "CloudStandIn: build failed, see $LOG/cloud-build.log" >&2; }
-    mkdir -p "$S/cloud"
-    [ -f "$S/cloud-bin/$(basename "$proj" .csproj).dll" ] && (cd "$HERE/CloudStandIn" && ASPNETCORE_URLS=http://127.0.0.1:8088 \
-      CLOUD_STANDIN_DATA="$S/cloud" CLOUD_STANDIN_LOG="$LOG/cloud-standin.log" start cloud dotnet "$S/cloud-bin/$(basename "$proj" .csproj).dll")
-  else echo "cloud: already running (pid $(cat "$RUN/cloud.pid"))"; fi
-else echo "cloud: stubs/servers/CloudStandIn not present, HTTPS API hosts answer 502" >&2; fi
+proj=$(ls "$HERE"/CloudStandIn/*.csproj 2>/dev/null | head -1 || true); name=$(basename "${proj:-x}" .csproj)
+if [ -z "$proj" ]; then echo "cloud: stubs/servers/CloudStandIn not present, the API hosts answer 502" >&2
+elif ! running cloud; then
+  if dotnet build -nologo -v q -c Release -nodeReuse:false -p:UseSharedCompilation=false --artifacts-path "$S/cloud-build" "$proj" >"$LOG/cloud-build.log" 2>&1; then
+    cd "$HERE/CloudStandIn"; ASPNETCORE_URLS=http://127.0.0.1:8088 CLOUD_STANDIN_DATA=$S/cloud CLOUD_STANDIN_LOG=$LOG/cloud-outbox.log \
+      CLOUD_STANDIN_REPO=$(cd ../../.. && pwd) start cloud dotnet "$S/cloud-build/bin/$name/release/$name.dll" --port 8088
+    port_up 8088 || echo "cloud: not listening on 8088, see $LOG/cloud.log" >&2
+  else echo "cloud: build failed, see $LOG/cloud-build.log" >&2; fi
+else echo "cloud: already running (pid $(cat "$RUN/cloud.pid"))"; fi
 
 # --- summary
 status() { (exec 3<>/dev/tcp/127.0.0.1/$2) 2>/dev/null && echo "  up    $1" || echo "  DOWN  $1"; }

@@ -49,6 +49,10 @@ public sealed class MailRoutingRule
     [Ignore] public string ManualFolderCloudId { get; set; } = "";
     [Ignore] public string FolderName { get; set; } = string.Empty;
     /// <summary>
+    /// The account a rule is limited to; local rules carry none and apply to every account.
+    /// </summary>
+    [Ignore] public string? AccountEmail { get; set; }
+    /// <summary>
     /// A simple rule filters by sender address only and has no manual folder.
     /// </summary>
     [Ignore] public bool IsSimple => ManualFolderCloudId.Length == 0 && SenderDomain.Length == 0 && SubjectContains.Length == 0 && BodyContains.Length == 0 && AttachmentMode == 0;

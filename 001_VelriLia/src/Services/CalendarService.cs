@@ -781,6 +781,178 @@ namespace VelriLia.Services
             }
         }
 
+        /// <summary>
+        /// Two-way exchange of one calendar with its snapshot. Each CalendarSyncResource row is one
+        /// server resource: a row with LocalCloudId mirrors a local entry whose fingerprint at the
+        /// last exchange is LocalBaseline; other rows are remote events, edited through PendingIcs
+        /// and removed through Deleted. A change on both sides is left to the user
+        /// (RequiresResolution), whom AcceptServerVersionAsync settles.
+        /// </summary>
+        private async Task ExchangeAsync(CalendarSyncSelection selection, CalendarAccount account, RemoteCalendar calendar,
+            List<CalendarResource> snapshot, CalendarSyncOptions options, CancellationToken token, CalendarSyncTrace trace)
+        {
+            var byUrl = snapshot.ToDictionary(r => r.Url);
+            var unclaimed = new Dictionary<string, CalendarResource>(byUrl);
+            var rows = await _database.Table<CalendarSyncResource>().Where(r => r.SelectionKey == selection.Key).ToListAsync();
+            var entries = await _database.Table<CalendarEntry>().ToListAsync();
+            bool write = options.Write && calendar.CanWrite, receive = options.Receive;
+            Exception? firstFailure = null;
+            async Task StoreAsync(CalendarSyncResource row, string url, string ics, string? etag)
+            {
+                // PUT does not return the new ETag, so the stored copy is read back for later
+                // If-Match requests.
+                var saved = await _syncClient.GetResourceAsync(account, calendar,
+                    await _syncClient.PutResourceAsync(account, calendar, url, ics, etag, token), token);
+                unclaimed.Remove(saved.Url);
+                (row.Url, row.ETag, row.Ics) = (saved.Url, saved.ETag, saved.Ics);
+            }
+            // Local writes hold the data gate and first read the entry again: an edit made during
+            // the network calls wins and is met by the next exchange.
+            async Task<bool> ChangeLocalAsync(CalendarEntry entry, string baseline, Func<CalendarEntry, Task> change)
+            {
+                using var lease = await CloudDataGate.EnterAsync();
+                var current = await _database.FindAsync<CalendarEntry>(entry.Id);
+                if (current is null || CalendarSyncCodec.Fingerprint(current) != baseline) return false;
+                await change(current);
+                return true;
+            }
+            async Task RunAsync(CalendarSyncResource row, Func<Task> step)
+            {
+                try { await step(); }
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
+                catch (Exception error)
+                {
+                    trace.Failure("resource", error, row.LocalCloudId.Length > 0,
+                        row.PendingIcs.Length > 0 || row.PendingLocalFingerprint.Length > 0, row.Deleted);
+                    firstFailure ??= error;
+                    row.Error = error is InvalidOperationException or InvalidDataException ? error.Message : L.Get("S1755");
+                    await _database.UpdateAsync(row);
+                }
+            }
+            foreach (var row in rows)
+            {
+                token.ThrowIfCancellationRequested();
+                var entry = row.LocalCloudId.Length > 0 ? entries.FirstOrDefault(e => e.CloudId == row.LocalCloudId) : null;
+                // An upload whose answer was lost is found again by its UID, wherever the server
+                // stored it.
+                var server = byUrl.GetValueOrDefault(row.Url) ?? (row.PendingLocalFingerprint.Length > 0 && entry is not null
+                    ? FindUploadedResource(snapshot, CalendarSyncCodec.Write(entry, null)) : null);
+                if (server is not null) unclaimed.Remove(server.Url);
+                if (row.RequiresResolution) continue;
+                await RunAsync(row, async () =>
+                {
+                    row.Error = "";
+                    bool changedThere = server is not null && server.ETag != row.ETag && !CalendarSyncCodec.SameResource(server.Ics, row.Ics);
+                    if (row.Deleted || row.LocalCloudId.Length > 0 && entry is null)
+                    {
+                        row.Deleted = true;
+                        if (server is null) { await _database.DeleteAsync(row); return; }
+                        if (options.Deletions && write && calendar.CanDelete)
+                        {
+                            if (changedThere) (row.RequiresResolution, row.Error) = (true, L.Get("S1460"));
+                            else
+                            {
+                                await _syncClient.DeleteResourceAsync(account, calendar, server.Url, server.ETag, token);
+                                await _database.DeleteAsync(row);
+                                return;
+                            }
+                        }
+                    }
+                    else if (row.PendingLocalFingerprint.Length > 0)
+                    {
+                        if (server is not null)
+                            (row.Url, row.ETag, row.Ics, row.LocalBaseline, row.PendingLocalFingerprint) = (server.Url, server.ETag, server.Ics, row.PendingLocalFingerprint, "");
+                        else if (write)
+                        {
+                            row.LocalBaseline = CalendarSyncCodec.Fingerprint(entry!);
+                            await StoreAsync(row, row.Url, CalendarSyncCodec.Write(entry!, null), null);
+                            row.PendingLocalFingerprint = "";
+                        }
+                    }
+                    else if (entry is not null)
+                    {
+                        var fingerprint = CalendarSyncCodec.Fingerprint(entry);
+                        bool changedHere = fingerprint != row.LocalBaseline;
+                        if (server is null)
+                        {
+                            // Removed on the server: the local entry follows only when deletions
+                            // are received and it was not edited here.
+                            if (!receive || !options.Deletions || changedHere) (row.RequiresResolution, row.Error) = (true, L.Get("S0569"));
+                            else if (await ChangeLocalAsync(entry, row.LocalBaseline, async current =>
+                                     {
+                                         await _database.ExecuteAsync("DELETE FROM CalendarEntryCompletion WHERE EntryId = ?", current.Id);
+                                         await _database.DeleteAsync(current);
+                                     }))
+                            { await _database.DeleteAsync(row); return; }
+                        }
+                        else if (changedHere && changedThere) (row.RequiresResolution, row.Error) = (true, L.Get("S1460"));
+                        else if (changedThere && receive)
+                        {
+                            string? baseline = null;
+                            if (await ChangeLocalAsync(entry, row.LocalBaseline, current =>
+                                {
+                                    CalendarSyncCodec.Apply(server.Ics, current);
+                                    baseline = CalendarSyncCodec.Fingerprint(current);
+                                    return _database.UpdateAsync(current);
+                                }))
+                                (row.ETag, row.Ics, row.LocalBaseline) = (server.ETag, server.Ics, baseline!);
+                        }
+                        else if (changedHere && write)
+                        {
+                            await StoreAsync(row, server.Url, CalendarSyncCodec.Write(entry, server.Ics), server.ETag);
+                            row.LocalBaseline = fingerprint;
+                        }
+                        else if (!changedHere && !changedThere) (row.ETag, row.Ics) = (server.ETag, server.Ics);
+                    }
+                    else if (server is null)
+                    {
+                        if (row.PendingIcs.Length > 0) (row.RequiresResolution, row.Error) = (true, L.Get("S0569"));
+                        else if (receive) { await _database.DeleteAsync(row); return; }
+                    }
+                    else if (row.PendingIcs.Length > 0)
+                    {
+                        if (changedThere) (row.RequiresResolution, row.Error) = (true, L.Get("S1460"));
+                        else if (write) { await StoreAsync(row, server.Url, row.PendingIcs, server.ETag); row.PendingIcs = ""; }
+                    }
+                    else if (receive) (row.ETag, row.Ics) = (server.ETag, server.Ics);
+                    await _database.UpdateAsync(row);
+                });
+            }
+            // New local entries go only to the upload destination, from its cutoff on. The row is
+            // written before the PUT, so an answer lost to a crash is recovered on the next run; an
+            // event of ours already on the server (written from another device) is taken over.
+            if (write && selection.UploadNew)
+            {
+                var linked = (await _database.Table<CalendarSyncResource>().ToListAsync()).Select(r => r.LocalCloudId).ToHashSet();
+                var byUid = snapshot.Select(r => (Resource: r, Uid: Calendar.Load(r.Ics)?.Events.FirstOrDefault()?.Uid ?? ""))
+                    .GroupBy(r => r.Uid).Where(g => g.Count() == 1).ToDictionary(g => g.Key, g => g.Single().Resource);
+                foreach (var entry in entries.Where(e => e.CloudId.Length > 0 && !linked.Contains(e.CloudId) && e.CreatedAtUtcTicks >= selection.UploadAfter))
+                {
+                    token.ThrowIfCancellationRequested();
+                    var existing = byUid.GetValueOrDefault(entry.CloudId + "@velrilia");
+                    var row = new CalendarSyncResource
+                    {
+                        SelectionKey = selection.Key, LocalCloudId = entry.CloudId, PendingLocalFingerprint = CalendarSyncCodec.Fingerprint(entry),
+                        Url = existing?.Url ?? calendar.Url.TrimEnd('/') + "/" + Uri.EscapeDataString(entry.CloudId) + ".ics"
+                    };
+                    await _database.InsertAsync(row);
+                    await RunAsync(row, async () =>
+                    {
+                        await StoreAsync(row, row.Url, CalendarSyncCodec.Write(entry, existing?.Ics), existing?.ETag);
+                        (row.LocalBaseline, row.PendingLocalFingerprint) = (row.PendingLocalFingerprint, "");
+                        await _database.UpdateAsync(row);
+                        await _database.ExecuteAsync("DELETE FROM CalendarSyncResource WHERE SelectionKey = ? AND Url = ? AND LocalCloudId = ''", selection.Key, row.Url);
+                    });
+                }
+            }
+            // Server events not seen before become remote rows, shown through RemoteEntriesAsync.
+            if (receive)
+                foreach (var resource in unclaimed.Values)
+                    await _database.InsertAsync(new CalendarSyncResource { SelectionKey = selection.Key, Url = resource.Url, ETag = resource.ETag, Ics = resource.Ics });
+            if (firstFailure is not null)
+                throw new InvalidOperationException(firstFailure is InvalidOperationException or InvalidDataException ? firstFailure.Message : L.Get("S1755"), firstFailure);
+        }
+
         private static CalendarResource? FindUploadedResource(List<CalendarResource> resources,
             string pending)
         {

@@ -32,7 +32,7 @@ public static class CloudDownloadDiagnostics
             hresult = $"{error.HResult:X8}",
             code = (error as DocumentPreviewException)?.Code
         }, CancellationToken.None);
-        return await ErrorLogService.LogAsync(error, "documents.cloud.download." + stage, fatal: true);
+        return await ErrorLogService.LogAsync(error, "documents.cloud.download." + stage, offerReport: true);
     }
 
     public static async Task ClearAsync()

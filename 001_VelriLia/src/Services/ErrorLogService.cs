@@ -60,7 +60,8 @@ public static class ErrorLogService
         Exception exception,
         string context,
         string? accountEmail = null,
-        bool offerReport = true)
+        bool offerReport = true,
+        bool acceptDuplicate = false)
     {
         if (MailConnectionRecovery.IsBackground(context)
             && MailConnectionRecovery.IsTransient(exception))
@@ -108,7 +109,8 @@ public static class ErrorLogService
             TimeSpan duplicateWindow = DuplicateWindow(exception, context);
             // The timestamp is taken before waiting for the lock, so the window is measured from
             // when each error arrived.
-            if (RecentErrors.TryGetValue(duplicateKey, out DateTimeOffset previous) && timestamp - previous < duplicateWindow)
+            // acceptDuplicate is for callers that space their own entries, such as a persistent outage.
+            if (!acceptDuplicate && RecentErrors.TryGetValue(duplicateKey, out DateTimeOffset previous) && timestamp - previous < duplicateWindow)
             {
                 return error;
             }

@@ -329,7 +329,7 @@ public sealed class ImapIdleService : IAsyncDisposable
                     // early.
                     MailAccountHealth.Rejected(provider, email, appPassword);
                     await ErrorLogService.LogAsync(
-                        exception, "mail.idle." + provider.Key + "." + folderId, force: true);
+                        exception, "mail.idle." + provider.Key + "." + folderId, offerReport: true);
                     return;
                 }
                 catch (Exception exception)
@@ -353,13 +353,13 @@ public sealed class ImapIdleService : IAsyncDisposable
                     if (!MailConnectionRecovery.IsTransient(exception))
                     {
                         await ErrorLogService.LogAsync(
-                            exception, "mail.idle." + provider.Key + "." + folderId, force: true);
+                            exception, "mail.idle." + provider.Key + "." + folderId, offerReport: true);
                         // Non-transient errors end the service instead of retrying in a loop.
                         return;
                     }
                     await MailNetworkRecovery.FailureAsync(provider.AccountId + ":idle:" + folderId, exception);
                     await ErrorLogService.LogAsync(
-                        exception, "mail.idle." + provider.Key + "." + folderId, force: false);
+                        exception, "mail.idle." + provider.Key + "." + folderId, offerReport: false);
                     await Delay(
                         recovery.Failed(Clock.GetUtcNow(), Random.Shared.NextDouble()),
                         cancellationToken);

@@ -132,7 +132,7 @@ public sealed class ImapMailService : IAsyncDisposable
         var folder = await OpenAsync(lease.Client, folderId, uidValidity,
             markAsRead ? FolderAccess.ReadWrite : FolderAccess.ReadOnly, cancellationToken);
         var id = new UniqueId(uid);
-        var summary = (await folder.FetchAsync([id], HeaderItems | MessageSummaryItems.Size, cancellationToken)).FirstOrDefault()
+        var summary = (await folder.FetchAsync([id], (HeaderItems & ~MessageSummaryItems.PreviewText) | MessageSummaryItems.Size, cancellationToken)).FirstOrDefault()
             ?? throw new MailMailboxChangedException();
         var result = ToSummary(summary, provider, email, folderId);
         string body;
@@ -161,7 +161,8 @@ public sealed class ImapMailService : IAsyncDisposable
         lease.Complete();
         result.Body = body;
         result.BodyIsHtml = html;
-        result.Preview = Preview(html ? MailHtmlService.ToPlainText(body) : body);
+        result.Preview = Preview(html ? MailHtmlService.ToPlainText(Regex.Replace(body, "<(style|script|head)\\b[^>]*>.*?</\\1>", " ",
+            RegexOptions.IgnoreCase | RegexOptions.Singleline)) : body);
         result.Attachments = summary.Attachments.Select((attachment, index) => new MailAttachmentInfo
         {
             Index = index,

@@ -85,6 +85,31 @@ public sealed class MailOperationQueueService
         await _database.UpdateAsync(operation);
     }
 
+    /// <summary>
+    /// Waits until the operation has left the queue (done) or has recorded a failed attempt; true
+    /// when it is done. Gives up after timeout.
+    /// </summary>
+    public async Task<bool> WaitForTerminalAsync(string id,TimeSpan timeout)
+    {
+        var deadline=DateTime.UtcNow+timeout;
+        while (true)
+        {
+            var operation=await GetAsync(id);
+            if (operation is null) return true;
+            if (operation.LastErrorCode.Length>0 || DateTime.UtcNow>=deadline) return false;
+            await Task.Delay(250);
+        }
+    }
+
+    /// <summary>
+    /// Drops queued local searches, which are only worth running for the text they were made for.
+    /// </summary>
+    public async Task CancelLocalSearchesAsync()
+    {
+        await InitializeAsync();
+        await _database.ExecuteAsync("DELETE FROM PendingMailOperation WHERE OperationType = ?","local-search");
+    }
+
     public async Task<MailQueueStatistics> GetStatisticsAsync()
     {
         await InitializeAsync();

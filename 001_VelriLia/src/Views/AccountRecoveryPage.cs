@@ -8,7 +8,7 @@ public sealed class AccountRecoveryPage: ContentPage
     public AccountRecoveryPage(string address)
     {
         Title = L.Get("S0253");
-        SetAppThemeColor(BackgroundColorProperty, Color.FromArgb("#EFF8FD"), Color.FromArgb("#19242C"));
+        this.SetAppThemeColor(BackgroundColorProperty, Color.FromArgb("#EFF8FD"), Color.FromArgb("#19242C"));
         var email = new Entry { Text = address, Placeholder = L.Get("S1235"), Keyboard = Keyboard.Email, TextColor = Colors.White };
         var password = new Entry { Placeholder = L.Get("S0892"), IsPassword = true, TextColor = Colors.White };
         var repeat = new Entry { Placeholder = L.Get("S1131"), IsPassword = true, TextColor = Colors.White };

@@ -28,7 +28,7 @@ internal static class AppDialogs
         => await Show(owner, title, message, accept, cancel) == accept;
 
     public static async Task AlertAsync(Page owner, string title, string message, string cancel)
-        => await Show(owner, title, message, cancel);
+        => await Show(owner, title, message, cancel, null);
 
     public static Task<string?> PromptAsync(Page owner, string title, string message,
         string? accept = null, string? cancel = null, string? placeholder = null,
@@ -318,7 +318,7 @@ internal static class AppDialogs
                     Text = L.Get("S1470"), FontSize = 13, Padding = 0,
                     BackgroundColor = Colors.Transparent, HorizontalOptions = LayoutOptions.Start
                 };
-                link.SetAppThemeColor(Button.TextColorProperty, Color.FromArgb("#0075A8"),
+                link.SetAppThemeColor(Microsoft.Maui.Controls.Button.TextColorProperty, Color.FromArgb("#0075A8"),
                     Color.FromArgb("#00CAE4"));
                 link.Clicked += async (_, _) =>
                 {

@@ -1,3 +1,4 @@
+using Microsoft.Maui.Layouts;
 using VelriLia.Behaviors;
 using VelriLia.Services;
 

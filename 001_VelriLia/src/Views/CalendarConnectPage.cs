@@ -20,6 +20,60 @@ public sealed class CalendarConnectPage : CalendarConnectionPage {
 	readonly Entry _code;
 	YandexOAuthService? _oauth;
 	/// <summary>
+	/// A null account links a new one; an existing one opens on its provider with login and label
+	/// filled in, and an empty password keeps the stored one.
+	/// </summary>
+	public CalendarConnectPage(CalendarAccount? account) : base(account?.Label ?? L.Get("S0390")) {
+		_account = account;
+		_providerIndex = account is null || account.Provider == "yandex" ? 0 : 1;
+		_instructions = DocumentUi.Text("", 13, wrap: true);
+		_login = Field("", account?.Login ?? "");
+		_login.Keyboard = Keyboard.Email;
+		_password = Field(L.Get("S1070"), password: true);
+		_label = Field(L.Get("RemoteLabel"), account?.Label ?? "");
+		_code = Field(L.Get("S0595"));
+		var providers = new Grid { ColumnDefinitions = [new(GridLength.Star), new(GridLength.Star)], ColumnSpacing = 8 };
+		(string Name, string Mark, string Color)[] cards = [(L.Get("S1703"), L.Get("S1695"), "#FC3F1D"), (L.Get("S0899"), "M", "#168DE2")];
+		_providerCards = new Border[cards.Length];
+		for (int index = 0; index < cards.Length; index++) {
+			int i = index;
+			var content = new VerticalStackLayout { Spacing = 5 };
+			content.Add(new Border { WidthRequest = 38, HeightRequest = 38, StrokeThickness = 0, BackgroundColor = Color.FromArgb(cards[i].Color), StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 8 }, HorizontalOptions = LayoutOptions.Center,
+				Content = new Label { Text = cards[i].Mark, FontSize = 17, FontAttributes = FontAttributes.Bold, TextColor = Colors.White, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center } });
+			var name = DocumentUi.Text(cards[i].Name, 12, true);
+			name.HorizontalOptions = LayoutOptions.Center;
+			content.Add(name);
+			_providerCards[i] = new Border { Padding = 8, Content = content, StrokeThickness = 2, StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 10 } };
+			// An existing account keeps its provider; a new one switches on tap.
+			var tap = new TapGestureRecognizer();
+			tap.Tapped += (_, _) => { if (_account is null && _providerIndex != i) { _providerIndex = i; UpdateProvider(); } };
+			_providerCards[i].GestureRecognizers.Add(tap);
+			VelriLia.Behaviors.ClickableHover.SetIsEnabled(_providerCards[i], true);
+			SemanticProperties.SetDescription(_providerCards[i], cards[i].Name);
+			providers.Add(_providerCards[i], i, 0);
+		}
+		// The browser sign-in opens Yandex's page; the code it shows is then typed in and confirmed.
+		_codePanel = new VerticalStackLayout { Spacing = 8 };
+		_codePanel.Add(DocumentUi.Card(_code, new Thickness(10, 0)));
+		_codePanel.Add(DocumentUi.Button(L.Get("S1170"), SaveOAuth, true));
+		_oauthPanel = new VerticalStackLayout { Spacing = 8 };
+		_oauthPanel.Add(DocumentUi.Button(L.Get("S0250"), async () => {
+			var oauth = new YandexOAuthService(calendar: true);
+			_oauth = oauth;
+			_code.Text = "";
+			_codePanel.IsVisible = true;
+			try { await Browser.Default.OpenAsync(oauth.AuthorizationUri, BrowserLaunchMode.SystemPreferred); }
+			catch { Status.Text = L.Get("S0754"); }
+		}));
+		_oauthPanel.Add(_codePanel);
+		Body.Add(providers);
+		Body.Add(_instructions);
+		Body.Add(_oauthPanel);
+		foreach (var entry in new[] { _login, _password, _label }) Body.Add(DocumentUi.Card(entry, new Thickness(10, 0)));
+		Footer.Content = ConnectionUi.AddButton(L.Get("S1170"), Save);
+		UpdateProvider();
+	}
+	/// <summary>
 	/// Switching provider drops any pending browser sign-in and typed code, since they belong to
 	/// the previous provider.
 	/// </summary>

@@ -15,7 +15,7 @@ public sealed class CalendarDaysGrid : Grid
             // Rounds up to whole weeks: 31 cells make 5 rows, 0 cells none.
             for (int row = 0; row < (value.Count + 6) / 7; row++) RowDefinitions.Add(new(new GridLength(50)));
             // Cells go left to right, wrapping every 7; with no template nothing is added.
-            for (int i = 0; i < value.Count; i++) if (ItemTemplate?.CreateContent() is View view) { view.BindingContext = value[i]; Add(view, i % 7, i / 7); }
+            for (int i = 0; i < value.Count; i++) if (ItemTemplate?.CreateContent() is View view) { view.BindingContext = value[i]; this.Add(view, i % 7, i / 7); }
         }
     }
     public CalendarDaysGrid() { RowSpacing = 4; ColumnSpacing = 2; Padding = new(0, 3); for (int i = 0; i < 7; i++) ColumnDefinitions.Add(new(GridLength.Star)); }

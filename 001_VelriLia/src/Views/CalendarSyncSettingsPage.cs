@@ -10,6 +10,8 @@ public sealed class CalendarSyncSettingsPage : CalendarConnectionPage
     private readonly CalendarService calendar = ProductSession.Current.CalendarService;
     private bool _changing;
 
+    public CalendarSyncSettingsPage(CalendarService calendarService) : base(L.Get("S1394")) => calendar = calendarService;
+
     private View ToggleRow(string title, bool value, Func<bool, Task<bool>> change)
     {
         var toggle = new Switch

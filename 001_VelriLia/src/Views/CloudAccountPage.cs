@@ -1,3 +1,4 @@
+using Shapes = Microsoft.Maui.Controls.Shapes;
 using VelriLia.Behaviors;
 using VelriLia.Services;
 
@@ -108,7 +109,7 @@ public sealed class CloudAccountPage : EmbeddedSettingsPage
         _email.Text = _service.Email;
         _confirm.IsVisible = false;
         _tabs.Add(new BoxView { HeightRequest = 1, VerticalOptions = LayoutOptions.End, Color = Color.FromArgb("#344957") });
-        Grid.SetColumnSpan(_tabs.Children[^1], 2);
+        _tabs.SetColumnSpan(_tabs.Children[^1], 2);
         _tabs.Add(_loginTab, 0, 0);
         _tabs.Add(_mode, 1, 0);
         _tabs.Add(_tabIndicator, 0, 0);

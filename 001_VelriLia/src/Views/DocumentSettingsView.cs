@@ -55,7 +55,7 @@ public sealed class DocumentSettingsView : ContentView
         var formats = DocumentUi.Text(string.Join(", ", DocumentPreviewPolicy.Extensions.Select(x => x.Substring(1).ToUpperInvariant())) + L.Get("S0014"), 12, muted: true);
         formats.IsVisible = false;
         var formatsButton = DocumentUi.Button(L.F("S0269", DocumentPreviewPolicy.Extensions.Count), () =>
-        { formats.IsVisible = !formats.IsVisible; }, accent: false);
+        { formats.IsVisible = !formats.IsVisible; }, primary: false);
         formatsButton.BackgroundColor = Colors.Transparent;
         formatsButton.HeightRequest = 28;
         formatsButton.MinimumHeightRequest = 0;
@@ -187,7 +187,7 @@ public sealed class DocumentSettingsView : ContentView
                     Spacing = 0,
                     Children = { DocumentUi.Text(L.Get("S0577"), 15, bold: true), _size, limitRow, limitNote }
                 }, new(14, 12)),
-                DocumentUi.Button(L.Get("S1037"), () => ClearAsync(false), accent: false),
+                DocumentUi.Button(L.Get("S1037"), () => ClearAsync(false), primary: false),
                 DocumentUi.Card(historyRow, new(14, 8)),
                 DocumentUi.Text(L.Get("S1041"), 12, muted: true),
                 _status

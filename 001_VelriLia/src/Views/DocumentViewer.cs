@@ -54,7 +54,7 @@ public sealed class DocumentViewer : ContentView
         _state = new VerticalStackLayout { Spacing = 14, Padding = 24, VerticalOptions = LayoutOptions.Center, HorizontalOptions = LayoutOptions.Center, MaximumWidthRequest = 480 };
         _stateLayer = new Grid();
         _menuLayer = new Grid { IsVisible = false };
-        SetAppThemeColor(BackgroundColorProperty, Color.FromArgb("#EFF8FD"), Color.FromArgb("#141C23"));
+        this.SetAppThemeColor(BackgroundColorProperty, Color.FromArgb("#EFF8FD"), Color.FromArgb("#141C23"));
 
         var root = new Grid { RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) } };
         var header = new Grid

@@ -208,7 +208,7 @@ public sealed class DocumentsPanel : ContentView
             // A shift range only adds to the selection, never removes from it, and it leaves the
             // anchor where it was. Successive shift taps therefore extend from the same start
             // point.
-            for(int index=range.Value.Start;index<=range.Value.End;index++)_selection.Add(documents[index].Id);
+            for(int index=range.Value.first;index<=range.Value.last;index++)_selection.Add(documents[index].Id);
         }
         else
         {
@@ -294,13 +294,13 @@ public sealed class DocumentsPanel : ContentView
             Add(_topLine);Grid.SetColumnSpan(_topLine,4);
             var divider=new BoxView{HeightRequest=1,InputTransparent=true};
             divider.SetAppThemeColor(BoxView.ColorProperty,Color.FromArgb("#D2DFE8"),Color.FromArgb("#354B59"));
-            Add(divider,0,2);Grid.SetColumnSpan(divider,4);
+            this.Add(divider,0,2);Grid.SetColumnSpan(divider,4);
             _type.HorizontalTextAlignment=TextAlignment.Center;_type.TextColor=Colors.White;
             _tile=DocumentUi.Card(_type);_tile.WidthRequest=_tile.HeightRequest=32;
             _check.Content=_checkMark;
             Grid icon=new(){HeightRequest=48};icon.Add(_tile);icon.Add(_check);
             _tile.VerticalOptions=LayoutOptions.Center;
-            Add(icon,0,1);
+            this.Add(icon,0,1);
             VerticalStackLayout text=new(){Spacing=2,Padding=new(0,6),VerticalOptions=LayoutOptions.Center};
             _name.LineBreakMode=_source.LineBreakMode=LineBreakMode.TailTruncation;
             _source.MaxLines=_info.MaxLines=1;_name.MaxLines=1;
@@ -315,11 +315,11 @@ public sealed class DocumentsPanel : ContentView
             };
             meta.Add(_source);meta.Add(_info,1,0);
             text.Add(_name);text.Add(meta);
-            Add(text,1,1);
+            this.Add(text,1,1);
             var delete=DocumentUi.IconButton(ThinIcon.Delete,L.Get("S1590"),()=>{var d=Document;if(d is not null)_=_owner.DeleteDocumentsAsync([d]);});
             var upload=DocumentUi.IconButton(ThinIcon.Cloud,L.Get("S1419"),()=>{var d=Document;if(d is not null)_=_owner.UploadDocumentsAsync([d]);});
-            upload.WidthRequest=32;Add(upload,2,1);
-            delete.WidthRequest=32;Add(delete,3,1);
+            upload.WidthRequest=32;this.Add(upload,2,1);
+            delete.WidthRequest=32;this.Add(delete,3,1);
             TapGestureRecognizer activation=new();
             activation.Tapped+=(_,_)=>
             {
@@ -362,7 +362,7 @@ public sealed class DocumentsPanel : ContentView
             // it while every row keeps its own bottom divider.
             _topLine.IsVisible=_owner._list.ItemsSource?.Cast<RecentDocument>().FirstOrDefault()?.Id==document.Id;
             var badge=DocumentFileBadge.Describe(document.Name);
-            _type.Text=badge.Text;_name.Text=document.Name;
+            _type.Text=badge.Label;_name.Text=document.Name;
             _source.Text=document.SourceText;_info.Text=document.SizeText+" · "+document.DateText;
             _tile.BackgroundColor=Color.FromArgb(badge.Color);
             var selected=_owner._selection.Contains(document.Id);

@@ -77,6 +77,41 @@ public sealed partial class HomeWidgetEditorPage : ContentPage
         return DocumentUi.Card(box);
     }
 
+    /// <summary>
+    /// Rebuilds the form from the draft: a mail widget picks its account (index 0 is every
+    /// account), what it shows and its grouping; a calendar widget its period, kind and display.
+    /// Both end with the limit and Save.
+    /// </summary>
+    private void Render()
+    {
+        _form.Clear();
+        void Add(string title, string[] labels, int selected, Action<int> apply) => _form.Add(Choice(title, labels[selected], labels, selected, apply));
+        if (_draft.Type == "mail")
+        {
+            string[] accounts = ["", .. _accounts];
+            var account = Math.Max(0, Array.IndexOf(accounts, _draft.Account));
+            Add(L.Get("S1724"), accounts.Select(a => a.Length == 0 ? L.Get("S0260") : a).ToArray(), account, i => _draft = _draft with { Account = accounts[i] });
+            Add(L.Get("S1728"), [L.Get("S1725"), L.Get("S1729")], _draft.NotificationsOnly ? 1 : 0, Show);
+            Add(L.Get("S1730"), [L.Get("S1743"), L.Get("S1770")], _draft.ByAccount ? 1 : 0, Source);
+        }
+        else
+        {
+            string[] periods = ["day", "week", "month", "upcoming"], kinds = ["all", "task", "note"];
+            Add(L.Get("S1741"), periods.Select(HomeWidgetSettings.PeriodName).ToArray(), Math.Max(0, Array.IndexOf(periods, _draft.Period)), i => _draft = _draft with { Period = periods[i] });
+            Add(L.Get("S1744"), [L.Get("S1725"), L.Get("S1732"), L.Get("S1734")], Math.Max(0, Array.IndexOf(kinds, _draft.Kind)), i => _draft = _draft with { Kind = kinds[i] });
+            Add(L.Get("S1746"), [L.Get("S1743"), L.Get("S1777")], _draft.Expanded ? 1 : 0, Display);
+        }
+        var limit = new Grid { ColumnDefinitions = new() { new(GridLength.Star), new(44), new(48), new(44) }, ColumnSpacing = 6, Padding = 12 };
+        limit.Add(DocumentUi.Text(L.Get("S1769"), 14));
+        limit.Add(DocumentUi.Button("−", Less), 1, 0);
+        var value = DocumentUi.Text(_draft.Limit.ToString(), 14, true);
+        value.HorizontalOptions = LayoutOptions.Center;
+        limit.Add(value, 2, 0);
+        limit.Add(DocumentUi.Button("+", More), 3, 0);
+        _form.Add(DocumentUi.Card(limit));
+        _form.Add(DocumentUi.Button(L.Get("S1491"), Save, true));
+    }
+
     protected override bool OnBackButtonPressed()
     {
         // A visible picker takes the back press and closes, so the page itself stays open.

@@ -8,6 +8,31 @@ public sealed class RemoteCalendarPage : CalendarConnectionPage
     readonly VerticalStackLayout _events;
     readonly Button _add;
     bool _loading;
+
+    /// <summary>
+    /// One connected account: its calendars in a picker, a month chosen by date with previous,
+    /// next and refresh, the month's events, and adding an event where the calendar allows it.
+    /// </summary>
+    public RemoteCalendarPage(Models.CalendarAccount account) : base(account.Label)
+    {
+        _account = account;
+        _calendars = new Picker { Title = Services.L.Get("S0562"), ItemDisplayBinding = new Binding(nameof(Models.RemoteCalendar.Name)) };
+        _calendars.SelectedIndexChanged += OnCalendarChanged;
+        _date = new DatePicker { Date = DateTime.Today, Format = "MMMM yyyy", VerticalOptions = LayoutOptions.Center };
+        _date.DateSelected += OnDateChanged;
+        _events = new VerticalStackLayout { Spacing = 10 };
+        _add = DocumentUi.Button(Services.L.Get("S0387"), AddEvent, true);
+        _add.IsVisible = false;
+        var month = new Grid { ColumnDefinitions = [new(40), new(GridLength.Star), new(40), new(40)], ColumnSpacing = 4 };
+        month.Add(DocumentUi.IconButton(ThinIcon.ChevronLeft, Services.L.Get("S1257"), PreviousMonth));
+        month.Add(_date, 1, 0);
+        month.Add(DocumentUi.IconButton(ThinIcon.ChevronRight, Services.L.Get("S1426"), NextMonth), 2, 0);
+        month.Add(DocumentUi.IconButton(ThinIcon.Refresh, Services.L.Get("S1402"), Refresh), 3, 0);
+        Body.Add(DocumentUi.Card(_calendars, new Thickness(10, 0)));
+        Body.Add(month);
+        Body.Add(_events);
+        Footer.Content = new ContentView { Padding = new Thickness(16, 10), Content = _add };
+    }
     protected override void OnActivated() => Reload();
     Task Reload() => Run(async (token, current) =>
     {

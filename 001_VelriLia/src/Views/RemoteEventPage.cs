@@ -10,6 +10,44 @@ namespace VelriLia.Views;
 public sealed class RemoteEventPage : CalendarConnectionPage
 {
     private readonly string _creationId;
+
+    /// <summary>
+    /// A null item creates an event on the given day (one hour from 9:00); an item opens its
+    /// fields. Save and delete appear only where the calendar and the event allow them.
+    /// </summary>
+    public RemoteEventPage(CalendarAccount account, RemoteCalendar calendar, DateTime day, RemoteCalendarEvent? item)
+        : base(item is { Title.Length: > 0 } ? item.Title : calendar.Name)
+    {
+        _creationId = Guid.NewGuid().ToString("N");
+        var start = item?.Start ?? day.Date.AddHours(9);
+        // An all-day event ends at midnight after its last day, so the picker shows the day before.
+        var end = item is null ? start.AddHours(1) : item.AllDay ? item.End.AddDays(-1) : item.End;
+        var title = Field(L.Get("S1757"), item?.Title ?? "");
+        var location = Field(L.Get("S1760"), item?.Location ?? "");
+        var description = new Editor { Placeholder = L.Get("S1766"), Text = item?.Description ?? "", AutoSize = EditorAutoSizeOption.TextChanges, MinimumHeightRequest = 80, BackgroundColor = Colors.Transparent, PlaceholderColor = ThemeService.Muted };
+        description.SetAppThemeColor(Editor.TextColorProperty, Colors.Black, Colors.White);
+        var allDay = new Switch { IsToggled = item?.AllDay ?? false, OnColor = ThemeService.Accent, HorizontalOptions = LayoutOptions.End };
+        DatePicker startDate = new() { Date = start.Date }, endDate = new() { Date = end.Date };
+        TimePicker startTime = new() { Time = start.TimeOfDay }, endTime = new() { Time = end.TimeOfDay };
+        Body.Add(DocumentUi.Card(title, new Thickness(10, 0)));
+        Body.Add(DocumentUi.Card(location, new Thickness(10, 0)));
+        Body.Add(DocumentUi.Card(description, new Thickness(10, 4)));
+        var allDayRow = new Grid { ColumnDefinitions = [new(GridLength.Star), new(GridLength.Auto)], Padding = new Thickness(12, 4) };
+        allDayRow.Add(DocumentUi.Text(L.Get("S0215"), 14));
+        allDayRow.Add(allDay, 1, 0);
+        Body.Add(DocumentUi.Card(allDayRow));
+        Day(L.Get("S1767"), startDate, startTime);
+        Day(L.Get("S1776"), endDate, endTime);
+        allDay.Toggled += (_, _) => ToggleTimes(allDay, startTime, endTime);
+        ToggleTimes(allDay, startTime, endTime);
+        var actions = new VerticalStackLayout { Spacing = 8, Padding = new Thickness(16, 10) };
+        if (calendar.CanWrite && item?.CanEdit != false)
+            actions.Add(DocumentUi.Button(L.Get("S1491"), () => Save(item, calendar, account, startDate, start, endDate, end,
+                title, description, location, startTime, endTime, allDay), true));
+        if (item is { CanEdit: true } && calendar.CanDelete)
+            actions.Add(DocumentUi.Button(L.Get("S1572"), () => Remove(item, calendar, account)));
+        Footer.Content = actions;
+    }
     private void Day(string label, Microsoft.Maui.Controls.DatePicker d,
         Microsoft.Maui.Controls.TimePicker t)
     {

@@ -51,6 +51,13 @@ public sealed class StartupLoadingView : ContentView
         };
     }
 
+    /// <summary>Closes the loading screen: hiding it stops the ring and lets input reach the page beneath.</summary>
+    public void Finish()
+    {
+        IsVisible = false;
+        InputTransparent = true;
+    }
+
     private sealed class LoadingRing : IDrawable
     {
         public void Draw(ICanvas canvas, RectF rect)
