@@ -54,7 +54,7 @@ public partial class MainPage : ContentPage
             foreach (var provider in await _credentialService.GetAccountsAsync())
             {
                 if (!activeEmails.Contains(provider.AccountEmail)) continue;
-                foreach (var physicalFolder in MailFolderIds.ViewFolders(viewFolder).Where(f => f != BuiltInFolderIds.Outbox))
+                foreach (var physicalFolder in MailFolderIds.ViewFolders(viewFolder).Where(f => f != MailFolderIds.Outbox))
                 {
                     var state = await _mailCacheService.GetSyncStateAsync(provider.AccountEmail, physicalFolder);
                     // A folder that has never synced has no UID range to mark against, so it is
@@ -69,7 +69,7 @@ public partial class MainPage : ContentPage
                         DeduplicationKey = "bulk-read:" + Guid.NewGuid().ToString("N"),
                         PayloadJson = JsonSerializer.Serialize(new MailOperationService.FolderReadRequest(
                             state.UidValidity, state.LastSeenUid,
-                            viewSenders, hasNormalRules ? rows.Where(r => r.Folder == physicalFolder).Select(r => r.RemoteUid).ToArray() : null))
+                            viewSenders, hasNormalRules ? rows.Where(r => r.FolderId == physicalFolder).Select(r => r.RemoteUid).ToArray() : null))
                     });
                     operationIds.Add(op.Id);
                 }

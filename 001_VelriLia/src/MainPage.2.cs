@@ -241,8 +241,8 @@ public partial class MainPage
                 // A widget bound to an account shows all its groups; an unbound widget shows every
                 // group when it has a sender mode, otherwise only senders listed in notification
                 // settings or on the widget.
-                var rows = groups.Where(g => (w.Account is null || g.AccountEmail.Equals(w.Account, StringComparison.OrdinalIgnoreCase)) &&
-                                             (w.Account is not null || w.SenderMode != MailWidgetSenderMode.None || senders.Contains(g.SenderAddress) || w.SenderAddresses.Contains(g.SenderAddress, StringComparer.OrdinalIgnoreCase)));
+                var rows = groups.Where(g => (w.Account.Length == 0 || g.AccountEmail.Equals(w.Account, StringComparison.OrdinalIgnoreCase)) &&
+                                             (w.Account.Length > 0 || w.SenderMode != MailWidgetSenderMode.None || senders.Contains(g.SenderAddress) || w.SenderAddresses.Contains(g.SenderAddress, StringComparer.OrdinalIgnoreCase)));
                 // Where a routing rule matched the same account, folder and sender with a positive
                 // count, that count replaces the group's own count; zero or missing keeps the
                 // group's count.
@@ -370,7 +370,7 @@ public partial class MainPage
                         if (state is null || state.UidValidity == 0) continue; // preserve the invariant: no UIDVALIDITY means no UID identity
                         var loaded = await MailNetworkRecovery.ReadAsync(
                             provider.AccountId + ":body-prefetch:" + target.FolderId,
-                            ct => _imapMailService.LoadMessageAsync(provider, target.FolderId, email, password, target.Uid, ct, state.UidValidity, markAsRead: false),
+                            ct => _imapMailService.LoadMessageAsync(provider, target.FolderId, email, password, target.RemoteUid, ct, state.UidValidity, markAsRead: false),
                             _mailLifetimeCancellation.Token);
                         // Ignore the result if sync changed UIDVALIDITY while it was loaded.
                         if ((await _mailCacheService.GetSyncStateAsync(email, target.FolderId))?.UidValidity != state.UidValidity) continue;
@@ -378,7 +378,7 @@ public partial class MainPage
                         await MainThread.InvokeOnMainThreadAsync(() =>
                         {
                             if (BindingContext is InboxViewModel model)
-                                model.UpdateCachedPreview(email, target.FolderId, target.Uid, loaded.Preview);
+                                model.UpdateCachedPreview(email, target.FolderId, target.RemoteUid, loaded.Preview);
                         });
                         // Leave read-connection capacity for user clicks and real-time updates.
                         await Task.Delay(100, _mailLifetimeCancellation.Token);

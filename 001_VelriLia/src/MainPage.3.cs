@@ -163,7 +163,7 @@ public partial class MainPage
         {
             // This runs on the page lifetime token, not the caller's token. A move dialog that
             // gives up through WaitAsync leaves the shared refresh running for other waiters.
-            return await _mailOperationService.GetVisibleFoldersAsync(
+            return await _mailOperationService.GetAdditionalFoldersAsync(
                 provider, email, password, _mailLifetimeCancellation.Token);
         }
     }

@@ -160,13 +160,13 @@ public partial class MainPage
                     L.Get("MailFilterOption"),
                     L.Get("S1082"),
                     L.Get("S0994"));
-                if (!spamConfirmation.Confirmed)
+                if (!spamConfirmation.Accepted)
                 {
                     return;
                 }
                 // The filter is saved before the queue runs, so it is kept even when the server
                 // operation fails.
-                if (spamConfirmation.Optioned)
+                if (spamConfirmation.Optional)
                 {
                     await SaveActionFilterAsync(message, "spam");
                 }
@@ -187,11 +187,11 @@ public partial class MainPage
                 L.Get("MailFilterOption"),
                 L.Get("S1572"),
                 L.Get("S0994"));
-            if (!deleteConfirmation.Confirmed)
+            if (!deleteConfirmation.Accepted)
             {
                 return;
             }
-            if (deleteConfirmation.Optioned)
+            if (deleteConfirmation.Optional)
             {
                 await SaveActionFilterAsync(message, "delete");
             }

@@ -85,14 +85,7 @@ public partial class MainPage : ContentPage
         if (plan.Command is "search_calendar" or "list_tasks" or "list_notes")
         {
             string? group = await ResolveAssistantGroupAsync(plan);
-            // A missing range end falls back to the single date, then to the other end, then to
-            // today, so a lone dateTo gives a one-day range.
-            IReadOnlyList<CalendarEntryOccurrence> items = await Task.Run(() => _calendarService.GetEntriesInRangeAsync(
-                plan.Date("dateFrom") ?? (plan.Date("date") ?? plan.Date("dateTo") ?? DateOnly.FromDateTime(DateTime.Today)),
-                plan.Date("dateTo") ?? (plan.Date("date") ?? plan.Date("dateFrom") ?? DateOnly.FromDateTime(DateTime.Today)),
-                group, plan.Text("query"), plan.Text("category"), plan.Enum<CalendarEntryKind>("kind"),
-                plan.Enum<CalendarPriority>("priority"), plan.Enum<CalendarStatus>("status"), null, plan.StringArray("tags"),
-                plan.Bool("includeDeleted", false), plan.Number("limit", 50, 100), token), token);
+            IReadOnlyList<CalendarEntryOccurrence> items = await Task.Run(() => _calendarService.SearchAssistantAsync(plan, group!, token), token);
             if (!IsAssistantCurrent()) return;
             foreach (var entry in items) entry.SectionTitle = entry.Date.ToString("dd MMMM yyyy");
             _assistantCalendarItems = new ObservableCollection<CalendarEntryOccurrence>(items);

@@ -124,14 +124,14 @@ public partial class MainPage
                     L.Get("S1598"),
                     L.F("S1083", snapshot.Length) + "\n\n" + L.Get("MailFilterDeleteHint"),
                     L.Get("MailFilterOption"), L.Get("S0168"), L.Get("S0994"));
-                if (!confirmation.Confirmed)
+                if (!confirmation.Accepted)
                 {
                     _bulkStatus.IsVisible = false;
                     // Returning inside the try still runs the finally block, which resets the busy
                     // state and restores the list.
                     return;
                 }
-                createMailFilter = confirmation.Enabled;
+                createMailFilter = confirmation.Optional;
                 if (createMailFilter && snapshot.Any(m => !MailAutomationRuleService.IsAddress(m.SenderAddress))) throw new InvalidOperationException(L.Get("MailFilterInvalid"));
             }
             string? destination = null;
@@ -143,7 +143,7 @@ public partial class MainPage
                 {
                     var movedAll = await MoveWithLocalFilterAsync(snapshot,
                         new LocalMailFolder { Id = localId, Name = selected.Value.Folder.Name },
-                        selected.Value.CreateFilter);
+                        selected.Value.ApplyFilter);
                     if (movedAll) ClearBulk();
                     _bulkStatus.IsVisible = false;
                     return;

@@ -11,6 +11,10 @@ public sealed class CalendarGroup
     public string Id { get; set; } = string.Empty;
 
     public string Name { get; set; } = string.Empty;
+
+    // DeleteGroupAsync removes a group's row outright, so a stored group is never a deleted one.
+    [Ignore]
+    public bool IsDeleted => false;
 }
 
 public sealed class CalendarEntry

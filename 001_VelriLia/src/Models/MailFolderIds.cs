@@ -5,7 +5,7 @@ namespace VelriLia.Models;
 
 public static class MailFolderIds
 {
-    public const string Inbox = "inbox", Sent = "sent", Spam = "spam";
+    public const string Inbox = "inbox", Sent = "sent", Spam = "spam", Outbox = "outbox";
     public static IReadOnlyList<string> All { get; } = [Inbox, Sent, Spam];
 
     private static readonly ConcurrentDictionary<string, string[]> Incoming = new(StringComparer.OrdinalIgnoreCase);

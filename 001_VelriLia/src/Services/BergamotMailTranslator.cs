@@ -33,7 +33,7 @@ public static class BergamotMailTranslator
             : new MailTranslationResult(text.Trim(), source, target, MailTranslationEngine.Bergamot);
     }
 
-    static (string Source, string Target)[] Steps(string source, string target) =>
+    internal static (string Source, string Target)[] Steps(string source, string target) =>
         source == "en" || target == "en" ? [(source, target)] : [(source, "en"), ("en", target)];
 
     static async Task<string> RunAsync(string text, string config, CancellationToken token)

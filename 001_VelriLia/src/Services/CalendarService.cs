@@ -833,15 +833,17 @@ namespace VelriLia.Services
             {
                 token.ThrowIfCancellationRequested();
                 var entry = row.LocalCloudId.Length > 0 ? entries.FirstOrDefault(e => e.CloudId == row.LocalCloudId) : null;
-                // An upload whose answer was lost is found again by its UID, wherever the server
-                // stored it.
-                var server = byUrl.GetValueOrDefault(row.Url) ?? (row.PendingLocalFingerprint.Length > 0 && entry is not null
-                    ? FindUploadedResource(snapshot, CalendarSyncCodec.Write(entry, null)) : null);
+                var server = byUrl.GetValueOrDefault(row.Url);
                 if (server is not null) unclaimed.Remove(server.Url);
                 if (row.RequiresResolution) continue;
                 await RunAsync(row, async () =>
                 {
                     row.Error = "";
+                    // An upload whose answer was lost is found again by its UID, wherever the
+                    // server stored it.
+                    if (server is null && row.PendingLocalFingerprint.Length > 0 && entry is not null
+                        && FindUploadedResource(snapshot, CalendarSyncCodec.Write(entry, null)) is { } uploaded)
+                        unclaimed.Remove((server = uploaded).Url);
                     bool changedThere = server is not null && server.ETag != row.ETag && !CalendarSyncCodec.SameResource(server.Ics, row.Ics);
                     if (row.Deleted || row.LocalCloudId.Length > 0 && entry is null)
                     {

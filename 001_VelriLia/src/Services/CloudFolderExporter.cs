@@ -279,7 +279,7 @@ public static class CloudFolderExporter
                             L.Get("CloudExportIncomplete"));
                         // The old local file is removed first so the rename can take its name.
                         await directory.DeleteAsync(file.LocalName, ct);
-                        await directory.RenameAsync(part, file.LocalName, ct);
+                        await directory.RenameAsync(part, file.LocalName, false, ct);
                         // Manifest writes are serialized because two downloads can finish at once
                         // and both save the shared manifest.
                         await manifestGate.WaitAsync(ct);

@@ -15,7 +15,13 @@ public sealed record HomeWidget
     public string Period{get;init;}="day";   // day | week | month | upcoming
     public bool Expanded{get;init;}=true;
     public int Limit{get;init;}=5;
+    public IReadOnlyList<string> SenderAddresses{get;init;}=[];
+    // A widget limited to notification senders has no sender mode of its own.
+    [System.Text.Json.Serialization.JsonIgnore]
+    public MailWidgetSenderMode SenderMode=>NotificationsOnly?MailWidgetSenderMode.None:MailWidgetSenderMode.All;
 }
+
+public enum MailWidgetSenderMode{None,All}
 
 /// <summary>Profile-scoped configuration for the home-screen widget tiles.</summary>
 public static class HomeWidgetSettings

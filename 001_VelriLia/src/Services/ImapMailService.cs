@@ -78,7 +78,7 @@ public sealed class ImapMailService : IAsyncDisposable
                 messages.AddRange(await FetchHeadersAsync(folder, chunk, provider, email, folderId, cancellationToken));
             loaded = messages.Count;
             var result = new MailSyncResult(
-                messages.OrderByDescending(message => message.ReceivedAt).ToList(), unread, dates,
+                messages.OrderByDescending(message => message.ReceivedAt).ThenByDescending(message => message.RemoteUid).ToList(), unread, dates,
                 server.Select(uid => uid.Id).ToHashSet(), folder.UidValidity, (long)folder.HighestModSeq,
                 server.Count > 0 ? server[0].Id : 0, validityChanged, full)
             { FlaggedStates = flagged };
@@ -263,7 +263,7 @@ public sealed class ImapMailService : IAsyncDisposable
             found.AddRange(matches);
         }
         lease.Complete();
-        var ordered = found.OrderByDescending(message => message.ReceivedAt).ToList();
+        var ordered = found.OrderByDescending(message => message.ReceivedAt).ThenByDescending(message => message.RemoteUid).ToList();
         return new MailServerSearchResult(ordered.Take(limit).ToList(), incomplete || ordered.Count > limit);
     }
 

@@ -1486,11 +1486,13 @@ public sealed class MailCacheService
         public uint RemoteUid { get; set; }
         public uint UidValidity { get; set; }
     }
-    public sealed class UnreadNotificationGroup
+    public sealed record UnreadNotificationGroup
     {
         public string AccountEmail { get; set; } = "";
         public string FolderId { get; set; } = "";
         public string SenderAddress { get; set; } = "";
+        public string? SenderName { get; set; }
+        public DateTime ModifiedUtc { get; set; }
         public int MessageCount { get; set; }
     }
 }

@@ -30,7 +30,7 @@ sealed class RemoteStorageSftp : IDocumentRemoteTransport
             };
             // Advisory, non-blocking: Task.Wait in the registered callback
             // could run on the waiting thread itself and orphan the operation.
-            using var cancellation = token.Register(() => _ = Task.Run(() => { try { client.Dispose(); } catch { /* already closed */ } }));
+            using var cancellation = token.Register(() => Task.Run(() => { try { client.Dispose(); } catch { /* already closed */ } }));
             // The filter only catches connect failures that follow a rejected host key; other
             // connection errors propagate unchanged.
             try { await client.ConnectAsync(token); } catch when (failure != null) {

@@ -50,15 +50,15 @@ public sealed class HomePanel : ContentView
         if (widget.ByAccount)
         {
             foreach (var account in rows.GroupBy(r => r.AccountEmail, StringComparer.OrdinalIgnoreCase)
-                         .OrderByDescending(g => g.Max(r => r.ModifiedUtc)).Take(widget.Limit))
+                         .OrderByDescending(g => g.Sum(r => r.MessageCount)).Take(widget.Limit))
                 body.Add(Row(providers.TryGetValue(account.Key, out var provider) ? ProviderIcon(provider) : null,
                     account.Key, null, account.Sum(r => r.MessageCount), () => MailRequested?.Invoke(account.Key)));
         }
         else
         {
-            foreach (var sender in rows.OrderByDescending(r => r.ModifiedUtc).Take(widget.Limit))
+            foreach (var sender in rows.OrderByDescending(r => r.MessageCount).Take(widget.Limit))
                 body.Add(Row(providers.TryGetValue(sender.AccountEmail, out var provider) ? ProviderIcon(provider) : null,
-                    string.IsNullOrWhiteSpace(sender.SenderName) ? sender.SenderAddress : sender.SenderName,
+                    sender.SenderAddress,
                     widget.Expanded ? sender.AccountEmail : null, sender.MessageCount, () => MailRequested?.Invoke(sender.AccountEmail)));
         }
     }

@@ -269,14 +269,14 @@ public static partial class CloudServices
         return Results.Json(new { status = found is null ? "clean" : "threat", threat = found });
     }
 
-    /// <summary>Looks for the EICAR test string in the raw bytes and in every base64 block of a MIME message.</summary>
+    /// <summary>Looks for the EICAR test string in the raw bytes and in every base64 part of a MIME message.</summary>
     static string? Scan(byte[] data)
     {
         var text = Encoding.Latin1.GetString(data);
         if (text.Contains(Eicar)) return "EICAR-Test-File";
         foreach (Match block in Base64Block().Matches(text))
         {
-            try { if (Encoding.Latin1.GetString(Convert.FromBase64String(Regex.Replace(block.Value, @"\s", ""))).Contains(Eicar)) return "EICAR-Test-File"; }
+            try { if (Encoding.Latin1.GetString(Convert.FromBase64String(Regex.Replace(block.Groups["data"].Value, @"\s", ""))).Contains(Eicar)) return "EICAR-Test-File"; }
             catch (FormatException) { }
         }
         return null;
@@ -435,6 +435,6 @@ public static partial class CloudServices
         });
     }
 
-    [GeneratedRegex(@"(?:[A-Za-z0-9+/]{20,}={0,2}\r?\n?){2,}|[A-Za-z0-9+/]{40,}={0,2}")]
+    [GeneratedRegex(@"(?i)Content-Transfer-Encoding:[ \t]*base64[^\n]*\n(?:[^\r\n]+\r?\n)*?\r?\n(?<data>[A-Za-z0-9+/=\r\n]+)")]
     private static partial Regex Base64Block();
 }
