@@ -53,6 +53,8 @@ public partial class MainPage
         header.Add(_bulkUndo, 2, 0);
         header.Add(_bulkCancel, 3, 0);
         BulkActionsHost.Content = new VerticalStackLayout { Spacing = 4, Children = { header, _bulkStatus, _bulkProgress, _bulkCountdownBar } };
+        // The status line shows only the result of a finished run.
+        _bulkStatus.IsVisible = false;
         ReconcileBulk();
     }
 

@@ -1,5 +1,5 @@
 // Stands in for the Windows user profile folders of an unpackaged app: everything lives under one
-// data folder, named by --data DIR or the VELRILIA_DATA environment variable.
+// data folder, named by the VELRILIA_DATA environment variable.
 namespace VelriLia.WindowsHost;
 
 public sealed class HostFolders

@@ -85,12 +85,32 @@ public sealed class MailCredentialService
 
     static string RegistryKey => ProfileStorage.Key("mail.accounts.v2");
 
+    /// <summary>True while the last read of the account store failed, so "no accounts" is not assumed.</summary>
+    public bool HasUnreadableStores => _unreadable;
+
+    static volatile bool _unreadable;
+
+    static async Task<List<StoredAccount>> ReadAsync()
+    {
+        try
+        {
+            var accounts = await ReadStoreAsync();
+            _unreadable = false;
+            return accounts;
+        }
+        catch
+        {
+            _unreadable = true;
+            throw;
+        }
+    }
+
     /// <summary>
     /// Callers hold Gate. When the v2 list is missing, only the "legacy" profile migrates the old
     /// per-provider entries; every other profile starts with an empty list, which is written back
     /// below so the migration runs once.
     /// </summary>
-    static async Task<List<StoredAccount>> ReadAsync()
+    static async Task<List<StoredAccount>> ReadStoreAsync()
     {
         var stored = await SecureStorage.Default.GetAsync(RegistryKey);
         if (stored != null)
@@ -132,6 +152,19 @@ public sealed class MailCredentialService
             Gate.Release();
         }
     }
+
+    /// <summary>
+    /// The stored accounts with their passwords, read synchronously for the startup sync; an
+    /// unreadable store gives none and is reported through HasUnreadableStores.
+    /// </summary>
+    public IReadOnlyList<(MailProviderSettings Provider, string Email, string Password)> ConnectedAccounts() =>
+        Task.Run(async () =>
+        {
+            await Gate.WaitAsync();
+            try { return (await ReadAsync()).Select(a => (MailProviders.Get(a.ProviderKey) with { AccountEmail = a.Email }, a.Email, a.Password)).ToList(); }
+            catch (Exception) when (_unreadable) { return []; }
+            finally { Gate.Release(); }
+        }).GetAwaiter().GetResult();
 
     /// <summary>
     /// Throws on an empty address; returns null when this provider has no stored entry for it.

@@ -140,7 +140,7 @@ internal static class DocumentUi
         // Clicks that arrive while the previous action is still awaited are dropped. This flag is
         // captured by the closure, so it is per button.
         var running = false;
-        button = Button(text, async () =>
+        button = Button(text, (Action)(async () =>
         {
             if (running) return;
             running = true;
@@ -160,7 +160,7 @@ internal static class DocumentUi
             {
                 running = false;
             }
-        }, primary);
+        }), primary);
         return button;
     }
 
@@ -206,7 +206,7 @@ internal static class DocumentUi
     {
         Border? button = null;
         var running = false;
-        button = IconButton(icon, description, async () =>
+        button = IconButton(icon, description, (Action)(async () =>
         {
             // Same single-flight guard as the labelled async Button, kept per icon button.
             if (running) return;
@@ -225,7 +225,7 @@ internal static class DocumentUi
             {
                 running = false;
             }
-        });
+        }));
         return button;
     }
 }
