@@ -275,6 +275,8 @@ public partial class MainPage
         SettingsContent.IsVisible = true;
         SettingsDirectory.IsVisible = UsesTabletSettingsLayout;
         SetSettingsHeaderVisible(true);
+        // The section's own groups, or its page, are shown by the catalog's section switch.
+        if (_settingsSection is not null) ShowSettingsSection(_settingsSection);
     }
 
     /// <summary>New assistant connections take effect for the next request.</summary>

@@ -148,7 +148,8 @@ public sealed class UiTree(Func<Window?> window)
         TimePicker time => time.Time?.ToString() ?? "",
         RadioButton radio => radio.Content?.ToString() ?? "",
         Page page => page.Title ?? "",
-        _ => "",
+        // What a screen reader or a tooltip tells of an element that shows no text of its own.
+        _ => SemanticProperties.GetDescription(element) ?? ToolTipProperties.GetText(element) as string ?? "",
     };
 
     private static string State(Element element)
@@ -167,6 +168,7 @@ public sealed class UiTree(Func<Window?> window)
             case ActivityIndicator { IsRunning: true }: state.Add("running"); break;
             case Image { Source: FileImageSource file }: state.Add("image " + file.File); break;
             case SelectableItemsView v when v.SelectionMode != SelectionMode.None: state.Add("selectable"); break;
+            case VelriLia.Views.ThinIconView icon: state.Add("icon " + icon.Icon); break;
         }
         if (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) state.Add("tap");
         if (element is Label { FormattedText: { } text } && text.Spans.Any(s => s.GestureRecognizers.Count > 0)) state.Add("links");
