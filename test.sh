@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Installs what is needed, builds the three programs and runs every test.
+# Installs what is needed, starts the local servers, builds the three programs and runs every test.
 set -euo pipefail
 cd "$(dirname "$0")"
 need=()
@@ -9,8 +9,9 @@ if ((${#need[@]})); then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
-dotnet build -v q -nologo 001_VelriLia/VelriLia.csproj
+bash stubs/servers/start.sh
 dotnet build -v q -nologo tests/Maintenance.Tests/Maintenance.Tests.csproj
+dotnet test -v q -nologo tests/VelriLia.Tests/VelriLia.Tests.csproj
 # The installer and the uninstaller run under Mono with a scratch HOME: their data folder and
 # Mono's registry live there.
 export MONO_IOMAP=all

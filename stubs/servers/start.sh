@@ -19,7 +19,7 @@ DAV_HOSTS="caldav.yandex.ru calendar.mail.ru webdav.cloud.mail.ru"
 APP_HOSTS="cloud-service.example office.example api.example reports.example diagnostics.example downloads.example
  app.example feedback.example updates.example assistant-guide.example oauth.yandex.ru login.yandex.ru cloud-api.yandex.net
  downloader.disk.yandex.net uploader.disk.yandex.net ngw.devices.sberbank.ru api.giga.chat ai.api.cloud.yandex.net
- id.vk.ru help.mail.ru developers.sber.ru aistudio.yandex.ru"
+ id.vk.ru t.me help.mail.ru developers.sber.ru aistudio.yandex.ru"
 FILE_HOSTS="files.example s3.example"
 ALL=$(echo $MAIL_HOSTS $DAV_HOSTS $APP_HOSTS $FILE_HOSTS)
 
