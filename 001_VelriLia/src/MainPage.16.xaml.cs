@@ -31,8 +31,9 @@ public partial class MainPage : ContentPage
     protected override void OnNavigatedTo(NavigatedToEventArgs args)
     {
         base.OnNavigatedTo(args);
-        // Runs on every navigation to this page, so accounts added or removed elsewhere show up on
-        // return; the task is discarded, so failures are not observed here.
-        _ = ((MainPageViewModel)BindingContext)!.ScanAccountsAsync();
+        // Runs on every navigation to this page built with a MainPageViewModel, so accounts added or
+        // removed elsewhere show up on return; the task is discarded, so failures are not observed
+        // here. The page the app builds binds an InboxViewModel instead and has nothing to scan.
+        _ = (BindingContext as MainPageViewModel)?.ScanAccountsAsync();
     }
 }
