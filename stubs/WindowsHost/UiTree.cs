@@ -218,13 +218,15 @@ public sealed class UiTree(Func<Window?> window)
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
         {
-            foreach (var element in visible)
+            // An enabled element goes before a disabled one of the same text (a dialog's button over the page it covers).
+            foreach (var element in visible.OrderBy(e => !e.IsEnabled))
             {
                 if (element is Label { FormattedText: { } text } label && text.Spans.FirstOrDefault(s => s.GestureRecognizers.Count > 0 && comparison(s.Text ?? "")) is { } span)
                     return (label, span);
                 if (comparison(TextOf(element)) && TextOf(element).Length > 0) return (element, null);
             }
         }
-        return null;
+        // An unnamed field without text (a dialog's entry) is named by its type: the last enabled one, on top.
+        return visible.LastOrDefault(e => e.IsEnabled && e.GetType().Name == target) is { } byType ? (byType, null) : null;
     }
 }
