@@ -223,7 +223,9 @@ public sealed class UiTree(Func<Window?> window)
             {
                 if (element is Label { FormattedText: { } text } label && text.Spans.FirstOrDefault(s => s.GestureRecognizers.Count > 0 && comparison(s.Text ?? "")) is { } span)
                     return (label, span);
-                if (comparison(TextOf(element)) && TextOf(element).Length > 0) return (element, null);
+                // An empty field is found by its placeholder, as a user sees it.
+                var shown = TextOf(element) is { Length: > 0 } own ? own : (element as InputView)?.Placeholder ?? "";
+                if (shown.Length > 0 && comparison(shown)) return (element, null);
             }
         }
         // An unnamed field without text (a dialog's entry) is named by its type: the last enabled one, on top.
