@@ -181,6 +181,7 @@ public partial class MainPage : ContentPage
         };
         PrepareStartupSection();
         InitializeTabletLayout();
+        StartCloudSync();
         // The most-requested sections are hosted now, so their first touch does not construct a
         // large page and all of its controls while the finger is moving.
         foreach (var section in new View[] { MorePanel, CalendarPanel, DesktopMessageDetail, AssistantChat, DocumentLibrary })

@@ -270,6 +270,7 @@ public partial class MainPage
 
     private static async Task InitializeCloudSyncAsync()
     {
+        await CloudAccountService.Current.InitializeAsync();
         // A failed key enrollment is logged but does not stop the push refresh or the first sync.
         try { await CloudAccountService.Current.EnrollCurrentKeyAsync(); }
         catch (Exception ex) { await ErrorLogService.LogAsync(ex, "cloud.startup-enroll", null, true); }

@@ -220,6 +220,8 @@ public sealed class Host : IDisposable
     private string Toggle(string rest)
     {
         var (element, _) = Target(Unquote(rest));
+        // A switch without text of its own is toggled through the label of its row.
+        if (element is Label && element.Parent is Layout row && row.OfType<VisualElement>().Where(v => v is Switch or CheckBox).ToList() is [var only]) element = only;
         if (element is VisualElement { IsEnabled: false }) return "disabled";
         switch (element)
         {
