@@ -68,10 +68,10 @@ public sealed class AccountMergePage : ContentPage
             // compared case-insensitively, matching the lowercased stored value.
             if (_currentId is null || _otherId is null || !_requestedOther.Equals(_email.Text?.Trim(), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(L.Get("S1443"));
             if (!ValidCode(_currentCode.Text) || !ValidCode(_otherCode.Text)) throw new InvalidOperationException(L.Get("S0204"));
-            // A sync must finish with the expected status prefix before a merge is prepared. Any
-            // other status aborts and is shown.
+            // A sync must finish with the success status (S1400 up to its time) before a merge is
+            // prepared. Any other status aborts and is shown.
             await _service.SyncAsync();
-            if (!_service.Status.StartsWith(L.Get("S1399"), StringComparison.Ordinal)) throw new InvalidOperationException(L.Get("S1442") + _service.Status);
+            if (!_service.Status.StartsWith(L.Get("S1400").Split('{')[0], StringComparison.Ordinal)) throw new InvalidOperationException(L.Get("S1442") + _service.Status);
             var preview = await _service.PrepareMergeAsync(_requestedOther, _otherPrimary.IsToggled, _currentId, _currentCode.Text, _otherId, _otherCode.Text);
             // Challenges are single use once a preview exists. Cancelling the dialog below means
             // requesting new codes.
