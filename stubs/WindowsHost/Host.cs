@@ -120,8 +120,8 @@ public sealed class Host : IDisposable
         lock (_pickedFiles) return _pickedFiles.TryDequeue(out var path) ? path : null;
     }
 
-    private (Element Element, Span? Span) Target(string target) =>
-        _tree.Find(target) ?? throw new CommandException("not found: " + target);
+    private (Element Element, Span? Span) Target(string target, Func<Element, bool>? prefer = null) =>
+        _tree.Find(target, prefer) ?? throw new CommandException("not found: " + target);
 
     /// <summary>Splits "TARGET TEXT"; a TARGET with spaces is written in double quotes.</summary>
     private static (string Target, string Text) Split(string rest)
@@ -219,7 +219,7 @@ public sealed class Host : IDisposable
 
     private string Toggle(string rest)
     {
-        var (element, _) = Target(Unquote(rest));
+        var (element, _) = Target(Unquote(rest), e => e is Switch or CheckBox or RadioButton);
         // A switch without text of its own is toggled through the label of its row.
         if (element is Label && element.Parent is Layout row && row.OfType<VisualElement>().Where(v => v is Switch or CheckBox).ToList() is [var only]) element = only;
         if (element is VisualElement { IsEnabled: false }) return "disabled";

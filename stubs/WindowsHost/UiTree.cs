@@ -209,7 +209,7 @@ public sealed class UiTree(Func<Window?> window)
     }
 
     /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.</summary>
-    public (Element Element, Span? Span)? Find(string target)
+    public (Element Element, Span? Span)? Find(string target, Func<Element, bool>? prefer = null)
     {
         if (Top is not { } page) return null;
         var visible = new List<VisualElement>();
@@ -219,13 +219,14 @@ public sealed class UiTree(Func<Window?> window)
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
         {
             // An enabled element goes before a disabled one of the same text (a dialog's button over the page it covers).
-            foreach (var element in visible.OrderBy(e => !e.IsEnabled))
+            foreach (var element in visible.OrderBy(e => !e.IsEnabled).ThenBy(e => prefer?.Invoke(e) == false))
             {
                 if (element is Label { FormattedText: { } text } label && text.Spans.FirstOrDefault(s => s.GestureRecognizers.Count > 0 && comparison(s.Text ?? "")) is { } span)
                     return (label, span);
-                // An empty field is found by its placeholder, as a user sees it.
+                // An empty field is found by its placeholder, as a user sees it, a field by its screen-reader name.
                 var shown = TextOf(element) is { Length: > 0 } own ? own : (element as InputView)?.Placeholder ?? "";
                 if (shown.Length > 0 && comparison(shown)) return (element, null);
+                if (element is InputView && SemanticProperties.GetDescription(element) is { Length: > 0 } name && comparison(name)) return (element, null);
             }
         }
         // An unnamed field without text (a dialog's entry) is named by its type: the last enabled one, on top.
