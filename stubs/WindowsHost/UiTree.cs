@@ -229,7 +229,9 @@ public sealed class UiTree(Func<Window?> window)
                 if (element is InputView && SemanticProperties.GetDescription(element) is { Length: > 0 } name && comparison(name)) return (element, null);
             }
         }
-        // An unnamed field without text (a dialog's entry) is named by its type: the last enabled one, on top.
+        // An icon without text is named as show prints it ("icon Download"); an unnamed field without text (a dialog's
+        // entry) by its type: the last enabled one, on top.
+        if (visible.FirstOrDefault(e => e.IsEnabled && e is VelriLia.Views.ThinIconView icon && "icon " + icon.Icon == target) is { } byIcon) return (byIcon, null);
         return visible.LastOrDefault(e => e.IsEnabled && e.GetType().Name == target) is { } byType ? (byType, null) : null;
     }
 }
