@@ -46,13 +46,11 @@ public class CloudAccountTests
         // The user opens the sign-in link in the browser and copies the code the page shows.
         var url = app.Until(@"browser: (https://oauth\.yandex\.ru/\S+)") + "&login_hint=" + Uri.EscapeDataString(email);
         using var browser = new HttpClient();
-        var code = app.Until(@"id=result>(\d+)<", browser.GetStringAsync(url).Result);
+        var code = Regex.Match(browser.GetStringAsync(url).Result, @"id=result>(\d+)<").Groups[1].Value;
         app.Do("type Entry " + code, "click S1310", "wait 1");
-        var linked = app.Show();
-        Assert.Contains(SignedIn + email + "\"", linked);
-        Assert.Contains("#_yandexStatus \"S1174\"", linked);
+        Assert.Contains(SignedIn + email + "\"", app.Await("#_yandexStatus \"S1174\""));
         app.Do("click _linkYandex", "type _unlinkPassword any-password", "click S1191", "click S0961", "wait 1");
-        Assert.Contains("#_yandexStatus \"S0723\"", app.Show());
+        app.Await("#_yandexStatus \"S0723\"");
         app.Quit();
     }
 
@@ -62,15 +60,15 @@ public class CloudAccountTests
         var email = CloudHost.NewEmail("k3");
         using var approver = new CloudHost(AppHost.NewDataFolder());
         approver.Register(email).Do("click DeviceApproveTitle", "wait 1");
-        Assert.Contains("DeviceNoRequests", approver.Show());
+        approver.Await("DeviceNoRequests");
         using var device = new CloudHost(AppHost.NewDataFolder());
         device.Do("click S0696", "click S0124", "type _email " + email, "click DeviceLoginTitle");
         var shown = device.Until("#_code \"([A-Z2-9]{5} [A-Z2-9]{5})\"");
-        Assert.Contains("#_qr", device.Show());
+        device.Await("#_qr");
         approver.Do("type Entry " + shown, "click DeviceFind", "wait 1", "click DeviceAllow", "wait 1");
-        Assert.Contains("DeviceNoRequests", approver.Show());
+        approver.Await("DeviceNoRequests");
         device.Do("wait 7");
-        Assert.Contains(SignedIn + email + "\"", device.Show());
+        device.Await(SignedIn + email + "\"");
         device.Quit();
         approver.Quit();
     }
@@ -80,11 +78,11 @@ public class CloudAccountTests
     {
         var email = CloudHost.NewEmail("k4");
         using var app = new CloudHost(AppHost.NewDataFolder());
-        app.Register(email).Do("click S0322", "click S0321", "wait 1", "click S0433", "type S0892 newsecret1", "type S1131 newsecret1", "click S1310")
+        app.Register(email).Do("click S0322", "click S0321", "wait 1", "click _loginTab", "click S0433", "type S0892 newsecret1", "type S1131 newsecret1", "click S1310")
             .Code(email, "reset", "_code").Do("click S1188", "wait 1");
-        Assert.Contains("> CloudAccountPage\n", app.Show().Replace("\r", ""));
+        app.Await("(1 pages) > CloudAccountPage\n");                  // the recovery page closed
         app.Do("type _password newsecret1", "click _submit", "wait 1");
-        Assert.Contains(SignedIn + email + "\"", app.Show());
+        app.Await(SignedIn + email + "\"");
         app.Quit();
     }
 
@@ -99,15 +97,15 @@ public class CloudAccountTests
             a.Register(email).Do("click S0664").Do(syncOn).Do("toggle PrivacyCalendar", "click PrivacyEnableConfirm", "wait 1", "back",
                 "click S0564", "click +", "type CalendarEntryTitleEntry K5", "type CalendarEntryDatePicker " + day.ToString("yyyy-MM-dd"),
                 "click CalendarSaveButton", "wait 1", "click S0696", "click S0124", "click S1402", "wait 2");
-            Assert.Contains("#_syncStatus \"S1400\"", a.Show());
+            a.Await("#_syncStatus \"S1400\"");
             a.Quit();
         }
         using var b = new CloudHost(AppHost.NewDataFolder());
         b.Do("click S0696", "click S0124", "type _email " + email, "type _password secret123", "click _submit", "wait 1", "click S0664")
             .Do(syncOn).Do("back", "click S0696", "click S0124", "click S1402", "wait 2", "click S0664", "click S0696", "click S0893");
-        Assert.Contains("#CloudSyncStatusLabel \"S1400\"", b.Show());
+        b.Await("#CloudSyncStatusLabel \"S1400\"");
         b.Do("click S0564", "click 15");
-        Assert.Contains("#CalendarEntryCountLabel \"1 ", b.Show());
+        b.Await("#CalendarEntryCountLabel \"1 ");
         b.Quit();
     }
 
@@ -138,13 +136,13 @@ public class CloudAccountTests
         using var app = new CloudHost(AppHost.NewDataFolder());
         app.Register(mine).Do("click S0664", "click S0696", "click S0605", "wait 1", "toggle PrivacySync", "click PrivacyEnableConfirm", "wait 1",
             "back", "click S0696", "click S0124", "wait 1", "click S0929", "type S1236 " + mine, "click S1014");
-        Assert.Contains("#_status \"S1616\"", app.Show());       // the same address
+        app.Await("#_status \"S1616\"");       // the same address
         app.Do("type " + mine + " " + other, "click S1014", "wait 1", "click S1014");
-        Assert.Contains("#_status \"S1132\"", app.Show());       // again within a minute
+        app.Await("#_status \"S1132\"");       // again within a minute
         app.Code(mine, "merge", "S0591").Code(other, "merge", "S0590").Do("click S1231", "wait 2");
-        Assert.Contains("Label \"S1190\"", app.Show());
+        app.Await("Label \"S1190\"");
         app.Do("click S0928", "wait 2");
-        Assert.Contains("#_status \"S0134S1400\"", app.Show());
+        app.Await("#_status \"S0134S1400\"");
         app.Quit();
     }
 
@@ -154,15 +152,15 @@ public class CloudAccountTests
         var email = CloudHost.NewEmail("k8");
         using var app = new CloudHost(AppHost.NewDataFolder());
         app.Register(email).Do("click S1577", "pick Picker S0077", "click S1313");
-        Assert.Contains("#status \"S0207\"", app.Show());
+        app.Await("#status \"S0207\"");
         app.Do("type S1068 wrongpass", "type S0188 s1556", "click S1313");
-        Assert.Contains("#status \"S0377\"", app.Show());
+        app.Await("#status \"S0377\"");
         app.Do("type s1556 S1556", "click S1313", "click S1192", "wait 1");
-        Assert.Contains("#status \"S0839\"", app.Show());
+        app.Await("#status \"S0839\"");
         app.Do("type S1068 secret123", "click S1313", "click S1192", "wait 1");
-        Assert.Contains("Label \"S0486\"", app.Show());
+        app.Await("Label \"S0486\"");
         app.Do("click S1226", "wait 1");
-        Assert.Contains("#_submit", app.Show());
+        app.Await("#_submit");
         app.Quit();
     }
 
@@ -209,16 +207,16 @@ public class CloudAccountTests
         using var app = new CloudHost(AppHost.NewDataFolder());
         app.Do("click S0696", "click S0124", "type _email " + demo, "type _password demo-pass1", "click _submit", "wait 1");
         // The shared stand-in keeps its accounts: the demo account is registered on the first run only.
-        if (!app.Show().Contains(SignedIn + demo)) app.Register(demo, "demo-pass1");
+        if (app.Until("(#_identity \"test@mail.example\"|#_status \"S0032\")").Contains("S0032")) app.Register(demo, "demo-pass1");
         var saved = Path.Combine(app.Data, "saved-demo.txt");
         app.Do("click S0664", "click S1233", "wait 1");
-        var inbox = app.Show();
+        var inbox = app.Await("ДЕМО");
         Assert.Equal(3, Regex.Matches(inbox, "Label \"ДЕМО\"").Count);
         Assert.Matches(new Regex("MailFlagView \"S1232\"[\\s\\S]*MailFlagView \"S1453\"[\\s\\S]*MailFlagView \"S1232\""), inbox);
         app.Do("click \"Демо-почта VelriLia.\"", "wait 1", "click VelriLia-demo.txt");
-        Assert.Contains("Label \"VelriLia demo.\"", app.Show());
+        app.Await("Label \"VelriLia demo.\"");
         app.Do("click S0463", "file " + saved, "click \"icon Download\"", "wait 1", "back", "click \"icon Add\"");
-        Assert.Contains("Label \"DemoReadOnly\"", app.Show());
+        app.Await("Label \"DemoReadOnly\"");
         app.Do("click S0463", "click S0696", "click S0893", "click S0321", "click S0321", "wait 1", "click S1233");
         Assert.DoesNotContain("ДЕМО", app.Show());
         app.Quit();

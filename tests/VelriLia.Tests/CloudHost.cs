@@ -45,18 +45,27 @@ internal sealed class CloudHost : IDisposable
     {
         var mark = "mark" + ++_marks;
         Do("show " + target, "click " + mark);
-        Until("not found: " + mark);
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); !Output.Contains("not found: " + mark + "\n") && DateTime.UtcNow < deadline;) Thread.Sleep(100);
         var output = Output;
         output = output[..output.LastIndexOf("not found: " + mark, StringComparison.Ordinal)];
         return output[output.LastIndexOf("window: ", StringComparison.Ordinal)..];
     }
 
-    /// <summary>Waits until the output matches the pattern and answers its first group (or the match).</summary>
-    public string Until(string pattern, string? text = null)
+    /// <summary>Shows the top page until it holds the text (work the app does in the background takes its time).</summary>
+    public string Await(string text)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        for (; DateTime.UtcNow < deadline; Thread.Sleep(200))
-            if (Regex.Match(text ?? Output, pattern) is { Success: true } m) return m.Groups.Count > 1 ? m.Groups[1].Value : m.Value;
+        for (var i = 0; i < 60; i++, Do("wait 0.5"))
+            if (Show() is var page && page.Contains(text)) return page;
+        throw new TimeoutException(text + "\n" + Output);
+    }
+
+    /// <summary>Waits until the output matches the pattern and answers its first group; each try shows the page
+    /// anew, which also prints what the app gave the browser or launcher meanwhile.</summary>
+    public string Until(string pattern)
+    {
+        for (var i = 0; i < 120; i++, Thread.Sleep(300))
+            if (Regex.Match(Output, pattern) is { Success: true } m) return m.Groups[1].Value;
+            else Show();
         throw new TimeoutException(pattern + "\n" + Output);
     }
 
