@@ -38,20 +38,41 @@ public class CloudAccountTests
     }
 
     [Fact]
-    public void K2_YandexSignInLinksAndUnlinksYandex()
+    public void K2_YandexSignInAndLinkingYandexAndVkToAPasswordAccount()
     {
+        var viaYandex = CloudHost.NewEmail("k2y");
+        using (var app = new CloudHost(AppHost.NewDataFolder()))
+        {
+            app.Do("click S0696", "click S0124", "click S1695", "click S1468");
+            app.Do("type Entry " + Browse(app, "oauth.yandex.ru", viaYandex, 0), "click S1310");
+            Assert.Contains(SignedIn + viaYandex + "\"", app.Await("#_yandexStatus \"S1174\""));
+            app.Quit();
+        }
         var email = CloudHost.NewEmail("k2");
-        using var app = new CloudHost(AppHost.NewDataFolder());
-        app.Do("click S0696", "click S0124", "click S1695", "click S1468");
-        // The user opens the sign-in link in the browser and copies the code the page shows.
-        var url = app.Until(@"browser: (https://oauth\.yandex\.ru/\S+)") + "&login_hint=" + Uri.EscapeDataString(email);
+        using var account = new CloudHost(AppHost.NewDataFolder());
+        account.Register(email).Do("click _linkYandex", "click S0994");             // cancelling the password step aborts
+        account.Await("#_yandexStatus \"S0723\"");
+        var from = account.Output.Length;
+        account.Do("click _linkYandex", "type _password secret123", "click _submit", "click S1468");
+        account.Do("type Entry " + Browse(account, "oauth.yandex.ru", CloudHost.NewEmail("k2y"), from), "click S1310");
+        account.Await("#_yandexStatus \"S1174\"");
+        account.Do("click _linkYandex", "type _unlinkPassword wrongpass", "click S1191", "click S0961");
+        account.Await("#_status \"S1290\"");
+        account.Do("type _unlinkPassword secret123", "click S1191", "click S0961");
+        account.Await("#_yandexStatus \"S0723\"");
+        from = account.Output.Length;
+        account.Do("click _linkVk", "type _password secret123", "click _submit", "click \"Продолжить через VK ID\"");
+        Browse(account, "id.vk.ru", CloudHost.NewEmail("k2v"), from);
+        account.Await("#_linkVk \"S0961\"");
+        account.Quit();
+    }
+
+    /// <summary>Opens the link the app gave the browser as the provider's user and answers the code the page shows.</summary>
+    static string Browse(CloudHost app, string host, string user, int from)
+    {
+        var url = app.Until($@"browser: (https://{Regex.Escape(host)}/\S+)", from) + "&login_hint=" + Uri.EscapeDataString(user);
         using var browser = new HttpClient();
-        var code = Regex.Match(browser.GetStringAsync(url).Result, @"id=result>(\d+)<").Groups[1].Value;
-        app.Do("type Entry " + code, "click S1310", "wait 1");
-        Assert.Contains(SignedIn + email + "\"", app.Await("#_yandexStatus \"S1174\""));
-        app.Do("click _linkYandex", "type _unlinkPassword any-password", "click S1191", "click S0961", "wait 1");
-        app.Await("#_yandexStatus \"S0723\"");
-        app.Quit();
+        return Regex.Match(browser.GetStringAsync(url).Result, @"id=result>(\d+)<").Groups[1].Value;
     }
 
     [Fact]

@@ -61,10 +61,10 @@ internal sealed class CloudHost : IDisposable
 
     /// <summary>Waits until the output matches the pattern and answers its first group; each try shows the page
     /// anew, which also prints what the app gave the browser or launcher meanwhile.</summary>
-    public string Until(string pattern)
+    public string Until(string pattern, int from = 0)
     {
         for (var i = 0; i < 120; i++, Thread.Sleep(300))
-            if (Regex.Match(Output, pattern) is { Success: true } m) return m.Groups[1].Value;
+            if (Regex.Match(Output[from..], pattern) is { Success: true } m) return m.Groups[1].Value;
             else Show();
         throw new TimeoutException(pattern + "\n" + Output);
     }
