@@ -204,6 +204,8 @@ public partial class MainPage : ContentPage
             // blocking the first visible frame. Navigation-suspension save
             // remains a protected service contract, independent of UI warmup.
             _startupLoading.Finish();
+            OpenStartupSection();
+            StartCloudSync();
             DesktopCommandBar.SaveRequested += OnComposeSaveRequested;
             DesktopCommandBar.AttachRequested += OnComposeAttachRequested;
             DesktopCommandBar.SendRequested += OnComposeSendRequested;

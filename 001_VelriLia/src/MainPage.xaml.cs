@@ -251,6 +251,7 @@ public partial class MainPage
     private void StartCloudSync()
     {
         RefreshGeneralSettings();
+        AppUpdateService.Current.Changed += OnUpdateServiceChanged;
         // Discarded task: the update check runs in the background without blocking startup.
         _ = AppUpdateService.Current.CheckAsync(false, false);
         CloudAccountService.Current.DataApplied += OnCloudDataAppliedAsync;

@@ -40,6 +40,9 @@ public sealed class Host : IDisposable
         WindowsSurface.RegistryStore.DataFolder = folders.Registry;
         Essentials.Install(_loop, folders, Print, NextFile);
         _loop.Unhandled += Unhandled;
+        // Velopack finds the app installed as a Windows install would lay it out, under the data folder.
+        Velopack.VelopackApp.Build().SetLocator(new VelopackInstall(Path.Combine(folders.Data, "Install", "VelriLia"),
+            typeof(MauiProgram).Assembly.GetName().Version!.ToString(3))).Run();
         _loop.Idle += _tree.Sync;
         _loop.Invoke(() =>
         {

@@ -81,7 +81,8 @@ public sealed class AppUpdateService
         catch (OperationCanceledException) { Progress = 0; SetStatus(L.Get("UpdateCancelled")); return false; }
         catch (Exception exception)
         {
-            SetStatus(L.Get("UpdateFailed"));
+            // A refused catalogue or package names its reason; anything else is a plain failure.
+            SetStatus(exception is InvalidDataException ? exception.Message : L.Get("UpdateFailed"));
             await ErrorLogService.LogAsync(exception, "update");
             return false;
         }

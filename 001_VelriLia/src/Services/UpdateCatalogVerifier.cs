@@ -35,7 +35,7 @@ public static partial class UpdateCatalogVerifier
         using var key = ECDsa.Create();
         key.ImportFromPem(publicKeyPem);
         if (key.KeySize != 256 || !key.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
-            throw new CryptographicException("UPDATE-SIGNATURE");
+            throw new InvalidDataException(L.Get("S0086"));
         Payload inner;
         try { inner = JsonSerializer.Deserialize<Payload>(payload, Json) ?? throw new InvalidDataException(); }
         catch (JsonException exception) { throw new InvalidDataException(L.Get("S0086"), exception); }
@@ -44,7 +44,7 @@ public static partial class UpdateCatalogVerifier
         // A catalogue from the future or past its expiry is refused, so an old signed feed
         // cannot be replayed to hold back or roll back updates.
         if (string.IsNullOrEmpty(inner.Feed) || issued > now + ClockSkew || expires < now || expires <= issued)
-            throw new CryptographicException("UPDATE-CATALOG-EXPIRED");
+            throw new InvalidDataException(L.Get("S0086"));
         return new UpdateCatalog(inner.Feed, issued, expires);
     }
 
