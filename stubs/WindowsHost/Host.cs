@@ -83,6 +83,7 @@ public sealed class Host : IDisposable
                 "pick" => _loop.Invoke(() => Pick(rest)),
                 "wait" => Wait(rest),
                 "back" => _loop.Invoke(Back),
+                "drag" => _loop.Invoke(() => Drag(rest)),
                 "file" => File(rest),
                 "quit" => _loop.Invoke(Close),
                 _ => "unknown command: " + verb,
@@ -168,6 +169,33 @@ public sealed class Host : IDisposable
         button.Clicked();
         return true;
     }
+
+    /// <summary>A mouse drag from one element onto another: the drag and drop recognizers' events, as the platform raises them.</summary>
+    private string Drag(string rest)
+    {
+        var (from, to) = Split(rest);
+        View? Owner<T>(Element e) where T : IGestureRecognizer
+        {
+            for (Element? x = e; x is not null and not Page; x = x.Parent)
+                if (x is View view && view.GestureRecognizers.OfType<T>().Any()) return view;
+            return null;
+        }
+        var source = Owner<DragGestureRecognizer>(Target(Unquote(from)).Element) ?? throw new CommandException("nothing to drag: " + from);
+        var target = Owner<DropGestureRecognizer>(Target(Unquote(to)).Element) ?? throw new CommandException("nowhere to drop: " + to);
+        var drag = source.GestureRecognizers.OfType<DragGestureRecognizer>().First();
+        var starting = (DragStartingEventArgs)Invoke(drag, "SendDragStarting", source, null, null)!;
+        if (starting.Cancel) return "drag cancelled";
+        foreach (var drop in target.GestureRecognizers.OfType<DropGestureRecognizer>())
+        {
+            Invoke(drop, "SendDragOver", new DragEventArgs(starting.Data));
+            ((Task)Invoke(drop, "SendDrop", new DropEventArgs(starting.Data.View))!).GetAwaiter().GetResult();
+        }
+        Invoke(drag, "SendDropCompleted", new DropCompletedEventArgs());
+        return "dragged " + Describe(source) + " onto " + Describe(target);
+    }
+
+    private static object? Invoke(object on, string name, params object?[] args) =>
+        on.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(on, args);
 
     private static bool Set(Action change) { change(); return true; }
 
