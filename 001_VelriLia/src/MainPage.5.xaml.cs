@@ -206,6 +206,7 @@ public partial class MainPage : ContentPage
             _startupLoading.Finish();
             OpenStartupSection();
             StartCloudSync();
+            PerformanceDiagnostics.Initialize();
             DesktopCommandBar.SaveRequested += OnComposeSaveRequested;
             DesktopCommandBar.AttachRequested += OnComposeAttachRequested;
             DesktopCommandBar.SendRequested += OnComposeSendRequested;
