@@ -122,3 +122,22 @@ public class UpdateReportTests
         });
     }
 }
+
+/// <summary>U4: performance measurements over one 60-second window, sent and shared.</summary>
+public class PerformanceTests
+{
+    [Fact]
+    public void U4_MeasurementsAreRecordedSentAndShared()
+    {
+        var data = AppHost.NewDataFolder();
+        var output = AppHost.Run(data, "click S0696", "click S0925", "click PerformanceValueAnchor", "click S1456",
+            "click S0333", "click S1233", "click S0564", "click S0333", "wait 62",
+            "click S0696", "click S0925", "click PerformanceResultsButton", "wait 1", "show", "click S1492");
+        Assert.Contains("#_summary \"S1230S1489\"", output);
+        Assert.Contains("share file: ", output);
+        var report = JsonDocument.Parse(File.ReadLines(Path.Combine(data, "User Name", "app.velrilia.client", "Data", "performance.jsonl")).First()).RootElement;
+        var operations = report.GetProperty("timings").EnumerateArray().Select(t => (PerformanceOperation)t.GetProperty("operation").GetInt32()).ToList();
+        Assert.Contains(PerformanceOperation.HomeRefresh, operations);
+        Assert.Contains(report.GetProperty("id").GetString()!, File.ReadAllText("/var/lib/velrilia-servers/cloud/reports/performance.jsonl"));
+    }
+}
