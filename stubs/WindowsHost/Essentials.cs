@@ -39,6 +39,9 @@ public static class Essentials
             prefix: new HarmonyMethod(typeof(Essentials), nameof(IsMainThreadPrefix)));
         harmony.Patch(AccessTools.Method(typeof(MainThread), "PlatformBeginInvokeOnMainThread"),
             prefix: new HarmonyMethod(typeof(Essentials), nameof(BeginInvokePrefix)));
+        // A picked file's stream: the portable FileBase has no platform reader.
+        harmony.Patch(AccessTools.Method(typeof(FileBase), "PlatformOpenReadAsync"),
+            prefix: new HarmonyMethod(typeof(Essentials), nameof(OpenReadPrefix)));
     }
 
     private static void Set(Type essential, object implementation)
@@ -50,6 +53,7 @@ public static class Essentials
 
     private static bool IsMainThreadPrefix(ref bool __result) { __result = _loop!.IsCurrent; return false; }
     private static bool BeginInvokePrefix(Action action) { _loop!.Post(action); return false; }
+    private static bool OpenReadPrefix(FileBase __instance, ref Task<Stream> __result) { __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath)); return false; }
 
     private sealed class FilePreferences(string path) : IPreferences
     {

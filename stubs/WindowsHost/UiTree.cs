@@ -1,5 +1,5 @@
 // Stands in for what the WinUI platform does with MAUI's element tree: realizes the item templates of
-// collection views, raises Loaded/Unloaded as elements enter and leave the shown tree, and finds
+// collection views, ends requested scrolls, raises Loaded/Unloaded as elements enter and leave the shown tree, and finds
 // what a user points at (by x:Name or visible text) for the host's commands.
 using System.Collections;
 using System.Reflection;
@@ -47,7 +47,19 @@ public sealed class UiTree(Func<Window?> window)
         var old = _loaded;
         _loaded = next;
         foreach (var element in old.Where(e => !next.Contains(e)).Reverse()) SendUnloaded.Invoke(element, null);
-        foreach (var element in now.Where(e => !old.Contains(e))) SendLoaded.Invoke(element, null);
+        foreach (var element in now.Where(e => !old.Contains(e)))
+        {
+            if (element is ScrollView scroll) { scroll.ScrollToRequested -= Scrolled; scroll.ScrollToRequested += Scrolled; }
+            SendLoaded.Invoke(element, null);
+        }
+    }
+
+    /// <summary>A requested scroll lands at once and reports its end, as the platform's scroll viewer does.</summary>
+    private static void Scrolled(object? sender, ScrollToRequestedEventArgs e)
+    {
+        var scroll = (ScrollView)sender!;
+        if (e.Mode == ScrollToMode.Position) scroll.SetScrolledPosition(e.ScrollX, e.ScrollY);
+        ((IScrollView)scroll).ScrollFinished();
     }
 
     /// <summary>Children as the platform shows them: a navigation page shows its current page only.</summary>
