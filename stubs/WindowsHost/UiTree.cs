@@ -230,7 +230,8 @@ public sealed class UiTree(Func<Window?> window)
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
         {
-            foreach (var element in visible)
+            // What a user can act on first: a dialog's button before a disabled one of the same text beneath it.
+            foreach (var element in visible.Where(e => e.IsEnabled).Concat(visible.Where(e => !e.IsEnabled)))
             {
                 if (element is Label { FormattedText: { } text } label && text.Spans.FirstOrDefault(s => s.GestureRecognizers.Count > 0 && comparison(s.Text ?? "")) is { } span)
                     return (label, span);
