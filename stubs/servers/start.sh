@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stands in for the remote servers VelriLia talks to: a local CA trusted by the system, every host name the code
 # names mapped to 127.0.0.1, and Debian's dovecot (IMAP), postfix (SMTP), radicale (CalDAV), nginx (HTTPS, WebDAV),
-# openssh (SFTP), vsftpd (FTP/FTPS), moto_server (S3) and CloudStandIn (the other HTTP APIs).
+# openssh (SFTP), vsftpd (FTP/FTPS), moto_server (S3) and CloudStandIn (the other HTTP APIs; LibreOffice converts previews).
 # Run as root: `start.sh` starts (safe to run twice), `start.sh stop` stops only what it started.
 set -euo pipefail
 S=/var/lib/velrilia-servers; LOG=/var/log/velrilia-servers; RUN=$S/run; HERE=$(cd "$(dirname "$0")" && pwd)
@@ -24,7 +24,8 @@ FILE_HOSTS="files.example s3.example"
 ALL=$(echo $MAIL_HOSTS $DAV_HOSTS $APP_HOSTS $FILE_HOSTS)
 
 # --- packages (Debian only; services are kept from starting during the install)
-PKGS="dovecot-imapd dovecot-lmtpd postfix radicale nginx libnginx-mod-http-dav-ext openssh-server vsftpd openssl ca-certificates curl"
+PKGS="dovecot-imapd dovecot-lmtpd postfix radicale nginx libnginx-mod-http-dav-ext openssh-server vsftpd openssl ca-certificates curl
+ libreoffice-writer-nogui libreoffice-calc-nogui"
 need=$(for p in $PKGS; do dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q ' installed' || echo "$p"; done)
 if [ -n "$need" ]; then
   echo "installing:" $need

@@ -1,0 +1,132 @@
+using System.Text.RegularExpressions;
+
+namespace VelriLia.Tests;
+
+/// <summary>Documents: the viewer (D1), saving and opening elsewhere (D2), recent documents (D3), document clouds (D4).</summary>
+public class DocumentTests
+{
+    private static string Viewer(string printed) => printed[printed.LastIndexOf("DocumentViewer #", StringComparison.Ordinal)..];
+
+    [Fact]
+    public void D1_PdfPagesZoomAndOfficeFileConvertedAfterSignInAndConsent()
+    {
+        var data = AppHost.NewDataFolder();
+        var pdf = DocumentSession.Pdf(data, "report.pdf", 3);
+        var docx = DocumentSession.Office(data, "memo.docx", "Quarterly memo");
+        using var app = new DocumentSession(data);
+        var shown = app.Do("click S0404", "click S1627", "file " + pdf, "click S0992", "wait 1", "show");
+        Assert.Contains("#_pages \"1 / 3\"", shown);
+        shown = app.Do("click S1426", "wait 1", "click +", "show");
+        Assert.Contains("#_pages \"2 / 3\"", shown);
+        Assert.Matches(@"#_scale ""125\s?%""", shown);
+        shown = app.Do(Enumerable.Repeat("click +", 10).Append("show").ToArray());
+        Assert.Matches(@"#_scale ""300\s?%""", shown);
+
+        // Conversion needs the cloud account: first the sign-in offer, then consent, then pages.
+        shown = app.Do("file " + docx, "click S0992", "wait 1", "show");
+        Assert.Contains("\"AUTH-EXPIRED\"", Viewer(shown));
+        Assert.Contains("\"S0236\"", Viewer(shown));
+        app.Do("click S0247");
+        app.SignIn();
+        shown = app.Do("click S1136", "wait 1", "show");
+        Assert.Contains("\"S0984\"", Viewer(shown));
+        shown = app.Do("click S0982", "wait 15", "show");
+        Assert.Contains("#_pages \"1 / 1\"", Viewer(shown));
+        Assert.Contains("Label \"memo.docx\"", shown);
+    }
+
+    [Fact]
+    public void D1_RefusedFilesAndDeclinedConsent()
+    {
+        var data = AppHost.NewDataFolder();
+        using var app = new DocumentSession(data);
+        app.Do("click S0404", "click S1627");
+        (string Name, byte[] Bytes, string Message)[] cases =
+        [
+            ("tool.exe", [1], "S1660"),
+            ("empty.docx", [], "S1643"),
+            ("big.docx", new byte[12 * 1024 * 1024 + 1], "S1641"),
+            ("big.pdf", [.. "%PDF-"u8, .. new byte[100 * 1024 * 1024]], "S0366"),
+        ];
+        foreach (var (name, bytes, message) in cases)
+        {
+            var shown = app.Do("file " + DocumentSession.Write(data, name, bytes), "click S0992", "wait 1", "show");
+            Assert.Contains($"Label \"{message}\"", Viewer(shown));
+        }
+        app.Do("file " + DocumentSession.Write(data, "notes.txt", "hello"u8.ToArray()), "click S0992", "click S0247");
+        app.SignIn();
+        var declined = app.Do("click S1136", "wait 1", "click S0994", "show");
+        Assert.Contains("Label \"S0980\"", Viewer(declined));
+        Assert.Contains("Button \"S1135\"", Viewer(declined));
+    }
+
+    [Fact]
+    public void D2_SavePdfCopySaveOriginalAndOpenInAnotherApp()
+    {
+        var data = AppHost.NewDataFolder();
+        var xlsx = DocumentSession.Office(data, "sheet.xlsx", "Total");
+        var (copy, original) = (Path.Combine(data, "out", "sheet.pdf"), Path.Combine(data, "out", "sheet.xlsx"));
+        using var app = new DocumentSession(data);
+        app.Do("click S0404", "click S1627", "file " + xlsx, "click S0992", "wait 1", "click S0247");
+        app.SignIn();
+        app.Do("click S1136", "wait 1", "click S0982", "wait 15");
+        var menu = app.Do("click S0359", "show");
+        Assert.Contains("Button \"S1493\"", menu);
+        app.Do("file " + copy, "click S1493", "file " + original, "click S1502");
+        Assert.StartsWith("%PDF-", File.ReadAllText(copy));
+        Assert.Equal(File.ReadAllBytes(xlsx), File.ReadAllBytes(original));
+        var asked = app.Do("click S0359", "click S0986", "show");
+        Assert.Contains("Label \"S0988\"", asked);
+        Assert.Contains("Label \"S0977\"", asked);
+        var opened = app.Do("click S0982");
+        Assert.Matches(@"open file: .*windows-external-copies.*sheet\.xlsx", opened);
+    }
+
+    [Fact]
+    public void D3_ShareAndDeleteSelectedRecentDocuments()
+    {
+        var data = AppHost.NewDataFolder();
+        var output = AppHost.Run(data, "click S0404", "click S1627",
+            "file " + DocumentSession.Pdf(data, "first.pdf", 1), "click S0992",
+            "file " + DocumentSession.Pdf(data, "second.pdf", 2), "click S0992", "click S0404", "click S1627",
+            "click PDF", "click S0311", "show", "click S1146", "click S1581", "click S1572", "show");
+        var shows = output.Split("window: ");
+        Assert.Contains("#_count \"S0308\"", shows[1]);
+        Assert.Matches(@"share files: .*second\.pdf, .*first\.pdf", output);
+        Assert.DoesNotContain("DocumentRow", shows[2]);
+        Assert.DoesNotContain("#_actions", shows[2]);
+        Assert.Contains("#_empty \"S0972\"", shows[2]);
+    }
+
+    [Fact]
+    public void D4_ConnectEachKindOfCloudRenameAndRemove()
+    {
+        var data = AppHost.NewDataFolder();
+        using var app = new DocumentSession(data);
+        app.Do("click S0404", "click S0896", "click S1176");
+        var trust = app.Do("click S0391", "click SFTP", "type _host files.example", "type _port 2222",
+            "type _remoteLogin velrilia", "type _remoteSecret velrilia-pass", "click _connect", "wait 3", "show");
+        Assert.Contains("Label \"RemoteKeyTitle\"", trust);
+        Assert.Matches(@"files\.example:2222\\nSHA256:\S+", trust);
+        app.Do("click RemoteTrust", "wait 3");
+        app.Do("click S0391", "click \"FTP / FTPS\"", "type _host files.example", "type _port 2121",
+            "type _remoteLogin velrilia", "type _remoteSecret velrilia-pass", "click _connect", "wait 3");
+        app.Do("click S0391", "click S3", "type _host https://s3.example:9000", "type _bucket velrilia-docs",
+            "type _remoteLogin any-key", "type _remoteSecret any-secret", "click _connect", "wait 3");
+        app.Do("click S0391", "click S0899", "type _login eve@mail.ru", "type _password eve-app-pass", "click _connect", "wait 3");
+        var code = DocumentSession.CodeFrom(app.Do("click S0391", "click _authorize"));
+        var rows = app.Do($"type _code {code}", "click _connect", "wait 3", "show");
+        foreach (var row in new[] { "SFTP", "FTP", "S3", "M", "S1695" }) Assert.Contains($"Label \"{row}\"", rows);
+        Assert.Contains("Label \"ann@yandex.ru\"", rows);
+        Assert.Contains("Label \"https://s3.example:9000\"", rows);
+        Assert.Contains("Label \"eve@mail.ru\"", rows);
+
+        var renamed = app.Do("click files.example", "show");
+        Assert.Contains("Entry \"files.example\"", renamed);
+        renamed = app.Do("type files.example My files", "click S1500", "wait 1", "show");
+        Assert.Contains("Label \"My files\"", renamed);
+        var removed = app.Do("click \"My files\"", "click S0969", "click S0964", "wait 1", "show");
+        Assert.DoesNotContain("My files", removed);
+        Assert.DoesNotContain("Label \"SFTP\"", removed);
+    }
+}
