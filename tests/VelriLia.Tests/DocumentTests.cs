@@ -1,4 +1,6 @@
 using System.Text.RegularExpressions;
+using VelriLia.Models;
+using VelriLia.Services;
 
 namespace VelriLia.Tests;
 
@@ -128,5 +130,85 @@ public class DocumentTests
         var removed = app.Do("click \"My files\"", "click S0969", "click S0964", "wait 1", "show");
         Assert.DoesNotContain("My files", removed);
         Assert.DoesNotContain("Label \"SFTP\"", removed);
+    }
+
+    [Fact]
+    public void D4_RefusedConnections()
+    {
+        var data = AppHost.NewDataFolder();
+        using var app = new DocumentSession(data);
+        string Status(string printed) => Regex.Matches(printed, @"#_status ""([^""]*)""")[^1].Groups[1].Value;
+        string[] Sftp(string port, string password) => ["click SFTP", "type _host files.example", $"type _port {port}",
+            "type _remoteLogin velrilia", $"type _remoteSecret {password}", "click _connect", "wait 3"];
+        app.Do("click S0404", "click S0896", "click S1176", "click S0391");
+        Assert.Equal("S1444", Status(app.Do("click _connect", "show")));
+        Assert.Equal("S0189", Status(app.Do("click S0899", "type _login eve", "type _password eve-app-pass", "click _connect", "show")));
+        Assert.Equal("RemoteInvalid", Status(app.Do([.. Sftp("70000", "velrilia-pass"), "show"])));
+        Assert.Equal("RemoteConnectFailed", Status(app.Do("type _port 2222", "type _remoteSecret wrong-pass", "click _connect", "wait 3", "click RemoteTrust", "wait 3", "show")));
+        var ftp = app.Do("click \"FTP / FTPS\"", "type _host files.example", "type _port 2121", "type _remoteLogin velrilia",
+            "type _remoteSecret velrilia-pass", "toggle _tls", "click _connect", "show");
+        Assert.Contains("Label \"RemoteFtpTitle\"", ftp);
+        Assert.Equal("S1152", Status(app.Do("click S0994", "show")));
+
+        // The pinned key of files.example:2222 no longer matches what the server shows.
+        app.Do([.. Sftp("2222", "velrilia-pass"), "click RemoteTrust", "wait 3"]);
+        var secrets = Directory.GetFiles(data, "securestorage.json", SearchOption.AllDirectories).Single();
+        File.WriteAllText(secrets, File.ReadAllText(secrets).Replace("SHA256:", "SHA256:X"));
+        Assert.Equal("RemoteKeyChanged", Status(app.Do([.. Sftp("2222", "velrilia-pass").Prepend("click S0391"), "show"])));
+    }
+
+    [Fact]
+    public void D2_D3_MailDocumentsAndMissingOriginals()
+    {
+        var data = AppHost.NewDataFolder();
+        var app = Path.Combine(data, "User Name", "app.velrilia.client");
+        string Row(string name, char hash) => $$"""{"Id":"{{hash}}1","Name":"{{name}}","Hash":"{{new string(hash, 64)}}","Bytes":475,"OpenedUtc":"2026-01-0{{hash}}T10:00:00Z","AccountEmail":"ann@yandex.ru","ProviderName":"GOOGLE","FolderId":"INBOX","MessageUid":{{hash}}}""";
+        Directory.CreateDirectory(Path.Combine(app, "Data"));
+        File.WriteAllText(Path.Combine(app, "Data", "recent-documents.json"), $"[{Row("lost.pdf", '1')},{Row("kept.pdf", '2')}]");
+        var cache = Directory.CreateDirectory(Path.Combine(app, "Cache", "document-preview")).FullName;
+        File.Copy(DocumentSession.Pdf(data, "kept.pdf", 1), Path.Combine(cache, new string('2', 64) + ".pdf"));
+        using var session = new DocumentSession(data);
+        var lost = session.Do("click S0404", "click lost.pdf", "wait 1", "show");
+        Assert.Contains("Label \"S1164\"", lost);
+        var kept = session.Do("click kept.pdf", "wait 1", "show");
+        Assert.Contains("#_mail \"S0546\"", Viewer(kept));
+        var gone = session.Do("click S0546", "wait 1", "show");
+        Assert.Contains("Label \"S1104\"", gone);
+        Assert.Contains("Label \"S0542\"", gone);
+        File.Delete(Path.Combine(cache, new string('2', 64) + ".pdf"));
+        var missing = session.Do("click S0463", "file " + Path.Combine(data, "saved.pdf"), "click S1502", "show");
+        Assert.Contains("Label \"S1635\"", missing);
+        Assert.False(File.Exists(Path.Combine(data, "saved.pdf")));
+    }
+
+    [Fact]
+    public async Task DocumentRules_PreviewLimitsRemoteFormsAndShareSize()
+    {
+        // Format, then emptiness, then size; office files stop at 12 MiB and PDFs at 100 MiB.
+        DocumentPreviewPolicy.ValidateSize("a.docx", DocumentPreviewPolicy.OfficeLimit);
+        DocumentPreviewPolicy.ValidateSize("a.PDF", DocumentPreviewPolicy.PdfLimit);
+        foreach (var (name, size, code) in new[] { ("a.exe", 0L, "PREVIEW-FORMAT"), ("a.docx", 0, "PREVIEW-EMPTY"),
+            ("a.docx", DocumentPreviewPolicy.OfficeLimit + 1, "PREVIEW-SIZE"), ("a.pdf", DocumentPreviewPolicy.PdfLimit + 1, "PREVIEW-SIZE") })
+            Assert.Equal(code, Assert.Throws<DocumentPreviewException>(() => DocumentPreviewPolicy.ValidateSize(name, size)).Code);
+
+        var sftp = new DocumentCloudAccount("1", "sftp", "files", "velrilia", "pass", new DocumentRemoteConnection("files.example", 2222, "/docs"));
+        RemoteStoragePolicy.Validate(sftp);
+        foreach (var bad in new[] { sftp with { Connection = sftp.Connection! with { Port = 70000 } }, sftp with { Connection = sftp.Connection! with { Host = "bad host" } },
+            sftp with { Connection = sftp.Connection! with { RootPath = "/docs/../etc" } }, sftp with { Secret = "" },
+            sftp with { Provider = "s3", Connection = new("http://s3.example:9000", Bucket: "velrilia-docs") } })
+            Assert.Throws<FormatException>(() => RemoteStoragePolicy.Validate(bad));
+        Assert.True(RemoteStoragePolicy.SameAccount(sftp, sftp with { Id = "2", Connection = sftp.Connection! with { RootPath = "docs/" } }));
+        Assert.False(RemoteStoragePolicy.SameAccount(sftp, sftp with { Connection = sftp.Connection! with { Port = 22 } }));
+        Assert.Equal("/docs/a/b", RemoteStoragePolicy.Physical(sftp, "a/b/"));
+
+        // Shared copies: clashing names get a number; over the limit nothing is left behind.
+        var root = Path.Combine(AppHost.NewDataFolder(), "share");
+        var source = DocumentSession.Pdf(Path.GetDirectoryName(root)!, "x.pdf", 1);
+        RecentDocument[] documents = [new() { Name = "a.pdf" }, new() { Name = "A.pdf" }];
+        var files = await DocumentShareFiles.PrepareAsync(root, documents, _ => Task.FromResult(source));
+        Assert.Equal(["a.pdf", "A (1).pdf"], files.Select(Path.GetFileName));
+        var error = await Assert.ThrowsAsync<DocumentPreviewException>(() => DocumentShareFiles.PrepareAsync(root, documents, _ => Task.FromResult(source), new FileInfo(source).Length + 1));
+        Assert.Equal("DOCUMENT-SHARE-SIZE", error.Code);
+        Assert.Single(Directory.GetDirectories(root));
     }
 }
