@@ -52,7 +52,9 @@ public class DocumentTests
         ];
         foreach (var (name, bytes, message) in cases)
         {
-            var shown = app.Do("file " + DocumentSession.Write(data, name, bytes), "click S0992", "wait 1", "show");
+            var path = DocumentSession.Write(data, name, bytes);
+            var shown = app.Do("file " + path, "click S0992", "wait 1", "show");
+            File.Delete(path);
             Assert.Contains($"Label \"{message}\"", Viewer(shown));
         }
         app.Do("file " + DocumentSession.Write(data, "notes.txt", "hello"u8.ToArray()), "click S0992", "click S0247");
