@@ -56,8 +56,8 @@ public partial class MainPage : ContentPage
             }
             // The search runs off the UI thread; limit defaults to 50 and is capped at 100.
             var items = await Task.Run(() => _mailRuleService.SearchMessagesAsync(new MailSearchRequest(
-                accounts, plan.Get("sender"), senders, plan.Text("query"), plan.Bool("unreadOnly", false), plan.Number("limit", 50, 100),
-                Array.Empty<string>(), plan.Get("subject"), plan.Get("text"), null, rules, plan.Bool("includeDeleted", false), plan.Date("dateFrom"), plan.Date("dateTo"), Array.Empty<string>(), 50), token), token);
+                accounts, plan.Get("sender"), senders, plan.Text("query"), plan.Get("readStatus") == "unread", plan.Number("limit", 50, 100),
+                plan.Words("allWords"), plan.Get("subject"), plan.Get("body"), plan.Get("folder"), rules, plan.Bool("includeDeleted", false), plan.Date("dateFrom"), plan.Date("dateTo"), plan.Words("excludeWords"), 50), token), token);
             if (!IsAssistantCurrent()) return;
             _assistantMailItems = new ObservableCollection<MailMessageSummary>(items);
             var list = new CollectionView { ItemTemplate = InboxCollection.ItemTemplate, ItemsSource = _assistantMailItems, SelectionMode = SelectionMode.None };

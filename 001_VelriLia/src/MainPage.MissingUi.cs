@@ -322,11 +322,17 @@ public partial class MainPage
         finally { _assistantEditing = false; }
     }
 
-    /// <summary>Runs a finished card's plan again to show its results.</summary>
+    /// <summary>Runs a finished card's plan again to show its results, or opens the entry it created.</summary>
     private async Task ReopenAssistantResultsAsync(AssistantRequestCard card, string owner)
     {
         if (card.Plan is not { } plan || _assistantCancellation is not null || !_isAssistantOpen
             || !CloudAccountService.Current.IsSignedIn || owner != CloudAccountService.Current.Email) return;
+        // A created task or note opens in the calendar; an entry deleted since fails the open.
+        if (card.CreationCompleted)
+        {
+            OnCalendarEntryTapped(this, new TappedEventArgs(await _calendarService.FindAssistantCreatedAsync(plan.RequestId, CancellationToken.None) ?? throw new InvalidOperationException()));
+            return;
+        }
         var generation = ++_assistantGeneration;
         try { await ExecuteAssistantPlanAsync(plan, CancellationToken.None, owner, generation, card); }
         catch (Exception ex) { card.SetStatus(ex is InvalidOperationException ? ex.Message : L.Get("S0778")); }

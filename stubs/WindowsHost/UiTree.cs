@@ -208,12 +208,15 @@ public sealed class UiTree(Func<Window?> window)
         return output.ToString().TrimEnd();
     }
 
-    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.</summary>
+    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.
+    /// "SCOPE/TARGET" looks only inside the element SCOPE names; a type name (Entry) gives the topmost visible one.</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
+        Element root = page;
+        if (target.LastIndexOf('/') is var slash and > 0 && Find(target[..slash]) is { } scope) (root, target) = (scope.Element, target[(slash + 1)..]);
         var visible = new List<VisualElement>();
-        Collect(page, visible, true);
+        Collect(root, visible, true);
         var names = Names(page);
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
@@ -225,6 +228,6 @@ public sealed class UiTree(Func<Window?> window)
                 if (comparison(TextOf(element)) && TextOf(element).Length > 0) return (element, null);
             }
         }
-        return null;
+        return visible.LastOrDefault(e => e.GetType().Name == target) is { } topmost ? (topmost, null) : null;
     }
 }
