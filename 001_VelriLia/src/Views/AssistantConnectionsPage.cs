@@ -185,7 +185,7 @@ public sealed class AssistantConnectionsPage : EmbeddedSettingsPage
             string? c = await AppDialogs.ActionSheetAsync(DialogOwner, L.Get("S1172"), L.Get("S0994"), null, L.Get("S1702"), L.Get("S0053"));
             // The chosen label is matched against the two offered options, so cancel or dismiss
             // (null) opens nothing.
-            if (Current && (c == L.Get("S1702") || c == L.Get("S0053"))) Edit(c.StartsWith(L.Get("S1699")) ? "yandex" : "sber", null);
+            if (Current && (c == L.Get("S1702") || c == L.Get("S0053"))) Edit(c == L.Get("S1702") ? "yandex" : "sber", null);
         }, true));
         _list.Add(DocumentUi.Text(L.Get("S0648"), 12, false, true));
     }
