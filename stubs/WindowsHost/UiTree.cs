@@ -209,7 +209,7 @@ public sealed class UiTree(Func<Window?> window)
     }
 
     /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.
-    /// "SCOPE/TARGET" looks only inside the element SCOPE names; a type name (Entry) gives the topmost visible one.</summary>
+    /// "SCOPE/TARGET" looks only inside the element SCOPE names; a type name (Entry) gives the topmost visible one, "Switch:9" the ninth.</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
@@ -228,6 +228,8 @@ public sealed class UiTree(Func<Window?> window)
                 if (comparison(TextOf(element)) && TextOf(element).Length > 0) return (element, null);
             }
         }
-        return visible.LastOrDefault(e => e.GetType().Name == target) is { } topmost ? (topmost, null) : null;
+        var (type, nth) = target.LastIndexOf(':') is var colon and > 0 && int.TryParse(target[(colon + 1)..], out var n) ? (target[..colon], n) : (target, 0);
+        var typed = visible.Where(e => e.GetType().Name == type).ToList();
+        return (nth > 0 ? typed.ElementAtOrDefault(nth - 1) : typed.LastOrDefault()) is { } found ? (found, null) : null;
     }
 }
