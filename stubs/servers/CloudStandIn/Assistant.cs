@@ -1,7 +1,7 @@
 // Stands in for the AI services: the product's built-in assistant (cloud-service.example/api/assistant/plan),
 // GigaChat's token service (ngw.devices.sberbank.ru:9443/api/v2/oauth) and chat API (api.giga.chat), and Yandex AI
 // Studio (ai.api.cloud.yandex.net). It is no model: it works out one function call from the user's text (the function
-// the text names, its dates, quoted words and addresses) against the function catalogue of the request (or the
+// the text names, its dates (ISO, relative words, "the 25th"), quoted words and addresses) against the function catalogue of the request (or the
 // app's AssistantFunctions.json). "#status=NNN" in the text (or an X-StandIn-Status header) makes it answer that
 // error status; "#text" makes it answer in plain text instead of a function call.
 using System.Globalization;
@@ -180,7 +180,8 @@ public static partial class Assistant
             : Has(text, "послезавтра", "day after tomorrow") ? today.AddDays(2)
             : Has(text, "завтра", "tomorrow") ? today.AddDays(1)
             : Has(text, "вчера", "yesterday") ? today.AddDays(-1)
-            : Has(text, "сегодня", "today") ? today : (DateOnly?)null;
+            : Has(text, "сегодня", "today") ? today
+            : DayOfMonth().Match(text) is { Success: true } dm && int.Parse(dm.Groups[1].Value) is var n and >= 1 and <= 31 ? NextDay(today, n) : (DateOnly?)null;
         var quoted = Quoted().Match(text) is { Success: true } q ? q.Groups.Cast<Group>().Skip(1).First(g => g.Success).Value : null;
         var dateText = date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
@@ -221,13 +222,21 @@ public static partial class Assistant
         return (name, args);
     }
 
+    /// <summary>The next date (today or later) that falls on day n of its month.</summary>
+    static DateOnly NextDay(DateOnly today, int n)
+    {
+        for (var month = new DateOnly(today.Year, today.Month, 1); ; month = month.AddMonths(1))
+            if (n <= DateTime.DaysInMonth(month.Year, month.Month) && month.AddDays(n - 1) >= today) return month.AddDays(n - 1);
+    }
+
     static object AssistantDefault(string key, DateOnly today) => key is "date" or "dateFrom" or "dateTo" ? today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : key == "limit" ? 10 : key;
 
     [GeneratedRegex(@"^gpt://([a-zA-Z0-9_-]{5,100})/[a-zA-Z0-9_-]{1,80}/[a-zA-Z0-9_-]{1,40}$")] private static partial Regex ModelUri();
+    [GeneratedRegex(@"(?i)\b(\d{1,2})(?:st|nd|rd|th|-?го|\s+числа)\b")] private static partial Regex DayOfMonth();
     [GeneratedRegex(@"#status=(\d{3})")] private static partial Regex StatusMarker();
     [GeneratedRegex(@"\b(19|20)\d\d-\d\d-\d\d\b")] private static partial Regex IsoDate();
     [GeneratedRegex(@"[^\s@""'«»]+@[^\s@""'«»]+\.[^\s@""'«».,;]+")] private static partial Regex EmailAddress();
     [GeneratedRegex(@"«([^»]+)»|""([^""]+)""|“([^”]+)”|'([^']+)'")] private static partial Regex Quoted();
     [GeneratedRegex(@"(?i)(?:\b(?:top|last|limit)\s+|(?:первые|последние|лимит)\s+)(\d{1,3})\b")] private static partial Regex LimitNumber();
-    [GeneratedRegex(@"(?i)(созда\w*|добав\w*|напомн\w*|запиш\w*|задач\w*|заметк\w*|\bcreate\b|\badd\b|\bremind( me)?\b|\bnew\b|\btask\b|\bnote\b|\ba\b|послезавтра|завтра|сегодня|вчера|\bday after tomorrow\b|\btomorrow\b|\btoday\b|\byesterday\b|\bto\b|\bна\b|\bо\b|\bпро\b|(19|20)\d\d-\d\d-\d\d|#\S+)")] private static partial Regex CommandWords();
+    [GeneratedRegex(@"(?i)(созда\w*|добав\w*|напомн\w*|запиш\w*|задач\w*|заметк\w*|\bcreate\b|\badd\b|\bremind( me)?\b|\bnew\b|\btask\b|\bnote\b|\ba\b|послезавтра|завтра|сегодня|вчера|\bday after tomorrow\b|\btomorrow\b|\btoday\b|\byesterday\b|\bto\b|\bon the\b|\b\d{1,2}(?:st|nd|rd|th|-?го)\b|\bна\b|\bо\b|\bпро\b|(19|20)\d\d-\d\d-\d\d|#\S+)")] private static partial Regex CommandWords();
 }
