@@ -221,18 +221,21 @@ public sealed class UiTree(Func<Window?> window)
     }
 
     /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.
-    /// TEXT#N names the N-th element whose text is exactly TEXT.</summary>
+    /// TEXT#N names the N-th element whose text is exactly TEXT. "SCOPE/TARGET" looks only inside the element SCOPE
+    /// names; a type name (Entry) gives the topmost visible one, "Switch:9" the ninth.</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
-        if (System.Text.RegularExpressions.Regex.Match(target, @"^(.+)#(\d+)$") is { Success: true } nth)
+        Element root = page;
+        if (target.LastIndexOf('/') is var slash and > 0 && Find(target[..slash]) is { } scope) (root, target) = (scope.Element, target[(slash + 1)..]);
+        if (System.Text.RegularExpressions.Regex.Match(target, @"^(.+)#(\d+)$") is { Success: true } numbered)
         {
             var all = new List<VisualElement>();
-            Collect(page, all, true);
-            return all.Where(e => TextOf(e) == nth.Groups[1].Value).ElementAtOrDefault(int.Parse(nth.Groups[2].Value) - 1) is { } hit ? (hit, null) : null;
+            Collect(root, all, true);
+            return all.Where(e => TextOf(e) == numbered.Groups[1].Value).ElementAtOrDefault(int.Parse(numbered.Groups[2].Value) - 1) is { } hit ? (hit, null) : null;
         }
         var visible = new List<VisualElement>();
-        Collect(page, visible, true);
+        Collect(root, visible, true);
         var names = Names(page);
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
@@ -245,6 +248,8 @@ public sealed class UiTree(Func<Window?> window)
                 if (comparison(TextOf(element)) && TextOf(element).Length > 0) return (element, null);
             }
         }
-        return null;
+        var (type, nth) = target.LastIndexOf(':') is var colon and > 0 && int.TryParse(target[(colon + 1)..], out var n) ? (target[..colon], n) : (target, 0);
+        var typed = visible.Where(e => e.GetType().Name == type).ToList();
+        return (nth > 0 ? typed.ElementAtOrDefault(nth - 1) : typed.LastOrDefault()) is { } found ? (found, null) : null;
     }
 }
