@@ -156,6 +156,7 @@ public partial class MainPage
         BindableLayout.SetItemsSource(AccountsList, _connectedAccounts);
         if (BindingContext is InboxViewModel) ApplyMailAccountVisibility();
         UpdateEmptyAccountsState();
+        _ = _accountsOverview?.ScanAccountsAsync();
     }
 
 

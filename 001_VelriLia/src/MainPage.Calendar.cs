@@ -480,6 +480,7 @@ public partial class MainPage
         BindableLayout.SetItemsSource(AccountsList, null);
         BindableLayout.SetItemsSource(AccountsList, _connectedAccounts);
         AccountsPanel.IsVisible = true;
+        ShowAccountsOverview();
     }
 
     private void OnAccountsBackTapped(object sender, TappedEventArgs e)

@@ -109,35 +109,44 @@ public partial class MainPage
         catch (Exception error) { await ErrorLogService.LogAsync(error, "mail.notification-badge", null, false); }
     }
 
-    /// <summary>
-    /// Picks the provider for a new account; while the add panel is open the address and app
-    /// password are asked for, checked against the server and stored.
-    /// </summary>
-    private async void SelectProvider(MailProviderSettings provider)
+    /// <summary>Marks the provider the add form connects to and suggests an address of its domain.</summary>
+    private void SelectProvider(MailProviderSettings provider)
     {
         _selectedProviderKey = provider.Key;
-        if (!AddAccountPanel.IsVisible) return;
+        foreach (var card in ProviderList.Children.OfType<VisualElement>())
+            card.Opacity = card.BindingContext is MailProviderSettings shown && shown.Key == provider.Key ? 1 : .45;
+        AddAccountEmailEntry.Placeholder = "name@" + provider.ImapHost[(provider.ImapHost.IndexOf('.') + 1)..];
+    }
+
+    /// <summary>Checks the typed address and app password against the server, then stores the account and syncs it.</summary>
+    private async void OnConnectAccountClicked(object? sender, EventArgs e)
+    {
+        var provider = MailProviders.Get(_selectedProviderKey);
+        var email = AddAccountEmailEntry.Text?.Trim().ToLowerInvariant() ?? "";
+        var password = AddAccountPasswordEntry.Text ?? "";
+        AddAccountPanel.IsVisible = false;
+        AccountsPanel.IsVisible = true;
+        if (!System.Net.Mail.MailAddress.TryCreate(email, out var parsed) || parsed.Address != email || password.Length == 0)
+        {
+            ShowConnectionStatus(L.Get("S0190"), true);
+            return;
+        }
         try
         {
-            var email = await AppDialogs.PromptAsync(this, provider.DisplayName, L.Get("S1177"), keyboard: Keyboard.Email);
-            if (string.IsNullOrWhiteSpace(email)) return;
-            var password = await AppDialogs.PromptAsync(this, provider.DisplayName, email.Trim());
-            if (string.IsNullOrWhiteSpace(password)) return;
-            var account = provider with { AccountEmail = email.Trim().ToLowerInvariant() };
+            var account = provider with { AccountEmail = email };
             ShowConnectionStatus(L.Get("S1342"), false);
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(45));
-            await _mailOperationService.GetFoldersAsync(account, account.AccountEmail, password, timeout.Token);
-            await _credentialService.SaveAsync(account, account.AccountEmail, password);
-            MailAccountHealth.Saved(account, account.AccountEmail, password, true);
+            await _mailOperationService.GetFoldersAsync(account, email, password, timeout.Token);
+            await _credentialService.SaveAsync(account, email, password);
+            MailAccountHealth.Saved(account, email, password, true);
             _disconnectedAccounts.TryRemove(account.AccountId, out _);
-            AddAccountPanel.IsVisible = false;
-            AccountsPanel.IsVisible = true;
+            AddAccountEmailEntry.Text = AddAccountPasswordEntry.Text = "";
             await RefreshAccountRowsAsync();
             AccountConnectionStatus.IsVisible = false;
             _ = Task.Run(async () =>
             {
-                await SyncAllFoldersAsync(account, account.AccountEmail, password, false, true);
-                StartIdle(account, account.AccountEmail, password);
+                await SyncAllFoldersAsync(account, email, password, false, true);
+                StartIdle(account, email, password);
             });
         }
         catch (Exception error)
@@ -154,6 +163,8 @@ public partial class MainPage
         AccountsList.IsVisible = false;
         AccountSettingsStatus.IsVisible = false;
         AccountSettingsPanel.IsVisible = true;
+        DownloadAllSwitch.IsToggled = ProfileStorage.Get(DownloadAllStorageKey(provider), false);
+        DownloadBodiesSwitch.IsToggled = ProfileStorage.Get(DownloadBodiesStorageKey(provider), false);
         var email = await _credentialService.GetEmailAsync(provider) ?? provider.AccountEmail;
         await UpdateCleanupEstimateAsync(provider, email);
     }

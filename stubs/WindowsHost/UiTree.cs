@@ -208,12 +208,16 @@ public sealed class UiTree(Func<Window?> window)
         return output.ToString().TrimEnd();
     }
 
-    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.</summary>
+    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.
+    /// SCOPE/TARGET looks only inside the element SCOPE names.</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
+        Element scope = page;
+        var slash = target.IndexOf('/');
+        if (slash > 0 && Find(target[..slash]) is { Element: var inner }) (scope, target) = (inner, target[(slash + 1)..]);
         var visible = new List<VisualElement>();
-        Collect(page, visible, true);
+        Collect(scope, visible, true);
         var names = Names(page);
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
