@@ -4,6 +4,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -138,6 +139,9 @@ public sealed class Host : IDisposable
     {
         var (element, span) = Target(Unquote(rest));
         if (span is not null) return Tap(span.GestureRecognizers, (View)element) ? "clicked " + span.Text : "nothing to click";
+        // A link in a web view: the platform asks the view before it navigates.
+        if (element is WebView web && Regex.Match(UiTree.TextOf(web), "href=\"([^\"]*" + Regex.Escape(Unquote(rest)) + "[^\"]*)\"") is { Success: true } link)
+            return ((IWebView)web).Navigating(WebNavigationEvent.NewPage, link.Groups[1].Value) ? "navigation cancelled " + link.Groups[1].Value : "navigated " + link.Groups[1].Value;
         for (Element? e = element; e is not null and not Page; e = e.Parent)
         {
             if (e is VisualElement { IsEnabled: false }) return "disabled";

@@ -148,6 +148,7 @@ public sealed class UiTree(Func<Window?> window)
         TimePicker time => time.Time?.ToString() ?? "",
         RadioButton radio => radio.Content?.ToString() ?? "",
         Page page => page.Title ?? "",
+        WebView { Source: HtmlWebViewSource html } => html.Html ?? "",
         // What a screen reader or a tooltip tells of an element that shows no text of its own.
         _ => SemanticProperties.GetDescription(element) ?? ToolTipProperties.GetText(element) as string ?? "",
     };
@@ -209,16 +210,19 @@ public sealed class UiTree(Func<Window?> window)
     }
 
     /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.
-    /// SCOPE/TARGET looks only inside the element SCOPE names.</summary>
+    /// NAME/TARGET looks only inside the element of that x:Name.</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
-        Element scope = page;
-        var slash = target.IndexOf('/');
-        if (slash > 0 && Find(target[..slash]) is { Element: var inner }) (scope, target) = (inner, target[(slash + 1)..]);
         var visible = new List<VisualElement>();
-        Collect(scope, visible, true);
+        Collect(page, visible, true);
         var names = Names(page);
+        var slash = target.IndexOf('/');
+        if (slash > 0 && visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target[..slash]) is { } scope)
+        {
+            (visible, target) = ([], target[(slash + 1)..]);
+            Collect(scope, visible, true);
+        }
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
         {
