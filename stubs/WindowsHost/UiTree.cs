@@ -209,7 +209,7 @@ public sealed class UiTree(Func<Window?> window)
         return output.ToString().TrimEnd();
     }
 
-    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.
+    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text, then the last of that type.
     /// NAME/TARGET looks only inside the element of that x:Name.</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
@@ -226,13 +226,18 @@ public sealed class UiTree(Func<Window?> window)
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
         {
+            Element? plain = null;
             foreach (var element in visible)
             {
                 if (element is Label { FormattedText: { } text } label && text.Spans.FirstOrDefault(s => s.GestureRecognizers.Count > 0 && comparison(s.Text ?? "")) is { } span)
                     return (label, span);
-                if (comparison(TextOf(element)) && TextOf(element).Length > 0) return (element, null);
+                // Something a user can act on wins over a plain text of the same words (a dialog's title and its button).
+                if (comparison(TextOf(element)) && TextOf(element).Length > 0)
+                    if (Interactive(element)) return (element, null); else plain ??= element;
             }
+            if (plain is not null) return (plain, null);
         }
-        return null;
+        // Last, an element that shows nothing to name it by (an empty entry, a check box) by its type.
+        return visible.LastOrDefault(e => e.GetType().Name == target) is { } typed ? (typed, null) : null;
     }
 }
