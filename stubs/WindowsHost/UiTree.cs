@@ -209,20 +209,26 @@ public sealed class UiTree(Func<Window?> window)
         return output.ToString().TrimEnd();
     }
 
-    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text, then the last of that type.
-    /// NAME/TARGET looks only inside the element of that x:Name.</summary>
+    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text,
+    /// then the last of that type. SCOPE/TARGET looks inside what SCOPE names (the whole row when it is in a list).</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
-        var visible = new List<VisualElement>();
-        Collect(page, visible, true);
-        var names = Names(page);
         var slash = target.IndexOf('/');
-        if (slash > 0 && visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target[..slash]) is { } scope)
+        if (slash > 0 && Find(target[..slash]) is { Element: var at })
         {
-            (visible, target) = ([], target[(slash + 1)..]);
-            Collect(scope, visible, true);
+            var row = at;
+            while (row.Parent is { } parent and not ItemsView and not Page) row = parent;
+            if (FindIn(page, row.Parent is ItemsView ? row : at, target[(slash + 1)..]) is { } inner) return inner;
         }
+        return FindIn(page, page, target);
+    }
+
+    private (Element Element, Span? Span)? FindIn(Page page, Element scope, string target)
+    {
+        var visible = new List<VisualElement>();
+        Collect(scope, visible, true);
+        var names = Names(page);
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
         {

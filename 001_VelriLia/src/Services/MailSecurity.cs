@@ -61,6 +61,8 @@ public static class MailSecurity
             return;
         }
         if (!OperatingSystem.IsLinux()) return;
+        // As the stream write on Windows does, marking a file not yet written creates it.
+        if (!File.Exists(path)) await File.WriteAllBytesAsync(path, []);
         var value = Encoding.ASCII.GetBytes(zone);
         if (SetExtendedAttribute(path, "user.Zone.Identifier", value, value.Length, 0) == 0) return;
         var error = Marshal.GetLastPInvokeError();

@@ -1,0 +1,121 @@
+using MailKit;
+using static VelriLia.Tests.MailServer;
+
+namespace VelriLia.Tests;
+
+/// <summary>Mail jobs M1–M14 through the host against the local dovecot and postfix, on bob's Gmail mailbox.</summary>
+public class MailJobTests
+{
+    private static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
+
+    private static string Run(string data, params string[][] parts) => AppHost.Run(data, parts.SelectMany(p => p).ToArray());
+
+    [Fact]
+    public void M1_WrongPasswordIsRefusedThenTheAccountIsAddedAndItsInboxFills()
+    {
+        var subject = Unique("M1");
+        Send(subject);
+        var data = AppHost.NewDataFolder();
+        var output = AppHost.Run(data, "wait 2", "click S0696", "click SettingsDirectory/S1233", "click S1177", "click +", "click Google",
+            "type AddAccountEmailEntry " + Bob, "type AddAccountPasswordEntry wrong-pass", "click AddAccountConnectButton", "wait 16", "show",
+            "click +", "type AddAccountEmailEntry " + Bob, "type AddAccountPasswordEntry bob-app-pass", "click AddAccountConnectButton", "wait 8", "show",
+            "click S1233", "wait 3", "show");
+        var shows = Shows(output);
+        Assert.Contains("#AccountConnectionStatus \"S1042\"", shows[0]);
+        Assert.DoesNotContain("#AccountConnectionStatus", shows[1]);
+        Assert.Contains("Label \"" + Bob + "\"", shows[1].Split("#AccountsList")[1]);
+        Assert.Contains(subject, shows[2]);
+        Assert.Contains("mail.account.connect", AppHost.ErrorLog(data));
+    }
+
+    [Fact]
+    public void M3_MessageDeliveredWhileTheAppRunsAppearsWithoutAClick()
+    {
+        var subject = Unique("M3");
+        var data = AppHost.NewDataFolder();
+        var sender = Task.Run(async () => { await Task.Delay(TimeSpan.FromSeconds(24)); Send(subject); });
+        var output = Run(data, AddBob, ["wait 20", "show"]);
+        sender.Wait();
+        Assert.Contains("Label \"" + subject + "\"", Shows(output)[^1]);
+    }
+
+    [Fact]
+    public void M5_HtmlBodyIsSanitisedReadOnTheServerLinksGoToTheLauncherAndTheBackgroundChanges()
+    {
+        var subject = Unique("M5");
+        Send(subject, $"<p>Hi <a href=\"https://example.org/{subject}\">open</a></p><script>alert(1)</script>");
+        var data = AppHost.NewDataFolder();
+        var output = Run(data, AddBob, ["click " + subject, "wait 4", "show", "click example.org/" + subject, "click BodyBackgroundLabel", "click S1554", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("#HtmlBodyView", shows[^2]);
+        Assert.DoesNotContain("<script", shows[^2]);
+        Assert.Contains($"open: https://example.org/{subject}", output);
+        Assert.Contains("background: #141C23", shows[^1]);
+        Assert.True(Find(subject)["INBOX"].HasFlag(MessageFlags.Seen));
+    }
+
+    [Fact]
+    public void M10_ZipIsDownloadedAndSavedThroughTheSavePicker()
+    {
+        var subject = Unique("M10");
+        var content = System.Text.Encoding.UTF8.GetBytes("zip " + subject);
+        Send(subject, null, (subject + ".zip", content));
+        var data = AppHost.NewDataFolder();
+        var target = Path.Combine(data, "saved", subject + ".zip");
+        var output = Run(data, AddBob, ["click " + subject, "wait 4", "click " + subject + ".zip", "wait 4", "show", "file " + target, "click S1491", "wait 1"]);
+        var shown = Shows(output)[^1];
+        Assert.Contains("AttachmentDownloadPage", shown);
+        Assert.Contains("#StatusLabel \"S1637\"", shown);
+        Assert.Contains("[progress 1]", shown);
+        Assert.Equal(content, File.ReadAllBytes(target));
+    }
+
+    [Fact]
+    public void M11_FlagIsKeptOnTheServerAndClearedAgain()
+    {
+        var subject = Unique("M11");
+        Send(subject);
+        var data = AppHost.NewDataFolder();
+        var output = Run(data, AddBob, ["click " + subject + "/_hitTarget", "wait 3", "show"]);
+        Assert.Contains("MailFlagView \"S1453\"", Shows(output)[^1].Split(subject)[0].Split("Grid [tap]")[^1]);
+        Assert.True(Find(subject)["INBOX"].HasFlag(MessageFlags.Flagged));
+        Run(data, ["wait 3", "click S1233", "wait 3", "click " + subject + "/_hitTarget", "wait 3"]);
+        Assert.False(Find(subject)["INBOX"].HasFlag(MessageFlags.Flagged));
+    }
+
+    [Fact]
+    public void M12_DeleteWithSenderFilterCreateFolderAndSpam()
+    {
+        string deleted = Unique("M12d"), spam = Unique("M12s"), folder = Unique("Bills");
+        Send(deleted);
+        Send(spam);
+        var data = AppHost.NewDataFolder();
+        var output = Run(data, AddBob, [
+            "click " + deleted, "wait 3", "click MessageSettingsButton", "click S1572", "click MailFilterOption", "click S1572", "wait 3",
+            "click " + spam, "wait 3", "click MessageSettingsButton", "click S1480", "type Entry " + folder, "click S1476", "wait 3", "show",
+            "click S0463", "click MessageSettingsButton", "click S1082", "click S1082", "wait 3", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("Label \"S1048\"", shows[^2]);
+        Assert.DoesNotContain(deleted, shows[^1]);
+        Assert.DoesNotContain(spam, shows[^1]);
+        Assert.Equal(["Trash"], Find(deleted).Keys);
+        Assert.Equal(["Spam"], Find(spam).Keys);
+        Assert.True(FolderExists(folder));
+    }
+
+    [Fact]
+    public void M2_AccountSettingsShowTheCleanupEstimateAndRemovingTheAccountClearsItsMail()
+    {
+        var subject = Unique("M2");
+        Send(subject);
+        var data = AppHost.NewDataFolder();
+        var output = Run(data, AddBob, ["click S0696", "click SettingsDirectory/S1233", "click S1177", "click AccountsList/Label", "wait 2", "show",
+            "toggle DownloadBodiesSwitch", "click _settingsBack", "click AccountsList/" + Bob, "click S1572", "wait 2", "show", "click S1233", "wait 2", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("#CleanupDescriptionLabel \"S1377\"", shows[0]);
+        Assert.Contains("#ClearHistoryButton \"S1572\" [disabled]", shows[0]);
+        Assert.Contains("#DownloadAllSwitch [off]", shows[0]);
+        Assert.DoesNotContain(Bob, shows[1].Split("#AccountsList")[1].Split("Button \"+\"")[0]);
+        Assert.DoesNotContain(subject, shows[2]);
+    }
+}

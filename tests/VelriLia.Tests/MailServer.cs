@@ -1,0 +1,61 @@
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Net.Smtp;
+using MailKit.Search;
+using MimeKit;
+
+namespace VelriLia.Tests;
+
+/// <summary>The local dovecot/postfix as another mail client sees them: sends test mail and reads flags.</summary>
+internal static class MailServer
+{
+    public const string Bob = "bob@gmail.com", Ann = "ann@yandex.ru";
+
+    /// <summary>Commands that add bob's Gmail account through the add-account form.</summary>
+    public static readonly string[] AddBob = ["wait 2", "click S0696", "click SettingsDirectory/S1233", "click S1177", "click +", "click Google",
+        "type AddAccountEmailEntry " + Bob, "type AddAccountPasswordEntry bob-app-pass", "click AddAccountConnectButton", "wait 8", "click S1233", "wait 3"];
+
+    public static string Unique(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..8];
+
+    /// <summary>Sends a message from ann to bob; parts are (file name, bytes) attachments.</summary>
+    public static void Send(string subject, string? html = null, params (string Name, byte[] Data)[] files)
+    {
+        var body = new BodyBuilder { TextBody = html is null ? "Body of " + subject : null, HtmlBody = html };
+        foreach (var (name, data) in files) body.Attachments.Add(name, data);
+        var message = new MimeMessage { Subject = subject, Body = body.ToMessageBody() };
+        message.From.Add(MailboxAddress.Parse(Ann));
+        message.To.Add(MailboxAddress.Parse(Bob));
+        using var smtp = new SmtpClient { CheckCertificateRevocation = false };
+        smtp.Connect("smtp.yandex.ru", 465, true);
+        smtp.Authenticate(Ann, "ann-app-pass");
+        smtp.Send(message);
+        smtp.Disconnect(true);
+    }
+
+    /// <summary>The folders of bob's mailbox that hold a message with this subject, with its flags there.</summary>
+    public static Dictionary<string, MessageFlags> Find(string subject)
+    {
+        using var imap = new ImapClient { CheckCertificateRevocation = false };
+        imap.Connect("imap.gmail.com", 993, true);
+        imap.Authenticate(Bob, "bob-app-pass");
+        var found = new Dictionary<string, MessageFlags>();
+        foreach (var folder in imap.GetFolders(imap.PersonalNamespaces[0]))
+        {
+            folder.Open(FolderAccess.ReadOnly);
+            var uids = folder.Search(SearchQuery.SubjectContains(subject));
+            if (uids.Count > 0) found[folder.FullName] = folder.Fetch(uids, MessageSummaryItems.Flags)[0].Flags ?? MessageFlags.None;
+        }
+        return found;
+    }
+
+    public static bool FolderExists(string name)
+    {
+        using var imap = new ImapClient { CheckCertificateRevocation = false };
+        imap.Connect("imap.gmail.com", 993, true);
+        imap.Authenticate(Bob, "bob-app-pass");
+        return imap.GetFolders(imap.PersonalNamespaces[0]).Any(f => f.FullName == name);
+    }
+
+    /// <summary>The part of a host output after the last `show`, from the given line on.</summary>
+    public static string LastShow(string output) => output[output.LastIndexOf("window: ", StringComparison.Ordinal)..];
+}
