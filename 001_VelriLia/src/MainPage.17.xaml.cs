@@ -80,10 +80,11 @@ public partial class MainPage : ContentPage
             if (BindingContext is InboxViewModel inbox) inbox.MarkCachedMessagesRead(accepted);
             MarkAllReadBanner.IsVisible = false;
             await RefreshNotificationBadgeAsync();
-            // Fire and forget: unread counts are refreshed after each operation finishes or its
-            // 30-second wait runs out, without blocking the UI.
+            // Fire and forget: the operations are sent, and unread counts are refreshed after each
+            // operation finishes or its 30-second wait runs out, without blocking the UI.
             _ = Task.Run(async () =>
             {
+                foreach (var id in operationIds) await _queueProcessor.ProcessOneAsync(id);
                 foreach (var id in operationIds) await _operationQueue.WaitForTerminalAsync(id, TimeSpan.FromSeconds(30));
                 await _mailBackgroundService.RefreshUnreadCountsAsync();
             });

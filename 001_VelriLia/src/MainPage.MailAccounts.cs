@@ -64,4 +64,6 @@ public partial class MainPage
         catch (Exception error) { ShowSettingsStatus((await ErrorLogService.LogAsync(error, "mail.cache.cleanup", provider.AccountEmail, false)).DisplayText, true); }
         await UpdateCleanupEstimateAsync(provider, provider.AccountEmail);
     }
+
+    private void OnMarkAllReadTapped(object? sender, TappedEventArgs e) => MarkCurrentFolderReadAsync();
 }

@@ -118,4 +118,30 @@ public class MailJobTests
         Assert.DoesNotContain(Bob, shows[1].Split("#AccountsList")[1].Split("Button \"+\"")[0]);
         Assert.DoesNotContain(subject, shows[2]);
     }
+
+    [Fact]
+    public void M14_BannerMarksTheWholeFolderReadOnTheServer()
+    {
+        var subject = Unique("M14");
+        Send(subject);
+        var data = AppHost.NewDataFolder();
+        var output = Run(data, AddBob, ["click MarkAllReadBanner", "show", "click S1323", "wait 12", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("Label \"S1325\"", shows[0]);
+        Assert.DoesNotContain("#MarkAllReadBanner", shows[1]);
+        Assert.True(Find(subject)["INBOX"].HasFlag(MessageFlags.Seen));
+    }
+
+    [Fact]
+    public void M19_CacheLimitsAreCheckedAndSaved()
+    {
+        var output = AppHost.Run(AppHost.NewDataFolder(), "wait 2", "click S0696", "click SettingsDirectory/S1233",
+            "type CacheMaximumMegabytesEntry 49", "type CacheMaximumMessagesEntry 5000", "click S0392", "show",
+            "type CacheMaximumMegabytesEntry 200", "type CacheMaximumMessagesEntry 50", "click S0392", "show",
+            "type CacheMaximumMessagesEntry 5000", "click S0392", "wait 2", "show");
+        var shows = Shows(output);
+        Assert.Contains("#CacheSettingsStatusLabel \"S1615\"", shows[0]);
+        Assert.Contains("#CacheSettingsStatusLabel \"S1613\"", shows[1]);
+        Assert.Contains("#CacheSettingsStatusLabel \"S0935\"", shows[2]);
+    }
 }
