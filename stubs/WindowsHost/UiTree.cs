@@ -160,6 +160,7 @@ public sealed class UiTree(Func<Window?> window)
         TimePicker time => time.Time?.ToString() ?? "",
         RadioButton radio => radio.Content?.ToString() ?? "",
         Page page => page.Title ?? "",
+        WebView { Source: HtmlWebViewSource html } => html.Html ?? "",
         // What a screen reader or a tooltip tells of an element that shows no text of its own.
         _ => SemanticProperties.GetDescription(element) ?? ToolTipProperties.GetText(element) as string ?? "",
     };
@@ -220,35 +221,46 @@ public sealed class UiTree(Func<Window?> window)
         return output.ToString().TrimEnd();
     }
 
-    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.
-    /// TEXT#N names the N-th element whose text is exactly TEXT. "SCOPE/TARGET" looks only inside the element SCOPE
-    /// names; a type name (Entry) gives the topmost visible one, "Switch:9" the ninth.</summary>
+    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text,
+    /// then the last of that type ("Switch:9" the ninth). TEXT#N names the N-th element whose text is exactly TEXT.
+    /// SCOPE/TARGET looks inside what SCOPE names (the whole row when it is in a list).</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
-        Element root = page;
-        if (target.LastIndexOf('/') is var slash and > 0 && Find(target[..slash]) is { } scope) (root, target) = (scope.Element, target[(slash + 1)..]);
-        if (System.Text.RegularExpressions.Regex.Match(target, @"^(.+)#(\d+)$") is { Success: true } numbered)
+        var slash = target.IndexOf('/');
+        if (slash > 0 && Find(target[..slash]) is { Element: var at })
         {
-            var all = new List<VisualElement>();
-            Collect(root, all, true);
-            return all.Where(e => TextOf(e) == numbered.Groups[1].Value).ElementAtOrDefault(int.Parse(numbered.Groups[2].Value) - 1) is { } hit ? (hit, null) : null;
+            var row = at;
+            while (row.Parent is { } parent and not ItemsView and not Page) row = parent;
+            if (FindIn(page, row.Parent is ItemsView ? row : at, target[(slash + 1)..]) is { } inner) return inner;
         }
+        return FindIn(page, page, target);
+    }
+
+    private (Element Element, Span? Span)? FindIn(Page page, Element scope, string target)
+    {
         var visible = new List<VisualElement>();
-        Collect(root, visible, true);
+        Collect(scope, visible, true);
+        if (System.Text.RegularExpressions.Regex.Match(target, @"^(.+)#(\d+)$") is { Success: true } numbered)
+            return visible.Where(e => TextOf(e) == numbered.Groups[1].Value).ElementAtOrDefault(int.Parse(numbered.Groups[2].Value) - 1) is { } hit ? (hit, null) : null;
         var names = Names(page);
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
         {
-            // What a user can act on first: a dialog's button before a disabled one of the same text beneath it.
+            Element? plain = null;
+            // What a user can act on first: a dialog's button before a disabled one of the same text beneath it,
+            // and before a plain text of the same words.
             foreach (var element in visible.Where(e => e.IsEnabled).Concat(visible.Where(e => !e.IsEnabled)))
             {
                 if (element is Label { FormattedText: { } text } label && text.Spans.FirstOrDefault(s => s.GestureRecognizers.Count > 0 && comparison(s.Text ?? "")) is { } span)
                     return (label, span);
-                if (comparison(TextOf(element)) && TextOf(element).Length > 0) return (element, null);
+                if (comparison(TextOf(element)) && TextOf(element).Length > 0)
+                    if (Interactive(element)) return (element, null); else plain ??= element;
             }
+            if (plain is not null) return (plain, null);
         }
-        var (type, nth) = target.LastIndexOf(':') is var colon and > 0 && int.TryParse(target[(colon + 1)..], out var n) ? (target[..colon], n) : (target, 0);
+        // Last, an element that shows nothing to name it by (an empty entry, a check box) by its type.
+        var (type, nth) = target.LastIndexOf(':') is var colon and > 0 && int.TryParse(target[(colon + 1)..], out var index) ? (target[..colon], index) : (target, 0);
         var typed = visible.Where(e => e.GetType().Name == type).ToList();
         return (nth > 0 ? typed.ElementAtOrDefault(nth - 1) : typed.LastOrDefault()) is { } found ? (found, null) : null;
     }
