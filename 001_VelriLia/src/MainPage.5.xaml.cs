@@ -204,9 +204,15 @@ public partial class MainPage : ContentPage
             // blocking the first visible frame. Navigation-suspension save
             // remains a protected service contract, independent of UI warmup.
             _startupLoading.Finish();
-            OpenStartupSection();
-            StartCloudSync();
-            PerformanceDiagnostics.Initialize();
+            // Loaded comes again each time the page returns to the window (after a pushed page is
+            // popped); the start section, cloud sync and measurements begin only on the first.
+            if (!_startupSectionOpened)
+            {
+                _startupSectionOpened = true;
+                OpenStartupSection();
+                StartCloudSync();
+                PerformanceDiagnostics.Initialize();
+            }
             DesktopCommandBar.SaveRequested += OnComposeSaveRequested;
             DesktopCommandBar.AttachRequested += OnComposeAttachRequested;
             DesktopCommandBar.SendRequested += OnComposeSendRequested;

@@ -67,6 +67,7 @@ public partial class MainPage
     private int? _selectedLocalFolderId;
     private MailMessageSummary? _selectedMessage;
     private int _detailRequestVersion;
+    private bool _startupSectionOpened;
     private string? _homeMailScope;
     private bool _mailPageLoading;
     private bool _mailPageScrollRequested;
