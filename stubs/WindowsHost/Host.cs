@@ -212,6 +212,9 @@ public sealed class Host : IDisposable
             case DatePicker date when DateTime.TryParse(text, CultureInfo.InvariantCulture, out var day):
                 date.Date = day;
                 return "set " + Describe(date);
+            case TimePicker time when TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out var clock):
+                time.Time = clock;
+                return "set " + Describe(time);
             default:
                 return "cannot type into " + Describe(element);
         }

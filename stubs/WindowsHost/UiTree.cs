@@ -169,6 +169,10 @@ public sealed class UiTree(Func<Window?> window)
             case Image { Source: FileImageSource file }: state.Add("image " + file.File); break;
             case SelectableItemsView v when v.SelectionMode != SelectionMode.None: state.Add("selectable"); break;
             case VelriLia.Views.ThinIconView icon: state.Add("icon " + icon.Icon); break;
+            case VelriLia.Views.CalendarDateFillView fill:
+                if (fill.IsSelected) state.Add("selected");
+                if (fill.Colors is { Count: > 0 } colors) state.Add("colors " + string.Join(" ", colors));
+                break;
         }
         if (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) state.Add("tap");
         if (element is Label { FormattedText: { } text } && text.Spans.Any(s => s.GestureRecognizers.Count > 0)) state.Add("links");
@@ -194,7 +198,7 @@ public sealed class UiTree(Func<Window?> window)
             if (element is VisualElement { IsVisible: false }) return;
             var text = TextOf(element);
             var named = names.TryGetValue(element, out var name);
-            if (named || text.Length > 0 || Interactive(element))
+            if (named || text.Length > 0 || Interactive(element) || element is VelriLia.Views.CalendarDateFillView { IsSelected: true } or VelriLia.Views.CalendarDateFillView { Colors.Count: > 0 })
             {
                 output.Append(' ', depth * 2).Append(element.GetType().Name);
                 if (named) output.Append(" #").Append(name);
