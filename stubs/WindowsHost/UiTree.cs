@@ -168,7 +168,7 @@ public sealed class UiTree(Func<Window?> window)
             case ActivityIndicator { IsRunning: true }: state.Add("running"); break;
             case Image { Source: FileImageSource file }: state.Add("image " + file.File); break;
             case SelectableItemsView v when v.SelectionMode != SelectionMode.None: state.Add("selectable"); break;
-            case VelriLia.Views.ThinIconView icon: state.Add("icon " + icon.Icon); break;
+            case VelriLia.Views.ThinIconView icon: state.Add("icon " + icon.Icon + (icon.HasPlate ? " plate" : "")); break;
             case VelriLia.Views.CalendarDateFillView fill:
                 if (fill.IsSelected) state.Add("selected");
                 if (fill.Colors is { Count: > 0 } colors) state.Add("colors " + string.Join(" ", colors));
