@@ -125,6 +125,7 @@ public partial class MainPage
 				Grid row = new() { ColumnDefinitions = [new(GridLength.Star), new(new GridLength(36))] };
 				row.Add(item);
 				Border remove = new() { Padding = new Thickness(8), StrokeThickness = 0, BackgroundColor = Colors.Transparent, Content = new ThinIconView { Icon = ThinIcon.Delete, IconColor = Color.FromArgb("#FF9696") } };
+				SemanticProperties.SetDescription(remove, L.Get("S1572"));
 				remove.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => { SettingsSelectOverlay.IsVisible = false; delete(choice); }) });
 				row.Add(remove, 1);
 				SettingsSelectOptions.Children.Add(row);
