@@ -212,10 +212,17 @@ public sealed class UiTree(Func<Window?> window)
         return output.ToString().TrimEnd();
     }
 
-    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.</summary>
+    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.
+    /// TEXT#N names the N-th element whose text is exactly TEXT.</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
+        if (System.Text.RegularExpressions.Regex.Match(target, @"^(.+)#(\d+)$") is { Success: true } nth)
+        {
+            var all = new List<VisualElement>();
+            Collect(page, all, true);
+            return all.Where(e => TextOf(e) == nth.Groups[1].Value).ElementAtOrDefault(int.Parse(nth.Groups[2].Value) - 1) is { } hit ? (hit, null) : null;
+        }
         var visible = new List<VisualElement>();
         Collect(page, visible, true);
         var names = Names(page);
@@ -229,6 +236,7 @@ public sealed class UiTree(Func<Window?> window)
                 if (comparison(TextOf(element)) && TextOf(element).Length > 0) return (element, null);
             }
         }
-        return null;
+        // An empty field is named by its placeholder, as a screen reader names it.
+        return visible.FirstOrDefault(e => e is InputView { Text: null or "" } input && input.Placeholder == target) is { } field ? (field, null) : null;
     }
 }

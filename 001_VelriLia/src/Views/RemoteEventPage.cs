@@ -27,6 +27,7 @@ public sealed class RemoteEventPage : CalendarConnectionPage
         var description = new Editor { Placeholder = L.Get("S1766"), Text = item?.Description ?? "", AutoSize = EditorAutoSizeOption.TextChanges, MinimumHeightRequest = 80, BackgroundColor = Colors.Transparent, PlaceholderColor = ThemeService.Muted };
         description.SetAppThemeColor(Editor.TextColorProperty, Colors.Black, Colors.White);
         var allDay = new Switch { IsToggled = item?.AllDay ?? false, OnColor = ThemeService.Accent, HorizontalOptions = LayoutOptions.End };
+        SemanticProperties.SetDescription(allDay, L.Get("S0215"));
         DatePicker startDate = new() { Date = start.Date }, endDate = new() { Date = end.Date };
         TimePicker startTime = new() { Time = start.TimeOfDay }, endTime = new() { Time = end.TimeOfDay };
         Body.Add(DocumentUi.Card(title, new Thickness(10, 0)));
