@@ -55,17 +55,21 @@ public class CalDavTests
     {
         var data = AppHost.NewDataFolder();
         var label = "Eve " + CalendarTests.Id();
-        var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 1",
+        var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 1", "click S1175", "wait 1", "click S0390", "wait 1",
+            "click S0250", "type S0595 bad code", "click S1170", "wait 1", "show", "click S0664", "click S0564", "wait 1",
             .. Connect("eve", "eve-app-pass", label, mail: true), "show",
             "type _login eve@mail.ru", "type _password wrong-pass", "click S1170", "wait 3", "show",
             "type _password eve-app-pass", "click S1170", "wait 3", "show", $"click \"{label}#3\"", "show", "click S0964", "wait 1", "show"]);
         var shows = Shows(output);
-        Assert.Contains("#Status \"S0190\"", shows[0]);
-        Assert.Contains("#Status \"S0570\"", shows[1]);
-        Assert.Contains($"Label \"{label}\"\n            Label \"eve@mail.ru\"", shows[2]);
-        Assert.Contains("Label \"S0968\"", shows[3]);
-        Assert.DoesNotContain(label, shows[4]);
-        Assert.Contains("Button \"S0390\"", shows[4]);
+        Assert.Contains("browser: https://oauth.yandex.ru/authorize?", output);
+        Assert.Contains("calendar%3Aall", output);
+        Assert.Contains("#Status \"S0200\"", shows[0]);
+        Assert.Contains("#Status \"S0190\"", shows[1]);
+        Assert.Contains("#Status \"S0570\"", shows[2]);
+        Assert.Contains($"Label \"{label}\"\n            Label \"eve@mail.ru\"", shows[3]);
+        Assert.Contains("Label \"S0968\"", shows[4]);
+        Assert.DoesNotContain(label, shows[5]);
+        Assert.Contains("Button \"S0390\"", shows[5]);
     }
 
     [Fact]
@@ -103,6 +107,9 @@ public class CalDavTests
         var today = DateTime.Today;
         Put($"remote-{id}.ics", $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:remote-{id}@test\r\nDTSTART;VALUE=DATE:{today:yyyyMMdd}\r\n" +
             $"DTEND;VALUE=DATE:{today.AddDays(1):yyyyMMdd}\r\nDTSTAMP:20260101T000000Z\r\nSUMMARY:Remote {id}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
+        // An event with guests is not edited here (CalendarEventCodec).
+        Put($"meeting-{id}.ics", $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:meeting-{id}@test\r\nDTSTART;VALUE=DATE:{today:yyyyMMdd}\r\n" +
+            $"DTSTAMP:20260101T000000Z\r\nORGANIZER:mailto:bob@gmail.com\r\nATTENDEE:mailto:ann@yandex.ru\r\nSUMMARY:Meeting {id}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
         string[] syncPage = ["click S0696", "wait 1", "click S0564#2", "wait 1", "click S1394", "wait 2"];
         var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 1", .. CalendarTests.NewEntry("Local " + id, $"{today:yyyy-MM-dd}"),
             .. CalendarTests.NewEntry("Fail " + id, $"{today:yyyy-MM-dd}"), .. Connect("ann@yandex.ru", "ann-app-pass", "Ann " + id),
@@ -126,15 +133,23 @@ public class CalDavTests
         Put(local.Url, local.Ics.Replace($"SUMMARY:Local {id}", $"SUMMARY:Local {id} server"), local.ETag);
         var fail = Events($"SUMMARY:Fail {id}").Single();
         Put(fail.Url, fail.Ics.Replace("END:VEVENT", "RRULE:FREQ=WEEKLY;BYDAY=MO,TU\r\nEND:VEVENT"), fail.ETag);
-        output = AppHost.Run(data, ["wait 2", "click S0696", "wait 1", "click S1027", "wait 1", "click ErrorReportingValueAnchor", "click S0833",
+        output = AppHost.Run(data, ["wait 2", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", $"click \"Meeting {id}\"", "wait 1", "show", "click S0463",
+            $"click \"Remote {id}\"", $"type CalendarEntryTitleEntry Remote {id} edited", "click S1497", "wait 1", "click S1587", "wait 1", "show", "click S0994", "click S0696", "wait 1", "click S1027", "wait 1", "click ErrorReportingValueAnchor", "click S0833",
             "click _settingsBack", "wait 1", .. syncPage[2..], "click S1401", "wait 4", "show", "click S1016", "wait 1", "show", "click S1226",
             "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "show"]);
         shows = Shows(output);
-        Assert.Contains("Button \"S1016\"", shows[0]);
-        Assert.Contains("Label \"S1026\"", shows[1]);
-        Assert.Contains("Label \"S1018\"", shows[1]);
-        // A change on both sides overwrites neither: the app keeps its title, radicale its own.
-        Assert.Contains($"Label \"Local {id} app\"", shows[2]);
+        Assert.Contains("Label \"S1461\"", shows[0]);
+        Assert.Contains("Label \"S1141\"", shows[0]);
+        // A synced entry's delete prompt warns that the copy online goes too.
+        Assert.Contains("Label \"S1575S0007\"", shows[1]);
+        Assert.Contains("Button \"S1016\"", shows[2]);
+        Assert.Contains("Label \"S1026\"", shows[3]);
+        Assert.Contains("Label \"S1018\"", shows[3]);
+        // The edit of the remote event was written back; a change on both sides overwrites neither:
+        // the app keeps its title, radicale its own.
+        Assert.Single(Events($"SUMMARY:Remote {id} edited"));
+        Assert.Contains($"Label \"Remote {id} edited\"", shows[4]);
+        Assert.Contains($"Label \"Local {id} app\"", shows[4]);
         Assert.Contains($"SUMMARY:Local {id} server", Events($"Local {id}").Single().Ics);
         Assert.Contains("CAL-001", AppHost.ErrorLog(data));
     }
