@@ -32,6 +32,11 @@ public class CalDavTests
             .Where(e => e.Item3.Contains(containing)).ToList();
     }
 
+    private static void Remove(string containing)
+    {
+        foreach (var (url, etag, _) in Events(containing)) Http.Send(Request("DELETE", url, etag: etag));
+    }
+
     private static void Put(string url, string ics, string? etag = null) =>
         Assert.True(Http.Send(Request("PUT", url, ics, etag)).IsSuccessStatusCode);
 
@@ -152,6 +157,34 @@ public class CalDavTests
         Assert.Contains($"Label \"Local {id} app\"", shows[4]);
         Assert.Contains($"SUMMARY:Local {id} server", Events($"Local {id}").Single().Ics);
         Assert.Contains("CAL-001", AppHost.ErrorLog(data));
+        Remove(id);
+    }
+
+    [Fact]
+    public void C8_ServerEditsAndDeletionsFollowBothWays()
+    {
+        var data = AppHost.NewDataFolder();
+        var id = CalendarTests.Id();
+        var today = $"{DateTime.Today:yyyy-MM-dd}";
+        string[] sync = ["click S0696", "wait 1", "click S0564#2", "wait 1", "click S1394", "wait 2"];
+        AppHost.Run(data, ["wait 2", "click S0564", "wait 1", .. CalendarTests.NewEntry("X " + id, today), .. CalendarTests.NewEntry("Y " + id, today),
+            .. CalendarTests.NewEntry("Z " + id, today), .. Connect("ann@yandex.ru", "ann-app-pass", "Ann " + id), .. sync,
+            "click S1219#3", "wait 1", "click S0479#3", "wait 1", "click S0318", "wait 1", "click S0117#3", "wait 1",
+            "click S1403#3", "wait 1", "click S0221", "wait 1", "click S1401", "wait 4"]);
+        Assert.Equal(3, Events(id).Count);
+        var x = Events($"SUMMARY:X {id}").Single();
+        Put(x.Url, x.Ics.Replace($"SUMMARY:X {id}", $"SUMMARY:X {id} srv"), x.ETag);
+        var z = Events($"SUMMARY:Z {id}").Single();
+        Assert.True(Http.Send(Request("DELETE", z.Url, etag: z.ETag)).IsSuccessStatusCode);
+        var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "click S1587#2", "click S1572", "wait 1",
+            .. sync, "click S1401", "wait 4", "show", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "show"]);
+        var shows = Shows(output);
+        Assert.DoesNotContain("Button \"S1016\"", shows[0]);
+        Assert.Contains($"Label \"X {id} srv\"", shows[1]);
+        Assert.DoesNotContain($"Y {id}", shows[1]);
+        Assert.DoesNotContain($"Z {id}", shows[1]);
+        Assert.Equal($"X {id} srv", Regex.Match(Assert.Single(Events(id)).Ics, "SUMMARY:(.*)").Groups[1].Value.Trim());
+        Remove(id);
     }
 
     [Fact]

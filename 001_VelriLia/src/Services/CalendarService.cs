@@ -928,7 +928,8 @@ namespace VelriLia.Services
                 var linked = (await _database.Table<CalendarSyncResource>().ToListAsync()).Select(r => r.LocalCloudId).ToHashSet();
                 var byUid = snapshot.Select(r => (Resource: r, Uid: Calendar.Load(r.Ics)?.Events.FirstOrDefault()?.Uid ?? ""))
                     .GroupBy(r => r.Uid).Where(g => g.Count() == 1).ToDictionary(g => g.Key, g => g.Single().Resource);
-                foreach (var entry in entries.Where(e => e.CloudId.Length > 0 && !linked.Contains(e.CloudId) && e.CreatedAtUtcTicks >= selection.UploadAfter))
+                // Read again: entries removed above, following the server, must not go back up.
+                foreach (var entry in (await _database.Table<CalendarEntry>().ToListAsync()).Where(e => e.CloudId.Length > 0 && !linked.Contains(e.CloudId) && e.CreatedAtUtcTicks >= selection.UploadAfter))
                 {
                     token.ThrowIfCancellationRequested();
                     var existing = byUid.GetValueOrDefault(entry.CloudId + "@velrilia");
