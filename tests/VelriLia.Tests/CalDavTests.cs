@@ -82,26 +82,30 @@ public class CalDavTests
     {
         var data = AppHost.NewDataFolder();
         var id = CalendarTests.Id();
-        var (label, title) = ("Ann " + id, "Call " + id);
-        var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 1", .. Connect("ann@yandex.ru", "ann-app-pass", label),
-            $"click \"{label}#2\"", "wait 3", "type _date 2027-02-05", "wait 2", "click S0387", "wait 1",
-            $"type S1757 {title}", "toggle S0215#2", "click S1491", "wait 3", "show"]);
-        var shows = Shows(output);
-        Assert.Contains($"Label \"5 February, Friday\"\n            Border [tap]\n              Label \"{title}\"\n              Label \"S0215\"", shows[0]);
-        var created = Assert.Single(Events("SUMMARY:" + title));
-        Assert.Contains("DTSTART;VALUE=DATE:20270205", created.Ics);
+        try
+        {
+            var (label, title) = ("Ann " + id, "Call " + id);
+            var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 1", .. Connect("ann@yandex.ru", "ann-app-pass", label),
+                $"click \"{label}#2\"", "wait 3", "type _date 2027-02-05", "wait 2", "click S0387", "wait 1",
+                $"type S1757 {title}", "toggle S0215#2", "click S1491", "wait 3", "show"]);
+            var shows = Shows(output);
+            Assert.Contains($"Label \"5 February, Friday\"\n            Border [tap]\n              Label \"{title}\"\n              Label \"S0215\"", shows[0]);
+            var created = Assert.Single(Events("SUMMARY:" + title));
+            Assert.Contains("DTSTART;VALUE=DATE:20270205", created.Ics);
 
-        output = AppHost.Run(data, "wait 2", "click S0564", "wait 1", "click S1175", "wait 1", $"click \"{label}#2\"", "wait 3",
-            "type _date 2027-02-05", "wait 2", $"click \"{title}\"", "wait 1", $"type \"{title}#2\" {title} moved", "click S1491", "wait 3", "show");
-        Assert.Contains($"Label \"{title} moved\"", Shows(output)[0]);
-        Assert.Contains("SUMMARY:" + title + " moved", Assert.Single(Events("SUMMARY:" + title)).Ics);
+            output = AppHost.Run(data, "wait 2", "click S0564", "wait 1", "click S1175", "wait 1", $"click \"{label}#2\"", "wait 3",
+                "type _date 2027-02-05", "wait 2", $"click \"{title}\"", "wait 1", $"type \"{title}#2\" {title} moved", "click S1491", "wait 3", "show");
+            Assert.Contains($"Label \"{title} moved\"", Shows(output)[0]);
+            Assert.Contains("SUMMARY:" + title + " moved", Assert.Single(Events("SUMMARY:" + title)).Ics);
 
-        output = AppHost.Run(data, "wait 2", "click S0564", "wait 1", "click S1175", "wait 1", $"click \"{label}#2\"", "wait 3",
-            "type _date 2027-02-05", "wait 2", $"click \"{title} moved\"", "wait 1", "click S1572", "wait 1", "show", "click S1572#2", "wait 3", "show");
-        shows = Shows(output);
-        Assert.Contains("Label \"S1604\"", shows[0]);
-        Assert.DoesNotContain(title, shows[1]);
-        Assert.Empty(Events("SUMMARY:" + title));
+            output = AppHost.Run(data, "wait 2", "click S0564", "wait 1", "click S1175", "wait 1", $"click \"{label}#2\"", "wait 3",
+                "type _date 2027-02-05", "wait 2", $"click \"{title} moved\"", "wait 1", "click S1572", "wait 1", "show", "click S1572#2", "wait 3", "show");
+            shows = Shows(output);
+            Assert.Contains("Label \"S1604\"", shows[0]);
+            Assert.DoesNotContain(title, shows[1]);
+            Assert.Empty(Events("SUMMARY:" + title));
+        }
+        finally { Remove(id); }
     }
 
     [Fact]
@@ -109,55 +113,58 @@ public class CalDavTests
     {
         var data = AppHost.NewDataFolder();
         var id = CalendarTests.Id();
-        var today = DateTime.Today;
-        Put($"remote-{id}.ics", $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:remote-{id}@test\r\nDTSTART;VALUE=DATE:{today:yyyyMMdd}\r\n" +
-            $"DTEND;VALUE=DATE:{today.AddDays(1):yyyyMMdd}\r\nDTSTAMP:20260101T000000Z\r\nSUMMARY:Remote {id}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
-        // An event with guests is not edited here (CalendarEventCodec).
-        Put($"meeting-{id}.ics", $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:meeting-{id}@test\r\nDTSTART;VALUE=DATE:{today:yyyyMMdd}\r\n" +
-            $"DTSTAMP:20260101T000000Z\r\nORGANIZER:mailto:bob@gmail.com\r\nATTENDEE:mailto:ann@yandex.ru\r\nSUMMARY:Meeting {id}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
-        string[] syncPage = ["click S0696", "wait 1", "click S0564#2", "wait 1", "click S1394", "wait 2"];
-        var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 1", .. CalendarTests.NewEntry("Local " + id, $"{today:yyyy-MM-dd}"),
-            .. CalendarTests.NewEntry("Fail " + id, $"{today:yyyy-MM-dd}"), .. Connect("ann@yandex.ru", "ann-app-pass", "Ann " + id),
-            .. syncPage, "click S1219#3", "wait 1", "click S0479#3", "wait 1", "click S0318", "wait 1", "click S0117#3", "wait 1",
-            "click S1403#3", "wait 1", "show", "click S0994", "wait 1", "click S1401", "wait 4", "show",
-            "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "show",
-            $"click \"Local {id}\"", $"type CalendarEntryTitleEntry Local {id} app", "click S1497", "wait 1"]);
-        var shows = Shows(output);
-        Assert.Contains("Label \"S1404\"", shows[0]);
-        Assert.Contains("Switch \"S1403\" [off]", shows[1]);
-        Assert.Contains("Switch \"S1219\" [on]", shows[1]);
-        Assert.Contains("Switch \"S0479\" [on]", shows[1]);
-        Assert.DoesNotContain("Button \"S1016\"", shows[1]);
-        // The local entries went to radicale, the remote event came into the day list.
-        Assert.Single(Events($"SUMMARY:Local {id}\r"));
-        Assert.Contains($"Label \"Remote {id}\"\n            Label \"S0473\"\n            Label \"S1699 · Ann (Yandex)\"", shows[2]);
-        Assert.Contains($"Label \"Local {id}\"", shows[2]);
+        try
+        {
+            var today = DateTime.Today;
+            Put($"remote-{id}.ics", $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:remote-{id}@test\r\nDTSTART;VALUE=DATE:{today:yyyyMMdd}\r\n" +
+                $"DTEND;VALUE=DATE:{today.AddDays(1):yyyyMMdd}\r\nDTSTAMP:20260101T000000Z\r\nSUMMARY:Remote {id}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
+            // An event with guests is not edited here (CalendarEventCodec).
+            Put($"meeting-{id}.ics", $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:meeting-{id}@test\r\nDTSTART;VALUE=DATE:{today:yyyyMMdd}\r\n" +
+                $"DTSTAMP:20260101T000000Z\r\nORGANIZER:mailto:bob@gmail.com\r\nATTENDEE:mailto:ann@yandex.ru\r\nSUMMARY:Meeting {id}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
+            string[] syncPage = ["click S0696", "wait 1", "click S0564#2", "wait 1", "click S1394", "wait 2"];
+            var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 1", .. CalendarTests.NewEntry("Local " + id, $"{today:yyyy-MM-dd}"),
+                .. CalendarTests.NewEntry("Fail " + id, $"{today:yyyy-MM-dd}"), .. Connect("ann@yandex.ru", "ann-app-pass", "Ann " + id),
+                .. syncPage, "click S1219#3", "wait 1", "click S0479#3", "wait 1", "click S0318", "wait 1", "click S0117#3", "wait 1",
+                "click S1403#3", "wait 1", "show", "click S0994", "wait 1", "click S1401", "wait 4", "show",
+                "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "show",
+                $"click \"Local {id}\"", $"type CalendarEntryTitleEntry Local {id} app", "click S1497", "wait 1"]);
+            var shows = Shows(output);
+            Assert.Contains("Label \"S1404\"", shows[0]);
+            Assert.Contains("Switch \"S1403\" [off]", shows[1]);
+            Assert.Contains("Switch \"S1219\" [on]", shows[1]);
+            Assert.Contains("Switch \"S0479\" [on]", shows[1]);
+            Assert.DoesNotContain("Button \"S1016\"", shows[1]);
+            // The local entries went to radicale, the remote event came into the day list.
+            Assert.Single(Events($"SUMMARY:Local {id}\r"));
+            Assert.Contains($"Label \"Remote {id}\"\n            Label \"S0473\"\n            Label \"S1699 · Ann (Yandex)\"", shows[2]);
+            Assert.Contains($"Label \"Local {id}\"", shows[2]);
 
-        // Both sides change "Local"; the server's "Fail" turns into a rule the codec refuses to take in.
-        var local = Events($"SUMMARY:Local {id}\r").Single();
-        Put(local.Url, local.Ics.Replace($"SUMMARY:Local {id}", $"SUMMARY:Local {id} server"), local.ETag);
-        var fail = Events($"SUMMARY:Fail {id}").Single();
-        Put(fail.Url, fail.Ics.Replace("END:VEVENT", "RRULE:FREQ=WEEKLY;BYDAY=MO,TU\r\nEND:VEVENT"), fail.ETag);
-        output = AppHost.Run(data, ["wait 2", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", $"click \"Meeting {id}\"", "wait 1", "show", "click S0463",
-            $"click \"Remote {id}\"", $"type CalendarEntryTitleEntry Remote {id} edited", "click S1497", "wait 1", "click S1587", "wait 1", "show", "click S0994", "click S0696", "wait 1", "click S1027", "wait 1", "click ErrorReportingValueAnchor", "click S0833",
-            "click _settingsBack", "wait 1", .. syncPage[2..], "click S1401", "wait 4", "show", "click S1016", "wait 1", "show", "click S1226",
-            "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "show"]);
-        shows = Shows(output);
-        Assert.Contains("Label \"S1461\"", shows[0]);
-        Assert.Contains("Label \"S1141\"", shows[0]);
-        // A synced entry's delete prompt warns that the copy online goes too.
-        Assert.Contains("Label \"S1575S0007\"", shows[1]);
-        Assert.Contains("Button \"S1016\"", shows[2]);
-        Assert.Contains("Label \"S1026\"", shows[3]);
-        Assert.Contains("Label \"S1018\"", shows[3]);
-        // The edit of the remote event was written back; a change on both sides overwrites neither:
-        // the app keeps its title, radicale its own.
-        Assert.Single(Events($"SUMMARY:Remote {id} edited"));
-        Assert.Contains($"Label \"Remote {id} edited\"", shows[4]);
-        Assert.Contains($"Label \"Local {id} app\"", shows[4]);
-        Assert.Contains($"SUMMARY:Local {id} server", Events($"Local {id}").Single().Ics);
-        Assert.Contains("CAL-001", AppHost.ErrorLog(data));
-        Remove(id);
+            // Both sides change "Local"; the server's "Fail" turns into a rule the codec refuses to take in.
+            var local = Events($"SUMMARY:Local {id}\r").Single();
+            Put(local.Url, local.Ics.Replace($"SUMMARY:Local {id}", $"SUMMARY:Local {id} server"), local.ETag);
+            var fail = Events($"SUMMARY:Fail {id}").Single();
+            Put(fail.Url, fail.Ics.Replace("END:VEVENT", "RRULE:FREQ=WEEKLY;BYDAY=MO,TU\r\nEND:VEVENT"), fail.ETag);
+            output = AppHost.Run(data, ["wait 2", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", $"click \"Meeting {id}\"", "wait 1", "show", "click S0463",
+                $"click \"Remote {id}\"", $"type CalendarEntryTitleEntry Remote {id} edited", "click S1497", "wait 1", "click S1587", "wait 1", "show", "click S0994", "click S0696", "wait 1", "click S1027", "wait 1", "click ErrorReportingValueAnchor", "click S0833",
+                "click _settingsBack", "wait 1", .. syncPage[2..], "click S1401", "wait 4", "show", "click S1016", "wait 1", "show", "click S1226",
+                "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "show"]);
+            shows = Shows(output);
+            Assert.Contains("Label \"S1461\"", shows[0]);
+            Assert.Contains("Label \"S1141\"", shows[0]);
+            // A synced entry's delete prompt warns that the copy online goes too.
+            Assert.Contains("Label \"S1575S0007\"", shows[1]);
+            Assert.Contains("Button \"S1016\"", shows[2]);
+            Assert.Contains("Label \"S1026\"", shows[3]);
+            Assert.Contains("Label \"S1018\"", shows[3]);
+            // The edit of the remote event was written back; a change on both sides overwrites neither:
+            // the app keeps its title, radicale its own.
+            Assert.Single(Events($"SUMMARY:Remote {id} edited"));
+            Assert.Contains($"Label \"Remote {id} edited\"", shows[4]);
+            Assert.Contains($"Label \"Local {id} app\"", shows[4]);
+            Assert.Contains($"SUMMARY:Local {id} server", Events($"Local {id}").Single().Ics);
+            Assert.Contains("CAL-001", AppHost.ErrorLog(data));
+        }
+        finally { Remove(id); }
     }
 
     [Fact]
@@ -165,26 +172,29 @@ public class CalDavTests
     {
         var data = AppHost.NewDataFolder();
         var id = CalendarTests.Id();
-        var today = $"{DateTime.Today:yyyy-MM-dd}";
-        string[] sync = ["click S0696", "wait 1", "click S0564#2", "wait 1", "click S1394", "wait 2"];
-        AppHost.Run(data, ["wait 2", "click S0564", "wait 1", .. CalendarTests.NewEntry("X " + id, today), .. CalendarTests.NewEntry("Y " + id, today),
-            .. CalendarTests.NewEntry("Z " + id, today), .. Connect("ann@yandex.ru", "ann-app-pass", "Ann " + id), .. sync,
-            "click S1219#3", "wait 1", "click S0479#3", "wait 1", "click S0318", "wait 1", "click S0117#3", "wait 1",
-            "click S1403#3", "wait 1", "click S0221", "wait 1", "click S1401", "wait 4"]);
-        Assert.Equal(3, Events(id).Count);
-        var x = Events($"SUMMARY:X {id}").Single();
-        Put(x.Url, x.Ics.Replace($"SUMMARY:X {id}", $"SUMMARY:X {id} srv"), x.ETag);
-        var z = Events($"SUMMARY:Z {id}").Single();
-        Assert.True(Http.Send(Request("DELETE", z.Url, etag: z.ETag)).IsSuccessStatusCode);
-        var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "click S1587#2", "click S1572", "wait 1",
-            .. sync, "click S1401", "wait 4", "show", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "show"]);
-        var shows = Shows(output);
-        Assert.DoesNotContain("Button \"S1016\"", shows[0]);
-        Assert.Contains($"Label \"X {id} srv\"", shows[1]);
-        Assert.DoesNotContain($"Y {id}", shows[1]);
-        Assert.DoesNotContain($"Z {id}", shows[1]);
-        Assert.Equal($"X {id} srv", Regex.Match(Assert.Single(Events(id)).Ics, "SUMMARY:(.*)").Groups[1].Value.Trim());
-        Remove(id);
+        try
+        {
+            var today = $"{DateTime.Today:yyyy-MM-dd}";
+            string[] sync = ["click S0696", "wait 1", "click S0564#2", "wait 1", "click S1394", "wait 2"];
+            AppHost.Run(data, ["wait 2", "click S0564", "wait 1", .. CalendarTests.NewEntry("X " + id, today), .. CalendarTests.NewEntry("Y " + id, today),
+                .. CalendarTests.NewEntry("Z " + id, today), .. Connect("ann@yandex.ru", "ann-app-pass", "Ann " + id), .. sync,
+                "click S1219#3", "wait 1", "click S0479#3", "wait 1", "click S0318", "wait 1", "click S0117#3", "wait 1",
+                "click S1403#3", "wait 1", "click S0221", "wait 1", "click S1401", "wait 4"]);
+            Assert.Equal(3, Events(id).Count);
+            var x = Events($"SUMMARY:X {id}").Single();
+            Put(x.Url, x.Ics.Replace($"SUMMARY:X {id}", $"SUMMARY:X {id} srv"), x.ETag);
+            var z = Events($"SUMMARY:Z {id}").Single();
+            Assert.True(Http.Send(Request("DELETE", z.Url, etag: z.ETag)).IsSuccessStatusCode);
+            var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "click S1587#2", "click S1572", "wait 1",
+                .. sync, "click S1401", "wait 4", "show", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "show"]);
+            var shows = Shows(output);
+            Assert.DoesNotContain("Button \"S1016\"", shows[0]);
+            Assert.Contains($"Label \"X {id} srv\"", shows[1]);
+            Assert.DoesNotContain($"Y {id}", shows[1]);
+            Assert.DoesNotContain($"Z {id}", shows[1]);
+            Assert.Equal($"X {id} srv", Regex.Match(Assert.Single(Events(id)).Ics, "SUMMARY:(.*)").Groups[1].Value.Trim());
+        }
+        finally { Remove(id); }
     }
 
     [Fact]
