@@ -153,7 +153,7 @@ public sealed class UiTree(Func<Window?> window)
     public static string TextOf(Element element) => element switch
     {
         Label label => label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? "",
-        Button button => button.Text ?? "",
+        Button { Text.Length: > 0 } button => button.Text,
         InputView input => input.Text ?? "",
         Picker picker => picker.SelectedItem is { } selected ? picker.ItemDisplayBinding is null ? selected.ToString() ?? "" : picker.Items.ElementAtOrDefault(picker.SelectedIndex) ?? "" : "",
         DatePicker date => date.Date?.ToString(date.Format) ?? "",
@@ -181,7 +181,11 @@ public sealed class UiTree(Func<Window?> window)
             case ActivityIndicator { IsRunning: true }: state.Add("running"); break;
             case Image { Source: FileImageSource file }: state.Add("image " + file.File); break;
             case SelectableItemsView v when v.SelectionMode != SelectionMode.None: state.Add("selectable"); break;
-            case VelriLia.Views.ThinIconView icon: state.Add("icon " + icon.Icon); break;
+            case VelriLia.Views.ThinIconView icon: state.Add("icon " + icon.Icon + (icon.HasPlate ? " plate" : "")); break;
+            case VelriLia.Views.CalendarDateFillView fill:
+                if (fill.IsSelected) state.Add("selected");
+                if (fill.Colors is { Count: > 0 } colors) state.Add("colors " + string.Join(" ", colors));
+                break;
         }
         if (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) state.Add("tap");
         if (element is Label { FormattedText: { } text } && text.Spans.Any(s => s.GestureRecognizers.Count > 0)) state.Add("links");
@@ -207,7 +211,7 @@ public sealed class UiTree(Func<Window?> window)
             if (element is VisualElement { IsVisible: false }) return;
             var text = TextOf(element);
             var named = names.TryGetValue(element, out var name);
-            if (named || text.Length > 0 || Interactive(element))
+            if (named || text.Length > 0 || Interactive(element) || element is VelriLia.Views.CalendarDateFillView { IsSelected: true } or VelriLia.Views.CalendarDateFillView { Colors.Count: > 0 })
             {
                 output.Append(' ', depth * 2).Append(element.GetType().Name);
                 if (named) output.Append(" #").Append(name);
@@ -259,6 +263,8 @@ public sealed class UiTree(Func<Window?> window)
             }
             if (plain is not null) return (plain, null);
         }
+        // An empty field is named by its placeholder, as a screen reader names it.
+        if (visible.FirstOrDefault(e => e is InputView { Text: null or "" } input && input.Placeholder == target) is { } field) return (field, null);
         // Last, an element that shows nothing to name it by (an empty entry, a check box) by its type.
         var (type, nth) = target.LastIndexOf(':') is var colon and > 0 && int.TryParse(target[(colon + 1)..], out var index) ? (target[..colon], index) : (target, 0);
         var typed = visible.Where(e => e.GetType().Name == type).ToList();
