@@ -26,6 +26,13 @@ public partial class App : Application
         var window = new Window(new AppShell());
         window.Activated += (_, _) => ErrorReportPrompt.SetActive(true);
         window.Deactivated += (_, _) => ErrorReportPrompt.SetActive(false);
+        // The PIN settings are read once the window exists; a startup lock then covers the shell.
+        window.Created += async (_, _) =>
+        {
+            try { await AppPin.LoadAsync(); }
+            catch (Exception exception) { await ErrorLogService.LogAsync(exception, "pin.load", offerReport: false); }
+            AppLock.SetRoot(window.Page!);
+        };
         return window;
     }
 }

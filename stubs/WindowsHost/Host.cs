@@ -197,6 +197,7 @@ public sealed class Host : IDisposable
     {
         var (target, text) = Split(rest);
         var (element, _) = Target(target);
+        element = Nearest(element, x => x is InputView or DatePicker) ?? element;
         var complete = text.EndsWith("\\n", StringComparison.Ordinal);
         if (complete) text = text[..^2];
         text = Unquote(text);
@@ -220,6 +221,7 @@ public sealed class Host : IDisposable
     private string Toggle(string rest)
     {
         var (element, _) = Target(Unquote(rest));
+        element = Nearest(element, x => x is Switch or CheckBox or RadioButton) ?? element;
         if (element is VisualElement { IsEnabled: false }) return "disabled";
         switch (element)
         {
@@ -229,6 +231,20 @@ public sealed class Host : IDisposable
             default: return "cannot toggle " + Describe(element);
         }
     }
+
+    /// <summary>A label stands for its control: the one matching control in the nearest container around the label.</summary>
+    private Element? Nearest(Element element, Func<Element, bool> match)
+    {
+        for (var e = element; e is not null and not Page; e = e.Parent)
+        {
+            var found = Descendants(e, match).Take(2).ToList();
+            if (found.Count > 0) return found.Count == 1 ? found[0] : null;
+        }
+        return null;
+    }
+
+    private IEnumerable<Element> Descendants(Element element, Func<Element, bool> match) =>
+        (match(element) ? [element] : Enumerable.Empty<Element>()).Concat(_tree.Children(element).Where(c => c is not VisualElement { IsVisible: false }).SelectMany(c => Descendants(c, match)));
 
     private string Pick(string rest)
     {

@@ -208,13 +208,21 @@ public sealed class UiTree(Func<Window?> window)
         return output.ToString().TrimEnd();
     }
 
-    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.</summary>
+    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.
+    /// "NAME/TARGET" looks only inside the element named NAME.</summary>
     public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
         var visible = new List<VisualElement>();
         Collect(page, visible, true);
         var names = Names(page);
+        var slash = target.IndexOf('/');
+        if (slash > 0 && visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target[..slash]) is { } scope)
+        {
+            visible.Clear();
+            Collect(scope, visible, true);
+            target = target[(slash + 1)..];
+        }
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
         {
