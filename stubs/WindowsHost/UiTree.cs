@@ -141,7 +141,7 @@ public sealed class UiTree(Func<Window?> window)
     public static string TextOf(Element element) => element switch
     {
         Label label => label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? "",
-        Button button => button.Text ?? "",
+        Button { Text.Length: > 0 } button => button.Text,
         InputView input => input.Text ?? "",
         Picker picker => picker.SelectedItem is { } selected ? picker.ItemDisplayBinding is null ? selected.ToString() ?? "" : picker.Items.ElementAtOrDefault(picker.SelectedIndex) ?? "" : "",
         DatePicker date => date.Date?.ToString(date.Format) ?? "",
