@@ -52,6 +52,8 @@ public sealed class Host : IDisposable
             handler.SetMauiContext(context);
             window.Handler = handler;
             Window = window;
+            // The native window opens at a desktop size; the app may resize it later (Window.Width).
+            if (window.Width <= 0) (window.Width, window.Height) = (1280, 800);
             IWindow platform = window;
             platform.Created();
             platform.Activated();

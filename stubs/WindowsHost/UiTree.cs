@@ -41,6 +41,13 @@ public sealed class UiTree(Func<Window?> window)
     /// <summary>The platform's pass after work: item templates realized, Loaded/Unloaded raised.</summary>
     public void Sync()
     {
+        // The window's pages fill the size the app gives its window (Window.Width), as the platform lays them out.
+        if (window() is { Width: > 0 } sized)
+            foreach (IView root in ShownRoots().SelectMany(p => new[] { p, Current(p) }).Distinct().Where(p => p.Width != sized.Width))
+            {
+                root.Measure(sized.Width, sized.Height > 0 ? sized.Height : 800);
+                root.Arrange(new Rect(0, 0, sized.Width, sized.Height > 0 ? sized.Height : 800));
+            }
         var now = new List<VisualElement>();
         foreach (var root in ShownRoots()) Collect(root, now, false);
         var next = new HashSet<VisualElement>(now, ReferenceEqualityComparer.Instance);
@@ -188,7 +195,8 @@ public sealed class UiTree(Func<Window?> window)
         var names = Names(page);
         var output = new StringBuilder();
         var stack = ShownRoots().Select(r => r.GetType().Name + (r is NavigationPage n ? $" ({n.Navigation.NavigationStack.Count} pages)" : ""));
-        output.AppendLine("window: " + string.Join(" > ", stack));
+        var background = page.BackgroundColor ?? (page.Background as SolidColorBrush)?.Color;
+        output.AppendLine("window: " + string.Join(" > ", stack) + $" [theme {Application.Current?.RequestedTheme}" + (background is null ? "]" : $", background {background.ToArgbHex()}]"));
         void Write(Element element, int depth)
         {
             if (element is VisualElement { IsVisible: false }) return;
