@@ -39,6 +39,7 @@ public static class Essentials
             prefix: new HarmonyMethod(typeof(Essentials), nameof(IsMainThreadPrefix)));
         harmony.Patch(AccessTools.Method(typeof(MainThread), "PlatformBeginInvokeOnMainThread"),
             prefix: new HarmonyMethod(typeof(Essentials), nameof(BeginInvokePrefix)));
+        Programs.Install(harmony, output);
     }
 
     private static void Set(Type essential, object implementation)

@@ -325,6 +325,7 @@ public sealed class Host : IDisposable
         if (!Quit) _loop.Invoke(Close);
         _loop.Settle(TimeSpan.FromMilliseconds(150), TimeSpan.FromSeconds(5));
         _loop.Stop();
+        Programs.Stop();
     }
 
     private sealed class CommandException(string message) : Exception(message);
