@@ -42,6 +42,7 @@ public static class Essentials
         // A picked file's stream: the portable FileBase has no platform reader.
         harmony.Patch(AccessTools.Method(typeof(FileBase), "PlatformOpenReadAsync"),
             prefix: new HarmonyMethod(typeof(Essentials), nameof(OpenReadPrefix)));
+        Programs.Install(harmony, output);
     }
 
     private static void Set(Type essential, object implementation)

@@ -56,6 +56,8 @@ public sealed class Host : IDisposable
             handler.SetMauiContext(context);
             window.Handler = handler;
             Window = window;
+            // The native window opens at a desktop size; the app may resize it later (Window.Width).
+            if (window.Width <= 0) (window.Width, window.Height) = (1280, 800);
             IWindow platform = window;
             platform.Created();
             platform.Activated();
@@ -232,6 +234,7 @@ public sealed class Host : IDisposable
     {
         var (target, text) = Split(rest);
         var (element, _) = Target(target);
+        element = Nearest(element, x => x is InputView or DatePicker) ?? element;
         var complete = text.EndsWith("\\n", StringComparison.Ordinal);
         if (complete) text = text[..^2];
         text = Unquote(text);
@@ -258,6 +261,7 @@ public sealed class Host : IDisposable
     private string Toggle(string rest)
     {
         var (element, _) = Target(Unquote(rest));
+        element = Nearest(element, x => x is Switch or CheckBox or RadioButton) ?? element;
         if (element is VisualElement { IsEnabled: false }) return "disabled";
         switch (element)
         {
@@ -267,6 +271,20 @@ public sealed class Host : IDisposable
             default: return "cannot toggle " + Describe(element);
         }
     }
+
+    /// <summary>A label stands for its control: the one matching control in the nearest container around the label.</summary>
+    private Element? Nearest(Element element, Func<Element, bool> match)
+    {
+        for (var e = element; e is not null and not Page; e = e.Parent)
+        {
+            var found = Descendants(e, match).Take(2).ToList();
+            if (found.Count > 0) return found.Count == 1 ? found[0] : null;
+        }
+        return null;
+    }
+
+    private IEnumerable<Element> Descendants(Element element, Func<Element, bool> match) =>
+        (match(element) ? [element] : Enumerable.Empty<Element>()).Concat(_tree.Children(element).Where(c => c is not VisualElement { IsVisible: false }).SelectMany(c => Descendants(c, match)));
 
     private string Pick(string rest)
     {
@@ -345,6 +363,7 @@ public sealed class Host : IDisposable
         if (!Quit) _loop.Invoke(Close);
         _loop.Settle(TimeSpan.FromMilliseconds(150), TimeSpan.FromSeconds(5));
         _loop.Stop();
+        Programs.Stop();
     }
 
     private sealed class CommandException(string message) : Exception(message);
