@@ -181,7 +181,6 @@ public partial class MainPage : ContentPage
         };
         PrepareStartupSection();
         InitializeTabletLayout();
-        StartCloudSync();
         // The most-requested sections are hosted now, so their first touch does not construct a
         // large page and all of its controls while the finger is moving.
         foreach (var section in new View[] { MorePanel, CalendarPanel, DesktopMessageDetail, AssistantChat, DocumentLibrary })
@@ -205,6 +204,15 @@ public partial class MainPage : ContentPage
             // blocking the first visible frame. Navigation-suspension save
             // remains a protected service contract, independent of UI warmup.
             _startupLoading.Finish();
+            // Loaded comes again each time the page returns to the window (after a pushed page is
+            // popped); the start section, cloud sync and measurements begin only on the first.
+            if (!_startupSectionOpened)
+            {
+                _startupSectionOpened = true;
+                OpenStartupSection();
+                StartCloudSync();
+                PerformanceDiagnostics.Initialize();
+            }
             DesktopCommandBar.SaveRequested += OnComposeSaveRequested;
             DesktopCommandBar.AttachRequested += OnComposeAttachRequested;
             DesktopCommandBar.SendRequested += OnComposeSendRequested;

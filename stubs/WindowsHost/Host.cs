@@ -4,6 +4,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -40,6 +41,9 @@ public sealed class Host : IDisposable
         WindowsSurface.RegistryStore.DataFolder = folders.Registry;
         Essentials.Install(_loop, folders, Print, NextFile);
         _loop.Unhandled += Unhandled;
+        // Velopack finds the app installed as a Windows install would lay it out, under the data folder.
+        Velopack.VelopackApp.Build().SetLocator(new VelopackInstall(Path.Combine(folders.Data, "Install", "VelriLia"),
+            typeof(MauiProgram).Assembly.GetName().Version!.ToString(3))).Run();
         _loop.Idle += _tree.Sync;
         _loop.Invoke(() =>
         {
@@ -52,6 +56,8 @@ public sealed class Host : IDisposable
             handler.SetMauiContext(context);
             window.Handler = handler;
             Window = window;
+            // The native window opens at a desktop size; the app may resize it later (Window.Width).
+            if (window.Width <= 0) (window.Width, window.Height) = (1280, 800);
             IWindow platform = window;
             platform.Created();
             platform.Activated();
@@ -80,6 +86,7 @@ public sealed class Host : IDisposable
                 "pick" => _loop.Invoke(() => Pick(rest)),
                 "wait" => Wait(rest),
                 "back" => _loop.Invoke(Back),
+                "drag" => _loop.Invoke(() => Drag(rest)),
                 "file" => File(rest),
                 "quit" => _loop.Invoke(Close),
                 _ => "unknown command: " + verb,
@@ -120,8 +127,8 @@ public sealed class Host : IDisposable
         lock (_pickedFiles) return _pickedFiles.TryDequeue(out var path) ? path : null;
     }
 
-    private (Element Element, Span? Span) Target(string target, Func<Element, bool>? prefer = null) =>
-        _tree.Find(target, prefer) ?? throw new CommandException("not found: " + target);
+    private (Element Element, Span? Span) Target(string target) =>
+        _tree.Find(target) ?? throw new CommandException("not found: " + target);
 
     /// <summary>Splits "TARGET TEXT"; a TARGET with spaces is written in double quotes.</summary>
     private static (string Target, string Text) Split(string rest)
@@ -138,6 +145,9 @@ public sealed class Host : IDisposable
     {
         var (element, span) = Target(Unquote(rest));
         if (span is not null) return Tap(span.GestureRecognizers, (View)element) ? "clicked " + span.Text : "nothing to click";
+        // A link in a web view: the platform asks the view before it navigates.
+        if (element is WebView web && Regex.Match(UiTree.TextOf(web), "href=\"([^\"]*" + Regex.Escape(Unquote(rest)) + "[^\"]*)\"") is { Success: true } link)
+            return ((IWebView)web).Navigating(WebNavigationEvent.NewPage, link.Groups[1].Value) ? "navigation cancelled " + link.Groups[1].Value : "navigated " + link.Groups[1].Value;
         for (Element? e = element; e is not null and not Page; e = e.Parent)
         {
             if (e is VisualElement { IsEnabled: false }) return "disabled";
@@ -165,6 +175,33 @@ public sealed class Host : IDisposable
         button.Clicked();
         return true;
     }
+
+    /// <summary>A mouse drag from one element onto another: the drag and drop recognizers' events, as the platform raises them.</summary>
+    private string Drag(string rest)
+    {
+        var (from, to) = Split(rest);
+        View? Owner<T>(Element e) where T : IGestureRecognizer
+        {
+            for (Element? x = e; x is not null and not Page; x = x.Parent)
+                if (x is View view && view.GestureRecognizers.OfType<T>().Any()) return view;
+            return null;
+        }
+        var source = Owner<DragGestureRecognizer>(Target(Unquote(from)).Element) ?? throw new CommandException("nothing to drag: " + from);
+        var target = Owner<DropGestureRecognizer>(Target(Unquote(to)).Element) ?? throw new CommandException("nowhere to drop: " + to);
+        var drag = source.GestureRecognizers.OfType<DragGestureRecognizer>().First();
+        var starting = (DragStartingEventArgs)Invoke(drag, "SendDragStarting", source, null, null)!;
+        if (starting.Cancel) return "drag cancelled";
+        foreach (var drop in target.GestureRecognizers.OfType<DropGestureRecognizer>())
+        {
+            Invoke(drop, "SendDragOver", new DragEventArgs(starting.Data));
+            ((Task)Invoke(drop, "SendDrop", new DropEventArgs(starting.Data.View))!).GetAwaiter().GetResult();
+        }
+        Invoke(drag, "SendDropCompleted", new DropCompletedEventArgs());
+        return "dragged " + Describe(source) + " onto " + Describe(target);
+    }
+
+    private static object? Invoke(object on, string name, params object?[] args) =>
+        on.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(on, args);
 
     private static bool Set(Action change) { change(); return true; }
 
@@ -197,6 +234,7 @@ public sealed class Host : IDisposable
     {
         var (target, text) = Split(rest);
         var (element, _) = Target(target);
+        element = Nearest(element, x => x is InputView or DatePicker) ?? element;
         var complete = text.EndsWith("\\n", StringComparison.Ordinal);
         if (complete) text = text[..^2];
         text = Unquote(text);
@@ -212,6 +250,9 @@ public sealed class Host : IDisposable
             case DatePicker date when DateTime.TryParse(text, CultureInfo.InvariantCulture, out var day):
                 date.Date = day;
                 return "set " + Describe(date);
+            case TimePicker time when TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out var clock):
+                time.Time = clock;
+                return "set " + Describe(time);
             default:
                 return "cannot type into " + Describe(element);
         }
@@ -219,9 +260,8 @@ public sealed class Host : IDisposable
 
     private string Toggle(string rest)
     {
-        var (element, _) = Target(Unquote(rest), e => e is Switch or CheckBox or RadioButton);
-        // A switch without text of its own is toggled through the label of its row.
-        if (element is Label && element.Parent is Layout row && row.OfType<VisualElement>().Where(v => v is Switch or CheckBox).ToList() is [var only]) element = only;
+        var (element, _) = Target(Unquote(rest));
+        element = Nearest(element, x => x is Switch or CheckBox or RadioButton) ?? element;
         if (element is VisualElement { IsEnabled: false }) return "disabled";
         switch (element)
         {
@@ -231,6 +271,20 @@ public sealed class Host : IDisposable
             default: return "cannot toggle " + Describe(element);
         }
     }
+
+    /// <summary>A label stands for its control: the one matching control in the nearest container around the label.</summary>
+    private Element? Nearest(Element element, Func<Element, bool> match)
+    {
+        for (var e = element; e is not null and not Page; e = e.Parent)
+        {
+            var found = Descendants(e, match).Take(2).ToList();
+            if (found.Count > 0) return found.Count == 1 ? found[0] : null;
+        }
+        return null;
+    }
+
+    private IEnumerable<Element> Descendants(Element element, Func<Element, bool> match) =>
+        (match(element) ? [element] : Enumerable.Empty<Element>()).Concat(_tree.Children(element).Where(c => c is not VisualElement { IsVisible: false }).SelectMany(c => Descendants(c, match)));
 
     private string Pick(string rest)
     {
@@ -309,6 +363,7 @@ public sealed class Host : IDisposable
         if (!Quit) _loop.Invoke(Close);
         _loop.Settle(TimeSpan.FromMilliseconds(150), TimeSpan.FromSeconds(5));
         _loop.Stop();
+        Programs.Stop();
     }
 
     private sealed class CommandException(string message) : Exception(message);

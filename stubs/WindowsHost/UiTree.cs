@@ -1,5 +1,5 @@
 // Stands in for what the WinUI platform does with MAUI's element tree: realizes the item templates of
-// collection views, raises Loaded/Unloaded as elements enter and leave the shown tree, and finds
+// collection views, ends requested scrolls, raises Loaded/Unloaded as elements enter and leave the shown tree, and finds
 // what a user points at (by x:Name or visible text) for the host's commands.
 using System.Collections;
 using System.Reflection;
@@ -41,13 +41,32 @@ public sealed class UiTree(Func<Window?> window)
     /// <summary>The platform's pass after work: item templates realized, Loaded/Unloaded raised.</summary>
     public void Sync()
     {
+        // The window's pages fill the size the app gives its window (Window.Width), as the platform lays them out.
+        if (window() is { Width: > 0 } sized)
+            foreach (IView root in ShownRoots().SelectMany(p => new[] { p, Current(p) }).Distinct().Where(p => p.Width != sized.Width))
+            {
+                root.Measure(sized.Width, sized.Height > 0 ? sized.Height : 800);
+                root.Arrange(new Rect(0, 0, sized.Width, sized.Height > 0 ? sized.Height : 800));
+            }
         var now = new List<VisualElement>();
         foreach (var root in ShownRoots()) Collect(root, now, false);
         var next = new HashSet<VisualElement>(now, ReferenceEqualityComparer.Instance);
         var old = _loaded;
         _loaded = next;
         foreach (var element in old.Where(e => !next.Contains(e)).Reverse()) SendUnloaded.Invoke(element, null);
-        foreach (var element in now.Where(e => !old.Contains(e))) SendLoaded.Invoke(element, null);
+        foreach (var element in now.Where(e => !old.Contains(e)))
+        {
+            if (element is ScrollView scroll) { scroll.ScrollToRequested -= Scrolled; scroll.ScrollToRequested += Scrolled; }
+            SendLoaded.Invoke(element, null);
+        }
+    }
+
+    /// <summary>A requested scroll lands at once and reports its end, as the platform's scroll viewer does.</summary>
+    private static void Scrolled(object? sender, ScrollToRequestedEventArgs e)
+    {
+        var scroll = (ScrollView)sender!;
+        if (e.Mode == ScrollToMode.Position) scroll.SetScrolledPosition(e.ScrollX, e.ScrollY);
+        ((IScrollView)scroll).ScrollFinished();
     }
 
     /// <summary>Children as the platform shows them: a navigation page shows its current page only.</summary>
@@ -141,13 +160,14 @@ public sealed class UiTree(Func<Window?> window)
     public static string TextOf(Element element) => element switch
     {
         Label label => label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? "",
-        Button button => button.Text ?? "",
+        Button { Text.Length: > 0 } button => button.Text,
         InputView input => input.Text ?? "",
         Picker picker => picker.SelectedItem is { } selected ? picker.ItemDisplayBinding is null ? selected.ToString() ?? "" : picker.Items.ElementAtOrDefault(picker.SelectedIndex) ?? "" : "",
         DatePicker date => date.Date?.ToString(date.Format) ?? "",
         TimePicker time => time.Time?.ToString() ?? "",
         RadioButton radio => radio.Content?.ToString() ?? "",
         Page page => page.Title ?? "",
+        WebView { Source: HtmlWebViewSource html } => html.Html ?? "",
         // What a screen reader or a tooltip tells of an element that shows no text of its own.
         _ => SemanticProperties.GetDescription(element) ?? ToolTipProperties.GetText(element) as string ?? "",
     };
@@ -168,7 +188,11 @@ public sealed class UiTree(Func<Window?> window)
             case ActivityIndicator { IsRunning: true }: state.Add("running"); break;
             case Image { Source: FileImageSource file }: state.Add("image " + file.File); break;
             case SelectableItemsView v when v.SelectionMode != SelectionMode.None: state.Add("selectable"); break;
-            case VelriLia.Views.ThinIconView icon: state.Add("icon " + icon.Icon); break;
+            case VelriLia.Views.ThinIconView icon: state.Add("icon " + icon.Icon + (icon.HasPlate ? " plate" : "")); break;
+            case VelriLia.Views.CalendarDateFillView fill:
+                if (fill.IsSelected) state.Add("selected");
+                if (fill.Colors is { Count: > 0 } colors) state.Add("colors " + string.Join(" ", colors));
+                break;
         }
         if (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) state.Add("tap");
         if (element is Label { FormattedText: { } text } && text.Spans.Any(s => s.GestureRecognizers.Count > 0)) state.Add("links");
@@ -188,13 +212,14 @@ public sealed class UiTree(Func<Window?> window)
         var names = Names(page);
         var output = new StringBuilder();
         var stack = ShownRoots().Select(r => r.GetType().Name + (r is NavigationPage n ? $" ({n.Navigation.NavigationStack.Count} pages)" : ""));
-        output.AppendLine("window: " + string.Join(" > ", stack));
+        var background = page.BackgroundColor ?? (page.Background as SolidColorBrush)?.Color;
+        output.AppendLine("window: " + string.Join(" > ", stack) + $" [theme {Application.Current?.RequestedTheme}" + (background is null ? "]" : $", background {background.ToArgbHex()}]"));
         void Write(Element element, int depth)
         {
             if (element is VisualElement { IsVisible: false }) return;
             var text = TextOf(element);
             var named = names.TryGetValue(element, out var name);
-            if (named || text.Length > 0 || Interactive(element))
+            if (named || text.Length > 0 || Interactive(element) || element is VelriLia.Views.CalendarDateFillView { IsSelected: true } or VelriLia.Views.CalendarDateFillView { Colors.Count: > 0 })
             {
                 output.Append(' ', depth * 2).Append(element.GetType().Name);
                 if (named) output.Append(" #").Append(name);
@@ -208,30 +233,52 @@ public sealed class UiTree(Func<Window?> window)
         return output.ToString().TrimEnd();
     }
 
-    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text.</summary>
-    public (Element Element, Span? Span)? Find(string target, Func<Element, bool>? prefer = null)
+    /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text,
+    /// then the last of that type ("Switch:9" the ninth). TEXT#N names the N-th element whose text is exactly TEXT.
+    /// SCOPE/TARGET looks inside what SCOPE names (the whole row when it is in a list).</summary>
+    public (Element Element, Span? Span)? Find(string target)
     {
         if (Top is not { } page) return null;
+        var slash = target.IndexOf('/');
+        if (slash > 0 && Find(target[..slash]) is { Element: var at })
+        {
+            var row = at;
+            while (row.Parent is { } parent and not ItemsView and not Page) row = parent;
+            if (FindIn(page, row.Parent is ItemsView ? row : at, target[(slash + 1)..]) is { } inner) return inner;
+        }
+        return FindIn(page, page, target);
+    }
+
+    private (Element Element, Span? Span)? FindIn(Page page, Element scope, string target)
+    {
         var visible = new List<VisualElement>();
-        Collect(page, visible, true);
+        Collect(scope, visible, true);
+        if (System.Text.RegularExpressions.Regex.Match(target, @"^(.+)#(\d+)$") is { Success: true } numbered)
+            return visible.Where(e => TextOf(e) == numbered.Groups[1].Value).ElementAtOrDefault(int.Parse(numbered.Groups[2].Value) - 1) is { } hit ? (hit, null) : null;
         var names = Names(page);
         if (visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target) is { } byName) return (byName, null);
         foreach (var comparison in new Func<string, bool>[] { t => t == target, t => string.Equals(t, target, StringComparison.OrdinalIgnoreCase), t => t.Contains(target, StringComparison.OrdinalIgnoreCase) })
         {
-            // An enabled element goes before a disabled one of the same text (a dialog's button over the page it covers).
-            foreach (var element in visible.OrderBy(e => !e.IsEnabled).ThenBy(e => prefer?.Invoke(e) == false))
+            Element? plain = null;
+            // What a user can act on first: a dialog's button before a disabled one of the same text beneath it,
+            // and before a plain text of the same words.
+            foreach (var element in visible.Where(e => e.IsEnabled).Concat(visible.Where(e => !e.IsEnabled)))
             {
                 if (element is Label { FormattedText: { } text } label && text.Spans.FirstOrDefault(s => s.GestureRecognizers.Count > 0 && comparison(s.Text ?? "")) is { } span)
                     return (label, span);
-                // An empty field is found by its placeholder, as a user sees it, a field by its screen-reader name.
-                var shown = TextOf(element) is { Length: > 0 } own ? own : (element as InputView)?.Placeholder ?? "";
-                if (shown.Length > 0 && comparison(shown)) return (element, null);
-                if (element is InputView && SemanticProperties.GetDescription(element) is { Length: > 0 } name && comparison(name)) return (element, null);
+                if (comparison(TextOf(element)) && TextOf(element).Length > 0)
+                    if (Interactive(element)) return (element, null); else plain ??= element;
             }
+            if (plain is not null) return (plain, null);
         }
-        // An icon without text is named as show prints it ("icon Download"); an unnamed field without text (a dialog's
-        // entry) by its type: the last enabled one, on top.
+        // An empty field is named by its placeholder, as a screen reader names it, any field by its screen-reader name,
+        // an icon without text as show prints it ("icon Download").
+        if (visible.FirstOrDefault(e => e is InputView { Text: null or "" } input && input.Placeholder == target) is { } field) return (field, null);
+        if (visible.FirstOrDefault(e => e is InputView && SemanticProperties.GetDescription(e) == target) is { } described) return (described, null);
         if (visible.FirstOrDefault(e => e.IsEnabled && e is VelriLia.Views.ThinIconView icon && "icon " + icon.Icon == target) is { } byIcon) return (byIcon, null);
-        return visible.LastOrDefault(e => e.IsEnabled && e.GetType().Name == target) is { } byType ? (byType, null) : null;
+        // Last, an element that shows nothing to name it by (an empty entry, a check box) by its type.
+        var (type, nth) = target.LastIndexOf(':') is var colon and > 0 && int.TryParse(target[(colon + 1)..], out var index) ? (target[..colon], index) : (target, 0);
+        var typed = visible.Where(e => e.GetType().Name == type).ToList();
+        return (nth > 0 ? typed.ElementAtOrDefault(nth - 1) : typed.LastOrDefault()) is { } found ? (found, null) : null;
     }
 }
