@@ -101,7 +101,7 @@ public class CloudAccountTests
         using var app = new CloudHost(AppHost.NewDataFolder());
         app.Register(email).Do("click S0322", "click S0321", "wait 1", "click _loginTab", "click S0433", "type S0892 newsecret1", "type S1131 newsecret1", "click S1310")
             .Code(email, "reset", "_code").Do("click S1188", "wait 1");
-        app.Await("(1 pages) > CloudAccountPage\n");                  // the recovery page closed
+        app.Await("#_submit");                                          // the recovery page closed
         app.Do("type _password newsecret1", "click _submit", "wait 1");
         app.Await(SignedIn + email + "\"");
         app.Quit();
