@@ -25,8 +25,8 @@ internal static class AssistantHost
             code = File.Exists(Outbox) ? File.ReadLines(Outbox).LastOrDefault(l => l.Contains("to=" + email))?.Split("code ")[1][..6] : null;
         Send("type _code " + code, "click _confirm", "wait 3", "back");
         if (withMail)
-            Send("click S0696", "click _groups/S1233", "click S1177", "click +", "click S0994", "click Mail.ru",
-                "type Entry eve@mail.ru", "click S0894", "type Entry eve-app-pass", "click S0894", "wait 10");
+            Send("click S0696", "click SettingsDirectory/S1233", "click S1177", "click +", "click Mail.ru",
+                "type AddAccountEmailEntry eve@mail.ru", "type AddAccountPasswordEntry eve-app-pass", "click AddAccountConnectButton", "wait 10");
         Send("quit");
         if (!host.WaitForExit(TimeSpan.FromMinutes(2))) host.Kill(true);
         Assert.True(code is not null, output.Result);

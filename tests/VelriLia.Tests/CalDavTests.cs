@@ -185,7 +185,7 @@ public class CalDavTests
             Put(x.Url, x.Ics.Replace($"SUMMARY:X {id}", $"SUMMARY:X {id} srv"), x.ETag);
             var z = Events($"SUMMARY:Z {id}").Single();
             Assert.True(Http.Send(Request("DELETE", z.Url, etag: z.ETag)).IsSuccessStatusCode);
-            var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "click S1587#2", "click S1572", "wait 1",
+            var output = AppHost.Run(data, ["wait 2", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", $"click \"Y {id}/S1587\"", "click S1572", "wait 1",
                 .. sync, "click S1401", "wait 4", "show", "click S0564", "wait 2", $"click {TodayCell()}", "wait 1", "show"]);
             var shows = Shows(output);
             Assert.DoesNotContain("Button \"S1016\"", shows[0]);
