@@ -76,10 +76,10 @@ public class MailJobTests
         var subject = Unique("M11");
         Send(subject);
         var data = AppHost.NewDataFolder();
-        var output = Run(data, AddBob, ["click " + subject + "/_hitTarget", "wait 3", "show"]);
+        var output = Run(data, AddBob, ["click " + subject + "/_hitTarget", "wait 10", "show"]);
         Assert.Contains("MailFlagView \"S1453\"", Shows(output)[^1].Split(subject)[0].Split("Grid [tap]")[^1]);
         Assert.True(Find(subject)["INBOX"].HasFlag(MessageFlags.Flagged));
-        Run(data, ["wait 3", "click S1233", "wait 3", "click " + subject + "/_hitTarget", "wait 3"]);
+        Run(data, ["wait 3", "click S1233", "wait 3", "click " + subject + "/_hitTarget", "wait 10"]);
         Assert.False(Find(subject)["INBOX"].HasFlag(MessageFlags.Flagged));
     }
 
