@@ -253,6 +253,9 @@ public sealed class Host : IDisposable
             case TimePicker time when TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out var clock):
                 time.Time = clock;
                 return "set " + Describe(time);
+            case WebView { Handler: PageView browser } web:
+                browser.Typed = System.Net.WebUtility.HtmlEncode(text);
+                return "typed into " + Describe(web);
             default:
                 return "cannot type into " + Describe(element);
         }

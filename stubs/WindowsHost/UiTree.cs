@@ -57,6 +57,7 @@ public sealed class UiTree(Func<Window?> window)
         foreach (var element in now.Where(e => !old.Contains(e)))
         {
             if (element is ScrollView scroll) { scroll.ScrollToRequested -= Scrolled; scroll.ScrollToRequested += Scrolled; }
+            if (element is WebView { Handler: null } web) web.Handler = new PageView();
             SendLoaded.Invoke(element, null);
         }
     }

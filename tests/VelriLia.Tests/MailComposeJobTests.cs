@@ -1,0 +1,32 @@
+using static VelriLia.Tests.MailServer;
+
+namespace VelriLia.Tests;
+
+/// <summary>Mail jobs M6–M18 (compose, drafts, search, bulk, antivirus, rules, notifications, translation) through the host.</summary>
+public class MailComposeJobTests
+{
+    private static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
+
+    private static string Run(string data, params string[][] parts) => AppHost.Run(data, parts.SelectMany(p => p).ToArray());
+
+    private static readonly string[] Compose = ["click ThinIconView:6", "wait 2"];
+
+    [Fact]
+    public void M7_MessageWithAnAttachmentIsSentToTheInboxAndKeptInSent()
+    {
+        var subject = Unique("M7");
+        var data = AppHost.NewDataFolder();
+        var file = Path.Combine(data, "report.bin");
+        File.WriteAllBytes(file, new byte[1 << 20]);
+        var output = Run(data, AddBob, Compose, ["click S1010", "wait 1", "show", "click S0463", "type ToEntry bob@example..org", "click S1010", "wait 1", "show",
+            "click S0463", "type ToEntry " + Bob, "type SubjectEntry " + subject, "type BodyEditor Hello", "file " + file, "click S1268", "click S1010", "wait 8", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("S1609", shows[^3]);
+        Assert.Contains("S1285", shows[^2]);
+        Assert.Contains("Label \"S1109\"", shows[^1]);
+        Assert.Contains("#SendProgressLabel \"S1020\"", shows[^1]);
+        var found = Find(subject);
+        Assert.Contains("INBOX", found.Keys);
+        Assert.Contains("Sent", found.Keys);
+    }
+}
