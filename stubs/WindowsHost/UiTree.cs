@@ -19,6 +19,7 @@ public sealed class UiTree(Func<Window?> window)
     private static readonly FieldInfo ScopeNames = typeof(NameScope).GetField("_names", BindingFlags.Instance | BindingFlags.NonPublic)!;
     private readonly ConditionalWeakTable<ItemsView, List<(object? Item, View View)>> _realized = new();
     private HashSet<VisualElement> _loaded = new(ReferenceEqualityComparer.Instance);
+    private Page? _top;
 
     /// <summary>The pages on screen, bottom first: the window's page chain, then each modal's.</summary>
     public IEnumerable<Page> ShownRoots()
@@ -48,6 +49,8 @@ public sealed class UiTree(Func<Window?> window)
                 root.Measure(sized.Width, sized.Height > 0 ? sized.Height : 800);
                 root.Arrange(new Rect(0, 0, sized.Width, sized.Height > 0 ? sized.Height : 800));
             }
+        // A page leaving the top disappears and the one under it appears again, as the platform's navigation tells them.
+        if ((Top is Shell { CurrentPage: { } shown } ? shown : Top) is var top && top != _top) { _top?.SendDisappearing(); (_top = top)?.SendAppearing(); }
         var now = new List<VisualElement>();
         foreach (var root in ShownRoots()) Collect(root, now, false);
         var next = new HashSet<VisualElement>(now, ReferenceEqualityComparer.Instance);

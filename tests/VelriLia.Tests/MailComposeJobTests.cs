@@ -29,4 +29,21 @@ public class MailComposeJobTests
         Assert.Contains("INBOX", found.Keys);
         Assert.Contains("Sent", found.Keys);
     }
+
+    [Fact]
+    public void M8_ReplyAddressesTheSenderWithReAndQuoteAndForwardKeepsFwdSubject()
+    {
+        var plan = Unique("Plan");
+        var forward = "Fwd: " + Unique("X");
+        Send(plan);
+        Send(forward);
+        var reply = Shows(Run(AppHost.NewDataFolder(), AddBob, ["click " + plan, "wait 4", "click MessageActionsButton", "click S0960", "wait 3", "show"]))[^1];
+        Assert.Contains("#ToEntry \"" + Ann + "\"", reply);
+        Assert.Contains("#SubjectEntry \"Re: " + plan + "\"", reply);
+        Assert.Contains("#OriginalPreviewLabel \"" + Ann + " · " + plan + "\\nBody of " + plan, reply);
+        var output = Run(AppHost.NewDataFolder(), AddBob, ["click " + forward, "wait 4", "click MessageActionsButton", "click S1090", "wait 3", "show",
+            "type ToEntry " + Bob, "type BodyEditor See below", "click S1010", "wait 8"]);
+        Assert.Contains("#SubjectEntry \"" + forward + "\"", Shows(output)[^1]);
+        Assert.Equal(2, Find(forward).Count(f => f.Key is "INBOX" or "Sent"));
+    }
 }
