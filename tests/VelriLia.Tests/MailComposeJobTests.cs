@@ -46,4 +46,24 @@ public class MailComposeJobTests
         Assert.Contains("#SubjectEntry \"" + forward + "\"", Shows(output)[^1]);
         Assert.Equal(2, Find(forward).Count(f => f.Key is "INBOX" or "Sent"));
     }
+
+    [Fact]
+    public void M9_DraftIsSavedWithItsAttachmentReopenedAndDiscarded()
+    {
+        var subject = Unique("M9");
+        var data = AppHost.NewDataFolder();
+        var file = Path.Combine(data, "notes.txt");
+        File.WriteAllText(file, subject);
+        string[] drafts = ["click ThinIconView:1", "click S1674", "wait 1", "show"];
+        var output = Run(data, AddBob, drafts, ["click S0463"], Compose, ["type SubjectEntry " + subject, "type ToEntry " + Bob, "file " + file, "click S1268", "wait 1",
+            "click ThinIconView:1", "click S1491", "wait 2"], drafts, ["click 1. " + subject, "wait 2", "show", "click ThinIconView:1", "click S0725", "wait 2"], drafts);
+        var shows = Shows(output);
+        Assert.Contains("Label \"S1508\"", shows[0]);
+        Assert.Contains("Button \"1. " + subject + "\"", shows[1]);
+        Assert.Contains("#SubjectEntry \"" + subject + "\"", shows[2]);
+        Assert.Contains("#ToEntry \"" + Bob + "\"", shows[2]);
+        Assert.Contains("Label \"notes.txt\"", shows[2]);
+        Assert.Contains("Label \"S1508\"", shows[3]);
+        Assert.Empty(Directory.GetDirectories(Directory.GetDirectories(data, "outgoing-attachments", SearchOption.AllDirectories)[0]));
+    }
 }
