@@ -66,4 +66,18 @@ public class MailComposeJobTests
         Assert.Contains("Label \"S1508\"", shows[3]);
         Assert.Empty(Directory.GetDirectories(Directory.GetDirectories(data, "outgoing-attachments", SearchOption.AllDirectories)[0]));
     }
+
+    [Fact]
+    public void M18_SendersModeListsAValidAddressAndRefusesDisplayNamesAndDuplicates()
+    {
+        var output = AppHost.Run(AppHost.NewDataFolder(), "wait 2", "click S0696", "click SettingsDirectory/S1559", "wait 2", "click NotificationSelectorAnchor", "click Senders", "wait 1",
+            "type NotificationSenderEntry Boss <boss@example.org>", "click +", "show", "type NotificationSenderEntry boss@example.org", "click +", "show",
+            "type NotificationSenderEntry BOSS@example.org", "click +", "show");
+        var shows = Shows(output).Select(s => s.Split("#NotificationSendersSection")[1]).ToArray();
+        Assert.Contains("#NotificationSenderStatus \"S0205\"", shows[0]);
+        Assert.Contains("#EmptyNotificationSendersLabel", shows[0]);
+        Assert.Contains("Label \"boss@example.org\"", shows[1]);
+        Assert.DoesNotContain("#EmptyNotificationSendersLabel", shows[1]);
+        Assert.Contains("#NotificationSenderStatus \"S1691\"", shows[2]);
+    }
 }
