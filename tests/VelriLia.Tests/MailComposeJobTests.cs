@@ -80,4 +80,20 @@ public class MailComposeJobTests
         Assert.DoesNotContain("#EmptyNotificationSendersLabel", shows[1]);
         Assert.Contains("#NotificationSenderStatus \"S1691\"", shows[2]);
     }
+
+    [Fact]
+    public void M17_SenderRuleFolderIsListedWithACountAndShowsThatSendersMail()
+    {
+        var subject = Unique("M17");
+        var folder = Unique("Bank");
+        Send(subject);
+        var output = Run(AppHost.NewDataFolder(), AddBob, ["click ThinIconView:1", "click S1061", "wait 1", "click S1480", "type Entry " + folder, "click S1476", "wait 1",
+            "click +", "type RuleSenderEntry " + Ann, "click SaveMailRuleButton", "wait 2", "show", "click S1233", "wait 1", "click ThinIconView:1", "show", "click " + folder, "wait 2", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("#ManagedRuleFolderNameLabel \"" + folder + "\"", shows[0]);
+        Assert.Contains("ThinIconView [icon Delete, tap]", shows[0].Split("#ManagedRuleAddressesList")[1]);
+        Assert.Matches("Label \"" + folder + "\"\\s+Label \"[1-9]", shows[1].Split("#LocalFoldersList")[1]);
+        Assert.Contains("#CurrentFolderTitleLabel \"" + folder + "\"", shows[2]);
+        Assert.Contains("Label \"" + subject + "\"", shows[2]);
+    }
 }
