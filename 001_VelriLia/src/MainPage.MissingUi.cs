@@ -81,6 +81,12 @@ public partial class MainPage
         ReconcileBulk();
     }
 
+    /// <summary>The row's avatar toggles its message in the bulk selection.</summary>
+    private void OnBulkAvatarTapped(object? sender, EventArgs e)
+    {
+        if (sender is BindableObject { BindingContext: MailMessageSummary message }) ToggleBulk(message);
+    }
+
     /// <summary>The antivirus action needs a signed-in account and privacy below maximum.</summary>
     private void RefreshAntivirusAvailability()
     {

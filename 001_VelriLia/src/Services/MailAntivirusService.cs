@@ -51,16 +51,16 @@ public sealed class MailAntivirusService
                 await report(message, MailAntivirusStatus.Failed);
                 continue;
             }
-            await report(message, await CheckAsync(owner, message.RemoteUid, content, token));
+            await report(message, await CheckAsync(owner, content, token));
         }
         audit.Complete();
         await client.DisconnectAsync(true, token);
     }
 
-    static async Task<MailAntivirusStatus> CheckAsync(string owner, uint uid, byte[] content, CancellationToken token)
+    static async Task<MailAntivirusStatus> CheckAsync(string owner, byte[] content, CancellationToken token)
     {
         using var request = await CloudAccountService.Current.CreateAntivirusRequestAsync(token, owner);
-        request.Content = JsonContent.Create(new { uid, message = Convert.ToBase64String(content) });
+        request.Content = new ByteArrayContent(content) { Headers = { ContentType = new("message/rfc822") } };
         using var response = await Http.SendAsync(request, token);
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
@@ -72,7 +72,7 @@ public sealed class MailAntivirusService
         return result?.Status switch
         {
             "clean" => MailAntivirusStatus.Clean,
-            "infected" => MailAntivirusStatus.Threat,
+            "threat" => MailAntivirusStatus.Threat,
             _ => MailAntivirusStatus.Failed
         };
     }
