@@ -96,4 +96,24 @@ public class MailComposeJobTests
         Assert.Contains("#CurrentFolderTitleLabel \"" + folder + "\"", shows[2]);
         Assert.Contains("Label \"" + subject + "\"", shows[2]);
     }
+
+    [Fact]
+    public void M15_SelectedMessagesAreExportedToAZipThenDeletedToTrash()
+    {
+        string a = Unique("M15a"), b = Unique("M15b");
+        Send(a);
+        Send(b);
+        var data = AppHost.NewDataFolder();
+        var zip = Path.Combine(data, "export.zip");
+        string[] select = ["click " + a + "/MailSelectionAvatar", "click " + b + "/MailSelectionAvatar"];
+        var output = Run(data, AddBob, select, ["show", "file " + zip, "click S1502", "wait 4"], select, ["click S1598", "click S0168", "wait 4"]);
+        Assert.Contains("#_bulkCount \"S0308\"", Shows(output)[^1]);
+        using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+        var texts = archive.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()).ToArray();
+        Assert.Equal(2, texts.Length);
+        Assert.Contains(texts, t => t.Contains("Subject: " + a));
+        Assert.Contains(texts, t => t.Contains("Subject: " + b));
+        Assert.Equal(["Trash"], Find(a).Keys);
+        Assert.Equal(["Trash"], Find(b).Keys);
+    }
 }
