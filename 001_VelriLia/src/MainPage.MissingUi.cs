@@ -92,6 +92,9 @@ public partial class MainPage
     {
         if (_bulkAntivirus is null) return;
         _bulkAntivirus.IsVisible = CloudAccountService.Current.IsSignedIn && !PrivacyPreferences.Maximum && MailAntivirusSettings.Mode != MailAntivirusMode.Off;
+        // The rows' shield slot shows while the antivirus is available.
+        if (BindingContext is InboxViewModel inbox)
+            foreach (var message in inbox.Messages) message.ShowAntivirusIndicator = _bulkAntivirus.IsVisible;
     }
 
     /// <summary>Counts the unread messages that notifications cover and shows them on the mail badge.</summary>

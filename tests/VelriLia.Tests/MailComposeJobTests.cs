@@ -116,4 +116,17 @@ public class MailComposeJobTests
         Assert.Equal(["Trash"], Find(a).Keys);
         Assert.Equal(["Trash"], Find(b).Keys);
     }
+
+    [Fact]
+    public void M16_SignedOutModeIsRefusedAndSelectedMessagesGetAShieldFromTheCloudScan()
+    {
+        var signedOut = Shows(AppHost.Run(AppHost.NewDataFolder(), "wait 2", "click S0696", "click SettingsDirectory/S1233", "wait 1", "click MailAntivirusValueAnchor", "click AntivirusModeAll", "wait 1", "show"))[^1];
+        Assert.Contains("Label \"AntivirusSignIn\"", signedOut);
+        Assert.Contains("#MailAntivirusValue \"AntivirusModeDisabled\"", signedOut);
+        var subject = Unique("M16");
+        Send(subject);
+        var output = Run(AssistantHost.SignedIn(), AddBob, ["click S0696", "click SettingsDirectory/S1233", "wait 1", "click MailAntivirusValueAnchor", "click AntivirusModeSuspicious",
+            "click S1233", "wait 2", "click " + subject + "/MailSelectionAvatar", "click AntivirusTitle", "wait 6", "show"]);
+        Assert.Contains("ThinIconView \"AntivirusCleanTooltip\" [icon ShieldBug]", Shows(output)[^1].Split(subject)[0].Split("Grid [tap]")[^1]);
+    }
 }
