@@ -129,4 +129,18 @@ public class MailComposeJobTests
             "click S1233", "wait 2", "click " + subject + "/MailSelectionAvatar", "click AntivirusTitle", "wait 6", "show"]);
         Assert.Contains("ThinIconView \"AntivirusCleanTooltip\" [icon ShieldBug]", Shows(output)[^1].Split(subject)[0].Split("Grid [tap]")[^1]);
     }
+
+    [Fact]
+    public void M13_LocalSearchFindsTheMessageAndGlobalSearchAsksTheServer()
+    {
+        var word = Unique("invoice").Replace("-", "");
+        Send("Monthly " + word);
+        var output = Run(AppHost.NewDataFolder(), AddBob, ["click SearchIconLabel", "type SearchEntry " + word + "\\n", "wait 2", "show",
+            "click SearchFiltersButton", "toggle MailSearchGlobal", "click SearchButton", "wait 4", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("#SearchStatusLabel \"MailSearchFound\"", shows[0]);
+        Assert.Contains("Label \"Monthly " + word + "\"", shows[0]);
+        Assert.Contains("#SearchStatusLabel \"MailSearchGlobalFound\"", shows[1]);
+        Assert.Contains("Label \"Monthly " + word + "\"", shows[1]);
+    }
 }
