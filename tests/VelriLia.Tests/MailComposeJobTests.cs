@@ -143,4 +143,16 @@ public class MailComposeJobTests
         Assert.Contains("#SearchStatusLabel \"MailSearchGlobalFound\"", shows[1]);
         Assert.Contains("Label \"Monthly " + word + "\"", shows[1]);
     }
+
+    [Fact]
+    public void M6_ServerEngineTranslatesTheBodyIntoRussianWithAnOriginalTranslatedToggle()
+    {
+        var subject = Unique("plan");
+        Send(subject);
+        var output = Run(AssistantHost.SignedIn(), AddBob, ["click " + subject, "wait 4", "click MessageTranslationButton", "wait 1", "click TranslationTargetAnchor",
+            "click TranslationSelectOptions/TranslationRussian", "click TranslationEngineAnchor", "click TranslationServer", "wait 1", "click TranslationStartButton", "wait 5", "show"]);
+        var shown = Shows(output)[^1];
+        Assert.Contains("#TranslatedLanguageButton \"TranslationRussian\"", shown);
+        Assert.Contains("#PlainBodyLabel \"Бодй оф план-", shown);
+    }
 }
