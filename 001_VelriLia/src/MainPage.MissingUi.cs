@@ -81,11 +81,20 @@ public partial class MainPage
         ReconcileBulk();
     }
 
+    /// <summary>The row's avatar toggles its message in the bulk selection.</summary>
+    private void OnBulkAvatarTapped(object? sender, EventArgs e)
+    {
+        if (sender is BindableObject { BindingContext: MailMessageSummary message }) ToggleBulk(message);
+    }
+
     /// <summary>The antivirus action needs a signed-in account and privacy below maximum.</summary>
     private void RefreshAntivirusAvailability()
     {
         if (_bulkAntivirus is null) return;
         _bulkAntivirus.IsVisible = CloudAccountService.Current.IsSignedIn && !PrivacyPreferences.Maximum && MailAntivirusSettings.Mode != MailAntivirusMode.Off;
+        // The rows' shield slot shows while the antivirus is available.
+        if (BindingContext is InboxViewModel inbox)
+            foreach (var message in inbox.Messages) message.ShowAntivirusIndicator = _bulkAntivirus.IsVisible;
     }
 
     /// <summary>Counts the unread messages that notifications cover and shows them on the mail badge.</summary>

@@ -1,0 +1,158 @@
+using static VelriLia.Tests.MailServer;
+
+namespace VelriLia.Tests;
+
+/// <summary>Mail jobs M6–M18 (compose, drafts, search, bulk, antivirus, rules, notifications, translation) through the host.</summary>
+public class MailComposeJobTests
+{
+    private static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
+
+    private static string Run(string data, params string[][] parts) => AppHost.Run(data, parts.SelectMany(p => p).ToArray());
+
+    private static readonly string[] Compose = ["click ThinIconView:6", "wait 2"];
+
+    [Fact]
+    public void M7_MessageWithAnAttachmentIsSentToTheInboxAndKeptInSent()
+    {
+        var subject = Unique("M7");
+        var data = AppHost.NewDataFolder();
+        var file = Path.Combine(data, "report.bin");
+        File.WriteAllBytes(file, new byte[1 << 20]);
+        var output = Run(data, AddBob, Compose, ["click S1010", "wait 1", "show", "click S0463", "type ToEntry bob@example..org", "click S1010", "wait 1", "show",
+            "click S0463", "type ToEntry " + Bob, "type SubjectEntry " + subject, "type BodyEditor Hello", "file " + file, "click S1268", "click S1010", "wait 8", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("S1609", shows[^3]);
+        Assert.Contains("S1285", shows[^2]);
+        Assert.Contains("Label \"S1109\"", shows[^1]);
+        Assert.Contains("#SendProgressLabel \"S1020\"", shows[^1]);
+        var found = Find(subject);
+        Assert.Contains("INBOX", found.Keys);
+        Assert.Contains("Sent", found.Keys);
+    }
+
+    [Fact]
+    public void M8_ReplyAddressesTheSenderWithReAndQuoteAndForwardKeepsFwdSubject()
+    {
+        var plan = Unique("Plan");
+        var forward = "Fwd: " + Unique("X");
+        Send(plan);
+        Send(forward);
+        var reply = Shows(Run(AppHost.NewDataFolder(), AddBob, ["click " + plan, "wait 4", "click MessageActionsButton", "click S0960", "wait 3", "show"]))[^1];
+        Assert.Contains("#ToEntry \"" + Ann + "\"", reply);
+        Assert.Contains("#SubjectEntry \"Re: " + plan + "\"", reply);
+        Assert.Contains("#OriginalPreviewLabel \"" + Ann + " · " + plan + "\\nBody of " + plan, reply);
+        var output = Run(AppHost.NewDataFolder(), AddBob, ["click " + forward, "wait 4", "click MessageActionsButton", "click S1090", "wait 3", "show",
+            "type ToEntry " + Bob, "type BodyEditor See below", "click S1010", "wait 8"]);
+        Assert.Contains("#SubjectEntry \"" + forward + "\"", Shows(output)[^1]);
+        Assert.Equal(2, Find(forward).Count(f => f.Key is "INBOX" or "Sent"));
+    }
+
+    [Fact]
+    public void M9_DraftIsSavedWithItsAttachmentReopenedAndDiscarded()
+    {
+        var subject = Unique("M9");
+        var data = AppHost.NewDataFolder();
+        var file = Path.Combine(data, "notes.txt");
+        File.WriteAllText(file, subject);
+        string[] drafts = ["click ThinIconView:1", "click S1674", "wait 1", "show"];
+        var output = Run(data, AddBob, drafts, ["click S0463"], Compose, ["type SubjectEntry " + subject, "type ToEntry " + Bob, "file " + file, "click S1268", "wait 1",
+            "click ThinIconView:1", "click S1491", "wait 2"], drafts, ["click 1. " + subject, "wait 2", "show", "click ThinIconView:1", "click S0725", "wait 2"], drafts);
+        var shows = Shows(output);
+        Assert.Contains("Label \"S1508\"", shows[0]);
+        Assert.Contains("Button \"1. " + subject + "\"", shows[1]);
+        Assert.Contains("#SubjectEntry \"" + subject + "\"", shows[2]);
+        Assert.Contains("#ToEntry \"" + Bob + "\"", shows[2]);
+        Assert.Contains("Label \"notes.txt\"", shows[2]);
+        Assert.Contains("Label \"S1508\"", shows[3]);
+        Assert.Empty(Directory.GetDirectories(Directory.GetDirectories(data, "outgoing-attachments", SearchOption.AllDirectories)[0]));
+    }
+
+    [Fact]
+    public void M18_SendersModeListsAValidAddressAndRefusesDisplayNamesAndDuplicates()
+    {
+        var output = AppHost.Run(AppHost.NewDataFolder(), "wait 2", "click S0696", "click SettingsDirectory/S1559", "wait 2", "click NotificationSelectorAnchor", "click Senders", "wait 1",
+            "type NotificationSenderEntry Boss <boss@example.org>", "click +", "show", "type NotificationSenderEntry boss@example.org", "click +", "show",
+            "type NotificationSenderEntry BOSS@example.org", "click +", "show");
+        var shows = Shows(output).Select(s => s.Split("#NotificationSendersSection")[1]).ToArray();
+        Assert.Contains("#NotificationSenderStatus \"S0205\"", shows[0]);
+        Assert.Contains("#EmptyNotificationSendersLabel", shows[0]);
+        Assert.Contains("Label \"boss@example.org\"", shows[1]);
+        Assert.DoesNotContain("#EmptyNotificationSendersLabel", shows[1]);
+        Assert.Contains("#NotificationSenderStatus \"S1691\"", shows[2]);
+    }
+
+    [Fact]
+    public void M17_SenderRuleFolderIsListedWithACountAndShowsThatSendersMail()
+    {
+        var subject = Unique("M17");
+        var folder = Unique("Bank");
+        Send(subject);
+        var output = Run(AppHost.NewDataFolder(), AddBob, ["click ThinIconView:1", "click S1061", "wait 1", "click S1480", "type Entry " + folder, "click S1476", "wait 1",
+            "click +", "type RuleSenderEntry " + Ann, "click SaveMailRuleButton", "wait 2", "show", "click S1233", "wait 1", "click ThinIconView:1", "show", "click " + folder, "wait 2", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("#ManagedRuleFolderNameLabel \"" + folder + "\"", shows[0]);
+        Assert.Contains("ThinIconView [icon Delete, tap]", shows[0].Split("#ManagedRuleAddressesList")[1]);
+        Assert.Matches("Label \"" + folder + "\"\\s+Label \"[1-9]", shows[1].Split("#LocalFoldersList")[1]);
+        Assert.Contains("#CurrentFolderTitleLabel \"" + folder + "\"", shows[2]);
+        Assert.Contains("Label \"" + subject + "\"", shows[2]);
+    }
+
+    [Fact]
+    public void M15_SelectedMessagesAreExportedToAZipThenDeletedToTrash()
+    {
+        string a = Unique("M15a"), b = Unique("M15b");
+        Send(a);
+        Send(b);
+        var data = AppHost.NewDataFolder();
+        var zip = Path.Combine(data, "export.zip");
+        string[] select = ["click " + a + "/MailSelectionAvatar", "click " + b + "/MailSelectionAvatar"];
+        var output = Run(data, AddBob, select, ["show", "file " + zip, "click S1502", "wait 4"], select, ["click S1598", "click S0168", "wait 4"]);
+        Assert.Contains("#_bulkCount \"S0308\"", Shows(output)[^1]);
+        using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+        var texts = archive.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()).ToArray();
+        Assert.Equal(2, texts.Length);
+        Assert.Contains(texts, t => t.Contains("Subject: " + a));
+        Assert.Contains(texts, t => t.Contains("Subject: " + b));
+        Assert.Equal(["Trash"], Find(a).Keys);
+        Assert.Equal(["Trash"], Find(b).Keys);
+    }
+
+    [Fact]
+    public void M16_SignedOutModeIsRefusedAndSelectedMessagesGetAShieldFromTheCloudScan()
+    {
+        var signedOut = Shows(AppHost.Run(AppHost.NewDataFolder(), "wait 2", "click S0696", "click SettingsDirectory/S1233", "wait 1", "click MailAntivirusValueAnchor", "click AntivirusModeAll", "wait 1", "show"))[^1];
+        Assert.Contains("Label \"AntivirusSignIn\"", signedOut);
+        Assert.Contains("#MailAntivirusValue \"AntivirusModeDisabled\"", signedOut);
+        var subject = Unique("M16");
+        Send(subject);
+        var output = Run(AssistantHost.SignedIn(), AddBob, ["click S0696", "click SettingsDirectory/S1233", "wait 1", "click MailAntivirusValueAnchor", "click AntivirusModeSuspicious",
+            "click S1233", "wait 2", "click " + subject + "/MailSelectionAvatar", "click AntivirusTitle", "wait 6", "show"]);
+        Assert.Contains("ThinIconView \"AntivirusCleanTooltip\" [icon ShieldBug]", Shows(output)[^1].Split(subject)[0].Split("Grid [tap]")[^1]);
+    }
+
+    [Fact]
+    public void M13_LocalSearchFindsTheMessageAndGlobalSearchAsksTheServer()
+    {
+        var word = Unique("invoice").Replace("-", "");
+        Send("Monthly " + word);
+        var output = Run(AppHost.NewDataFolder(), AddBob, ["click SearchIconLabel", "type SearchEntry " + word + "\\n", "wait 2", "show",
+            "click SearchFiltersButton", "toggle MailSearchGlobal", "click SearchButton", "wait 4", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("#SearchStatusLabel \"MailSearchFound\"", shows[0]);
+        Assert.Contains("Label \"Monthly " + word + "\"", shows[0]);
+        Assert.Contains("#SearchStatusLabel \"MailSearchGlobalFound\"", shows[1]);
+        Assert.Contains("Label \"Monthly " + word + "\"", shows[1]);
+    }
+
+    [Fact]
+    public void M6_ServerEngineTranslatesTheBodyIntoRussianWithAnOriginalTranslatedToggle()
+    {
+        var subject = Unique("plan");
+        Send(subject);
+        var output = Run(AssistantHost.SignedIn(), AddBob, ["click " + subject, "wait 4", "click MessageTranslationButton", "wait 1", "click TranslationTargetAnchor",
+            "click TranslationSelectOptions/TranslationRussian", "click TranslationEngineAnchor", "click TranslationServer", "wait 1", "click TranslationStartButton", "wait 5", "show"]);
+        var shown = Shows(output)[^1];
+        Assert.Contains("#TranslatedLanguageButton \"TranslationRussian\"", shown);
+        Assert.Contains("#PlainBodyLabel \"Бодй оф план-", shown);
+    }
+}
