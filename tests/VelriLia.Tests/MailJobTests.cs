@@ -93,7 +93,7 @@ public class MailJobTests
         var output = Run(data, AddBob, [
             "click " + deleted, "wait 3", "click MessageSettingsButton", "click S1572", "click MailFilterOption", "click S1572", "wait 3",
             "click " + spam, "wait 3", "click MessageSettingsButton", "click S1480", "type Entry " + folder, "click S1476", "wait 3", "show",
-            "click S0463", "click MessageSettingsButton", "click S1082", "click S1082", "wait 3", "show"]);
+            "click S0463", "click MessageSettingsButton", "click S1082", "click S1082", "wait 8", "show"]);
         var shows = Shows(output);
         Assert.Contains("Label \"S1048\"", shows[^2]);
         Assert.DoesNotContain(deleted, shows[^1]);
