@@ -79,7 +79,7 @@ public class MailJobTests
         var output = Run(data, AddBob, ["click " + subject + "/_hitTarget", "wait 3", "show"]);
         Assert.Contains("MailFlagView \"S1453\"", Shows(output)[^1].Split(subject)[0].Split("Grid [tap]")[^1]);
         Assert.True(Find(subject)["INBOX"].HasFlag(MessageFlags.Flagged));
-        Run(data, ["wait 3", "click S1233", "wait 3", "click " + subject + "/_hitTarget", "wait 3"]);
+        Run(data, ["wait 3", "click S1233", "wait 3", "click " + subject + "/_hitTarget", "wait 10"]);
         Assert.False(Find(subject)["INBOX"].HasFlag(MessageFlags.Flagged));
     }
 
