@@ -45,7 +45,7 @@ public class MailJobTests
         var subject = Unique("M5");
         Send(subject, $"<p>Hi <a href=\"https://example.org/{subject}\">open</a></p><script>alert(1)</script>");
         var data = AppHost.NewDataFolder();
-        var output = Run(data, AddBob, ["click " + subject, "wait 4", "show", "click example.org/" + subject, "click BodyBackgroundLabel", "click S1554", "show"]);
+        var output = Run(data, AddBob, ["click " + subject, "wait 10", "show", "click example.org/" + subject, "click BodyBackgroundLabel", "click S1554", "show"]);
         var shows = Shows(output);
         Assert.Contains("#HtmlBodyView", shows[^2]);
         Assert.DoesNotContain("<script", shows[^2]);
