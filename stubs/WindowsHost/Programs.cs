@@ -1,6 +1,7 @@
 // Stands in for Windows running a .NET Framework program (an .exe, such as the uninstaller) that the
 // app starts: Mono runs it, on a virtual display when there is none, as start.sh does, with the data
 // folder as the user's profile (Mono's registry under it, its Temp folder). The host prints what it started.
+// A bare program name is looked for in the app's folder first, as Windows does.
 using System.Diagnostics;
 using HarmonyLib;
 
@@ -39,6 +40,9 @@ internal static class Programs
     private static void StartPrefix(Process __instance)
     {
         var start = __instance.StartInfo;
+        // Windows looks for a bare program name in the app's folder first (the bergamot translator stand-in lies there).
+        if (Path.GetFileName(start.FileName) == start.FileName && File.Exists(Path.Combine(AppContext.BaseDirectory, start.FileName)))
+            start.FileName = Path.Combine(AppContext.BaseDirectory, start.FileName);
         if (!start.FileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || !File.Exists(start.FileName)) return;
         var program = Path.GetFullPath(start.FileName);
         if (start.ArgumentList.Count > 0) start.ArgumentList.Insert(0, program);

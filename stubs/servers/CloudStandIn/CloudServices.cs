@@ -136,31 +136,40 @@ public static partial class CloudServices
 
     static readonly string[] Latin = ["a", "b", "v", "g", "d", "e", "zh", "z", "i", "y", "k", "l", "m", "n", "o", "p", "r", "s", "t", "u", "f", "kh", "ts", "ch", "sh", "shch", "", "y", "", "e", "yu", "ya"];
 
-    /// <summary>The stand-in's "translation": the text carried letter by letter into the target script.</summary>
+    /// <summary>The stand-in's "translation" rules: letters carried into the target script (ru↔en), longest match first.</summary>
+    static List<(string From, string To)> Rules(bool toLatin)
+    {
+        var rules = Latin.Select((latin, i) => (Cyrillic: ((char)('а' + i)).ToString(), Latin: latin)).ToList();
+        if (toLatin) return [.. rules.Select(r => (r.Cyrillic, r.Latin)), ("ё", "yo")];
+        return [.. rules.Where(r => r.Latin.Length > 0).DistinctBy(r => r.Latin).Select(r => (r.Latin, r.Cyrillic)), ("c", "к"), ("q", "к"), ("h", "х"), ("w", "в"), ("x", "кс")];
+    }
+
     static string Transliterate(string text, bool toLatin)
     {
+        var rules = Rules(toLatin);
         var sb = new StringBuilder();
-        if (toLatin)
-        {
-            foreach (var ch in text)
-            {
-                var lower = char.ToLowerInvariant(ch);
-                var t = lower == 'ё' ? "yo" : lower is >= 'а' and <= 'я' ? Latin[lower - 'а'] : null;
-                sb.Append(t is null ? ch : char.IsUpper(ch) && t.Length > 0 ? char.ToUpperInvariant(t[0]) + t[1..] : t);
-            }
-            return sb.ToString();
-        }
         for (var i = 0; i < text.Length;)
         {
-            var best = -1; var length = 0;
-            for (var k = 0; k < Latin.Length; k++)
-                if (Latin[k].Length > length && string.Compare(text, i, Latin[k], 0, Latin[k].Length, StringComparison.OrdinalIgnoreCase) == 0) (best, length) = (k, Latin[k].Length);
-            if (best < 0) { sb.Append(text[i] switch { 'c' or 'q' => "к", 'C' or 'Q' => "К", 'h' => "х", 'H' => "Х", 'w' => "в", 'W' => "В", 'x' => "кс", 'X' => "Кс", var ch => ch.ToString() }); i++; continue; }
-            var letter = (char)('а' + best);
-            sb.Append(char.IsUpper(text[i]) ? char.ToUpperInvariant(letter) : letter);
-            i += length;
+            var rule = rules.Where(r => string.Compare(text, i, r.From, 0, r.From.Length, StringComparison.OrdinalIgnoreCase) == 0).OrderByDescending(r => r.From.Length).FirstOrDefault();
+            if (rule.From is null) { sb.Append(text[i++]); continue; }
+            sb.Append(char.IsUpper(text[i]) && rule.To.Length > 0 ? char.ToUpperInvariant(rule.To[0]) + rule.To[1..] : rule.To);
+            i += rule.From.Length;
         }
         return sb.ToString();
+    }
+
+    /// <summary>downloads.example's on-device model for one direction (ru↔en only): a zip of config.yml and the rules it names.</summary>
+    public static IResult BergamotModel(string pair)
+    {
+        if (pair is not ("enru" or "ruen")) return Error(404, "MODEL-NOT-FOUND");
+        var model = "model." + pair + ".tsv";
+        using var buffer = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(buffer, System.IO.Compression.ZipArchiveMode.Create, true))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("config.yml").Open())) w.Write($"models:\n  - {model}\n");
+            using (var w = new StreamWriter(zip.CreateEntry(model).Open())) w.Write(string.Concat(Rules(pair == "ruen").Select(r => r.From + "\t" + r.To + "\n")));
+        }
+        return Results.File(buffer.ToArray(), "application/zip", pair + ".zip");
     }
 
     static readonly HashSet<string> TextLike = ["txt", "csv", "xml", "htm", "html", "xhtml", "bib", "ltx", "svg"];

@@ -1,6 +1,6 @@
 // Stands in for every HTTP API VelriLia calls that no Debian program serves: the product cloud
 // (cloud-service.example), access history (office.example), device approval (api.example), reports
-// (reports.example, diagnostics.example), the signed update feed (downloads.example), Yandex OAuth, profile and
+// (reports.example, diagnostics.example), the signed update feed and translation models (downloads.example), Yandex OAuth, profile and
 // Disk, VK ID and Telegram sign-in pages, GigaChat and Yandex AI. nginx passes the original Host header here;
 // each group of routes answers only its own host names.
 // Usage: CloudStandIn [--port N] [--data DIR] [--log FILE] [--repo DIR]
@@ -28,6 +28,7 @@ CloudAccounts.Map(app.MapGroup("").RequireHost("cloud-service.example"));
 CloudServices.Map(app.MapGroup("").RequireHost("cloud-service.example"));
 Office.Map(app);
 Updates.Map(app.MapGroup("/updates/windows/stable").RequireHost("downloads.example"));
+app.MapGet("/translation/bergamot/{pair}.zip", CloudServices.BergamotModel).RequireHost("downloads.example");
 Yandex.Map(app);
 Assistant.Map(app);
 app.MapFallback((HttpContext c) => Results.Json(new { code = "NOT-FOUND", host = c.Request.Host.Host, path = c.Request.Path.Value }, statusCode: 404));
