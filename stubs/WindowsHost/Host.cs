@@ -89,6 +89,7 @@ public sealed class Host : IDisposable
                 "drag" => _loop.Invoke(() => Drag(rest)),
                 "file" => File(rest),
                 "quit" => _loop.Invoke(Close),
+                "close" => _loop.Invoke(CloseButton),
                 _ => "unknown command: " + verb,
             };
         }
@@ -354,6 +355,11 @@ public sealed class Host : IDisposable
         }
         return "closed";
     }
+
+    /// <summary>The title bar's close button: the frame asks the app first and closes only if it may.</summary>
+    private string CloseButton() =>
+        Window?.Handler?.PlatformView is Microsoft.UI.Xaml.Window native && !native.AppWindow.CloseRequested()
+            ? "window hidden, the app keeps running" : Close();
 
     private string Describe(Element element)
     {

@@ -11,6 +11,7 @@ namespace Microsoft.UI.Xaml
     {
         private static long _lastHandle;
         internal nint Handle { get; } = (nint)Interlocked.Increment(ref _lastHandle);
+        public Microsoft.UI.Windowing.AppWindow AppWindow { get; } = new();
     }
 
     public class UIElement
@@ -21,6 +22,28 @@ namespace Microsoft.UI.Xaml
     }
 
     public class FrameworkElement : UIElement;
+}
+
+namespace Microsoft.UI.Windowing
+{
+    public sealed class AppWindowClosingEventArgs : EventArgs { public bool Cancel { get; set; } }
+
+    /// <summary>The window's frame: the host's close button raises Closing through <see cref="CloseRequested"/>.</summary>
+    public sealed class AppWindow
+    {
+        public bool IsVisible { get; private set; } = true;
+        public event Windows.Foundation.TypedEventHandler<AppWindow, AppWindowClosingEventArgs>? Closing;
+        public void Hide() => IsVisible = false;
+        public void Show() => IsVisible = true;
+
+        /// <summary>The user closed the window: true when the app let it close.</summary>
+        public bool CloseRequested()
+        {
+            var args = new AppWindowClosingEventArgs();
+            Closing?.Invoke(this, args);
+            return !args.Cancel;
+        }
+    }
 }
 
 namespace Microsoft.UI.Xaml.Input

@@ -140,6 +140,16 @@ public class SettingsTests
     }
 
     [Fact]
+    public void S6_CloseToTrayKeepsTheAppRunningAndClosingQuitsWhenOff()
+    {
+        var output = AppHost.Run(AppHost.NewDataFolder(), "wait 2", "close", "click S0696", "click SettingsDirectory/S0925",
+            "click WindowCloseValueAnchor", "click SettingsSelectOptions/S0331", "close", "show");
+        Assert.Contains("> close\nwindow hidden, the app keeps running\n> click S0696", output);
+        Assert.Contains("> close\nclosed", output);
+        Assert.DoesNotContain("> show", output);
+    }
+
+    [Fact]
     public void S7_S8_FindASettingAndReadTheLegalDocuments()
     {
         var data = AppHost.NewDataFolder();
