@@ -292,6 +292,14 @@ public partial class MainPage
     /// <summary>On phones the detail replaces the settings directory; tablets keep both.</summary>
     private void ShowSettingsDetail()
     {
+        // A section that opens as its own page on phones leaves the directory behind it.
+        if (!UsesTabletSettingsLayout && _settingsSection is "account" or "subscription" or "privacy" or "security" or "navigation" or "widgets" or "assistant")
+        {
+            var id = _settingsSection;
+            ShowSettingsDirectory();
+            ShowSettingsSection(id);
+            return;
+        }
         SettingsContent.IsVisible = true;
         SettingsDirectory.IsVisible = UsesTabletSettingsLayout;
         SetSettingsHeaderVisible(true);

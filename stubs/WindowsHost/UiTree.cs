@@ -61,6 +61,12 @@ public sealed class UiTree(Func<Window?> window)
         {
             if (element is ScrollView scroll) { scroll.ScrollToRequested -= Scrolled; scroll.ScrollToRequested += Scrolled; }
             if (element is WebView { Handler: null } web) web.Handler = new PageView();
+            if (element is Page { Handler: null } page && window()?.Handler?.MauiContext is { } context)
+            {
+                var handler = new SurfacePageHandler();
+                handler.SetMauiContext(context);
+                page.Handler = handler;
+            }
             SendLoaded.Invoke(element, null);
         }
     }
@@ -180,6 +186,7 @@ public sealed class UiTree(Func<Window?> window)
     {
         var state = new List<string>();
         if (element is VisualElement { IsEnabled: false }) state.Add("disabled");
+        if (element is Page { Handler.PlatformView: Microsoft.UI.Xaml.Controls.Panel { Background: Microsoft.UI.Xaml.Media.ImageBrush } }) state.Add("texture");
         switch (element)
         {
             case Switch s: state.Add(s.IsToggled ? "on" : "off"); break;
