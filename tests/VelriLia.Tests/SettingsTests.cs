@@ -97,16 +97,21 @@ public class SettingsTests
     {
         var data = AppHost.NewDataFolder();
         var shows = Shows(AppHost.Run(data, "wait 2", "click S0696", "click SettingsDirectory/S0229", "click ThemeValueAnchor",
-            "click SettingsSelectOptions/S1553", "show", "click DisplayFormatValueAnchor", "click SettingsSelectOptions/DisplayFormatMobile", "show",
+            "click SettingsSelectOptions/S1553", "show", "click S0696", "click SettingsDirectory/S0605", "wait 1", "show", "back",
+            "click SettingsDirectory/S0229", "toggle TextureBackgroundSwitch", "click S0696", "click SettingsDirectory/S0605", "wait 1", "show", "back",
+            "click SettingsDirectory/S0229", "click DisplayFormatValueAnchor", "click SettingsSelectOptions/DisplayFormatMobile", "show",
             "click DisplayFormatValueAnchor", "click SettingsSelectOptions/DisplayFormatTablet", "wait 2",
             "click S0696", "click SettingsDirectory/S0605", "wait 1", "show"));
         Assert.Contains("[theme Dark", shows[0]);
         Assert.Contains("#ThemeValueLabel \"S1553\"", shows[0]);
-        Assert.Contains("#DisplayFormatValueLabel \"DisplayFormatMobile\"", shows[1]);
+        // The dark surface of a section page takes the texture until the appearance switch turns it off.
+        Assert.Contains("PrivacySettingsPage [texture]", shows[1]);
+        Assert.DoesNotContain("[texture]", shows[2]);
+        Assert.Contains("#DisplayFormatValueLabel \"DisplayFormatMobile\"", shows[3]);
         // After the restart the directory and the privacy section stand side by side.
-        Assert.Contains("#SettingsDirectory", shows[2]);
-        Assert.Contains("#_settingsTabletTitle \"S0605\"", shows[2]);
-        Assert.Contains("[theme Dark", shows[2]);
+        Assert.Contains("#SettingsDirectory", shows[4]);
+        Assert.Contains("#_settingsTabletTitle \"S0605\"", shows[4]);
+        Assert.Contains("[theme Dark", shows[4]);
     }
 
     [Fact]
