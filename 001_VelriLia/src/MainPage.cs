@@ -107,6 +107,7 @@ private async void OnPerformanceResultsClicked(object sender, EventArgs e)
         await Navigation.PushModalAsync(new Views.PerformanceDiagnosticsPage());
 }
 private async void OnBottomNavigationSettingsTapped(object sender,TappedEventArgs e){if(Navigation.ModalStack.Count==0)await Navigation.PushModalAsync(new Views.BottomNavigationSettingsPage());}
+private async void OnTelegramSettingsTapped(object sender,TappedEventArgs e){if(Navigation.ModalStack.Count==0)await Navigation.PushModalAsync(new Views.TelegramSettingsPage());}
 private void OnMemorySettingsTapped(object sender, TappedEventArgs e)
 {
     MemorySettingsDetails.IsVisible = !MemorySettingsDetails.IsVisible;
