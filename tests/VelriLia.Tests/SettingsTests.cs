@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace VelriLia.Tests;
 
-/// <summary>Settings, security and privacy (jobs S1..S8) through the host.</summary>
+/// <summary>Settings, security and privacy (jobs S1..S9) through the host.</summary>
 public class SettingsTests
 {
     private static readonly string Outbox = "/var/log/velrilia-servers/cloud-outbox.log";
@@ -152,6 +152,32 @@ public class SettingsTests
         Assert.Contains("> close\nwindow hidden, the app keeps running\n> click S0696", output);
         Assert.Contains("> close\nclosed", output);
         Assert.DoesNotContain("> show", output);
+    }
+
+    [Fact]
+    public void S9_TelegramDigestSavedConnectedThroughTheBotLinkAndChecked()
+    {
+        var data = AppHost.NewDataFolder();
+        string[] open = ["wait 2", "click S0696", "click SettingsDirectory/S1559", "wait 1", "click TelegramSettingsAnchor", "wait 2"];
+        var signedOut = Shows(AppHost.Run(data, [.. open[..4], "show", .. open[4..], "show"]));
+        // Push is for Android devices only: the Windows app keeps its card hidden.
+        Assert.DoesNotContain("AndroidPush", signedOut[0]);
+        Assert.Contains("#_status \"S0730\"", signedOut[1]);
+        SignUp(data);
+        var output = AppHost.Run(data, [.. open, "toggle _enabled", "click S1497", "click S0994", "show", "toggle _enabled",
+            "click S0255", "pick CollectionView:1 07", "pick CollectionView:2 30", "click S0336", "click S1669", "click S0656",
+            "click S1497", "click ForeignServiceEnable", "wait 2", "click S1171", "click ForeignServiceEnable", "wait 2"]);
+        Assert.Contains("#_enabled [off]", Shows(output)[0]);
+        // The user opens the bot link the app handed to the launcher, which connects the chat.
+        using (var http = new HttpClient())
+            Assert.Contains("connected", http.GetStringAsync(Regex.Match(output, @"open: (https://t\.me/\S+)").Groups[1].Value).Result);
+        var shows = Shows(AppHost.Run(data, [.. open, "click S1278", "wait 2", "show", "toggle _enabled", "click S1497", "show"]));
+        Assert.Contains("#_botStatus \"S0154\"", shows[0]);
+        Assert.Contains("#_checkResult \"S0155\"", shows[0]);
+        Assert.Contains("#_timeValue \"07:30\"", shows[0]);
+        Assert.Contains("#_zoneValue \"S0656 ", shows[0]);
+        Assert.Contains("Label \"S0965\"", shows[1]);
+        Assert.Equal("", AppHost.ErrorLog(data));
     }
 
     [Fact]
