@@ -11,7 +11,7 @@ namespace CloudStandIn;
 
 public static class Yandex
 {
-    public const string CloudClient = "elratra-id", TelegramBot = "elratra_digest_bot";
+    public const string CloudClient = "elratra-id", TelegramBot = "VelriLia_bot";
     static string YandexUser => Environment.GetEnvironmentVariable("CLOUD_STANDIN_YANDEX_USER") ?? "ann@yandex.ru";
     static string VkUser => Environment.GetEnvironmentVariable("CLOUD_STANDIN_VK_USER") ?? "eve@mail.ru";
     static readonly ConcurrentDictionary<string, (string Path, bool Overwrite, long Expires)> Transfers = new();
