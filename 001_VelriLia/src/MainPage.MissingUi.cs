@@ -87,14 +87,14 @@ public partial class MainPage
         if (sender is BindableObject { BindingContext: MailMessageSummary message }) ToggleBulk(message);
     }
 
-    /// <summary>The antivirus action needs a signed-in account and privacy below maximum.</summary>
+    /// <summary>The antivirus action needs a signed-in account; under maximum privacy pressing it is refused.</summary>
     private void RefreshAntivirusAvailability()
     {
         if (_bulkAntivirus is null) return;
-        _bulkAntivirus.IsVisible = CloudAccountService.Current.IsSignedIn && !PrivacyPreferences.Maximum && MailAntivirusSettings.Mode != MailAntivirusMode.Off;
-        // The rows' shield slot shows while the antivirus is available.
+        _bulkAntivirus.IsVisible = CloudAccountService.Current.IsSignedIn && MailAntivirusSettings.Mode != MailAntivirusMode.Off;
+        // The rows' shield slot shows while the antivirus may scan.
         if (BindingContext is InboxViewModel inbox)
-            foreach (var message in inbox.Messages) message.ShowAntivirusIndicator = _bulkAntivirus.IsVisible;
+            foreach (var message in inbox.Messages) message.ShowAntivirusIndicator = _bulkAntivirus.IsVisible && !PrivacyPreferences.Maximum;
     }
 
     /// <summary>Counts the unread messages that notifications cover and shows them on the mail badge.</summary>
