@@ -61,7 +61,7 @@ public sealed class UiTree(Func<Window?> window)
         {
             if (element is ScrollView scroll) { scroll.ScrollToRequested -= Scrolled; scroll.ScrollToRequested += Scrolled; }
             if (element is WebView { Handler: null } web) web.Handler = new PageView();
-            if (element is Page { Handler: null } page && window()?.Handler?.MauiContext is { } context)
+            if (element is ContentPage { Handler: null } page && window()?.Handler?.MauiContext is { } context)
             {
                 var handler = new SurfacePageHandler();
                 handler.SetMauiContext(context);
