@@ -179,12 +179,12 @@ public class SettingsTests
         SignUp(data);
         var output = AppHost.Run(data, [.. open, "toggle _enabled", "click S1497", "click S0994", "show", "toggle _enabled",
             "click S0255", "pick CollectionView:1 07", "pick CollectionView:2 30", "click S0336", "click S1669", "click S0656",
-            "click S1497", "click ForeignServiceEnable", "wait 2", "click S1171", "click ForeignServiceEnable", "wait 2"]);
+            "click S1497", "click ForeignServiceEnable", "wait 3", "click S1171", "click ForeignServiceEnable", "wait 3"]);
         Assert.Contains("#_enabled [off]", Shows(output)[0]);
         // The user opens the bot link the app handed to the launcher, which connects the chat.
         using (var http = new HttpClient())
             Assert.Contains("connected", http.GetStringAsync(Regex.Match(output, @"open: (https://t\.me/\S+)").Groups[1].Value).Result);
-        var shows = Shows(AppHost.Run(data, [.. open, "click S1278", "wait 2", "show", "toggle _enabled", "click S1497", "show"]));
+        var shows = Shows(AppHost.Run(data, [.. open, "click S1278", "wait 3", "show", "toggle _enabled", "click S1497", "show"]));
         Assert.Contains("#_botStatus \"S0154\"", shows[0]);
         Assert.Contains("#_checkResult \"S0155\"", shows[0]);
         Assert.Contains("#_timeValue \"07:30\"", shows[0]);
