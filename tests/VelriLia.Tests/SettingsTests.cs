@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace VelriLia.Tests;
 
-/// <summary>Settings, security and privacy (jobs S1..S8) through the host.</summary>
+/// <summary>Settings, security and privacy (jobs S1..S9) through the host.</summary>
 public class SettingsTests
 {
     private static readonly string Outbox = "/var/log/velrilia-servers/cloud-outbox.log";
@@ -93,20 +93,38 @@ public class SettingsTests
     }
 
     [Fact]
+    public void S2_MaximumPrivacyRefusesServerTranslationAndTheAntivirusScan()
+    {
+        var subject = MailServer.Unique("S2");
+        MailServer.Send(subject);
+        var shows = Shows(AppHost.Run(AssistantHost.SignedIn(), [.. MailServer.AddBob, "click S0696", "click SettingsDirectory/S1233", "wait 1",
+            "click MailAntivirusValueAnchor", "click AntivirusModeSuspicious", .. OpenPrivacy[1..], "toggle PrivacyMaximum", "click PrivacyConfirmCleanup", "wait 3", "back",
+            "click S1233", "wait 3", "click " + subject, "wait 4", "click MessageTranslationButton", "wait 1", "click TranslationEngineAnchor", "click TranslationServer",
+            "wait 1", "click TranslationStartButton", "wait 2", "show", "click S0946", "click " + subject + "/MailSelectionAvatar", "click AntivirusTitle", "wait 1", "show"]));
+        Assert.Contains("Label \"TranslationPrivacyBlocked\"", shows[0]);
+        Assert.Contains("Label \"AntivirusPrivacyBlocked\"", shows[1]);
+    }
+
+    [Fact]
     public void S5_DarkThemeAndTabletFormatRestartIntoTheSplitPane()
     {
         var data = AppHost.NewDataFolder();
         var shows = Shows(AppHost.Run(data, "wait 2", "click S0696", "click SettingsDirectory/S0229", "click ThemeValueAnchor",
-            "click SettingsSelectOptions/S1553", "show", "click DisplayFormatValueAnchor", "click SettingsSelectOptions/DisplayFormatMobile", "show",
+            "click SettingsSelectOptions/S1553", "show", "click S0696", "click SettingsDirectory/S0605", "wait 1", "show", "back",
+            "click SettingsDirectory/S0229", "toggle TextureBackgroundSwitch", "click S0696", "click SettingsDirectory/S0605", "wait 1", "show", "back",
+            "click SettingsDirectory/S0229", "click DisplayFormatValueAnchor", "click SettingsSelectOptions/DisplayFormatMobile", "show",
             "click DisplayFormatValueAnchor", "click SettingsSelectOptions/DisplayFormatTablet", "wait 2",
             "click S0696", "click SettingsDirectory/S0605", "wait 1", "show"));
         Assert.Contains("[theme Dark", shows[0]);
         Assert.Contains("#ThemeValueLabel \"S1553\"", shows[0]);
-        Assert.Contains("#DisplayFormatValueLabel \"DisplayFormatMobile\"", shows[1]);
+        // The dark surface of a section page takes the texture until the appearance switch turns it off.
+        Assert.Contains("PrivacySettingsPage [texture]", shows[1]);
+        Assert.DoesNotContain("[texture]", shows[2]);
+        Assert.Contains("#DisplayFormatValueLabel \"DisplayFormatMobile\"", shows[3]);
         // After the restart the directory and the privacy section stand side by side.
-        Assert.Contains("#SettingsDirectory", shows[2]);
-        Assert.Contains("#_settingsTabletTitle \"S0605\"", shows[2]);
-        Assert.Contains("[theme Dark", shows[2]);
+        Assert.Contains("#SettingsDirectory", shows[4]);
+        Assert.Contains("#_settingsTabletTitle \"S0605\"", shows[4]);
+        Assert.Contains("[theme Dark", shows[4]);
     }
 
     [Fact]
@@ -137,6 +155,42 @@ public class SettingsTests
         // The uninstaller copied itself to the profile's temporary folder and restarted from there.
         Assert.Single(Directory.GetFiles(Path.Combine(data, "Temp"), "Uninstall.exe", SearchOption.AllDirectories));
         Assert.Contains("#MemoryLimitSummary \"S1789", AppHost.Run(data, "wait 2", "click S0696", "click SettingsDirectory/S0925", "show"));
+    }
+
+    [Fact]
+    public void S6_CloseToTrayKeepsTheAppRunningAndClosingQuitsWhenOff()
+    {
+        var output = AppHost.Run(AppHost.NewDataFolder(), "wait 2", "close", "click S0696", "click SettingsDirectory/S0925",
+            "click WindowCloseValueAnchor", "click SettingsSelectOptions/S0331", "close", "show");
+        Assert.Contains("> close\nwindow hidden, the app keeps running\n> click S0696", output);
+        Assert.Contains("> close\nclosed", output);
+        Assert.DoesNotContain("> show", output);
+    }
+
+    [Fact]
+    public void S9_TelegramDigestSavedConnectedThroughTheBotLinkAndChecked()
+    {
+        var data = AppHost.NewDataFolder();
+        string[] open = ["wait 2", "click S0696", "click SettingsDirectory/S1559", "wait 1", "click TelegramSettingsAnchor", "wait 2"];
+        var signedOut = Shows(AppHost.Run(data, [.. open[..4], "show", .. open[4..], "show"]));
+        // Push is for Android devices only: the Windows app keeps its card hidden.
+        Assert.DoesNotContain("AndroidPush", signedOut[0]);
+        Assert.Contains("#_status \"S0730\"", signedOut[1]);
+        SignUp(data);
+        var output = AppHost.Run(data, [.. open, "toggle _enabled", "click S1497", "click S0994", "show", "toggle _enabled",
+            "click S0255", "pick CollectionView:1 07", "pick CollectionView:2 30", "click S0336", "click S1669", "click S0656",
+            "click S1497", "click ForeignServiceEnable", "wait 3", "click S1171", "click ForeignServiceEnable", "wait 3"]);
+        Assert.Contains("#_enabled [off]", Shows(output)[0]);
+        // The user opens the bot link the app handed to the launcher, which connects the chat.
+        using (var http = new HttpClient())
+            Assert.Contains("connected", http.GetStringAsync(Regex.Match(output, @"open: (https://t\.me/\S+)").Groups[1].Value).Result);
+        var shows = Shows(AppHost.Run(data, [.. open, "click S1278", "wait 3", "show", "toggle _enabled", "click S1497", "show"]));
+        Assert.Contains("#_botStatus \"S0154\"", shows[0]);
+        Assert.Contains("#_checkResult \"S0155\"", shows[0]);
+        Assert.Contains("#_timeValue \"07:30\"", shows[0]);
+        Assert.Contains("#_zoneValue \"S0656 ", shows[0]);
+        Assert.Contains("Label \"S0965\"", shows[1]);
+        Assert.Equal("", AppHost.ErrorLog(data));
     }
 
     [Fact]
