@@ -211,6 +211,7 @@ public partial class MainPage : ContentPage
                 _startupSectionOpened = true;
                 OpenStartupSection();
                 StartCloudSync();
+                _ = DocumentCloudIndex.WarmStartupAsync();
                 PerformanceDiagnostics.Initialize();
             }
             DesktopCommandBar.SaveRequested += OnComposeSaveRequested;

@@ -10,6 +10,8 @@ public sealed class DocumentCloudsView : ContentView
     private readonly Label _location = DocumentUi.Text(L.Get("S0294"), 14, true);
     private readonly Label _status = DocumentUi.Text("", 12, false, true);
     private readonly Button _back;
+    private readonly Border _download;
+    private readonly ProgressBar _progress = new() { ProgressColor = ThemeService.Accent, IsVisible = false };
     /// <summary>The stack top is the folder to return to; Reverse gives the root-to-current path.</summary>
     private readonly Stack<(string Path, string Folder)> _parents = [];
     private DocumentCloudAccount? _account;
@@ -17,7 +19,9 @@ public sealed class DocumentCloudsView : ContentView
     private string _folder = L.Get("S0612");
     private int? _offset;
     private bool _active;
-    private CancellationTokenSource? _operation;
+    private CancellationTokenSource? _operation, _transfer;
+    /// <summary>A running folder download waits while the view is hidden.</summary>
+    private readonly CloudTransferPause _pause = new();
 
     public event Action<DocumentCloudAccount, DocumentCloudItem>? OpenRequested;
     public event Action? ConnectionsRequested;
@@ -25,10 +29,11 @@ public sealed class DocumentCloudsView : ContentView
     public DocumentCloudsView()
     {
         _back = DocumentUi.Button(L.Get("S1788"), () => BackAsync());
+        _download = DocumentUi.IconButton(ThinIcon.Download, L.Get("S1502"), () => DownloadAsync());
         var grid = new Grid { Padding = new Thickness(16, 8), RowSpacing = 8, RowDefinitions = { new(GridLength.Auto), new(GridLength.Star), new(GridLength.Auto) } };
-        grid.Add(new VerticalStackLayout { Spacing = 8, Children = { _back, _location } });
+        grid.Add(new VerticalStackLayout { Spacing = 8, Children = { new HorizontalStackLayout { Spacing = 8, Children = { _back, _download } }, _location } });
         grid.Add(new ScrollView { Content = _rows }, 0, 1);
-        grid.Add(new VerticalStackLayout { Spacing = 8, Children = { _status, DocumentUi.Button(L.Get("S1176"), () => ConnectionsRequested?.Invoke()) } }, 0, 2);
+        grid.Add(new VerticalStackLayout { Spacing = 8, Children = { _progress, _status, DocumentUi.Button(L.Get("S1176"), () => ConnectionsRequested?.Invoke()) } }, 0, 2);
         Content = grid;
     }
 
@@ -37,8 +42,8 @@ public sealed class DocumentCloudsView : ContentView
     {
         if (_active == active) return;
         _active = active;
-        if (active) _ = LoadAsync();
-        else _operation?.Cancel();
+        if (active) { _pause.Resume(); _ = LoadAsync(); }
+        else { _operation?.Cancel(); _pause.Pause(); }
     }
 
     private async Task BackAsync()
@@ -62,7 +67,7 @@ public sealed class DocumentCloudsView : ContentView
         _operation?.Cancel();
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(90));
         _operation = cts;
-        _back.IsVisible = _account is not null;
+        _back.IsVisible = _download.IsVisible = _account is not null;
         if (!more) { _rows.Clear(); _offset = 0; }
         _status.Text = L.Get("S0545");
         try
@@ -75,7 +80,7 @@ public sealed class DocumentCloudsView : ContentView
                 cts.Token.ThrowIfCancellationRequested();
                 foreach (var account in accounts)
                     _rows.Add(DocumentUi.Button(DocumentCloudClient.ProviderName(account.Provider) + " · " + account.Label,
-                        () => Enter(account, DocumentCloudClient.Root(account.Provider), account.Label)));
+                        () => Enter(account, DocumentCloudClient.Root(account.Provider), L.Get("S0612"))));
                 _status.Text = accounts.Count == 0 ? L.Get("S1166") : L.Get("S0304");
                 return;
             }
@@ -110,5 +115,56 @@ public sealed class DocumentCloudsView : ContentView
             await ErrorLogService.LogAsync(exception, "documents.cloud.list");
         }
         finally { if (_operation == cts) _operation = null; }
+    }
+
+    /// <summary>
+    /// Copies the open folder with its sub-folders to a local folder the user picks. The job is kept
+    /// until every file arrived, so starting the same folder again reopens that destination and
+    /// skips finished files; a second click while running interrupts it.
+    /// </summary>
+    private async Task DownloadAsync()
+    {
+        if (_transfer is not null) { _transfer.Cancel(); return; }
+        if (_account is not { } account) return;
+        var (path, folder) = (_path, _parents.Count == 0 ? null : _folder);
+        var job = await CloudDownloadJobStore.LoadAsync();
+        var target = job is not null && job.AccountId == account.Id && job.Provider == account.Provider && job.RootPath == path
+            ? await LocalFolderExport.OpenAsync(job.Destination, job.DestinationDisplayName) : null;
+        target ??= await LocalFolderExport.PickAsync();
+        if (target is null) return;
+        using var cts = new CancellationTokenSource();
+        _transfer = cts;
+        var stage = "scan";
+        var session = await CloudDownloadDiagnostics.StartAsync(account.Provider, folder is null ? "root" : "folder", cts.Token);
+        _progress.Progress = 0;
+        _progress.IsVisible = true;
+        var progress = new Progress<CloudExportProgress>(p =>
+        {
+            _status.Text = p.Stage == "scan" ? $"{p.Name} · {p.CompletedFiles}" : $"{p.CompletedFiles} / {p.TotalFiles} · {p.CompletedBytes} / {p.TotalBytes}";
+            _progress.Progress = p.TotalBytes > 0 ? (double)p.CompletedBytes / p.TotalBytes : 0;
+        });
+        try
+        {
+            await CloudDownloadJobStore.SaveAsync(new(account.Id, account.Provider, path, folder ?? account.Label,
+                target.PersistentLocation, target.DisplayName, DateTime.UtcNow), cts.Token);
+            var plan = folder is null ? await CloudFolderExporter.ScanAsync(account, progress, cts.Token, _pause)
+                : await CloudFolderExporter.ScanAsync(account, path, folder, progress, cts.Token, _pause);
+            stage = "download";
+            var (downloaded, _, failed) = await CloudFolderExporter.ExportAsync(plan, target, progress, cts.Token, session, _pause);
+            if (failed == 0) await CloudDownloadJobStore.ClearAsync();
+            _status.Text = failed == 0 ? $"{downloaded} / {plan.Files.Count}" : L.Get("S0902");
+        }
+        catch (OperationCanceledException) { _status.Text = L.Get("S0453"); }
+        catch (Exception exception)
+        {
+            await CloudDownloadDiagnostics.FailureAsync(session, stage, exception);
+            _status.Text = exception is DocumentPreviewException ? exception.Message : L.Get("S0902");
+        }
+        finally
+        {
+            await target.DisposeAsync();
+            _transfer = null;
+            _progress.IsVisible = false;
+        }
     }
 }
