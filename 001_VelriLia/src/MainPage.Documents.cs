@@ -406,7 +406,7 @@ public partial class MainPage
             AttachmentIndex = attachment.Index,
             Sender = message.SenderName
         };
-        return OpenDocumentAsync(metadata.Name, token => DownloadDocumentAsync(metadata, token), true);
+        return OpenDocumentAsync(metadata.Name, token => AddAttachmentDocumentAsync(attachment, metadata, token), true);
     }
 
     private async Task OpenDocumentAsync(string name, Func<CancellationToken, Task<RecentDocument>> loader, bool fromMail = false)
