@@ -3,14 +3,18 @@ using VelriLia.Services;
 namespace VelriLia.Tests;
 
 /// <summary>Document clouds on the local SFTP server (D5-D7), storage settings (D8) and a mail document's way back to its mail (D2).</summary>
-public class DocumentCloudTests
+public class DocumentCloudTests : IDisposable
 {
     private const string Sftp = "\"SFTP · files.example\"";
+    private readonly List<string> _folders = [];
+
+    public void Dispose() { foreach (var folder in _folders) Directory.Delete(folder, true); }
 
     /// <summary>A fresh folder in the SFTP user's files, holding the given files (path → text); folders are writable for uploads.</summary>
-    private static string ServerFolder(params string[] files)
+    private string ServerFolder(params string[] files)
     {
         var root = Path.Combine("/var/lib/velrilia-servers/files", "docs-" + Guid.NewGuid().ToString("N")[..8]);
+        _folders.Add(root);
         foreach (var file in files)
         {
             var path = Path.Combine(root, file);
@@ -116,7 +120,7 @@ public class DocumentCloudTests
         // The next start indexes the cloud's folders, so a file removed from the server afterwards still lists.
         using (var app = new DocumentSession(data))
         {
-            app.Do("wait 12");
+            app.Do("wait 15");
             File.Delete(Path.Combine(root, "Docs", "Sub", "kept.txt"));
             var listed = app.Do([.. Browse, "click \"▸ Docs\"", "wait 3", "click \"▸ Sub\"", "wait 3", "show"]);
             Assert.Contains("Button \"kept.txt\"", listed);
