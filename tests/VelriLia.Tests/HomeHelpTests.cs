@@ -13,13 +13,23 @@ public class HomeHelpTests
     public void H1_HomeShowsWidgetsOpensMailAndCompletesATask()
     {
         var data = AppHost.NewDataFolder();
-        var shows = Shows(AppHost.Run(data, [.. NewTask("Pay rent"), "click S0333", "wait 1", "show",
-            "click S0329", "click S0327", "wait 1", "show", "click S1233", "wait 1", "show"]));
-        Assert.Contains("Label \"S1233\"", shows[0]);
-        Assert.Contains("Label \"Pay rent\"", shows[0]);
-        Assert.Contains("Border \"S0329\"", shows[0]);
-        Assert.DoesNotContain("Pay rent", shows[1]);
-        Assert.Contains("#CurrentFolderTitleLabel \"S0285\"", shows[2]);
+        var subject = MailServer.Unique("H1");
+        MailServer.Send(subject);
+        var home = Shows(AppHost.Run(data, [.. NewTask("Pay rent"), .. MailServer.AddBob, "click S0333", "wait 1", "show"]))[0];
+        // The account row counts the unread mail the app cached for bob, the delivered message among it.
+        using (var cache = new SQLite.SQLiteConnection(Path.Combine(data, "User Name", "app.velrilia.client", "Data", "velrilia.db3")))
+        {
+            Assert.Equal(1, cache.ExecuteScalar<int>("SELECT COUNT(*) FROM CachedMailMessage WHERE IsUnread = 1 AND Subject = ?", subject));
+            var unread = cache.ExecuteScalar<int>("SELECT COUNT(*) FROM CachedMailMessage WHERE IsUnread = 1 AND FolderId <> 'spam' AND AccountEmail = ?", MailServer.Bob);
+            Assert.Matches($"Label \"{MailServer.Bob}\"\\s+Label \"{unread}\"", home);
+        }
+        var shows = Shows(AppHost.Run(data, "wait 2", "click S0333", "wait 1", "click S0329", "click S0327", "wait 1", "show", "click " + MailServer.Bob, "wait 1", "show"));
+        Assert.Contains("Label \"S1233\"", home);
+        Assert.Contains("Label \"Pay rent\"", home);
+        Assert.Contains("Border \"S0329\"", home);
+        Assert.DoesNotContain("Pay rent", shows[0]);
+        Assert.Contains("#CurrentFolderTitleLabel \"" + MailServer.Bob + "\"", shows[1]);
+        Assert.Contains(subject, shows[1]);
         Assert.Equal("", AppHost.ErrorLog(data));
     }
 
