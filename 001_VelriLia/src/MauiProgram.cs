@@ -19,6 +19,7 @@ public static class MauiProgram
             .Run();
         WindowsGeneralSettings.Initialize();
         CrashDiagnostics.Initialize(FileSystem.AppDataDirectory);
+        ErrorLogService.AdditionalClearAsync = ImapDiagnostics.ClearAsync;
         AppDomain.CurrentDomain.FirstChanceException += (_, e) => SafeDiagnostics.CaptureFirstChance(e.Exception);
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
