@@ -1,0 +1,46 @@
+using VelriLia.Services;
+
+namespace VelriLia.Tests;
+
+/// <summary>Branches of H2–H4 and U3 that the job tests do not pass through.</summary>
+public class HomeHelpBranchTests
+{
+    static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
+
+    [Fact]
+    public void TwentyFirstWidgetDisplayNameAddressAndLogsWithReportsOffAreRefused()
+    {
+        var data = AppHost.NewDataFolder();
+        var shows = Shows(AppHost.Run(data, ["click S0333", "click S0219", .. Enumerable.Repeat<string[]>(["click S0387", "click S1491"], 18).SelectMany(c => c),
+            "click S0387", "show", "click S1226", "click S0664",
+            "click S0696", "click S1027", "click ErrorReportingValueAnchor", "click S0833", "click _settingsBack",
+            "click S0878", "toggle S1214S1224", "click S0664", "click S1224",
+            "type _email Me <me@example.org>", "type _message Sync stops", "click _consent", "click _send", "show",
+            "click _logs", "click S1010", "wait 1", "show"]));
+        Assert.Contains("Label \"S0647\"", shows[0]);
+        Assert.Contains("#_status \"HelpInvalidEmail\"", shows[1]);
+        Assert.Contains("#_status \"PrivacyReportsBlocked\"", shows[2]);
+    }
+
+    [Fact]
+    public void ClearingTheErrorLogClearsTheImapDiagnosticsOfTheLastRun()
+    {
+        var data = AppHost.NewDataFolder();
+        AppHost.Run(data, MailServer.AddBob);
+        var imap = Path.Combine(data, "User Name", "app.velrilia.client", "Data", "imap-diagnostics.jsonl");
+        var earlier = File.ReadAllLines(imap)[0];
+        var show = Shows(AppHost.Run(data, "wait 2", "click S0696", "click S1027", "click MailDiagnosticsDisclosureIcon", "click ErrorLogDisclosureIcon", "wait 1", "show",
+            "click S1572", "click S1030", "wait 1"))[0];
+        // The synced account shows its last sync time.
+        Assert.Contains("#MailDiagnosticsLabel \"S0630\\nS1029\\nS0114\"", show);
+        Assert.DoesNotContain(earlier, File.ReadAllText(imap));
+    }
+
+    [Fact]
+    public void CorruptNavigationListKeepsAllSevenSectionsAndSettingsVisible()
+    {
+        var sections = BottomNavigationSettings.Normalize([null!, new("calendar", "", false), new("weather", ""), new("calendar", ""), new("settings", "", false)]);
+        Assert.Equal(["calendar", "settings", "home", "mail", "documents", "assistant", "help"], sections.Select(s => s.Id));
+        Assert.Equal([false, true, true, true, true, true, false], sections.Select(s => s.Visible));
+    }
+}
