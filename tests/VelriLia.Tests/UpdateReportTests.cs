@@ -69,6 +69,9 @@ public class UpdateReportTests
         Assert.Contains("#_status \"S0086\"", shows[2]);
         Assert.DoesNotContain("S1409", shows[2]);
         Assert.Contains("#_status \"HelpLogsSent\"", shows[3]);
+        // The logs sent from Help reach support with the report's id.
+        var id = JsonDocument.Parse(File.ReadAllLines(Reports)[^1]).RootElement.GetProperty("id").GetString();
+        Assert.Contains("support-log to=support id=" + id, File.ReadAllText("/var/log/velrilia-servers/cloud-outbox.log"));
         Assert.Contains("#ErrorLogPathLabel \"S0100\"", shows[4]);
         Assert.Contains("#MailDiagnosticsLabel \"S0630\\nS1029\"", shows[4]);
         Assert.Contains("#ErrorLogPathLabel \"S0098\"", shows[5]);
