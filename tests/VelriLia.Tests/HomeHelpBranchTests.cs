@@ -2,7 +2,7 @@ using VelriLia.Services;
 
 namespace VelriLia.Tests;
 
-/// <summary>Branches of H2–H4 and U3 that the job tests do not pass through.</summary>
+/// <summary>Branches of H2–H4, U3 and U4 that the job tests do not pass through.</summary>
 public class HomeHelpBranchTests
 {
     static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
@@ -34,6 +34,15 @@ public class HomeHelpBranchTests
         // The synced account shows its last sync time.
         Assert.Contains("#MailDiagnosticsLabel \"S0630\\nS1029\\nS0114\"", show);
         Assert.DoesNotContain(earlier, File.ReadAllText(imap));
+    }
+
+    [Fact]
+    public void PerformanceModeTurnsMaximumPrivacyOff()
+    {
+        var shows = Shows(AppHost.Run(AppHost.NewDataFolder(), "click S0696", "click S0605", "wait 1", "toggle Switch:1", "wait 1", "show",
+            "click S0664", "click _settingsBack", "click S0925", "click PerformanceValueAnchor", "click S1456", "click S0664", "click S0605", "wait 1", "show"));
+        Assert.Matches("Label \"PrivacyMaximum\"\\s+Switch \\[on\\]", shows[0]);
+        Assert.Matches("Label \"PrivacyMaximum\"\\s+Switch \\[off\\]", shows[1]);
     }
 
     [Fact]
