@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using VelriLia.Services;
 
 namespace VelriLia.Tests;
@@ -20,6 +22,23 @@ public class HomeHelpBranchTests
         Assert.Contains("Label \"S0647\"", shows[0]);
         Assert.Contains("#_status \"HelpInvalidEmail\"", shows[1]);
         Assert.Contains("#_status \"PrivacyReportsBlocked\"", shows[2]);
+    }
+
+    [Fact]
+    public void FeedbackOnASessionTheServerEndedAsksToSignInAgain()
+    {
+        using var app = new CloudHost(AppHost.NewDataFolder());
+        app.Register(CloudHost.NewEmail("h4")).Do("wait 3").Show();
+        // The session ends at the server while the app still holds it, as a sign-out on the web would end it.
+        var store = JsonDocument.Parse(File.ReadAllText(Path.Combine(app.Data, "User Name", "app.velrilia.client", "Settings", "securestorage.json")));
+        var token = JsonDocument.Parse(store.RootElement.GetProperty("elratra.cloud.session.v1").GetString()!).RootElement.GetProperty("Token").GetString();
+        using var logout = new HttpRequestMessage(HttpMethod.Post, "https://cloud-service.example/api/auth/logout") { Content = JsonContent.Create(new { }) };
+        logout.Headers.Authorization = new("Bearer", token);
+        new HttpClient().Send(logout).EnsureSuccessStatusCode();
+        app.Do("click S0664", "click _settingsBack", "click S0878", "toggle S1214S1224", "click S0664", "click S1224",
+            "type _email me@example.org", "type _message Sync stops", "click _consent", "click _send");
+        Assert.Contains("#_status \"S1371\"", app.Await("#_status"));
+        app.Quit();
     }
 
     [Fact]
