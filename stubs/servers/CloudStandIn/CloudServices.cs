@@ -1,6 +1,6 @@
 // Stands in for the product cloud's services (cloud-service.example): feedback, translation, document preview,
 // mail antivirus, ElraTraCloud storage and the Telegram / push notification settings. The built-in assistant
-// route is in Assistant.cs.
+// route is in Assistant.cs. "#status=NNN" in a feedback message answers that error.
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
@@ -98,6 +98,7 @@ public static partial class CloudServices
         var id = body.Str("id") ?? "";
         var message = body.Str("message") ?? "";
         if (!Regex.IsMatch(id, "^[0-9a-fA-F]{32}$") || string.IsNullOrWhiteSpace(message) || message.Length > 20_000 || body.Str("kind") is not ("support" or "suggestion")) return Error(400);
+        if (Regex.Match(message, @"#status=(\d{3})") is { Success: true } status) return Error(int.Parse(status.Groups[1].Value));
         lock (Store.Gate)
         {
             var session = Auth(c);
