@@ -71,5 +71,13 @@ public class HomeHelpBranchTests
         var sections = BottomNavigationSettings.Normalize([null!, new("calendar", "", false), new("weather", ""), new("calendar", ""), new("settings", "", false)]);
         Assert.Equal(["calendar", "settings", "home", "mail", "documents", "assistant", "help"], sections.Select(s => s.Id));
         Assert.Equal([false, true, true, true, true, true, false], sections.Select(s => s.Visible));
+        // A stored list that is not JSON at all opens on the default order.
+        var data = AppHost.NewDataFolder();
+        Directory.CreateDirectory(Path.Combine(data, "User Name", "app.velrilia.client", "Settings"));
+        File.WriteAllText(Path.Combine(data, "User Name", "app.velrilia.client", "Settings", "preferences.json"), "{\"\":{\"ui.bottom-navigation.v1\":\"[{\"}}");
+        var shows = Shows(AppHost.Run(data, "wait 1", "show", "click S0696", "click S0878", "show"));
+        Assert.Contains("HomePanel #HomeDashboard", shows[0]);
+        Assert.Equal(["S0333", "S0696", "S1233", "S0564", "S0404", "S0135", "S1224"],
+            System.Text.RegularExpressions.Regex.Matches(shows[1], "Grid \"S1084(S\\d+)\"").Select(m => m.Groups[1].Value));
     }
 }
