@@ -156,8 +156,10 @@ public partial class MainPage : ContentPage
         // Restart the account icon animation whenever the mail panel becomes visible.
         MailPanel.PropertyChanged += (_, change) =>
         {
-            if (change.PropertyName == IsVisibleProperty.PropertyName)
-                RestartAccountIconAnimation();
+            if (change.PropertyName != IsVisibleProperty.PropertyName) return;
+            RestartAccountIconAnimation();
+            // Rows skipped while the list was hidden (a grouping change in settings) are rebuilt.
+            QueueSenderRebuild();
         };
         DesktopMessageDetail.SettingsRequested += OnMessageSettingsRequestedAsync;
         DesktopMessageDetail.ReplyRequested += OnReplyRequestedAsync;

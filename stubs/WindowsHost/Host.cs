@@ -87,6 +87,7 @@ public sealed class Host : IDisposable
                 "wait" => Wait(rest),
                 "back" => _loop.Invoke(Back),
                 "drag" => _loop.Invoke(() => Drag(rest)),
+                "scroll" => _loop.Invoke(() => Scroll(rest)),
                 "file" => File(rest),
                 "quit" => _loop.Invoke(Close),
                 _ => "unknown command: " + verb,
@@ -198,6 +199,16 @@ public sealed class Host : IDisposable
         }
         Invoke(drag, "SendDropCompleted", new DropCompletedEventArgs());
         return "dragged " + Describe(source) + " onto " + Describe(target);
+    }
+
+    /// <summary>The user scrolls a list down to its end: the list's scroll and remaining-items events, as the platform raises them.</summary>
+    private string Scroll(string rest)
+    {
+        if (Target(Unquote(rest)).Element is not ItemsView list) return "cannot scroll " + rest;
+        var last = (list.ItemsSource?.Cast<object>().Count() ?? 0) - 1;
+        list.SendScrolled(new ItemsViewScrolledEventArgs { VerticalDelta = 600, VerticalOffset = 600, LastVisibleItemIndex = last, CenterItemIndex = last });
+        if (list.RemainingItemsThreshold >= 0) list.SendRemainingItemsThresholdReached();
+        return "scrolled " + Describe(list) + " to item " + last;
     }
 
     private static object? Invoke(object on, string name, params object?[] args) =>
