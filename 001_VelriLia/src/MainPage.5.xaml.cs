@@ -469,8 +469,8 @@ public partial class MainPage : ContentPage
         MessageDetailPage? detailPage = null;
         MessageDetailView detailView;
         // With the assistant open, the choice of pane follows desktop presentation; otherwise it
-        // follows the wide layout.
-        if (_isAssistantOpen ? UsesDesktopPresentation : _isWideLayout)
+        // follows the wide layout. The desktop "open in window" option opens the message on its own page.
+        if ((_isAssistantOpen ? UsesDesktopPresentation : _isWideLayout) && _desktopMailUxPreference?.OpenInWindow != true)
         {
             CloseCalendarDetail(false);
             // Only the first mail open should cause a column jump. Once the

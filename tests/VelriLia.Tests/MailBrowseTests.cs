@@ -66,4 +66,21 @@ public class MailBrowseTests
         Assert.DoesNotContain(folder + "-31", List(shows[7]));
         Assert.Contains(folder + "-31", List(shows[8]));
     }
+
+    [Fact]
+    public void M19_ExternalImagesAreAskedForAndBlockedAndTheMessageOpensOnItsOwnPage()
+    {
+        var subject = Unique("M19");
+        Send(subject, $"<p>Pic <img src=\"https://images.example.org/{subject}.png\"></p>");
+        var output = AppHost.Run(AppHost.NewDataFolder(), [.. AddBob, "click " + subject, "wait 8", "show",
+            "click S0696", "click SettingsDirectory/S1233", "toggle ExternalMailImagesSwitch", "toggle ExternalMailImagesSwitch", "show", "click S0994", "show",
+            "click S1233", "wait 2", "toggle _openInWindowSwitch", "click " + subject, "wait 6", "show"]);
+        var shows = Shows(output);
+        Assert.Contains("img-src data: cid: https: http:;", shows[0]);
+        Assert.Contains("Label \"PrivacyEnableTitle\"", shows[1]);
+        Assert.Contains("#ExternalMailImagesSwitch [off]", shows[2]);
+        Assert.StartsWith("AppShell (2 pages)", shows[3]);
+        Assert.Contains("MessageDetailPage", shows[3]);
+        Assert.Contains("img-src data: cid:;", shows[3]);
+    }
 }
