@@ -14,24 +14,41 @@ public class MailBrowseTests
 
     private static int Rows(string show) => System.Text.RegularExpressions.Regex.Matches(List(show), "MailFlagView").Count;
 
-    /// <summary>Appends messages to a folder of bob's mailbox (made when missing), an attachment to those that name a file.</summary>
-    private static void Append(string folder, params (string From, string Subject, MessageFlags Flags, string? File)[] messages)
+    private static ImapClient Connect()
     {
-        using var imap = new ImapClient { CheckCertificateRevocation = false };
+        var imap = new ImapClient { CheckCertificateRevocation = false };
         imap.Connect("imap.gmail.com", 993, true);
         imap.Authenticate(Bob, "bob-app-pass");
+        return imap;
+    }
+
+    /// <summary>Appends messages to a folder of bob's mailbox (made when missing), an attachment to those that name a file.</summary>
+    internal static void Append(string folder, params (string From, string Subject, MessageFlags Flags, string? File)[] messages)
+    {
+        using var imap = Connect();
         var root = imap.GetFolder(imap.PersonalNamespaces[0]);
         var target = root.GetSubfolders().FirstOrDefault(f => f.Name == folder) ?? root.Create(folder, true)!;
         var date = DateTimeOffset.Now.AddMinutes(-messages.Length);
         foreach (var (from, subject, flags, file) in messages)
         {
             var body = new BodyBuilder { TextBody = "Body of " + subject };
-            if (file is not null) body.Attachments.Add(file, "data"u8.ToArray());
+            if (file is not null) body.Attachments.Add(file, file.EndsWith(".bin") ? new byte[20 << 20] : "data"u8.ToArray());
             var message = new MimeMessage { Subject = subject, Date = date = date.AddMinutes(1), Body = body.ToMessageBody() };
             message.From.Add(MailboxAddress.Parse(from));
             message.To.Add(MailboxAddress.Parse(Bob));
             target.Append(message, flags, date);
         }
+    }
+
+    /// <summary>Removes a folder the test made from bob's mailbox, or with a subject only that message.</summary>
+    internal static void Drop(string folder, string? subject = null)
+    {
+        using var imap = Connect();
+        var target = imap.GetFolder(imap.PersonalNamespaces[0]).GetSubfolder(folder);
+        if (subject is null) { target.Delete(); return; }
+        target.Open(FolderAccess.ReadWrite);
+        target.AddFlags(target.Search(MailKit.Search.SearchQuery.SubjectContains(subject)), MessageFlags.Deleted, true);
+        target.Expunge();
     }
 
     [Fact]
@@ -49,6 +66,7 @@ public class MailBrowseTests
             "click icon Bell", "wait 2", "show", "click icon Bell", "click icon Attachment", "wait 2", "show", "click icon Attachment",
             "click S0696", "click SettingsDirectory/S1233", "toggle GroupSendersSwitch", "click S1233", "wait 3", "show",
             "click many@example.org", "wait 1", "show"]);
+        Drop(folder);
         var shows = Shows(output);
         Assert.Equal(0, Rows(shows[0]));
         Assert.Contains("#CurrentFolderTitleLabel \"S1021\"", shows[1]);
