@@ -156,8 +156,10 @@ public partial class MainPage : ContentPage
         // Restart the account icon animation whenever the mail panel becomes visible.
         MailPanel.PropertyChanged += (_, change) =>
         {
-            if (change.PropertyName == IsVisibleProperty.PropertyName)
-                RestartAccountIconAnimation();
+            if (change.PropertyName != IsVisibleProperty.PropertyName) return;
+            RestartAccountIconAnimation();
+            // Rows skipped while the list was hidden (a grouping change in settings) are rebuilt.
+            QueueSenderRebuild();
         };
         DesktopMessageDetail.SettingsRequested += OnMessageSettingsRequestedAsync;
         DesktopMessageDetail.ReplyRequested += OnReplyRequestedAsync;
@@ -468,8 +470,8 @@ public partial class MainPage : ContentPage
         MessageDetailPage? detailPage = null;
         MessageDetailView detailView;
         // With the assistant open, the choice of pane follows desktop presentation; otherwise it
-        // follows the wide layout.
-        if (_isAssistantOpen ? UsesDesktopPresentation : _isWideLayout)
+        // follows the wide layout. The desktop "open in window" option opens the message on its own page.
+        if ((_isAssistantOpen ? UsesDesktopPresentation : _isWideLayout) && _desktopMailUxPreference?.OpenInWindow != true)
         {
             CloseCalendarDetail(false);
             // Only the first mail open should cause a column jump. Once the
