@@ -146,6 +146,9 @@ service auth {
 protocol lmtp {
   postmaster_address = postmaster@localhost
 }
+protocol imap {
+  mail_max_userip_connections = 50
+}
 EOF
 start dovecot dovecot -F -c "$S/dovecot.conf" || reload dovecot
 port_up 993 || echo "dovecot: not listening on 993, see $LOG/dovecot.log" >&2
