@@ -9,8 +9,8 @@ namespace VelriLia.Services;
 
 /// <summary>
 /// Scans messages with the product cloud's antivirus: each message is read over IMAP in MIME
-/// form and posted to api/antivirus/mail as { uid, message (base64) }; the answer is
-/// { status: "clean" | "infected" }. Every message gets one report: Clean, Threat, or Failed
+/// form and posted to api/antivirus/mail as is (message/rfc822); the answer is
+/// { status: "clean" | "threat" }. Every message gets one report: Clean, Threat, or Failed
 /// when the service refused or could not read it.
 /// </summary>
 public sealed class MailAntivirusService

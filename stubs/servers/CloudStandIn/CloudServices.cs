@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using MimeKit;
 using static Api;
 
 namespace CloudStandIn;
@@ -241,45 +242,29 @@ public static partial class CloudServices
         return pdf.ToArray();
     }
 
-    /// <summary>
-    /// Scans what it is sent: either one raw message (any non-JSON body) answered with {status, threat}, or JSON
-    /// {messages:[{id, content: base64}]} answered with {results:[{id, status, threat}]}. status is "clean" or "threat".
-    /// </summary>
+    /// <summary>Scans the raw MIME message it is sent (as the client posts it) and answers {status, threat}; status is "clean" or "threat".</summary>
     static async Task<IResult> Antivirus(HttpContext c)
     {
         using var buffer = new MemoryStream();
         await c.Request.Body.CopyToAsync(buffer);
-        var bytes = buffer.ToArray();
         lock (Store.Gate) { if (Auth(c) is null) return Error(401); }
-        if (c.Request.ContentType?.StartsWith("application/json", StringComparison.OrdinalIgnoreCase) == true)
-        {
-            try
-            {
-                using var doc = JsonDocument.Parse(bytes);
-                var results = doc.RootElement.GetProperty("messages").EnumerateArray().Select(m =>
-                {
-                    var threat = Scan(Convert.FromBase64String(m.GetProperty("content").GetString() ?? ""));
-                    return new { id = m.GetProperty("id").ToString(), status = threat is null ? "clean" : "threat", threat };
-                }).ToList();
-                return Results.Json(new { results });
-            }
-            catch (Exception ex) when (ex is JsonException or KeyNotFoundException or FormatException or InvalidOperationException) { return Error(400); }
-        }
-        var found = Scan(bytes);
+        buffer.Position = 0;
+        bool infected;
+        try { infected = Encoding.Latin1.GetString(buffer.ToArray()).Contains(Eicar) || Infected(MimeMessage.Load(buffer).Body); }
+        catch (FormatException) { return Error(400); }
+        var found = infected ? "EICAR-Test-File" : null;
         return Results.Json(new { status = found is null ? "clean" : "threat", threat = found });
     }
 
-    /// <summary>Looks for the EICAR test string in the raw bytes and in every base64 part of a MIME message.</summary>
-    static string? Scan(byte[] data)
+    /// <summary>Looks for the EICAR test string in every decoded part, nested messages included.</summary>
+    static bool Infected(MimeEntity? entity)
     {
-        var text = Encoding.Latin1.GetString(data);
-        if (text.Contains(Eicar)) return "EICAR-Test-File";
-        foreach (Match block in Base64Block().Matches(text))
-        {
-            try { if (Encoding.Latin1.GetString(Convert.FromBase64String(Regex.Replace(block.Groups["data"].Value, @"\s", ""))).Contains(Eicar)) return "EICAR-Test-File"; }
-            catch (FormatException) { }
-        }
-        return null;
+        if (entity is Multipart multipart) return multipart.Any(Infected);
+        if (entity is MessagePart nested) return Infected(nested.Message?.Body);
+        if (entity is not MimePart { Content: { } content }) return false;
+        using var decoded = new MemoryStream();
+        content.DecodeTo(decoded);
+        return Encoding.Latin1.GetString(decoded.ToArray()).Contains(Eicar);
     }
 
     static string Root(Account user) => Store.Folder("storage", user.Id);
@@ -434,7 +419,4 @@ public static partial class CloudServices
             return Results.Json(new { registered = true });
         });
     }
-
-    [GeneratedRegex(@"(?i)Content-Transfer-Encoding:[ \t]*base64[^\n]*\n(?:[^\r\n]+\r?\n)*?\r?\n(?<data>[A-Za-z0-9+/=\r\n]+)")]
-    private static partial Regex Base64Block();
 }
