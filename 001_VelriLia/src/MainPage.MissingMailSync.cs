@@ -193,6 +193,7 @@ public partial class MainPage
                 viewModel.SetVirtualFolder("local:" + local, batches.SelectMany(b => b.Messages), keepCurrentItems);
             else
                 viewModel.ReplaceAccountMessageBatches(batches, removeMissing: true, aggregateInbox: _selectedFolderId == MailFolderIds.Inbox, preserveScroll: keepCurrentItems);
+            ReconcileBulk();
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         finally
