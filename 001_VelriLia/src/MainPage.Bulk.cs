@@ -188,10 +188,10 @@ public partial class MainPage
                             // example, 3 done of 12 gives 0.25.
                             _bulkProgress.Progress = (double)done / snapshot.Length;
                             _bulkStatus.Text = L.F("S0920", done, snapshot.Length);
-                            // A non-null path means the message was exported to a file. Otherwise
+                            // A non-empty path means the message was exported to a file. Otherwise
                             // it has left this folder, so it is removed from the selection, the
                             // cache and the list, and its detail view is closed if it is open.
-                            if (path is not null) exported.Add(path);
+                            if (path != "") exported.Add(path);
                             else
                             {
                                 _bulkSelection.Remove(BulkKey(message));

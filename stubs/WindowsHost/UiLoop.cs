@@ -8,7 +8,7 @@ public sealed class UiLoop : SynchronizationContext
 {
     private readonly object _gate = new();
     private readonly Queue<Action> _queue = new();
-    private readonly PriorityQueue<Action, (DateTime, long)> _delayed = new();
+    private readonly PriorityQueue<Action, (DateTime At, long Order, bool Tick)> _delayed = new();
     private long _order;
     private bool _stopped;
     private DateTime _lastWork = DateTime.UtcNow;
@@ -32,9 +32,10 @@ public sealed class UiLoop : SynchronizationContext
         lock (_gate) { _queue.Enqueue(action); Monitor.PulseAll(_gate); }
     }
 
-    public void PostDelayed(TimeSpan delay, Action action)
+    /// <summary>A timer's tick (<paramref name="tick"/>) is not work a command waits for: a running animation does not hold it up.</summary>
+    public void PostDelayed(TimeSpan delay, Action action, bool tick = false)
     {
-        lock (_gate) { _delayed.Enqueue(action, (DateTime.UtcNow + delay, _order++)); Monitor.PulseAll(_gate); }
+        lock (_gate) { _delayed.Enqueue(action, (DateTime.UtcNow + delay, _order++, tick)); Monitor.PulseAll(_gate); }
     }
 
     public override void Post(SendOrPostCallback d, object? state) => Post(() => d(state));
@@ -59,7 +60,7 @@ public sealed class UiLoop : SynchronizationContext
             Thread.Sleep(20);
             lock (_gate)
                 if (_queue.Count == 0 && DateTime.UtcNow - _lastWork >= quiet
-                    && (!_delayed.TryPeek(out _, out var next) || next.Item1 > DateTime.UtcNow + quiet)) return;
+                    && !_delayed.UnorderedItems.Any(d => !d.Priority.Tick && d.Priority.At <= DateTime.UtcNow + quiet)) return;
         }
     }
 
@@ -72,32 +73,35 @@ public sealed class UiLoop : SynchronizationContext
     {
         SetSynchronizationContext(this);
         var ranWork = false;
+        var onlyTicks = true;
         while (true)
         {
             Action? next = null;
+            var tick = false;
             lock (_gate)
             {
                 while (next is null)
                 {
                     if (_stopped) return;
                     if (_queue.Count > 0) { next = _queue.Dequeue(); break; }
-                    if (_delayed.TryPeek(out _, out var due) && due.Item1 <= DateTime.UtcNow) { next = _delayed.Dequeue(); break; }
+                    if (_delayed.TryPeek(out _, out var due) && due.At <= DateTime.UtcNow) { _delayed.TryDequeue(out next, out due); tick = due.Tick; break; }
                     if (ranWork) break;
-                    var wait = _delayed.TryPeek(out _, out due) ? due.Item1 - DateTime.UtcNow : Timeout.InfiniteTimeSpan;
+                    var wait = _delayed.TryPeek(out _, out due) ? due.At - DateTime.UtcNow : Timeout.InfiniteTimeSpan;
                     Monitor.Wait(_gate, wait < TimeSpan.Zero ? TimeSpan.Zero : wait);
                 }
             }
-            if (next is null) { ranWork = false; Execute(() => Idle?.Invoke()); continue; }
+            if (next is null) { ranWork = false; Execute(() => Idle?.Invoke(), onlyTicks); onlyTicks = true; continue; }
             ranWork = true;
-            Execute(next);
+            onlyTicks &= tick;
+            Execute(next, tick);
         }
     }
 
-    private void Execute(Action action)
+    private void Execute(Action action, bool tick = false)
     {
         try { action(); }
         catch (Exception ex) { Unhandled?.Invoke(ex); }
-        finally { lock (_gate) _lastWork = DateTime.UtcNow; }
+        finally { if (!tick) lock (_gate) _lastWork = DateTime.UtcNow; }
     }
 
     private sealed class UiDispatcher(UiLoop loop) : IDispatcher
@@ -131,7 +135,7 @@ public sealed class UiLoop : SynchronizationContext
             if (!IsRepeating) IsRunning = false;
             else Schedule(generation);
             Tick?.Invoke(this, EventArgs.Empty);
-        });
+        }, tick: true);
     }
 }
 

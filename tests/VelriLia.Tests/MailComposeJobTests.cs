@@ -98,7 +98,7 @@ public class MailComposeJobTests
     }
 
     [Fact]
-    public void M15_SelectedMessagesAreExportedToAZipThenDeletedToTrash()
+    public void M15_SelectedMessagesAreExportedToAZipDeletedAndRestoredByUndo()
     {
         string a = Unique("M15a"), b = Unique("M15b");
         Send(a);
@@ -106,15 +106,20 @@ public class MailComposeJobTests
         var data = AppHost.NewDataFolder();
         var zip = Path.Combine(data, "export.zip");
         string[] select = ["click " + a + "/MailSelectionAvatar", "click " + b + "/MailSelectionAvatar"];
-        var output = Run(data, AddBob, select, ["show", "file " + zip, "click S1502", "wait 4"], select, ["click S1598", "click S0168", "wait 4"]);
-        Assert.Contains("#_bulkCount \"S0308\"", Shows(output)[^1]);
+        var shows = Shows(Run(data, AddBob, select, ["file " + zip, "click S1502", "wait 4", "click _bulkCancel"], select,
+            ["click S1598", "click S0168", "wait 2", "show", "click S0230", "wait 6", "show"]));
+        Assert.Contains("#_bulkStatus \"S0921\"", shows[0]);
+        Assert.Contains("#_bulkUndo \"S0230\"", shows[0]);
+        Assert.DoesNotContain("Label \"" + a + "\"", shows[0]);
+        Assert.Contains("#_bulkStatus \"S0232\"", shows[1]);
+        Assert.Contains("Label \"" + a + "\"", shows[1]);
+        Assert.Equal(["INBOX"], Find(a).Keys);
+        Assert.Equal(["INBOX"], Find(b).Keys);
         using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
         var texts = archive.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()).ToArray();
         Assert.Equal(2, texts.Length);
         Assert.Contains(texts, t => t.Contains("Subject: " + a));
         Assert.Contains(texts, t => t.Contains("Subject: " + b));
-        Assert.Equal(["Trash"], Find(a).Keys);
-        Assert.Equal(["Trash"], Find(b).Keys);
     }
 
     [Fact]
