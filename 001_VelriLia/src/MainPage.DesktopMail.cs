@@ -52,9 +52,12 @@ public partial class MainPage
         MailUxPreferenceRouter.Publish(model);
     }
 
-    /// <summary>Once the ribbon is on screen it shows the state of the page on top.</summary>
-    private void OnDesktopMailFrameCompleted(object? sender, EventArgs e) =>
-        MailControls.ApplyUxState(DesktopCommandBar, DesktopMessageDetail, MailState.ForSection(TopComposePage ?? CurrentMailSectionKey));
+    /// <summary>Once the ribbon is on screen it shows the state of the page on top; a compose page releases it when it leaves.</summary>
+    private void OnDesktopMailFrameCompleted(object? sender, EventArgs e)
+    {
+        if (TopComposePage is { } compose) ApplyMailUxState(compose);
+        else MailControls.ApplyUxState(DesktopCommandBar, DesktopMessageDetail, MailState.ForSection(CurrentMailSectionKey));
+    }
 
     /// <summary>The compose page owns the ribbon until it leaves the screen.</summary>
     private void ApplyMailUxState(ComposeMailPage composePage)
