@@ -42,8 +42,9 @@ public class MailComposeJobTests
         Assert.Contains("#SubjectEntry \"Re: " + plan + "\"", reply);
         Assert.Contains("#OriginalPreviewLabel \"" + Ann + " · " + plan + "\\nBody of " + plan, reply);
         var output = Run(AppHost.NewDataFolder(), AddBob, ["click " + forward, "wait 4", "click MessageActionsButton", "click S1090", "wait 3", "show",
-            "type ToEntry " + Bob, "type BodyEditor See below", "click S1010", "wait 8"]);
-        Assert.Contains("#SubjectEntry \"" + forward + "\"", Shows(output)[^1]);
+            "type ToEntry " + Bob, "type BodyEditor See below", "click S1010", "wait 8", "click S0463", "wait 2", "show"]);
+        Assert.Contains("#SubjectEntry \"" + forward + "\"", Shows(output)[^2]);
+        Assert.Contains("MessageDetailView #DesktopMessageDetail\n", Shows(output)[^1]);
         Assert.Equal(2, Find(forward).Count(f => f.Key is "INBOX" or "Sent"));
     }
 
