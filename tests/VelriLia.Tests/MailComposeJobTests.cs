@@ -42,8 +42,9 @@ public class MailComposeJobTests
         Assert.Contains("#SubjectEntry \"Re: " + plan + "\"", reply);
         Assert.Contains("#OriginalPreviewLabel \"" + Ann + " · " + plan + "\\nBody of " + plan, reply);
         var output = Run(AppHost.NewDataFolder(), AddBob, ["click " + forward, "wait 4", "click MessageActionsButton", "click S1090", "wait 3", "show",
-            "type ToEntry " + Bob, "type BodyEditor See below", "click S1010", "wait 8"]);
-        Assert.Contains("#SubjectEntry \"" + forward + "\"", Shows(output)[^1]);
+            "type ToEntry " + Bob, "type BodyEditor See below", "click S1010", "wait 8", "click S0463", "wait 2", "show"]);
+        Assert.Contains("#SubjectEntry \"" + forward + "\"", Shows(output)[^2]);
+        Assert.Contains("MessageDetailView #DesktopMessageDetail\n", Shows(output)[^1]);
         Assert.Equal(2, Find(forward).Count(f => f.Key is "INBOX" or "Sent"));
     }
 
@@ -98,7 +99,7 @@ public class MailComposeJobTests
     }
 
     [Fact]
-    public void M15_SelectedMessagesAreExportedToAZipThenDeletedToTrash()
+    public void M15_SelectedMessagesAreExportedToAZipDeletedAndRestoredByUndo()
     {
         string a = Unique("M15a"), b = Unique("M15b");
         Send(a);
@@ -106,28 +107,41 @@ public class MailComposeJobTests
         var data = AppHost.NewDataFolder();
         var zip = Path.Combine(data, "export.zip");
         string[] select = ["click " + a + "/MailSelectionAvatar", "click " + b + "/MailSelectionAvatar"];
-        var output = Run(data, AddBob, select, ["show", "file " + zip, "click S1502", "wait 4"], select, ["click S1598", "click S0168", "wait 4"]);
-        Assert.Contains("#_bulkCount \"S0308\"", Shows(output)[^1]);
+        var shows = Shows(Run(data, AddBob, select, ["file " + zip, "click S1502", "wait 4", "click _bulkCancel"], select,
+            ["click S1598", "click S0168", "wait 2", "show", "click S0230", "wait 6", "show"]));
+        Assert.Contains("#_bulkStatus \"S0921\"", shows[0]);
+        Assert.Contains("#_bulkUndo \"S0230\"", shows[0]);
+        Assert.DoesNotContain("Label \"" + a + "\"", shows[0]);
+        Assert.Contains("#_bulkStatus \"S0232\"", shows[1]);
+        Assert.Contains("Label \"" + a + "\"", shows[1]);
+        Assert.Equal(["INBOX"], Find(a).Keys);
+        Assert.Equal(["INBOX"], Find(b).Keys);
         using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
         var texts = archive.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()).ToArray();
         Assert.Equal(2, texts.Length);
         Assert.Contains(texts, t => t.Contains("Subject: " + a));
         Assert.Contains(texts, t => t.Contains("Subject: " + b));
-        Assert.Equal(["Trash"], Find(a).Keys);
-        Assert.Equal(["Trash"], Find(b).Keys);
     }
 
     [Fact]
-    public void M16_SignedOutModeIsRefusedAndSelectedMessagesGetAShieldFromTheCloudScan()
+    public void M16_ManualScanIsCleanAutomaticScanFlagsEicarAndOpeningItAsksFirst()
     {
         var signedOut = Shows(AppHost.Run(AppHost.NewDataFolder(), "wait 2", "click S0696", "click SettingsDirectory/S1233", "wait 1", "click MailAntivirusValueAnchor", "click AntivirusModeAll", "wait 1", "show"))[^1];
         Assert.Contains("Label \"AntivirusSignIn\"", signedOut);
         Assert.Contains("#MailAntivirusValue \"AntivirusModeDisabled\"", signedOut);
-        var subject = Unique("M16");
-        Send(subject);
-        var output = Run(AssistantHost.SignedIn(), AddBob, ["click S0696", "click SettingsDirectory/S1233", "wait 1", "click MailAntivirusValueAnchor", "click AntivirusModeSuspicious",
-            "click S1233", "wait 2", "click " + subject + "/MailSelectionAvatar", "click AntivirusTitle", "wait 6", "show"]);
-        Assert.Contains("ThinIconView \"AntivirusCleanTooltip\" [icon ShieldBug]", Shows(output)[^1].Split(subject)[0].Split("Grid [tap]")[^1]);
+        string clean = Unique("M16"), eicar = Unique("M16v");
+        Send(clean);
+        var data = AssistantHost.SignedIn();
+        var output = Run(data, AddBob, ["click S0696", "click SettingsDirectory/S1233", "wait 1", "click MailAntivirusValueAnchor", "click AntivirusModeSuspicious",
+            "click S1233", "wait 2", "click " + clean + "/MailSelectionAvatar", "click AntivirusTitle", "wait 6", "show"]);
+        Assert.Contains("ThinIconView \"AntivirusCleanTooltip\" [icon ShieldBug]", Shows(output)[^1].Split(clean)[0].Split("Grid [tap]")[^1]);
+        Send(eicar, null, ("eicar.com", System.Text.Encoding.ASCII.GetBytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*")));
+        var shows = Shows(Run(data, ["wait 2", "click S1233", "wait 10", "show", "click " + eicar, "wait 1", "show", "click S0994", "wait 1", "show",
+            "click " + eicar, "click AntivirusThreatOpenConfirm", "wait 4", "show"]));
+        Assert.Contains("ThinIconView \"AntivirusThreatTooltip\" [icon ShieldBug]", shows[0].Split(eicar)[0].Split("Grid [tap]")[^1]);
+        Assert.Contains("Label \"AntivirusThreatOpenWarning\"", shows[1]);
+        Assert.DoesNotContain("#PlainBodyLabel", shows[2]);
+        Assert.Contains("#PlainBodyLabel \"Body of " + eicar, shows[3]);
     }
 
     [Fact]
