@@ -170,7 +170,8 @@ done
 postconf -e compatibility_level=3.6 myhostname=mail.velrilia.test mydestination=localhost inet_interfaces=loopback-only \
   inet_protocols=ipv4 alias_maps= alias_database= maillog_file="$LOG/postfix.log" "virtual_mailbox_domains=yandex.ru gmail.com mail.ru" \
   virtual_transport=lmtp:unix:private/dovecot-lmtp smtpd_tls_cert_file="$CRT" smtpd_tls_key_file="$KEY" smtpd_sasl_type=dovecot \
-  smtpd_sasl_path=private/auth "smtpd_relay_restrictions=permit_sasl_authenticated permit_mynetworks defer_unauth_destination"
+  smtpd_sasl_path=private/auth "smtpd_relay_restrictions=permit_sasl_authenticated permit_mynetworks defer_unauth_destination" \
+  message_size_limit=36700160
 postconf -F '*/*/chroot=n'
 postconf -M smtps/inet="smtps inet n - n - - smtpd -o smtpd_tls_wrappermode=yes -o smtpd_sasl_auth_enable=yes -o smtpd_client_restrictions=permit_sasl_authenticated,reject"
 if postfix status >/dev/null 2>&1; then postfix reload >/dev/null 2>&1; else start postfix postfix start-fg || true; fi
