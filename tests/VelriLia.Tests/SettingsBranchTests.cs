@@ -1,0 +1,62 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace VelriLia.Tests;
+
+/// <summary>Branches and error paths of S2–S6 that the job tests do not pass through.</summary>
+public class SettingsBranchTests
+{
+    static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
+
+    [Fact]
+    public void DamagedMemoryLimitIsResetAtStartAndLanguageChangeAsksToRestartOnlyWhenItDiffers()
+    {
+        var data = AppHost.NewDataFolder();
+        var registry = Path.Combine(Directory.CreateDirectory(Path.Combine(data, "registry")).FullName, "registry.json");
+        File.WriteAllText(registry, JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            [@"HKEY_CURRENT_USER\Software\VelriLia\Client"] = new { MemoryLimitMb = new { Kind = "DWord", Data = "5l2" } },
+        }));
+        string[] general = ["click S0696", "click SettingsDirectory/S0925"];
+        var shows = Shows(AppHost.Run(data, ["wait 2", .. general, "show", "click MemoryLimitSummary", "type MemoryLimitEntry 0", "click S0392", "show",
+            "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageRussian", "show",
+            "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageEnglish", "show", "click LanguageRestart", "wait 3",
+            .. general, "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageEnglish", "show"]));
+        Assert.Contains("#GeneralSettingsStatus \"S0790\"", shows[0]);
+        Assert.Contains("#MemoryLimitSummary \"S1791\"", shows[0]);
+        // Without VelriLia.exe in the install folder autostart cannot be changed.
+        Assert.Contains("#AutoStartSwitch [disabled, off]", shows[0]);
+        // Zero removes the limit without the confirmation.
+        Assert.Contains("#GeneralSettingsStatus \"S1810\"", shows[1]);
+        Assert.DoesNotContain("S1800", shows[1]);
+        Assert.DoesNotContain("LanguageTitle", shows[2]);
+        Assert.Contains("Label \"LanguageRestartHint\"", shows[3]);
+        // Restarted in English: choosing English again asks nothing.
+        Assert.Contains("#LanguageValueLabel \"LanguageEnglish\"", shows[4]);
+        Assert.DoesNotContain("LanguageTitle", shows[4]);
+        Assert.DoesNotContain("5l2", File.ReadAllText(registry));
+    }
+
+    [Fact]
+    public void PrivacyChangesOnASessionTheServerEndedFail()
+    {
+        using var app = new CloudHost(AppHost.NewDataFolder());
+        app.Register(CloudHost.NewEmail("s2")).Do("wait 3", "back", "click SettingsDirectory/S0605").Await("PrivacyScope");
+        // The session ends at the server while the app still holds it.
+        var store = JsonDocument.Parse(File.ReadAllText(Path.Combine(app.Data, "User Name", "app.velrilia.client", "Settings", "securestorage.json")));
+        var token = JsonDocument.Parse(store.RootElement.GetProperty("elratra.cloud.session.v1").GetString()!).RootElement.GetProperty("Token").GetString();
+        using var logout = new HttpRequestMessage(HttpMethod.Post, "https://cloud-service.example/api/auth/logout") { Content = JsonContent.Create(new { }) };
+        logout.Headers.Authorization = new("Bearer", token);
+        new HttpClient().Send(logout).EnsureSuccessStatusCode();
+        // Reopening the page reads the privacy state again, which the server now refuses.
+        var reopened = app.Do("click AccessTitle", "wait 2", "back").Await("PrivacyServerUnavailable");
+        app.Do("click PrivacyClearServer", "click PrivacyConfirmCleanup");
+        var cleared = app.Await("S0825");
+        app.Do("toggle PrivacyCalendar", "click PrivacyEnableConfirm");
+        var saved = app.Await("PrivacyPartialFailure");
+        app.Quit();
+        Assert.Contains("#_status \"PrivacyServerUnavailable\"", reopened);
+        Assert.Contains("#_status \"S0825\"", cleared);
+        Assert.Matches(@"PrivacyCalendar""\s+Switch \[off\]", saved);
+    }
+}
