@@ -9,7 +9,7 @@ public class SettingsBranchTests
     static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
 
     [Fact]
-    public void DamagedMemoryLimitIsResetAtStartAndLanguageChangeAsksToRestartOnlyWhenItDiffers()
+    public void DamagedMemoryLimitIsResetAtStartLanguageAsksToRestartOnlyWhenItDiffersAndBackLeavesTheRules()
     {
         var data = AppHost.NewDataFolder();
         var registry = Path.Combine(Directory.CreateDirectory(Path.Combine(data, "registry")).FullName, "registry.json");
@@ -21,7 +21,8 @@ public class SettingsBranchTests
         var shows = Shows(AppHost.Run(data, ["wait 2", .. general, "show", "click MemoryLimitSummary", "type MemoryLimitEntry 0", "click S0392", "show",
             "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageRussian", "show",
             "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageEnglish", "show", "click LanguageRestart", "wait 3",
-            .. general, "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageEnglish", "show"]));
+            .. general, "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageEnglish", "show",
+            "click _settingsBack", "click SettingsDirectory/S1233", "click S1061", "click _settingsBack", "show"]));
         Assert.Contains("#GeneralSettingsStatus \"S0790\"", shows[0]);
         Assert.Contains("#MemoryLimitSummary \"S1791\"", shows[0]);
         // Without VelriLia.exe in the install folder autostart cannot be changed.
@@ -35,6 +36,9 @@ public class SettingsBranchTests
         Assert.Contains("#LanguageValueLabel \"LanguageEnglish\"", shows[4]);
         Assert.DoesNotContain("LanguageTitle", shows[4]);
         Assert.DoesNotContain("5l2", File.ReadAllText(registry));
+        // Back from the rules panel returns to the mail settings.
+        Assert.Contains("#_settingsTitle \"S1233\"", shows[5]);
+        Assert.Contains("Button \"S1061\"", shows[5]);
     }
 
     [Fact]
@@ -48,13 +52,16 @@ public class SettingsBranchTests
         using var logout = new HttpRequestMessage(HttpMethod.Post, "https://cloud-service.example/api/auth/logout") { Content = JsonContent.Create(new { }) };
         logout.Headers.Authorization = new("Bearer", token);
         new HttpClient().Send(logout).EnsureSuccessStatusCode();
-        // Reopening the page reads the privacy state again, which the server now refuses.
-        var reopened = app.Do("click AccessTitle", "wait 2", "back").Await("PrivacyServerUnavailable");
+        // The access history refuses the session too: turning it on flips back.
+        var access = app.Do("click AccessTitle", "wait 2", "toggle _enabled", "wait 2").Show();
+        // Coming back reads the privacy state again, which the server now refuses.
+        var reopened = app.Do("back").Await("PrivacyServerUnavailable");
         app.Do("click PrivacyClearServer", "click PrivacyConfirmCleanup");
         var cleared = app.Await("S0825");
         app.Do("toggle PrivacyCalendar", "click PrivacyEnableConfirm");
         var saved = app.Await("PrivacyPartialFailure");
         app.Quit();
+        Assert.Contains("#_enabled [off]", access);
         Assert.Contains("#_status \"PrivacyServerUnavailable\"", reopened);
         Assert.Contains("#_status \"S0825\"", cleared);
         Assert.Matches(@"PrivacyCalendar""\s+Switch \[off\]", saved);
