@@ -42,6 +42,25 @@ public class SettingsBranchTests
     }
 
     [Fact]
+    public void AutostartFailsWhenTheProgramLeftTheInstallFolder()
+    {
+        var data = AppHost.NewDataFolder();
+        var install = Directory.CreateDirectory(Path.Combine(data, "Programs", "VelriLia")).FullName;
+        foreach (var file in new[] { "Update.exe", "VelriLia.exe" }) File.WriteAllText(Path.Combine(install, file), "");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(data, "registry")).FullName, "registry.json"), JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            [@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Uninstall\VelriLia"] = new { InstallLocation = new { Kind = "String", Data = install } },
+        }));
+        using var app = new CloudHost(data);
+        Assert.Contains("#AutoStartSwitch [off]", app.Do("wait 2", "click S0696", "click SettingsDirectory/S0925").Show());
+        File.Delete(Path.Combine(install, "VelriLia.exe"));
+        app.Do("toggle AutoStartSwitch");
+        var page = app.Await("S1796");
+        app.Quit();
+        Assert.Contains("#AutoStartSwitch [disabled, off]", page);
+    }
+
+    [Fact]
     public void PrivacyChangesOnASessionTheServerEndedFail()
     {
         using var app = new CloudHost(AppHost.NewDataFolder());
