@@ -9,7 +9,7 @@ public class SettingsBranchTests
     static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
 
     [Fact]
-    public void DamagedMemoryLimitIsResetAtStartLanguageAsksToRestartOnlyWhenItDiffersAndBackLeavesTheRules()
+    public void DamagedMemoryLimitIsResetAtStartLanguageAsksToRestartOnlyWhenItDiffersBackLeavesTheRulesAndTheSameFormatStays()
     {
         var data = AppHost.NewDataFolder();
         var registry = Path.Combine(Directory.CreateDirectory(Path.Combine(data, "registry")).FullName, "registry.json");
@@ -22,7 +22,8 @@ public class SettingsBranchTests
             "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageRussian", "show",
             "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageEnglish", "show", "click LanguageRestart", "wait 3",
             .. general, "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageEnglish", "show",
-            "click _settingsBack", "click SettingsDirectory/S1233", "click S1061", "click _settingsBack", "show"]));
+            "click _settingsBack", "click SettingsDirectory/S1233", "click S1061", "click _settingsBack", "show",
+            "click _settingsBack", "click SettingsDirectory/S0229", "click DisplayFormatValueAnchor", "click SettingsSelectOptions/DisplayFormatMobile", "show"]));
         Assert.Contains("#GeneralSettingsStatus \"S0790\"", shows[0]);
         Assert.Contains("#MemoryLimitSummary \"S1791\"", shows[0]);
         // Without VelriLia.exe in the install folder autostart cannot be changed.
@@ -39,6 +40,8 @@ public class SettingsBranchTests
         // Back from the rules panel returns to the mail settings.
         Assert.Contains("#_settingsTitle \"S1233\"", shows[5]);
         Assert.Contains("Button \"S1061\"", shows[5]);
+        // The format already in use restarts nothing.
+        Assert.Contains("#_settingsTitle \"S0229\"", shows[6]);
     }
 
     [Fact]
