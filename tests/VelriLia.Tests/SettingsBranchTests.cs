@@ -9,7 +9,7 @@ public class SettingsBranchTests
     static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
 
     [Fact]
-    public void DamagedMemoryLimitIsResetAtStartLanguageAsksToRestartOnlyWhenItDiffersBackLeavesTheRulesAndTheSameFormatStays()
+    public void DamagedMemoryLimitLanguageRestartRulesBackSameFormatAndShortPin()
     {
         var data = AppHost.NewDataFolder();
         var registry = Path.Combine(Directory.CreateDirectory(Path.Combine(data, "registry")).FullName, "registry.json");
@@ -23,7 +23,8 @@ public class SettingsBranchTests
             "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageEnglish", "show", "click LanguageRestart", "wait 3",
             .. general, "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageEnglish", "show",
             "click _settingsBack", "click SettingsDirectory/S1233", "click S1061", "click _settingsBack", "show",
-            "click _settingsBack", "click SettingsDirectory/S0229", "click DisplayFormatValueAnchor", "click SettingsSelectOptions/DisplayFormatMobile", "show"]));
+            "click _settingsBack", "click SettingsDirectory/S0229", "click DisplayFormatValueAnchor", "click SettingsSelectOptions/DisplayFormatMobile", "show",
+            "click _settingsBack", "click SettingsDirectory/S0149", "toggle S0494", "type S0890 12345", "click Entry:2", "show"]));
         Assert.Contains("#GeneralSettingsStatus \"S0790\"", shows[0]);
         Assert.Contains("#MemoryLimitSummary \"S1791\"", shows[0]);
         // Without VelriLia.exe in the install folder autostart cannot be changed.
@@ -42,6 +43,8 @@ public class SettingsBranchTests
         Assert.Contains("Button \"S1061\"", shows[5]);
         // The format already in use restarts nothing.
         Assert.Contains("#_settingsTitle \"S0229\"", shows[6]);
+        // Leaving the new PIN field with five digits shows the live check.
+        Assert.Matches("Entry #_input\\s+Label \"S0191\"", shows[7]);
     }
 
     [Fact]
