@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace VelriLia.Tests;
 
-/// <summary>Branches and error paths of S2–S6 that the job tests do not pass through.</summary>
+/// <summary>Branches and error paths of S1–S7 that the job tests do not pass through.</summary>
 public class SettingsBranchTests
 {
     static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
