@@ -70,24 +70,34 @@ public class SettingsBranchTests
     public void PrivacyChangesOnASessionTheServerEndedFail()
     {
         using var app = new CloudHost(AppHost.NewDataFolder());
-        app.Register(CloudHost.NewEmail("s2")).Do("wait 3", "back", "click SettingsDirectory/S0605").Await("PrivacyScope");
-        // The session ends at the server while the app still holds it.
-        var store = JsonDocument.Parse(File.ReadAllText(Path.Combine(app.Data, "User Name", "app.velrilia.client", "Settings", "securestorage.json")));
-        var token = JsonDocument.Parse(store.RootElement.GetProperty("elratra.cloud.session.v1").GetString()!).RootElement.GetProperty("Token").GetString();
-        using var logout = new HttpRequestMessage(HttpMethod.Post, "https://cloud-service.example/api/auth/logout") { Content = JsonContent.Create(new { }) };
-        logout.Headers.Authorization = new("Bearer", token);
-        new HttpClient().Send(logout).EnsureSuccessStatusCode();
+        var email = CloudHost.NewEmail("s2");
+        // Ends the app's session at the server while the app still holds it.
+        void EndSession()
+        {
+            var store = JsonDocument.Parse(File.ReadAllText(Path.Combine(app.Data, "User Name", "app.velrilia.client", "Settings", "securestorage.json")));
+            var token = JsonDocument.Parse(store.RootElement.GetProperty("elratra.cloud.session.v1").GetString()!).RootElement.GetProperty("Token").GetString();
+            using var logout = new HttpRequestMessage(HttpMethod.Post, "https://cloud-service.example/api/auth/logout") { Content = JsonContent.Create(new { }) };
+            logout.Headers.Authorization = new("Bearer", token);
+            new HttpClient().Send(logout).EnsureSuccessStatusCode();
+        }
+        app.Register(email).Do("wait 3", "back");
+        EndSession();
+        var first = app.Do("click SettingsDirectory/S0605").Await("PrivacyServerUnavailable");
+        app.Do("back", "click SettingsDirectory/S0124", "type _password secret123", "click _submit").Idle().Do("wait 3", "back", "click SettingsDirectory/S0605").Await("PrivacyScope");
+        EndSession();
         // The access history refuses the session too: turning it on flips back.
         var access = app.Do("click AccessTitle", "wait 2", "toggle _enabled", "wait 2").Show();
-        // Coming back reads the privacy state again, which the server now refuses.
+        // Coming back reads the privacy state again, which the server now refuses; the state read before stays.
         var reopened = app.Do("back").Await("PrivacyServerUnavailable");
         app.Do("click PrivacyClearServer", "click PrivacyConfirmCleanup");
         var cleared = app.Await("S0825");
         app.Do("toggle PrivacyCalendar", "click PrivacyEnableConfirm");
         var saved = app.Await("PrivacyPartialFailure");
         app.Quit();
+        Assert.Matches(@"PrivacyCalendar""\s+Switch \[disabled, off\]", first);
+        Assert.Contains("#_clearServer \"PrivacyClearServer\" [disabled]", first);
         Assert.Contains("#_enabled [off]", access);
-        Assert.Contains("#_status \"PrivacyServerUnavailable\"", reopened);
+        Assert.Matches(@"PrivacyCalendar""\s+Switch \[off\]", reopened);
         Assert.Contains("#_status \"S0825\"", cleared);
         Assert.Matches(@"PrivacyCalendar""\s+Switch \[off\]", saved);
     }
