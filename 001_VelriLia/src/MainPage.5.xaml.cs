@@ -327,6 +327,7 @@ public partial class MainPage : ContentPage
             var (provider, email, password) = account;
             if (string.IsNullOrWhiteSpace(password))
                 return;
+            MailAccountHealth.Saved(provider, email, password);
             try
             {
                 await SyncAllFoldersAsync(provider, email, password, false, true);

@@ -1,0 +1,41 @@
+using static VelriLia.Tests.MailServer;
+
+namespace VelriLia.Tests;
+
+/// <summary>Error cases of issue 5's mail jobs (M1–M19) that the job tests do not reach.</summary>
+public class MailEdgeCaseTests
+{
+    private static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
+
+    private static void StorePassword(string data, string from, string to)
+    {
+        var path = Path.Combine(data, "User Name", "app.velrilia.client", "Settings", "securestorage.json");
+        File.WriteAllText(path, File.ReadAllText(path).Replace(from, to));
+    }
+
+    private static int Entries(string data) => AppHost.ErrorLog(data).Split("\ncontext=").Length;
+
+    [Fact]
+    public void M1_M3_M4_M5_RejectedPasswordBlankPasswordAndUnreadableStore()
+    {
+        var subject = Unique("M1re");
+        Send(subject);
+        var data = AppHost.NewDataFolder();
+        AppHost.Run(data, AddBob);
+        StorePassword(data, "\\u0022bob-app-pass\\u0022", "\\u0022wrong-pass\\u0022");
+        var rejected = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click " + subject, "wait 6", "show", "click S0463",
+            "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "show"));
+        Assert.Contains("Label \"S1104\"", rejected[0]);
+        Assert.Contains("#MessageLoadingText \"S0743\"", rejected[0]);
+        Assert.Contains("Label \"S0749\"", rejected[1]);
+        Assert.Contains("type=MailKit.Security.AuthenticationException", AppHost.ErrorLog(data));
+        var logged = Entries(data);
+        StorePassword(data, "\\u0022wrong-pass\\u0022", "\\u0022\\u0022");
+        var blank = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click icon Menu", "wait 2", "show"));
+        Assert.DoesNotContain(Bob, blank[0].Split("#ServerFoldersList")[1].Split("#LocalFoldersList")[0]);
+        Assert.Equal(logged, Entries(data));
+        StorePassword(data, "[{", "[{{");
+        var unreadable = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 2", "show"));
+        Assert.Contains("#AccountConnectionStatus \"S0131\"", unreadable[0]);
+    }
+}
