@@ -23,16 +23,16 @@ public class MailEdgeCaseTests
         var data = AppHost.NewDataFolder();
         AppHost.Run(data, AddBob);
         StorePassword(data, "\\u0022bob-app-pass\\u0022", "\\u0022wrong-pass\\u0022");
-        var rejected = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click " + subject, "wait 6", "show", "click S0463",
+        var rejected = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click " + subject, "wait 6", "show", "click S0463", "wait 1", "show",
             "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "show"));
         Assert.Contains("Label \"S1104\"", rejected[0]);
-        Assert.Contains("#MessageLoadingText \"S0743\"", rejected[0]);
-        Assert.Contains("Label \"S0749\"", rejected[1]);
+        Assert.Contains("#MessageLoadingText \"S0743\"", rejected[1]);
+        Assert.Contains("Label \"S0749\"", rejected[2]);
         Assert.Contains("type=MailKit.Security.AuthenticationException", AppHost.ErrorLog(data));
         var logged = Entries(data);
         StorePassword(data, "\\u0022wrong-pass\\u0022", "\\u0022\\u0022");
         var blank = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click icon Menu", "wait 2", "show"));
-        Assert.DoesNotContain(Bob, blank[0].Split("#ServerFoldersList")[1].Split("#LocalFoldersList")[0]);
+        Assert.Contains("#ServerFoldersList\n        Button", blank[0]);
         Assert.Equal(logged, Entries(data));
         StorePassword(data, "[{", "[{{");
         var unreadable = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 2", "show"));

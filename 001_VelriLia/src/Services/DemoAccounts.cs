@@ -4,10 +4,10 @@ namespace VelriLia.Services;
 public static class DemoAccounts
 {
     /// <summary>The provider's settings for one address, stored trimmed and lower-cased like
-    /// every account address; a blank address or password is not a connected account.</summary>
+    /// every account address; a blank address is not an account (a blank password is listed, its sync skipped).</summary>
     public static MailProviderSettings Hydrate(MailProviderSettings provider, string email, string password)
     {
-        if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(password)) throw new InvalidOperationException(L.Get("S0804"));
+        if (string.IsNullOrWhiteSpace(email)) throw new InvalidOperationException(L.Get("S0804"));
         return provider with { AccountEmail = email.Trim().ToLowerInvariant() };
     }
 }
