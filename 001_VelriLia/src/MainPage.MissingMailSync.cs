@@ -281,7 +281,8 @@ public partial class MainPage
     /// <summary>Renders the cached mail of the connected accounts as the first view after start.</summary>
     private async Task SendersViewAsync(InboxViewModel viewModel)
     {
-        _connectedAccounts = await _credentialService.GetAccountsAsync();
+        try { _connectedAccounts = await _credentialService.GetAccountsAsync(); }
+        catch (Exception) when (_credentialService.HasUnreadableStores) { _connectedAccounts = []; }
         BindableLayout.SetItemsSource(AccountsList, _connectedAccounts);
         if (BindingContext is not InboxViewModel current)
         {

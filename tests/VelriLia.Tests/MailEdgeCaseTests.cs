@@ -35,7 +35,8 @@ public class MailEdgeCaseTests
         Assert.Contains("#ServerFoldersList\n        Button", blank[0]);
         Assert.Equal(logged, Entries(data));
         StorePassword(data, "[{", "[{{");
-        var unreadable = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 2", "show"));
-        Assert.Contains("#AccountConnectionStatus \"S0131\"", unreadable[0]);
+        var unreadable = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 2", "show", "click S0696", "click SettingsDirectory/S1233", "click S1177", "show"));
+        Assert.DoesNotContain("Label \"S1104\"", unreadable[0]);
+        Assert.Contains("#AccountConnectionStatus \"S0131\"", unreadable[1]);
     }
 }
