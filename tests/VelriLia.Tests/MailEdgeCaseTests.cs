@@ -39,4 +39,16 @@ public class MailEdgeCaseTests
         Assert.DoesNotContain("Label \"S1104\"", unreadable[0]);
         Assert.Contains("#AccountConnectionStatus \"S0131\"", unreadable[1]);
     }
+
+    [Fact]
+    public void M4_DeletedLocalFolderThatWasOpenFallsBackToTheInbox()
+    {
+        var folder = Unique("Junk");
+        var shows = Shows(AppHost.Run(AppHost.NewDataFolder(), "wait 2", "click S1233", "wait 1", "click icon Menu", "click S1061", "wait 1",
+            "click S1480", "type Entry " + folder, "click S1476", "wait 1", "click S1233", "wait 1", "click icon Menu", "click " + folder, "wait 2", "show",
+            "click icon Menu", "click S1061", "wait 1", "click S1597", "click S1572", "wait 2", "click _settingsBack", "wait 1", "show"));
+        Assert.Contains("#CurrentFolderTitleLabel \"" + folder + "\"", shows[0]);
+        Assert.Contains("#CurrentFolderTitleLabel \"S0285\"", shows[1]);
+        Assert.DoesNotContain(folder, shows[1]);
+    }
 }
