@@ -16,7 +16,7 @@ public class MailEdgeCaseTests
     private static int Entries(string data) => AppHost.ErrorLog(data).Split("\ncontext=").Length;
 
     [Fact]
-    public void M1_M3_M4_M5_RejectedPasswordBlankPasswordAndUnreadableStore()
+    public void M1_M3_M4_M5_M12_RejectedBlankAndUnreadableCredentials()
     {
         var subject = Unique("M1re");
         Send(subject);
@@ -24,15 +24,20 @@ public class MailEdgeCaseTests
         AppHost.Run(data, AddBob);
         StorePassword(data, "\\u0022bob-app-pass\\u0022", "\\u0022wrong-pass\\u0022");
         var rejected = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click " + subject, "wait 6", "show", "click S0463", "wait 1", "show",
+            "click MessageSettingsButton", "click S1082", "click S1082", "wait 4", "show", "click S0463",
             "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "show"));
         Assert.Contains("Label \"S1104\"", rejected[0]);
         Assert.Contains("#MessageLoadingText \"S0743\"", rejected[1]);
-        Assert.Contains("Label \"S0749\"", rejected[2]);
+        Assert.Contains("Label \"S1387\"", rejected[2]);
+        Assert.Contains("Label \"" + subject + "\"", rejected[2].Split("#InboxCollection")[1]);
+        Assert.Contains("Label \"S0749\"", rejected[3]);
         Assert.Contains("type=MailKit.Security.AuthenticationException", AppHost.ErrorLog(data));
         var logged = Entries(data);
         StorePassword(data, "\\u0022wrong-pass\\u0022", "\\u0022\\u0022");
-        var blank = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click icon Menu", "wait 2", "show"));
+        var blank = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click icon Menu", "wait 2", "show", "click icon Back",
+            "click " + subject, "wait 4", "click MessageSettingsButton", "click S1082", "wait 2", "show"));
         Assert.Contains("#ServerFoldersList\n        Button", blank[0]);
+        Assert.Contains("Label \"S1073\"", blank[1]);
         Assert.Equal(logged, Entries(data));
         StorePassword(data, "[{", "[{{");
         var unreadable = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 2", "show", "click S0696", "click SettingsDirectory/S1233", "click S1177", "show"));
