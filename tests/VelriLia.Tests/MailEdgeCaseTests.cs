@@ -16,21 +16,27 @@ public class MailEdgeCaseTests
     private static int Entries(string data) => AppHost.ErrorLog(data).Split("\ncontext=").Length;
 
     [Fact]
-    public void M1_M3_M4_M5_M12_RejectedBlankAndUnreadableCredentials()
+    public void M1_M3_M4_M5_M12_ThreatRejectedBlankAndUnreadableCredentials()
     {
-        var subject = Unique("M1re");
+        string subject = Unique("M1re"), threat = Unique("M5threat");
         Send(subject);
+        Send(threat);
         var data = AppHost.NewDataFolder();
         AppHost.Run(data, AddBob);
+        using (var db = new SQLite.SQLiteConnection(Path.Combine(data, "User Name", "app.velrilia.client", "Data", "velrilia.db3")))
+            Assert.Equal(1, db.Execute("UPDATE CachedMailMessage SET AntivirusStatus = ? WHERE Subject = ?", (int)VelriLia.Models.MailAntivirusStatus.Threat, threat));
         StorePassword(data, "\\u0022bob-app-pass\\u0022", "\\u0022wrong-pass\\u0022");
-        var rejected = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click " + subject, "wait 6", "show", "click S0463", "wait 1", "show",
+        var rejected = Shows(AppHost.Run(data, "wait 6", "click S1233", "wait 8", "click " + threat, "wait 2", "show", "click S0994", "wait 1",
+            "click " + subject, "wait 6", "show", "click S0463", "wait 1", "show",
             "click MessageSettingsButton", "click S1082", "click S1082", "wait 4", "show", "click S0463",
             "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "show"));
-        Assert.Contains("Label \"S1104\"", rejected[0]);
-        Assert.Contains("#MessageLoadingText \"S0743\"", rejected[1]);
-        Assert.Contains("Label \"S1387\"", rejected[2]);
-        Assert.Contains("Label \"" + subject + "\"", rejected[2].Split("#InboxCollection")[1]);
-        Assert.Contains("Label \"S0749\"", rejected[3]);
+        Assert.Contains("Label \"AntivirusThreatOpenTitle\"", rejected[0]);
+        Assert.DoesNotContain("#DesktopMessageDetail", rejected[0]);
+        Assert.Contains("Label \"S1104\"", rejected[1]);
+        Assert.Contains("#MessageLoadingText \"S0743\"", rejected[2]);
+        Assert.Contains("Label \"S1387\"", rejected[3]);
+        Assert.Contains("Label \"" + subject + "\"", rejected[3].Split("#InboxCollection")[1]);
+        Assert.Contains("Label \"S0749\"", rejected[4]);
         Assert.Contains("type=MailKit.Security.AuthenticationException", AppHost.ErrorLog(data));
         var logged = Entries(data);
         StorePassword(data, "\\u0022wrong-pass\\u0022", "\\u0022\\u0022");
