@@ -62,4 +62,12 @@ public class MailEdgeCaseTests
         Assert.Contains("#CurrentFolderTitleLabel \"S0285\"", shows[1]);
         Assert.DoesNotContain(folder, shows[1]);
     }
+
+    [Fact]
+    public async Task M12_SenderFilterRefusesADisplayNameSender()
+    {
+        var rules = new VelriLia.Services.MailAutomationRuleService(Path.Combine(AppHost.NewDataFolder(), "rules.db3"));
+        var refused = await Assert.ThrowsAsync<ArgumentException>(() => rules.AddAsync("google", Bob, "Ann <" + Ann + ">", "delete", 1, 1));
+        Assert.Equal("MailFilterInvalid", refused.Message);
+    }
 }
