@@ -70,4 +70,24 @@ public class MailEdgeCaseTests
         var refused = await Assert.ThrowsAsync<ArgumentException>(() => rules.AddAsync("google", Bob, "Ann <" + Ann + ">", "delete", 1, 1));
         Assert.Equal("MailFilterInvalid", refused.Message);
     }
+
+    [Fact]
+    public void M11_FlagOnASearchHitOfARenumberedFolderIsRefusedBeforeTheServer()
+    {
+        string folder = Unique("M11uv"), subject = Unique("M11stale"), data = AppHost.NewDataFolder();
+        MailBrowseTests.Append(folder, (Ann, subject, MailKit.MessageFlags.None, null));
+        using (var host = new MailErrorPathTests.LiveHost(data))
+        {
+            host.Run([.. AddBob, "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "click " + folder, "wait 10", "click SearchIconLabel",
+                "type SearchEntry " + subject + "\\n", "wait 2", "click SearchFiltersButton", "toggle MailSearchGlobal", "click SearchButton", "wait 6"]);
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(data, "User Name", "app.velrilia.client", "Data", "velrilia.db3")))
+                Assert.Equal(1, db.Execute("UPDATE MailSyncState SET UidValidity = UidValidity + 1 WHERE StateKey = ?", Bob + ":" + VelriLia.Models.MailFolderIds.Server(Bob, folder)));
+            var shown = host.Run("click InboxCollection/_hitTarget", "wait 4", "show");
+            Assert.Contains("Label \"S1654\"", shown);
+        }
+        var flags = Find(subject)[folder];
+        MailBrowseTests.Drop(folder);
+        Assert.False(flags.HasFlag(MailKit.MessageFlags.Flagged));
+        Assert.Matches("context=mail.flag\\s+account=\\s+type=System.InvalidOperationException", AppHost.ErrorLog(data));
+    }
 }

@@ -65,7 +65,7 @@ public class MailErrorPathTests
     }
 
     /// <summary>The host driven command by command (its standard input), so a test can change the servers between steps.</summary>
-    private sealed class LiveHost : IDisposable
+    internal sealed class LiveHost : IDisposable
     {
         private readonly Process _process;
         private readonly StringBuilder _output = new();
