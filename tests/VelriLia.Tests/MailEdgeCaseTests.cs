@@ -90,4 +90,20 @@ public class MailEdgeCaseTests
         Assert.False(flags.HasFlag(MailKit.MessageFlags.Flagged));
         Assert.Matches("context=mail.flag\\s+account=\\s+type=System.InvalidOperationException", AppHost.ErrorLog(data));
     }
+
+    [Fact]
+    public void M10_AttachmentOfAMessageGoneFromTheServerIsNotDownloaded()
+    {
+        string folder = Unique("M10gone"), subject = Unique("M10gone"), data = AppHost.NewDataFolder();
+        MailBrowseTests.Append(folder, (Ann, subject, MailKit.MessageFlags.None, subject + ".zip"));
+        using (var host = new MailErrorPathTests.LiveHost(data))
+        {
+            host.Run([.. AddBob, "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "click " + folder, "wait 10", "click " + subject, "wait 6"]);
+            MailBrowseTests.Drop(folder, subject);
+            var shown = host.Run("click " + subject + ".zip", "wait 6", "show");
+            Assert.Contains("#StatusLabel \"S1042\"", shown);
+        }
+        MailBrowseTests.Drop(folder);
+        Assert.Matches("context=mail.attachment.download\\s+account=\\s+type=System.InvalidOperationException", AppHost.ErrorLog(data));
+    }
 }
