@@ -20,7 +20,7 @@ public sealed class DocumentCloudsView : ContentView
     private int? _offset;
     private bool _active;
     private CancellationTokenSource? _operation, _transfer;
-    /// <summary>A running folder download waits while the view is hidden.</summary>
+    /// <summary>A running folder download waits while the user pauses it (the download button turns pause/play).</summary>
     private readonly CloudTransferPause _pause = new();
 
     public event Action<DocumentCloudAccount, DocumentCloudItem>? OpenRequested;
@@ -29,7 +29,7 @@ public sealed class DocumentCloudsView : ContentView
     public DocumentCloudsView()
     {
         _back = DocumentUi.Button(L.Get("S1788"), () => BackAsync());
-        _download = DocumentUi.IconButton(ThinIcon.Download, L.Get("S1502"), () => DownloadAsync());
+        _download = DocumentUi.IconButton(ThinIcon.Download, L.Get("S1502"), () => { if (_transfer is null) _ = DownloadAsync(); else TogglePause(); });
         var grid = new Grid { Padding = new Thickness(16, 8), RowSpacing = 8, RowDefinitions = { new(GridLength.Auto), new(GridLength.Star), new(GridLength.Auto) } };
         grid.Add(new VerticalStackLayout { Spacing = 8, Children = { new HorizontalStackLayout { Spacing = 8, Children = { _back, _download } }, _location } });
         grid.Add(new ScrollView { Content = _rows }, 0, 1);
@@ -42,8 +42,14 @@ public sealed class DocumentCloudsView : ContentView
     {
         if (_active == active) return;
         _active = active;
-        if (active) { _pause.Resume(); _ = LoadAsync(); }
-        else { _operation?.Cancel(); _pause.Pause(); }
+        if (active) _ = LoadAsync();
+        else _operation?.Cancel();
+    }
+
+    private void TogglePause()
+    {
+        if (_pause.IsPaused) _pause.Resume(); else _pause.Pause();
+        ((ThinIconView)_download.Content).Icon = _pause.IsPaused ? ThinIcon.Play : ThinIcon.Pause;
     }
 
     private async Task BackAsync()
@@ -120,11 +126,10 @@ public sealed class DocumentCloudsView : ContentView
     /// <summary>
     /// Copies the open folder with its sub-folders to a local folder the user picks. The job is kept
     /// until every file arrived, so starting the same folder again reopens that destination and
-    /// skips finished files; a second click while running interrupts it.
+    /// skips finished files; while it runs the button pauses and resumes it.
     /// </summary>
     private async Task DownloadAsync()
     {
-        if (_transfer is not null) { _transfer.Cancel(); return; }
         if (_account is not { } account) return;
         var (path, folder) = (_path, _parents.Count == 0 ? null : _folder);
         var job = await CloudDownloadJobStore.LoadAsync();
@@ -134,6 +139,7 @@ public sealed class DocumentCloudsView : ContentView
         if (target is null) return;
         using var cts = new CancellationTokenSource();
         _transfer = cts;
+        ((ThinIconView)_download.Content).Icon = ThinIcon.Pause;
         var stage = "scan";
         var session = await CloudDownloadDiagnostics.StartAsync(account.Provider, folder is null ? "root" : "folder", cts.Token);
         _progress.Progress = 0;
@@ -164,6 +170,8 @@ public sealed class DocumentCloudsView : ContentView
         {
             await target.DisposeAsync();
             _transfer = null;
+            _pause.Resume();
+            ((ThinIconView)_download.Content).Icon = ThinIcon.Download;
             _progress.IsVisible = false;
         }
     }
