@@ -322,6 +322,7 @@ public static class CloudFolderExporter
                     finally { manifestGate.Release(); }
                 }
                 if (!success) Interlocked.Increment(ref failed);
+                if (last is not null && diagnosticSession is not null) await CloudDownloadDiagnostics.FailureAsync(diagnosticSession, "file", last);
             });
             return (downloaded, skipped, failed);
         }

@@ -132,13 +132,18 @@ public sealed class DocumentCloudsView : ContentView
     {
         if (_account is not { } account) return;
         var (path, folder) = (_path, _parents.Count == 0 ? null : _folder);
-        var job = await CloudDownloadJobStore.LoadAsync();
-        var target = job is not null && job.AccountId == account.Id && job.Provider == account.Provider && job.RootPath == path
-            ? await LocalFolderExport.OpenAsync(job.Destination, job.DestinationDisplayName) : null;
-        target ??= await LocalFolderExport.PickAsync();
+        // Taken before the first await, so a click while the folder is being chosen starts nothing more.
+        using var cts = _transfer = new CancellationTokenSource();
+        ILocalExportDirectory? target = null;
+        try
+        {
+            var job = await CloudDownloadJobStore.LoadAsync();
+            target = job is not null && job.AccountId == account.Id && job.Provider == account.Provider && job.RootPath == path
+                ? await LocalFolderExport.OpenAsync(job.Destination, job.DestinationDisplayName) : null;
+            target ??= await LocalFolderExport.PickAsync();
+        }
+        finally { if (target is null) _transfer = null; }
         if (target is null) return;
-        using var cts = new CancellationTokenSource();
-        _transfer = cts;
         ((ThinIconView)_download.Content).Icon = ThinIcon.Pause;
         var stage = "scan";
         var session = await CloudDownloadDiagnostics.StartAsync(account.Provider, folder is null ? "root" : "folder", cts.Token);
