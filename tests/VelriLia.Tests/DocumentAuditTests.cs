@@ -1,0 +1,100 @@
+using System.Security.Cryptography;
+using VelriLia.Models;
+using VelriLia.Services;
+using VelriLia.WindowsHost;
+
+namespace VelriLia.Tests;
+
+/// <summary>Issue 8's error paths that no job test takes: recent cloud rows (D3, D5), no upload target (D6), refused cache limits (D8), folder download (D7).</summary>
+public class DocumentAuditTests : IDisposable
+{
+    private readonly string _root = Path.Combine("/var/lib/velrilia-servers/files", "audit-" + Guid.NewGuid().ToString("N")[..8]);
+
+    public void Dispose() { if (Directory.Exists(_root)) Directory.Delete(_root, true); }
+
+    private static string Window(string output, int index) => output.Split("window: ")[index];
+
+    [Fact]
+    public void D3_D5_D6_D8_GoneCloudRowsNoUploadTargetAndRefusedCacheChanges()
+    {
+        var data = AppHost.NewDataFolder();
+        var app = Path.Combine(data, "User Name", "app.velrilia.client");
+        string Row(string name, char hash, string account) => $$"""{"Id":"{{hash}}","Name":"{{name}}","Hash":"{{new string(hash, 64)}}","Bytes":10,"OpenedUtc":"2026-01-0{{hash}}T10:00:00Z","CloudAccountId":"{{account}}","CloudPath":"/{{name}}","CloudLabel":"SFTP · gone"}""";
+        // A history that cannot be rewritten: clearing it fails.
+        Directory.CreateDirectory(Path.Combine(app, "Data", "recent-documents.json.tmp"));
+        File.WriteAllText(Path.Combine(app, "Data", "recent-documents.json"), $"[{Row("signed.pdf", '1', "sovacloud:u1")},{Row("gone.pdf", '2', "sftp-gone")}]");
+        var cache = Directory.CreateDirectory(Path.Combine(app, "Cache", "document-preview")).FullName;
+        for (var i = 3; i <= 5; i++)
+            using (var file = File.Create(Path.Combine(cache, new string((char)('0' + i), 64) + ".pdf"))) file.SetLength(100L << 20);
+
+        var output = AppHost.Run(data, "click S0404", "click S1627", "click signed.pdf", "wait 1", "show", "click gone.pdf", "wait 1", "show",
+            "click S0696", "click _groups/S0404", "wait 2", "type _limit 100\\n", "show", "type _limit 150\\n", "wait 2", "show", "click S0994", "wait 2", "show",
+            "click S1034", "click S1030", "wait 2", "show", "click S0404", "click S1627", "click S1419", "wait 2", "show");
+        Assert.Contains("Label \"SFTP · gone\"", Window(output, 1));
+        Assert.Contains("Label \"S0239\"", Window(output, 1));
+        Assert.Contains("Label \"S1163\"", Window(output, 2));
+        Assert.Contains("#_status \"S1614\"", Window(output, 3));
+        Assert.Contains("Label \"S1620\"", Window(output, 4));
+        Assert.Contains("#_status \"S0623\"", Window(output, 5));
+        Assert.DoesNotContain("#_limit \"150\"", Window(output, 5));
+        Assert.Equal(3, Directory.GetFiles(cache).Length);
+        Assert.Contains("#_status \"S0738\"", Window(output, 6));
+        Assert.Contains("#_status \"S1166\"", Window(output, 7));
+    }
+
+    [Fact]
+    public void D7_CancelledPickerPauseAndResumeAndATooDeepTree()
+    {
+        foreach (var file in new[] { "Docs/a.txt", "Docs/Sub/b.txt" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_root, file))!);
+            File.WriteAllText(Path.Combine(_root, file), file);
+        }
+        Directory.CreateDirectory(Path.Combine([_root, "Deep", .. Enumerable.Repeat("d", 130)]));
+        foreach (var folder in Directory.GetDirectories(_root, "*", SearchOption.AllDirectories).Append(_root))
+            File.SetUnixFileMode(folder, (UnixFileMode)0b111_111_111);
+        var data = AppHost.NewDataFolder();
+        string Until(DocumentSession session, string text, params string[] commands)
+        {
+            var shown = session.Do([.. commands, "show"]);
+            for (var i = 0; i < 60 && !shown.Contains(text); i++) shown = session.Do("wait 2", "show");
+            return shown;
+        }
+        using var app = new DocumentSession(data);
+        app.Do("click S0404", "click S0896", "click S1176", "click S0391", "click SFTP", "type _host files.example", "type _port 2222",
+            "type _remoteLogin velrilia", "type _remoteSecret velrilia-pass", "type _rootPath " + _root, "click _connect", "wait 4", "click RemoteTrust", "wait 4");
+        app.Do("click S0404", "click S0896", "wait 2", "click \"SFTP · files.example\"", "wait 3", "click \"▸ Docs\"", "wait 3");
+
+        // No folder chosen: nothing starts and nothing is remembered.
+        string Status(string shown) => System.Text.RegularExpressions.Regex.Match(shown, "#_status.*").Value;
+        Assert.Equal(Status(app.Do("show")), Status(app.Do("click S1502", "wait 1", "show")));
+        Assert.Empty(Directory.GetFiles(data, "cloud_download_job.json", SearchOption.AllDirectories));
+
+        // The button pauses the running download and resumes it.
+        var export = Path.Combine(data, "Export");
+        var paused = app.Do("file " + export, "click S1502", "click S1502", "wait 3", "show");
+        Assert.DoesNotContain("#_status \"2 / 2\"", paused);
+        Assert.Empty(Directory.GetFiles(export, "*.txt", SearchOption.AllDirectories));
+        Assert.Contains("#_status \"2 / 2\"", Until(app, "#_status \"2 / 2\"", "click S1502"));
+
+        Assert.Contains("#_status \"CloudExportInvalidTree\"", Until(app, "#_status \"CloudExportInvalidTree\"",
+            "click S1788", "wait 3", "click \"▸ Deep\"", "wait 3", "file " + Path.Combine(data, "Deep"), "click S1502"));
+    }
+
+    [Fact]
+    public async Task D7_AFileLargerThanScannedFailsAndIsRecorded()
+    {
+        Essentials.Install(new UiLoop(), new HostFolders(AppHost.NewDataFolder()), _ => { }, () => null);
+        Directory.CreateDirectory(_root);
+        File.WriteAllText(Path.Combine(_root, "a.txt"), "grew after the scan");
+        var key = File.ReadAllText("/var/lib/velrilia-servers/ssh/host_ed25519.pub").Split(' ')[1];
+        var account = new DocumentCloudAccount("audit", "sftp", "files", "velrilia", "velrilia-pass",
+            new DocumentRemoteConnection("files.example", 2222, _root, HostKey: "SHA256:" + Convert.ToBase64String(SHA256.HashData(Convert.FromBase64String(key))).TrimEnd('=')));
+        var plan = new CloudExportPlan { Account = account, RootPath = "/", ExportName = "changed", Files = [new("/a.txt", [], "a.txt", 4, "")], Directories = [] };
+        var local = Directory.CreateDirectory(Path.Combine(AppHost.NewDataFolder(), "out")).FullName;
+        var session = await CloudDownloadDiagnostics.StartAsync("sftp", "folder", default);
+        Assert.Equal((0, 0, 1), await CloudFolderExporter.ExportAsync(plan, (await LocalFolderExport.OpenAsync("path:" + local, "out"))!, null, default, session));
+        Assert.False(File.Exists(Path.Combine(local, "changed", "a.txt")));
+        Assert.Contains("\"code\":\"CLOUD-EXPORT-CHANGED\"", File.ReadAllText(CloudDownloadDiagnostics.LogPath));
+    }
+}
