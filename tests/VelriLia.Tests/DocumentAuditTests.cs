@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using VelriLia.Models;
 using VelriLia.Services;
@@ -10,13 +12,16 @@ public class DocumentAuditTests : IDisposable
 {
     private readonly string _root = Path.Combine("/var/lib/velrilia-servers/files", "audit-" + Guid.NewGuid().ToString("N")[..8]);
 
-    public void Dispose() { if (Directory.Exists(_root)) Directory.Delete(_root, true); }
+    public void Dispose() { foreach (var folder in new[] { _root, _root + "-away" }) if (Directory.Exists(folder)) Directory.Delete(folder, true); }
 
     private static string Window(string output, int index) => output.Split("window: ")[index];
 
     [Fact]
-    public void D3_D5_D6_D8_GoneCloudRowsNoUploadTargetAndRefusedCacheChanges()
+    public void D3_D4_D5_D6_D8_GoneCloudRowsSilentServerNoUploadTargetAndRefusedCacheChanges()
     {
+        // An S3 endpoint that takes the connection and never answers.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
         var data = AppHost.NewDataFolder();
         var app = Path.Combine(data, "User Name", "app.velrilia.client");
         string Row(string name, char hash, string account) => $$"""{"Id":"{{hash}}","Name":"{{name}}","Hash":"{{new string(hash, 64)}}","Bytes":10,"OpenedUtc":"2026-01-0{{hash}}T10:00:00Z","CloudAccountId":"{{account}}","CloudPath":"/{{name}}","CloudLabel":"SFTP · gone"}""";
@@ -29,7 +34,9 @@ public class DocumentAuditTests : IDisposable
 
         var output = AppHost.Run(data, "click S0404", "click S1627", "click signed.pdf", "wait 1", "show", "click gone.pdf", "wait 1", "show",
             "click S0696", "click _groups/S0404", "wait 2", "type _limit 100\\n", "show", "type _limit 150\\n", "wait 2", "show", "click S0994", "wait 2", "show",
-            "click S1034", "click S1030", "wait 2", "show", "click S0404", "click S1627", "click S1419", "wait 2", "show");
+            "click S1034", "click S1030", "wait 2", "show", "click S0404", "click S1627", "click S1419", "wait 2", "show", "click S0463", "wait 1",
+            "click S0896", "click S1176", "click S0391", "click S3", $"type _host https://s3.example:{((IPEndPoint)silent.LocalEndpoint).Port}", "type _bucket b",
+            "type _remoteLogin k", "type _remoteSecret s", "click _connect", "wait 50", "show");
         Assert.Contains("Label \"SFTP · gone\"", Window(output, 1));
         Assert.Contains("Label \"S0239\"", Window(output, 1));
         Assert.Contains("Label \"S1163\"", Window(output, 2));
@@ -40,10 +47,11 @@ public class DocumentAuditTests : IDisposable
         Assert.Equal(3, Directory.GetFiles(cache).Length);
         Assert.Contains("#_status \"S0738\"", Window(output, 6));
         Assert.Contains("#_status \"S1166\"", Window(output, 7));
+        Assert.Contains("#_status \"RemoteTimeout\"", Window(output, 8));
     }
 
     [Fact]
-    public void D7_CancelledPickerPauseAndResumeAndATooDeepTree()
+    public void D5_D6_D7_OversizedCloudFileFolderDownloadPickerPauseTreeAndAGoneUploadFolder()
     {
         foreach (var file in new[] { "Docs/a.txt", "Docs/Sub/b.txt" })
         {
@@ -51,6 +59,7 @@ public class DocumentAuditTests : IDisposable
             File.WriteAllText(Path.Combine(_root, file), file);
         }
         Directory.CreateDirectory(Path.Combine([_root, "Deep", .. Enumerable.Repeat("d", 130)]));
+        using (var big = File.Create(Path.Combine(_root, "big.docx"))) big.SetLength(DocumentPreviewPolicy.OfficeLimit + 1);
         foreach (var folder in Directory.GetDirectories(_root, "*", SearchOption.AllDirectories).Append(_root))
             File.SetUnixFileMode(folder, (UnixFileMode)0b111_111_111);
         var data = AppHost.NewDataFolder();
@@ -63,22 +72,33 @@ public class DocumentAuditTests : IDisposable
         using var app = new DocumentSession(data);
         app.Do("click S0404", "click S0896", "click S1176", "click S0391", "click SFTP", "type _host files.example", "type _port 2222",
             "type _remoteLogin velrilia", "type _remoteSecret velrilia-pass", "type _rootPath " + _root, "click _connect", "wait 4", "click RemoteTrust", "wait 4");
+
+        // D6: the cloud's folder is gone when an upload lists it.
+        Directory.Move(_root, _root + "-away");
+        Assert.Contains("#_status \"S0786\"", Until(app, "#_status \"S0786\"", "click S0404", "click S1627", "file " + DocumentSession.Pdf(data, "up.pdf", 1),
+            "click S0992", "wait 2", "click S0404", "click S1627", "click S1419", "wait 2", "click \"SFTP · files.example\""));
+        app.Do("click S0463", "wait 1");
+        Directory.Move(_root + "-away", _root);
         app.Do("click S0404", "click S0896", "wait 2", "click \"SFTP · files.example\"", "wait 3", "click \"▸ Docs\"", "wait 3");
 
-        // No folder chosen: nothing starts and nothing is remembered.
+        // D7: no folder chosen, so nothing starts and nothing is remembered.
         string Status(string shown) => System.Text.RegularExpressions.Regex.Match(shown, "#_status.*").Value;
-        Assert.Equal(Status(app.Do("show")), Status(app.Do("click S1502", "wait 1", "show")));
+        Assert.Equal(Status(app.Do("show")), Status(app.Do("click _download", "wait 1", "show")));
         Assert.Empty(Directory.GetFiles(data, "cloud_download_job.json", SearchOption.AllDirectories));
 
         // The button pauses the running download and resumes it.
         var export = Path.Combine(data, "Export");
-        var paused = app.Do("file " + export, "click S1502", "click S1502", "wait 3", "show");
+        var paused = app.Do("file " + export, "click _download", "click _download", "wait 3", "show");
         Assert.DoesNotContain("#_status \"2 / 2\"", paused);
         Assert.Empty(Directory.GetFiles(export, "*.txt", SearchOption.AllDirectories));
-        Assert.Contains("#_status \"2 / 2\"", Until(app, "#_status \"2 / 2\"", "click S1502"));
+        Assert.Contains("#_status \"2 / 2\"", Until(app, "#_status \"2 / 2\"", "click _download"));
 
         Assert.Contains("#_status \"CloudExportInvalidTree\"", Until(app, "#_status \"CloudExportInvalidTree\"",
-            "click S1788", "wait 3", "click \"▸ Deep\"", "wait 3", "file " + Path.Combine(data, "Deep"), "click S1502"));
+            "click S1788", "wait 3", "click \"▸ Deep\"", "wait 3", "file " + Path.Combine(data, "Deep"), "click _download"));
+
+        // D5: a file over the preview limit is refused before any download.
+        Assert.Contains("Label \"S1641\"", app.Do("click S1788", "wait 3", "click big.docx", "wait 1", "show"));
+        Assert.Empty(Directory.GetFiles(data, "*.docx", SearchOption.AllDirectories));
     }
 
     [Fact]
