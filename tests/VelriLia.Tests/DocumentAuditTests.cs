@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using VelriLia.Models;
 using VelriLia.Services;
 using VelriLia.WindowsHost;
@@ -51,7 +53,7 @@ public class DocumentAuditTests : IDisposable
     }
 
     [Fact]
-    public void D5_D6_D7_OversizedCloudFileFolderDownloadPickerPauseTreeAndAGoneUploadFolder()
+    public void D5_D6_D7_UploadListingFailsOrIsCancelledFolderDownloadPickerPauseTreeAndOversizedCloudFile()
     {
         foreach (var file in new[] { "Docs/a.txt", "Docs/Sub/b.txt" })
         {
@@ -77,6 +79,17 @@ public class DocumentAuditTests : IDisposable
         Directory.Move(_root, _root + "-away");
         Assert.Contains("#_status \"S0786\"", Until(app, "#_status \"S0786\"", "click S0404", "click S1627", "file " + DocumentSession.Pdf(data, "up.pdf", 1),
             "click S0992", "wait 2", "click S0404", "click S1627", "click S1419", "wait 2", "click \"SFTP · files.example\""));
+        // A listing that never comes back is cancelled.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var secrets = Directory.GetFiles(data, "securestorage.json", SearchOption.AllDirectories).Single();
+        var stored = JsonNode.Parse(File.ReadAllText(secrets))!;
+        var accounts = JsonNode.Parse((string)stored["documents.cloud-accounts.v1"]!)!.AsArray();
+        accounts.Add(JsonSerializer.SerializeToNode(new DocumentCloudAccount("silent", "s3", "silent", "k", "s",
+            new DocumentRemoteConnection($"https://s3.example:{((IPEndPoint)silent.LocalEndpoint).Port}", Bucket: "b"))));
+        stored["documents.cloud-accounts.v1"] = accounts.ToJsonString();
+        File.WriteAllText(secrets, stored.ToJsonString());
+        Assert.Contains("#_status \"S0453\"", app.Do("click S1788", "wait 2", "click \"S3 · silent\"", "wait 1", "click S0994", "wait 1", "show"));
         app.Do("click S0463", "wait 1");
         Directory.Move(_root + "-away", _root);
         app.Do("click S0404", "click S0896", "wait 2", "click \"SFTP · files.example\"", "wait 3", "click \"▸ Docs\"", "wait 3");
