@@ -13,7 +13,7 @@ namespace CloudStandIn;
 
 public static partial class Assistant
 {
-    const string BuiltInModel = "elratra-planner-standin";
+    const string BuiltInModel = "velrilia-planner-standin";
     static readonly string[] GigaModels = ["GigaChat-2", "GigaChat-2-Pro", "GigaChat-2-Max"];
     static JsonElement? _catalogue;
 

@@ -180,7 +180,7 @@ public static partial class CloudAccounts
             var challenge = new Challenge { Id = Store.Hex(16), Email = email, Purpose = purpose, Code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6"), Sent = Store.Now, Expires = Store.Now + 600 };
             Store.Db.Challenges[challenge.Id] = challenge;
             Store.Save();
-            Store.Outbox("mail", email, $"ElraTra ID code {challenge.Code} (purpose {purpose}, challenge {challenge.Id})");
+            Store.Outbox("mail", email, $"VelriLia ID code {challenge.Code} (purpose {purpose}, challenge {challenge.Id})");
             return Results.Json(new { challengeId = challenge.Id, expiresIn = 600, retryAfter = 30 });
         }
     }
@@ -309,7 +309,7 @@ public static partial class CloudAccounts
             if (Directory.Exists(storage)) Directory.Delete(storage, true);
             foreach (var session in Store.Db.Sessions.Values.Where(x => x.UserId == user.Id).ToList()) Store.Db.Sessions.Remove(session.Token);
             if (scope == "all") Store.Db.Accounts.Remove(user.Id);
-            Store.Outbox("mail", user.Email, $"ElraTra ID: {(scope == "all" ? "account deleted" : "office data deleted")}");
+            Store.Outbox("mail", user.Email, $"VelriLia ID: {(scope == "all" ? "account deleted" : "office data deleted")}");
             return Results.Json(new { deleted = scope });
         });
     }
@@ -411,7 +411,7 @@ public static partial class CloudAccounts
             primary.Paid |= secondary.Paid;
             Store.Db.Accounts.Remove(secondary.Id);
             foreach (var session in Store.Db.Sessions.Values.Where(x => x.UserId == secondary.Id).ToList()) Store.Db.Sessions.Remove(session.Token);
-            Store.Outbox("mail", secondary.Email, $"ElraTra ID: account merged into {primary.Email}");
+            Store.Outbox("mail", secondary.Email, $"VelriLia ID: account merged into {primary.Email}");
             return Issue(c, primary, "auth.merge", true);
         }
     }

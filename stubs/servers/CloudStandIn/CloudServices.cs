@@ -1,5 +1,5 @@
 // Stands in for the product cloud's services (cloud-service.example): feedback, translation, document preview,
-// mail antivirus, ElraTraCloud storage and the Telegram / push notification settings. The built-in assistant
+// mail antivirus, the product cloud's storage and the Telegram / push notification settings. The built-in assistant
 // route is in Assistant.cs. "#status=NNN" in a feedback message answers that error.
 using System.Diagnostics;
 using System.Text;
