@@ -44,7 +44,7 @@ public sealed class UiTree(Func<Window?> window)
     {
         // The window's pages fill the size the app gives its window (Window.Width), as the platform lays them out.
         if (window() is { Width: > 0 } sized)
-            foreach (IView root in ShownRoots().SelectMany(p => new[] { p, Current(p) }).Distinct().Where(p => p.Width != sized.Width))
+            foreach (IView root in ShownRoots().SelectMany(p => new[] { p, Current(p), (p as Shell)?.CurrentPage ?? p }).Distinct())
             {
                 root.Measure(sized.Width, sized.Height > 0 ? sized.Height : 800);
                 root.Arrange(new Rect(0, 0, sized.Width, sized.Height > 0 ? sized.Height : 800));
@@ -66,6 +66,12 @@ public sealed class UiTree(Func<Window?> window)
                 var handler = new SurfacePageHandler();
                 handler.SetMauiContext(context);
                 page.Handler = handler;
+            }
+            else if (element is Layout or Border or ContentView or ScrollView && element.Handler is null && window()?.Handler?.MauiContext is { } layoutContext)
+            {
+                var handler = new SurfaceLayoutHandler();
+                handler.SetMauiContext(layoutContext);
+                element.Handler = handler;
             }
             SendLoaded.Invoke(element, null);
         }

@@ -99,16 +99,21 @@ public class MailComposeJobTests
     }
 
     [Fact]
-    public void M15_SelectedMessagesAreExportedToAZipDeletedAndRestoredByUndo()
+    public void M15_SelectedMessagesAreExportedToAZipDeletedAndRestoredByUndoThenMoved()
     {
-        string a = Unique("M15a"), b = Unique("M15b");
+        string a = Unique("M15a"), b = Unique("M15b"), folder = Unique("Keep");
         Send(a);
         Send(b);
         var data = AppHost.NewDataFolder();
         var zip = Path.Combine(data, "export.zip");
         string[] select = ["click " + a + "/MailSelectionAvatar", "click " + b + "/MailSelectionAvatar"];
         var shows = Shows(Run(data, AddBob, select, ["file " + zip, "click S1502", "wait 4", "click _bulkCancel"], select,
-            ["click S1598", "click S0168", "wait 2", "show", "click S0230", "wait 6", "show"]));
+            ["click S1598", "click S0168", "wait 2", "show", "click S0230", "wait 6", "show"],
+            ["click ThinIconView:1", "click S1061", "wait 1", "click S1480", "type Entry " + folder, "click S1476", "wait 1", "click S1233", "wait 2"], select,
+            ["click S1088", "wait 2", "click S0616", "click " + folder, "click S1086", "wait 4", "click ThinIconView:1", "click " + folder, "wait 2", "show"]));
+        Assert.Contains("#CurrentFolderTitleLabel \"" + folder + "\"", shows[2]);
+        Assert.Contains("Label \"" + a + "\"", shows[2]);
+        Assert.Contains("Label \"" + b + "\"", shows[2]);
         Assert.Contains("#_bulkStatus \"S0921\"", shows[0]);
         Assert.Contains("#_bulkUndo \"S0230\"", shows[0]);
         Assert.DoesNotContain("Label \"" + a + "\"", shows[0]);
