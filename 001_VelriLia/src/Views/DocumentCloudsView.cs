@@ -19,7 +19,8 @@ public sealed class DocumentCloudsView : ContentView
     private string _folder = L.Get("S0612");
     private int? _offset;
     private bool _active;
-    private CancellationTokenSource? _operation, _transfer;
+    private CancellationTokenSource? _operation;
+    private bool _downloading;
     /// <summary>A running folder download waits while the user pauses it (the download button turns pause/play).</summary>
     private readonly CloudTransferPause _pause = new();
 
@@ -29,7 +30,7 @@ public sealed class DocumentCloudsView : ContentView
     public DocumentCloudsView()
     {
         _back = DocumentUi.Button(L.Get("S1788"), () => BackAsync());
-        _download = DocumentUi.IconButton(ThinIcon.Download, L.Get("S1502"), () => { if (_transfer is null) _ = DownloadAsync(); else TogglePause(); });
+        _download = DocumentUi.IconButton(ThinIcon.Download, L.Get("S1502"), () => { if (!_downloading) _ = DownloadAsync(); else TogglePause(); });
         var grid = new Grid { Padding = new Thickness(16, 8), RowSpacing = 8, RowDefinitions = { new(GridLength.Auto), new(GridLength.Star), new(GridLength.Auto) } };
         grid.Add(new VerticalStackLayout { Spacing = 8, Children = { new HorizontalStackLayout { Spacing = 8, Children = { _back, _download } }, _location } });
         grid.Add(new ScrollView { Content = _rows }, 0, 1);
@@ -133,7 +134,7 @@ public sealed class DocumentCloudsView : ContentView
         if (_account is not { } account) return;
         var (path, folder) = (_path, _parents.Count == 0 ? null : _folder);
         // Taken before the first await, so a click while the folder is being chosen starts nothing more.
-        using var cts = _transfer = new CancellationTokenSource();
+        _downloading = true;
         ILocalExportDirectory? target = null;
         try
         {
@@ -142,11 +143,11 @@ public sealed class DocumentCloudsView : ContentView
                 ? await LocalFolderExport.OpenAsync(job.Destination, job.DestinationDisplayName) : null;
             target ??= await LocalFolderExport.PickAsync();
         }
-        finally { if (target is null) _transfer = null; }
+        finally { if (target is null) _downloading = false; }
         if (target is null) return;
         ((ThinIconView)_download.Content).Icon = ThinIcon.Pause;
         var stage = "scan";
-        var session = await CloudDownloadDiagnostics.StartAsync(account.Provider, folder is null ? "root" : "folder", cts.Token);
+        var session = await CloudDownloadDiagnostics.StartAsync(account.Provider, folder is null ? "root" : "folder", CancellationToken.None);
         _progress.Progress = 0;
         _progress.IsVisible = true;
         var progress = new Progress<CloudExportProgress>(p =>
@@ -157,11 +158,11 @@ public sealed class DocumentCloudsView : ContentView
         try
         {
             await CloudDownloadJobStore.SaveAsync(new(account.Id, account.Provider, path, folder ?? account.Label,
-                target.PersistentLocation, target.DisplayName, DateTime.UtcNow), cts.Token);
-            var plan = folder is null ? await CloudFolderExporter.ScanAsync(account, progress, cts.Token, _pause)
-                : await CloudFolderExporter.ScanAsync(account, path, folder, progress, cts.Token, _pause);
+                target.PersistentLocation, target.DisplayName, DateTime.UtcNow), CancellationToken.None);
+            var plan = folder is null ? await CloudFolderExporter.ScanAsync(account, progress, CancellationToken.None, _pause)
+                : await CloudFolderExporter.ScanAsync(account, path, folder, progress, CancellationToken.None, _pause);
             stage = "download";
-            var (downloaded, _, failed) = await CloudFolderExporter.ExportAsync(plan, target, progress, cts.Token, session, _pause);
+            var (downloaded, _, failed) = await CloudFolderExporter.ExportAsync(plan, target, progress, CancellationToken.None, session, _pause);
             if (failed == 0) await CloudDownloadJobStore.ClearAsync();
             _status.Text = failed == 0 ? $"{downloaded} / {plan.Files.Count}" : L.Get("S0902");
         }
@@ -174,7 +175,7 @@ public sealed class DocumentCloudsView : ContentView
         finally
         {
             await target.DisposeAsync();
-            _transfer = null;
+            _downloading = false;
             _pause.Resume();
             ((ThinIconView)_download.Content).Icon = ThinIcon.Download;
             _progress.IsVisible = false;
