@@ -75,6 +75,24 @@ public sealed class Host : IDisposable
         var verb = space < 0 ? line : line[..space];
         var rest = space < 0 ? "" : line[(space + 1)..].Trim();
         string result;
+        // As a user, a command waits a while for its target to appear (a dialog or a page still opening).
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(250))
+        {
+            result = Act(verb, rest);
+            if (verb is "show" or "wait" or "file" || !result.StartsWith("not found: ", StringComparison.Ordinal) || DateTime.UtcNow > deadline) break;
+        }
+        if (verb is not ("show" or "quit")) Settle();
+        lock (_printed)
+        {
+            var printed = _printed.ToString();
+            _printed.Clear();
+            return string.Join('\n', new[] { printed.TrimEnd(), result }.Where(t => t.Length > 0));
+        }
+    }
+
+    private string Act(string verb, string rest)
+    {
+        string result;
         try
         {
             result = verb switch
@@ -101,13 +119,7 @@ public sealed class Host : IDisposable
             Unhandled(ex is TargetInvocationException { InnerException: { } inner } ? inner : ex);
             result = "";
         }
-        if (verb is not ("show" or "quit")) Settle();
-        lock (_printed)
-        {
-            var printed = _printed.ToString();
-            _printed.Clear();
-            return string.Join('\n', new[] { printed.TrimEnd(), result }.Where(t => t.Length > 0));
-        }
+        return result;
     }
 
     public void Settle() => _loop.Settle(TimeSpan.FromMilliseconds(150), TimeSpan.FromSeconds(5));
@@ -327,10 +339,15 @@ public sealed class Host : IDisposable
     private IEnumerable<string> Texts(Element element) =>
         new[] { UiTree.TextOf(element) }.Concat(_tree.Children(element).SelectMany(Texts));
 
+    /// <summary>Waits the seconds, or with a text at most that long until the page shows it.</summary>
     private string Wait(string rest)
     {
-        if (!double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) || seconds < 0) return "wait SECONDS";
-        Thread.Sleep(TimeSpan.FromSeconds(seconds));
+        var (time, text) = Split(rest);
+        text = Unquote(text);
+        if (!double.TryParse(time, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) || seconds < 0) return "wait SECONDS [TEXT]";
+        if (text.Length == 0) Thread.Sleep(TimeSpan.FromSeconds(seconds));
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); text.Length > 0 && !_loop.Invoke(_tree.Show).Contains(text, StringComparison.Ordinal); Thread.Sleep(250))
+            if (DateTime.UtcNow > end) return "not shown: " + text;
         return "";
     }
 

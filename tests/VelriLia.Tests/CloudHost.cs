@@ -44,10 +44,10 @@ internal sealed class CloudHost : IDisposable
     public string Show(string target = "")
     {
         var mark = "mark" + ++_marks;
-        Do("show " + target, "click " + mark);
-        for (var deadline = DateTime.UtcNow.AddSeconds(60); !Output.Contains("not found: " + mark + "\n") && DateTime.UtcNow < deadline;) Thread.Sleep(100);
+        Do("show " + target, mark);
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); !Output.Contains("unknown command: " + mark + "\n") && DateTime.UtcNow < deadline;) Thread.Sleep(100);
         var output = Output;
-        output = output[..output.LastIndexOf("not found: " + mark, StringComparison.Ordinal)];
+        output = output[..output.LastIndexOf("unknown command: " + mark, StringComparison.Ordinal)];
         return output[output.LastIndexOf("window: ", StringComparison.Ordinal)..];
     }
 

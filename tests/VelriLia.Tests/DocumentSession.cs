@@ -29,7 +29,7 @@ internal sealed class DocumentSession : IDisposable
     public string Do(params string[] commands)
     {
         var mark = "@@mark" + ++_mark;
-        foreach (var command in commands.Append("click " + mark)) _process.StandardInput.WriteLine(command);
+        foreach (var command in commands.Append(mark)) _process.StandardInput.WriteLine(command);
         _process.StandardInput.Flush();
         var output = new StringBuilder();
         while (_process.StandardOutput.ReadLine() is { } line && !line.Contains(mark)) output.AppendLine(line);

@@ -154,7 +154,7 @@ public class MailComposeJobTests
     {
         var word = Unique("invoice").Replace("-", "");
         Send("Monthly " + word);
-        var output = Run(AppHost.NewDataFolder(), AddBob, ["click SearchIconLabel", "type SearchEntry " + word + "\\n", "wait 2", "show",
+        var output = Run(AppHost.NewDataFolder(), AddBob, ["wait 60 Monthly " + word, "click SearchIconLabel", "type SearchEntry " + word + "\\n", "wait 2", "show",
             "click SearchFiltersButton", "toggle MailSearchGlobal", "click SearchButton", "wait 4", "show"]);
         var shows = Shows(output);
         Assert.Contains("#SearchStatusLabel \"MailSearchFound\"", shows[0]);
