@@ -11,7 +11,7 @@ if ((${#need[@]})); then
 fi
 bash stubs/servers/start.sh
 dotnet build -v q -nologo tests/Maintenance.Tests/Maintenance.Tests.csproj
-dotnet test -v q -nologo tests/VelriLia.Tests/VelriLia.Tests.csproj
+dotnet test -v q -nologo tests/VelriLia.Tests/VelriLia.Tests.csproj --logger "console;verbosity=minimal"
 # The installer and the uninstaller run under Mono with a scratch HOME: their data folder and
 # Mono's registry live there.
 export MONO_IOMAP=all

@@ -109,8 +109,8 @@ public class MailJobTests
         var subject = Unique("M2");
         Send(subject);
         var data = AppHost.NewDataFolder();
-        var output = Run(data, AddBob, ["click S0696", "click SettingsDirectory/S1233", "click S1177", "click AccountsList/Label", "wait 2", "show",
-            "toggle DownloadBodiesSwitch", "click _settingsBack", "click AccountsList/" + Bob, "click S1572", "wait 2", "show", "click S1233", "wait 2", "show"]);
+        var output = Run(data, AddBob, ["click S0696", "click SettingsDirectory/S1233", "click S1177", "click AccountsList/Label", "wait 30 S1377", "show",
+            "toggle DownloadBodiesSwitch", "click _settingsBack", "click AccountsList/" + Bob, "click S1572", "wait 30 #EmptyAccountsState", "show", "click S1233", "wait 4", "show"]);
         var shows = Shows(output);
         Assert.Contains("#CleanupDescriptionLabel \"S1377\"", shows[0]);
         Assert.Contains("#ClearHistoryButton \"S1572\" [disabled]", shows[0]);

@@ -86,7 +86,7 @@ public class SettingsBranchTests
         app.Do("back", "click SettingsDirectory/S0124", "type _password secret123", "click _submit").Idle().Do("wait 3", "back", "click SettingsDirectory/S0605").Await("PrivacyScope");
         EndSession();
         // The access history refuses the session too: turning it on flips back.
-        var access = app.Do("click AccessTitle", "wait 2", "toggle _enabled", "wait 2").Show();
+        var access = app.Do("click AccessTitle", "wait 2", "toggle _enabled").Await("#_enabled [off]");
         // Coming back reads the privacy state again, which the server now refuses; the state read before stays.
         var reopened = app.Do("back").Await("PrivacyServerUnavailable");
         app.Do("click PrivacyClearServer", "click PrivacyConfirmCleanup");
