@@ -138,10 +138,10 @@ public class MailComposeJobTests
         Send(clean);
         var data = AssistantHost.SignedIn();
         var output = Run(data, AddBob, ["click S0696", "click SettingsDirectory/S1233", "wait 1", "click MailAntivirusValueAnchor", "click AntivirusModeSuspicious",
-            "click S1233", "wait 2", "click " + clean + "/MailSelectionAvatar", "click AntivirusTitle", "wait 6", "show"]);
+            "click S1233", "wait 2", "click " + clean + "/MailSelectionAvatar", "click AntivirusTitle", "wait 30 AntivirusCleanTooltip", "show"]);
         Assert.Contains("ThinIconView \"AntivirusCleanTooltip\" [icon ShieldBug]", Shows(output)[^1].Split(clean)[0].Split("Grid [tap]")[^1]);
         Send(eicar, null, ("eicar.com", System.Text.Encoding.ASCII.GetBytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*")));
-        var shows = Shows(Run(data, ["wait 2", "click S1233", "wait 10", "show", "click " + eicar, "wait 1", "show", "click S0994", "wait 1", "show",
+        var shows = Shows(Run(data, ["wait 2", "click S1233", "wait 60 " + eicar, "wait 8", "show", "click " + eicar, "wait 1", "show", "click S0994", "wait 1", "show",
             "click " + eicar, "click AntivirusThreatOpenConfirm", "wait 4", "show"]));
         Assert.Contains("ThinIconView \"AntivirusThreatTooltip\" [icon ShieldBug]", shows[0].Split(eicar)[0].Split("Grid [tap]")[^1]);
         Assert.Contains("Label \"AntivirusThreatOpenWarning\"", shows[1]);

@@ -71,11 +71,17 @@ public class SettingsBranchTests
     {
         using var app = new CloudHost(AppHost.NewDataFolder());
         var email = CloudHost.NewEmail("s2");
-        // Ends the app's session at the server while the app still holds it.
+        string? ended = null;
+        // Ends the app's session at the server while the app still holds it (a new sign-in's token once it is stored).
         void EndSession()
         {
-            var store = JsonDocument.Parse(File.ReadAllText(Path.Combine(app.Data, "User Name", "app.velrilia.client", "Settings", "securestorage.json")));
-            var token = JsonDocument.Parse(store.RootElement.GetProperty("elratra.cloud.session.v1").GetString()!).RootElement.GetProperty("Token").GetString();
+            string? token = ended;
+            for (var i = 0; i < 100 && token == ended; i++, Thread.Sleep(300))
+            {
+                var store = JsonDocument.Parse(File.ReadAllText(Path.Combine(app.Data, "User Name", "app.velrilia.client", "Settings", "securestorage.json")));
+                token = JsonDocument.Parse(store.RootElement.GetProperty("elratra.cloud.session.v1").GetString()!).RootElement.GetProperty("Token").GetString();
+            }
+            ended = token;
             using var logout = new HttpRequestMessage(HttpMethod.Post, "https://cloud-service.example/api/auth/logout") { Content = JsonContent.Create(new { }) };
             logout.Headers.Authorization = new("Bearer", token);
             new HttpClient().Send(logout).EnsureSuccessStatusCode();
