@@ -49,6 +49,15 @@ public class MailComposeJobTests
     }
 
     [Fact]
+    public void M8_ReplyToRecipientsSeparatedBySemicolonIsDelivered()
+    {
+        var plan = Unique("Plan");
+        Send(plan);
+        Run(AppHost.NewDataFolder(), AddBob, ["click " + plan, "wait 4", "click MessageActionsButton", "click S0960", "wait 3", "type ToEntry " + Ann + "; " + Bob, "click S1010", "wait 8"]);
+        Assert.Equal(["INBOX", "Sent"], Find("Re: " + plan).Keys.Order());
+    }
+
+    [Fact]
     public void M9_DraftIsSavedWithItsAttachmentReopenedAndDiscarded()
     {
         var subject = Unique("M9");

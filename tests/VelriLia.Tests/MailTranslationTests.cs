@@ -24,12 +24,21 @@ public class MailTranslationTests
         Assert.Contains("#PlainBodyLabel \"Body of " + subject, shows[^2]);
         Assert.Contains("#PlainBodyLabel \"Бодй оф план-", shows[^1]);
     }
+
+    [Fact]
+    public void M6_ServerTranslationShowsTheRemainingQuota()
+    {
+        var subject = Unique("plan");
+        Send(subject);
+        var output = AppHost.Run(AssistantHost.SignedIn(), [.. AddBob, "click " + subject, "wait 4", .. MailTranslationErrorTests.ServerToRussian, "wait 20 TranslationRemaining", "show"]);
+        Assert.Contains("Label \"TranslationRemaining\"", AssistantHost.Shows(output)[^1]);
+    }
 }
 
 /// <summary>M6's refusals: the same language, a text over the engine's limit, maximum privacy for the server engine.</summary>
 public class MailTranslationErrorTests
 {
-    private static readonly string[] ServerToRussian = ["click MessageTranslationButton", "wait 1", "click TranslationTargetAnchor", "click TranslationSelectOptions/TranslationRussian",
+    internal static readonly string[] ServerToRussian = ["click MessageTranslationButton", "wait 1", "click TranslationTargetAnchor", "click TranslationSelectOptions/TranslationRussian",
         "click TranslationEngineAnchor", "click TranslationServer", "click TranslationStartButton", "wait 3", "show"];
 
     [Fact]

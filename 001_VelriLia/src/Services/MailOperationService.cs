@@ -371,7 +371,7 @@ public sealed class MailOperationService
             effectiveRecipient.Equals(sourceMessage.SenderAddress, StringComparison.OrdinalIgnoreCase) &&
             (original.ReplyTo.Mailboxes.FirstOrDefault() ?? original.From.Mailboxes.FirstOrDefault()) is { } replyAddress)
             effectiveRecipient = replyAddress.ToString();
-        outgoing.To.AddRange(InternetAddressList.Parse(effectiveRecipient));
+        AddAddresses(outgoing.To, effectiveRecipient);
         AddAddresses(outgoing.Cc, cc);
         AddAddresses(outgoing.Bcc, bcc);
         // Threading headers are only set when the original has an id. The original's References

@@ -127,7 +127,8 @@ public sealed class MailTranslationService
             result.Text,
             result.SourceLanguage ?? source,
             target,
-            MailTranslationEngine.Server);
+            MailTranslationEngine.Server,
+            result.Remaining);
     }
     static async Task<CloudResult> ReadCloudResultAsync(HttpRequestMessage request, HttpResponseMessage response, CancellationToken token)
     {
