@@ -26,9 +26,9 @@ public partial class MainPage
         if (sender is Grid row) global::VelriLia.Behaviors.MailLongPress.Attach(row, () => ToggleBulkFromRow(row));
     }
 
-    /// <summary>Identifies a message across accounts and folders for the bulk selection.</summary>
+    /// <summary>Identifies a message across accounts and folders for the bulk selection; one without a server uid (a demo message) by its id.</summary>
     private static string BulkKey(MailMessageSummary message)
-        => $"{message.AccountEmail.Trim().ToLowerInvariant()}:{message.FolderId}:{message.RemoteUid}";
+        => $"{message.AccountEmail.Trim().ToLowerInvariant()}:{message.FolderId}:{(message.RemoteUid == 0 ? message.Id.ToString("N") : message.RemoteUid)}";
 
     /// <summary>Builds the bulk action bar: count, actions, cancel/undo, status and progress.</summary>
     private void InitializeBulkActions()

@@ -242,5 +242,6 @@ public class CloudAccountTests
         Assert.DoesNotContain("ДЕМО", app.Show());
         app.Quit();
         Assert.Equal(DemoAccountContent.AttachmentText, File.ReadAllText(saved));
+        Assert.DoesNotContain("APP-900", AppHost.ErrorLog(app.Data));
     }
 }
