@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Maui;
@@ -291,6 +293,54 @@ public partial class MainPage : ContentPage
         if (!_isAssistantOpen || !CloudAccountService.Current.IsSignedIn || owner != CloudAccountService.Current.Email) return;
         // Taking a new generation makes any earlier request's late result stale.
         int generation = ++_assistantGeneration;
+        try { await ExecuteAssistantPlanAsync(plan, CancellationToken.None, owner, generation, card); }
+        catch (Exception ex) { card.SetStatus(ex is InvalidOperationException ? ex.Message : L.Get("S0778")); }
+    }
+
+    /// <summary>New assistant connections take effect for the next request.</summary>
+    private Task ApplyAssistantConnectionsAfterSave()
+    {
+        _assistantClient = new AssistantClient();
+        if (_isAssistantOpen && _assistantCancellation is null) AssistantChat.Busy(false);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Edits one parameter of an assistant plan before it is confirmed.</summary>
+    private async Task EditAssistantParameterAsync(AssistantRequestCard card, string key, string owner)
+    {
+        if (card.IsLocked || card.Plan is not { } plan || _assistantEditing || _assistantCancellation is not null) return;
+        _assistantEditing = true;
+        try
+        {
+            var choices = AssistantParameters.Choices(key, plan.Command);
+            var value = choices.Length > 0
+                ? await AppDialogs.ActionSheetAsync(this, AssistantParameters.Label(key), L.Get("S0994"), null, choices)
+                : await AppDialogs.PromptAsync(this, AssistantParameters.Label(key), AssistantParameters.Description(key, plan.Command),
+                    initialValue: plan.Get(key) ?? (plan.Parameters.ValueKind == JsonValueKind.Object && plan.Parameters.TryGetProperty(key, out var old) ? old.ToString() : ""));
+            if (value is null || value == L.Get("S0994") || !IsAssistantRequestCurrent(_assistantGeneration, owner)) return;
+            var parameters = plan.Parameters.ValueKind == JsonValueKind.Object ? JsonNode.Parse(plan.Parameters.GetRawText())!.AsObject() : new JsonObject();
+            parameters[key] = AssistantParameters.IsNumber(key) && int.TryParse(value, out var number) ? JsonValue.Create(number)
+                : AssistantParameters.IsBoolean(key) && bool.TryParse(value, out var flag) ? JsonValue.Create(flag)
+                : AssistantParameters.IsWords(key) ? new JsonArray(value.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(w => (JsonNode?)JsonValue.Create(w)).ToArray())
+                : JsonValue.Create(value.Trim());
+            plan.Parameters = JsonDocument.Parse(parameters.ToJsonString()).RootElement.Clone();
+            card.SetPlan(plan);
+        }
+        finally { _assistantEditing = false; }
+    }
+
+    /// <summary>Runs a finished card's plan again to show its results, or opens the entry it created.</summary>
+    private async Task ReopenAssistantResultsAsync(AssistantRequestCard card, string owner)
+    {
+        if (card.Plan is not { } plan || _assistantCancellation is not null || !_isAssistantOpen
+            || !CloudAccountService.Current.IsSignedIn || owner != CloudAccountService.Current.Email) return;
+        // A created task or note opens in the calendar; an entry deleted since fails the open.
+        if (card.CreationCompleted)
+        {
+            OnCalendarEntryTapped(this, new TappedEventArgs(await _calendarService.FindAssistantCreatedAsync(plan.RequestId, CancellationToken.None) ?? throw new InvalidOperationException()));
+            return;
+        }
+        var generation = ++_assistantGeneration;
         try { await ExecuteAssistantPlanAsync(plan, CancellationToken.None, owner, generation, card); }
         catch (Exception ex) { card.SetStatus(ex is InvalidOperationException ? ex.Message : L.Get("S0778")); }
     }

@@ -431,4 +431,81 @@ public partial class MainPage
         }
         finally { _isPickingFile = restore; }
     }
+
+    /// <summary>A long press on a message row toggles its bulk selection.</summary>
+    private void OnMessageRowLoaded(object? sender, EventArgs e)
+    {
+        if (sender is Grid row) global::VelriLia.Behaviors.MailLongPress.Attach(row, () => ToggleBulkFromRow(row));
+    }
+
+    /// <summary>Identifies a message across accounts and folders for the bulk selection; one without a server uid (a demo message) by its id.</summary>
+    private static string BulkKey(MailMessageSummary message)
+        => $"{message.AccountEmail.Trim().ToLowerInvariant()}:{message.FolderId}:{(message.RemoteUid == 0 ? message.Id.ToString("N") : message.RemoteUid)}";
+
+    /// <summary>Builds the bulk action bar: count, actions, cancel/undo, status and progress.</summary>
+    private void InitializeBulkActions()
+    {
+        _bulkButtons.Children.Clear();
+        _bulkButtons.Add(DocumentUi.IconButton(ThinIcon.RuleFolder, L.Get("S1088"), () => RunBulkAsync("move")));
+        _bulkButtons.Add(DocumentUi.IconButton(ThinIcon.Delete, L.Get("S1598"), () => RunBulkAsync("delete")));
+        _bulkButtons.Add(DocumentUi.IconButton(ThinIcon.Download, L.Get("S1502"), () => RunBulkAsync("export")));
+        _bulkAntivirus = DocumentUi.Button(L.Get("AntivirusTitle"), () => RunBulkAsync("antivirus"));
+        _bulkButtons.Add(_bulkAntivirus);
+        _bulkCancel.Clicked += (_, _) =>
+        {
+            // While a run is busy the button cancels it; otherwise it dismisses the selection.
+            if (_bulkBusy) _bulkCancellation?.Cancel();
+            else ClearBulk();
+        };
+        _bulkUndo.Text = L.Get("S0230");
+        _bulkUndo.Clicked += async (_, _) => await UndoBulkAsync();
+        var header = new Grid { ColumnDefinitions = { new(GridLength.Auto), new(GridLength.Star), new(GridLength.Auto), new(GridLength.Auto) }, ColumnSpacing = 8, Padding = new Thickness(12, 6) };
+        header.Add(_bulkCount, 0, 0);
+        header.Add(_bulkButtons, 1, 0);
+        header.Add(_bulkUndo, 2, 0);
+        header.Add(_bulkCancel, 3, 0);
+        BulkActionsHost.Content = new VerticalStackLayout { Spacing = 4, Children = { header, _bulkStatus, _bulkProgress, _bulkCountdownBar } };
+        // The status line shows only the result of a finished run.
+        _bulkStatus.IsVisible = false;
+        ReconcileBulk();
+    }
+
+    /// <summary>
+    /// Adds a message to the bulk selection or removes it; with Shift held on desktop the range
+    /// from the last toggled message is selected.
+    /// </summary>
+    private void ToggleBulk(MailMessageSummary message)
+    {
+        if (_bulkBusy || message.RemoteUid == 0) return;
+        DismissBulkResult();
+        var key = BulkKey(message);
+        var messages = ((InboxViewModel)BindingContext).Messages;
+        if (_bulkAnchorKey is not null && DeviceInfo.Platform == DevicePlatform.WinUI && IsBulkShiftDown())
+        {
+            var anchor = messages.Select((m, index) => (m, index)).FirstOrDefault(x => BulkKey(x.m) == _bulkAnchorKey);
+            var target = messages.IndexOf(message);
+            if (anchor.m is not null && target >= 0)
+                foreach (var item in messages.Skip(Math.Min(anchor.index, target)).Take(Math.Abs(anchor.index - target) + 1).Where(m => m.RemoteUid != 0))
+                    _bulkSelection[BulkKey(item)] = item;
+        }
+        else if (!_bulkSelection.Remove(key)) _bulkSelection[key] = message;
+        _bulkAnchorKey = key;
+        ReconcileBulk();
+    }
+
+    /// <summary>The row's avatar toggles its message in the bulk selection.</summary>
+    private void OnBulkAvatarTapped(object? sender, EventArgs e)
+    {
+        if (sender is BindableObject { BindingContext: MailMessageSummary message }) ToggleBulk(message);
+    }
+
+    /// <summary>The antivirus action needs a signed-in account; under maximum privacy pressing it is refused.</summary>
+    private void RefreshAntivirusAvailability()
+    {
+        if (_bulkAntivirus is null) return;
+        _bulkAntivirus.IsVisible = CloudAccountService.Current.IsSignedIn && MailAntivirusSettings.Mode != MailAntivirusMode.Off;
+        // The rows' shield slot shows while the antivirus may scan.
+        if (BindingContext is InboxViewModel inbox)
+            foreach (var message in inbox.Messages) message.ShowAntivirusIndicator = _bulkAntivirus.IsVisible && !PrivacyPreferences.Maximum;
+    }
 }

@@ -531,4 +531,22 @@ public partial class MainPage
             ResizeDesktopWindow(false);
         }
     }
+
+    /// <summary>Opens files given on the command line as documents.</summary>
+    private async Task HandleStartupArgumentsAsync(IReadOnlyList<string> arguments)
+    {
+        foreach (var path in arguments.Where(File.Exists))
+        {
+            try
+            {
+                var full = Path.GetFullPath(path);
+                await OpenDocumentAsync(Path.GetFileName(full), async token =>
+                {
+                    await using var input = File.OpenRead(full);
+                    return await DocumentService.Store.ImportAsync(input, new RecentDocument { Name = Path.GetFileName(full), DevicePath = full }, token);
+                });
+            }
+            catch (Exception error) { await ErrorLogService.LogAsync(error, "startup.arguments", null, true); }
+        }
+    }
 }

@@ -104,6 +104,7 @@ public partial class MainPage
     private HorizontalStackLayout _bulkButtons = new() { Spacing = 4 };
     private Button _bulkCancel = new();
     private Button _bulkUndo = new() { IsVisible = false };
+    private Button _bulkAntivirus = null!;
     private List<BulkMailService.UndoMove> _bulkUndoMoves;
     private List<MailAutomationRule> _bulkCreatedFilters;
     private HashSet<string> _antivirusInFlight;

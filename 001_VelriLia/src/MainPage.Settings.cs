@@ -124,4 +124,45 @@ public partial class MainPage
             await AppDialogs.AlertAsync(this, L.Get("S0696"), L.Get("S0767"), L.Get("S0463"));
         }
     }
+
+    private async Task RefreshMailDiagnosticsAsync()
+    {
+        try { await LoadMailDiagnosticsAsync(); }
+        catch (Exception error) { MailDiagnosticsLabel.Text = (await ErrorLogService.LogAsync(error, "mail.diagnostics", null, false)).DisplayText; }
+    }
+
+    private void BeginPerformanceSettingsRefresh() => MemorySettingsGroup.IsEnabled = false;
+
+    private void EndPerformanceSettingsRefresh()
+    {
+        _refreshingPerformanceSettings = false;
+        MemorySettingsGroup.IsEnabled = true;
+    }
+
+    /// <summary>Reads the machine's memory and cores off the UI thread and suggests a memory limit from them.</summary>
+    private async Task RefreshHardwareInfoAsync()
+    {
+        var (bytes, cores) = await Task.Run(() => (GC.GetGCMemoryInfo().TotalAvailableMemoryBytes, Environment.ProcessorCount));
+        var suggested = Math.Clamp(bytes / (1024 * 1024) / 4, 256, 16384);
+        MemoryLimitEntry.Placeholder = suggested.ToString(L.Culture);
+        PerformanceValue.Text = PerformanceSettings.Label + " · " + cores.ToString(L.Culture);
+    }
+
+    /// <summary>On phones the detail replaces the settings directory; tablets keep both.</summary>
+    private void ShowSettingsDetail()
+    {
+        // A section that opens as its own page on phones leaves the directory behind it.
+        if (!UsesTabletSettingsLayout && _settingsSection is "account" or "subscription" or "privacy" or "security" or "navigation" or "widgets" or "assistant")
+        {
+            var id = _settingsSection;
+            ShowSettingsDirectory();
+            ShowSettingsSection(id);
+            return;
+        }
+        SettingsContent.IsVisible = true;
+        SettingsDirectory.IsVisible = UsesTabletSettingsLayout;
+        SetSettingsHeaderVisible(true);
+        // The section's own groups, or its page, are shown by the catalog's section switch.
+        if (_settingsSection is not null) ShowSettingsSection(_settingsSection);
+    }
 }
