@@ -22,6 +22,9 @@ internal static class AppHost
         return output + errors.Result;
     }
 
+    /// <summary>The screens that `show` printed, in order.</summary>
+    public static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
+
     /// <summary>The app's error log under the data folder, empty when nothing was logged.</summary>
     public static string ErrorLog(string data)
     {

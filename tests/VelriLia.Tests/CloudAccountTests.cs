@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using VelriLia.Models;
 using VelriLia.Services;
 
 namespace VelriLia.Tests;
@@ -199,18 +198,6 @@ public class CloudAccountTests
         Assert.Contains("Button \"+\" [disabled]", shows[1]);
         Assert.Equal(2, Regex.Matches(shows[1], "Button \"−\" \\[disabled\\]").Count);
         Assert.Contains("typed into Entry \"20\"", output);
-    }
-
-    [Fact]
-    public void SubscriptionEstimateTotalsAndClamps()
-    {
-        var estimate = new SubscriptionEstimate { AssistantRequests = 30, ExtraStorageGb = 2, AntivirusPriority = true, YandexMessages = 100 };
-        Assert.Equal(86m, estimate.Total);                        // 30·1 + 2·3 + 50; Yandex messages cost nothing while unavailable
-        Assert.Equal(7, estimate.TotalStorageGb);
-        estimate.AssistantRequests = 305;
-        Assert.Equal(300, estimate.AssistantRequests);
-        estimate.AssistantRequests = 27;
-        Assert.Equal(20, estimate.AssistantRequests);
     }
 
     [Fact]

@@ -15,6 +15,7 @@ internal sealed class CloudHost : IDisposable
     readonly Process _process;
     readonly StringBuilder _output = new();
     int _marks;
+    int _ran;
 
     public CloudHost(string data)
     {
@@ -40,14 +41,30 @@ internal sealed class CloudHost : IDisposable
         return this;
     }
 
+    /// <summary>Sends the commands and a mark after them, and answers where the host's answer to the mark begins once it came.</summary>
+    int Mark(int seconds, params string[] commands)
+    {
+        var mark = "mark" + ++_marks;
+        Do([.. commands, mark]);
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < deadline; Thread.Sleep(100))
+            if (Output.IndexOf("unknown command: " + mark + "\n", StringComparison.Ordinal) is var at and >= 0) return at;
+        throw new TimeoutException(mark + "\n" + Output);
+    }
+
+    /// <summary>Runs the commands and answers what the host printed since the previous batch, once it has done them all.</summary>
+    public string Run(params string[] commands)
+    {
+        var at = Mark(180, commands);
+        var printed = Output[_ran..at];
+        _ran = Output.IndexOf('\n', at) + 1;
+        return printed;
+    }
+
     /// <summary>Shows the top page once every command before it has run.</summary>
     public string Show(string target = "")
     {
-        var mark = "mark" + ++_marks;
-        Do("show " + target, mark);
-        for (var deadline = DateTime.UtcNow.AddSeconds(60); !Output.Contains("unknown command: " + mark + "\n") && DateTime.UtcNow < deadline;) Thread.Sleep(100);
-        var output = Output;
-        output = output[..output.LastIndexOf("unknown command: " + mark, StringComparison.Ordinal)];
+        var at = Mark(60, "show " + target);
+        var output = Output[..at];
         return output[output.LastIndexOf("window: ", StringComparison.Ordinal)..];
     }
 
@@ -86,8 +103,35 @@ internal sealed class CloudHost : IDisposable
 
     /// <summary>Registers a new account on the CloudAccountPage (settings open or not) and leaves it signed in and idle.</summary>
     public CloudHost Register(string email, string password = "secret123") =>
-        Do("click S0696", "click S0124", "click _mode", "type _email " + email, "type _password " + password, "type _confirm " + password, "toggle _consent", "click _submit")
-            .Code(email, "register", "_code").Do("click S1188").Idle();
+        Do("click S0696", "click S0124").Registering(email, password).Do("click S1188").Idle();
+
+    /// <summary>Fills the register form of the sign-in page shown and types the code e-mailed to the address.</summary>
+    CloudHost Registering(string email, string password) =>
+        Do("click _mode", "type _email " + email, "type _password " + password, "type _confirm " + password, "toggle _consent", "click _submit")
+            .Code(email, "register", "_code");
+
+    /// <summary>Registers a new cloud account on the sign-in page shown and goes back to the page that asked for it.</summary>
+    public void SignIn() => Registering($"j8-{Guid.NewGuid():N}@example.org", "doc-pass-1").Run("click _confirm", "wait 2", "back");
+
+    /// <summary>A new data folder with a new cloud account signed in through the assistant, optionally with eve's mailbox connected.</summary>
+    public static string SignedIn(bool withMail = false)
+    {
+        using var host = new CloudHost(AppHost.NewDataFolder());
+        host.Do("wait 2", "click S0135", "click S0248").Registering($"a{Guid.NewGuid():N}"[..12] + "@example.org", "secret123").Do("click _confirm", "wait 3", "back");
+        if (withMail)
+            host.Do("click S0696", "click SettingsDirectory/S1233", "click S1177", "click +", "click Mail.ru",
+                "type AddAccountEmailEntry eve@mail.ru", "type AddAccountPasswordEntry eve-app-pass", "click AddAccountConnectButton", "wait 10");
+        host.Quit();
+        return host.Data;
+    }
+
+    /// <summary>Follows the link the app opened in the browser last and reads the code the page shows.</summary>
+    public static string CodeFrom(string printed)
+    {
+        var url = Regex.Matches(printed, @"browser: (\S+[^\n]*)")[^1].Groups[1].Value.Trim().Replace(" ", "%20");
+        using var http = new HttpClient();
+        return Regex.Match(http.GetStringAsync(url).Result, @"id=result>(\d+)").Groups[1].Value;
+    }
 
     /// <summary>Waits until the account page shows no work running.</summary>
     public CloudHost Idle()
@@ -105,9 +149,10 @@ internal sealed class CloudHost : IDisposable
         return Output;
     }
 
+    /// <summary>Quits the app as the user does, unless it has ended already.</summary>
     public void Dispose()
     {
-        if (!_process.HasExited) _process.Kill(true);
+        if (!_process.HasExited) Quit();
         _process.Dispose();
     }
 }

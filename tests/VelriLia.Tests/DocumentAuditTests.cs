@@ -65,19 +65,19 @@ public class DocumentAuditTests : IDisposable
         foreach (var folder in Directory.GetDirectories(_root, "*", SearchOption.AllDirectories).Append(_root))
             File.SetUnixFileMode(folder, (UnixFileMode)0b111_111_111);
         var data = AppHost.NewDataFolder();
-        string Until(DocumentSession session, string text, params string[] commands)
+        string Until(CloudHost session, string text, params string[] commands)
         {
-            var shown = session.Do([.. commands, "show"]);
-            for (var i = 0; i < 60 && !shown.Contains(text); i++) shown = session.Do("wait 2", "show");
+            var shown = session.Run([.. commands, "show"]);
+            for (var i = 0; i < 60 && !shown.Contains(text); i++) shown = session.Run("wait 2", "show");
             return shown;
         }
-        using var app = new DocumentSession(data);
-        app.Do("click S0404", "click S0896", "click S1176", "click S0391", "click SFTP", "type _host files.example", "type _port 2222",
+        using var app = new CloudHost(data);
+        app.Run("click S0404", "click S0896", "click S1176", "click S0391", "click SFTP", "type _host files.example", "type _port 2222",
             "type _remoteLogin velrilia", "type _remoteSecret velrilia-pass", "type _rootPath " + _root, "click _connect", "wait 4", "click RemoteTrust", "wait 4");
 
         // D6: the cloud's folder is gone when an upload lists it.
         Directory.Move(_root, _root + "-away");
-        Assert.Contains("#_status \"S0786\"", Until(app, "#_status \"S0786\"", "click S0404", "click S1627", "file " + DocumentSession.Pdf(data, "up.pdf", 1),
+        Assert.Contains("#_status \"S0786\"", Until(app, "#_status \"S0786\"", "click S0404", "click S1627", "file " + DocumentFiles.Pdf(data, "up.pdf", 1),
             "click S0992", "wait 2", "click S0404", "click S1627", "click S1419", "wait 2", "click \"SFTP · files.example\""));
         // A listing that never comes back is cancelled.
         using var silent = new TcpListener(IPAddress.Loopback, 0);
@@ -89,19 +89,19 @@ public class DocumentAuditTests : IDisposable
             new DocumentRemoteConnection($"https://s3.example:{((IPEndPoint)silent.LocalEndpoint).Port}", Bucket: "b"))));
         stored["documents.cloud-accounts.v1"] = accounts.ToJsonString();
         File.WriteAllText(secrets, stored.ToJsonString());
-        Assert.Contains("#_status \"S0453\"", app.Do("click S1788", "wait 2", "click \"S3 · silent\"", "wait 1", "click S0994", "wait 1", "show"));
-        app.Do("click S0463", "wait 1");
+        Assert.Contains("#_status \"S0453\"", app.Run("click S1788", "wait 2", "click \"S3 · silent\"", "wait 1", "click S0994", "wait 1", "show"));
+        app.Run("click S0463", "wait 1");
         Directory.Move(_root + "-away", _root);
-        app.Do("click S0404", "click S0896", "wait 2", "click \"SFTP · files.example\"", "wait 3", "click \"▸ Docs\"", "wait 3");
+        app.Run("click S0404", "click S0896", "wait 2", "click \"SFTP · files.example\"", "wait 3", "click \"▸ Docs\"", "wait 3");
 
         // D7: no folder chosen, so nothing starts and nothing is remembered.
         string Status(string shown) => System.Text.RegularExpressions.Regex.Match(shown, "#_status.*").Value;
-        Assert.Equal(Status(app.Do("show")), Status(app.Do("click _download", "wait 1", "show")));
+        Assert.Equal(Status(app.Run("show")), Status(app.Run("click _download", "wait 1", "show")));
         Assert.Empty(Directory.GetFiles(data, "cloud_download_job.json", SearchOption.AllDirectories));
 
         // The button pauses the running download and resumes it.
         var export = Path.Combine(data, "Export");
-        var paused = app.Do("file " + export, "click _download", "click _download", "wait 3", "show");
+        var paused = app.Run("file " + export, "click _download", "click _download", "wait 3", "show");
         Assert.DoesNotContain("#_status \"2 / 2\"", paused);
         Assert.Empty(Directory.GetFiles(export, "*.txt", SearchOption.AllDirectories));
         Assert.Contains("#_status \"2 / 2\"", Until(app, "#_status \"2 / 2\"", "click _download"));
@@ -110,7 +110,7 @@ public class DocumentAuditTests : IDisposable
             "click S1788", "wait 3", "click \"▸ Deep\"", "wait 3", "file " + Path.Combine(data, "Deep"), "click _download"));
 
         // D5: a file over the preview limit is refused before any download.
-        Assert.Contains("Label \"S1641\"", app.Do("click S1788", "wait 3", "click big.docx", "wait 1", "show"));
+        Assert.Contains("Label \"S1641\"", app.Run("click S1788", "wait 3", "click big.docx", "wait 1", "show"));
         Assert.Empty(Directory.GetFiles(data, "*.docx", SearchOption.AllDirectories));
     }
 

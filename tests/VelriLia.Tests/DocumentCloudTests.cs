@@ -33,10 +33,10 @@ public class DocumentCloudTests : IDisposable
     private static readonly string[] Browse = ["click S0404", "click S0896", "wait 2", "click " + Sftp, "wait 3"];
 
     /// <summary>Runs the commands, then shows the window every two seconds until it holds the text (server round trips under load).</summary>
-    private static string Until(DocumentSession app, string text, params string[] commands)
+    private static string Until(CloudHost app, string text, params string[] commands)
     {
-        var shown = app.Do([.. commands, "show"]);
-        for (var i = 0; i < 40 && !shown.Contains(text); i++) shown = app.Do("wait 2", "show");
+        var shown = app.Run([.. commands, "show"]);
+        for (var i = 0; i < 40 && !shown.Contains(text); i++) shown = app.Run("wait 2", "show");
         return shown;
     }
 
@@ -44,18 +44,18 @@ public class DocumentCloudTests : IDisposable
     public void D5_D6_OpenACloudFileThenUploadADocumentIntoACloudFolder()
     {
         var root = ServerFolder("Docs/notes.txt");
-        DocumentSession.Pdf(root, "report.pdf", 2);
+        DocumentFiles.Pdf(root, "report.pdf", 2);
         var data = AppHost.NewDataFolder();
-        var upload = DocumentSession.Pdf(data, "upload.pdf", 1);
-        using var app = new DocumentSession(data);
-        app.Do(Connect(root));
-        var listed = app.Do([.. Browse, "show"]);
+        var upload = DocumentFiles.Pdf(data, "upload.pdf", 1);
+        using var app = new CloudHost(data);
+        app.Run(Connect(root));
+        var listed = app.Run([.. Browse, "show"]);
         Assert.Contains("Button \"▸ Docs\"", listed);
         var viewer = Until(app, "#_pages \"1 / 2\"", "click report.pdf");
         Assert.Contains("#_subtitle \"SFTP · files.example\"", viewer);
         Assert.Contains("\"CloudPath\":\"/report.pdf\"", File.ReadAllText(Directory.GetFiles(data, "recent-documents.json", SearchOption.AllDirectories).Single()));
 
-        app.Do("click S1627", "file " + upload, "click S0992", "wait 2", "click S0404", "click S1627", "click S1419", "wait 2", "click " + Sftp, "wait 3", "click \"▸ Docs\"", "wait 3");
+        app.Run("click S1627", "file " + upload, "click S0992", "wait 2", "click S0404", "click S1627", "click S1419", "wait 2", "click " + Sftp, "wait 3", "click \"▸ Docs\"", "wait 3");
         var sent = Path.Combine(root, "Docs", "upload.pdf");
         var closed = Until(app, "DocumentsPanel", "click S0444");
         Assert.DoesNotContain("DocumentCloudUploadPage", closed);
@@ -71,9 +71,9 @@ public class DocumentCloudTests : IDisposable
         var data = AppHost.NewDataFolder();
         var export = Path.Combine(data, "Export");
         string[] download = [.. Browse, "click \"▸ Docs\"", "wait 3", "click S1502"];
-        using (var app = new DocumentSession(data))
+        using (var app = new CloudHost(data))
         {
-            app.Do(Connect(root));
+            app.Run(Connect(root));
             Assert.Contains("#_status \"S0902\"", Until(app, "#_status \"S0902\"", [.. download.SkipLast(1), "file " + export, download[^1]]));
         }
         var folder = Directory.GetDirectories(export).Single();
@@ -83,7 +83,7 @@ public class DocumentCloudTests : IDisposable
 
         // A new start takes the same folder up again without asking where, and fetches only what is missing.
         File.SetUnixFileMode(locked, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
-        using (var app = new DocumentSession(data))
+        using (var app = new CloudHost(data))
             Assert.Contains("#_status \"3 / 3\"", Until(app, "#_status \"3 / 3\"", download));
         Assert.Equal(first, File.GetLastWriteTimeUtc(Path.Combine(folder, "a.txt")));
         foreach (var file in new[] { "a.txt", "Sub/b.txt", "Sub/Deeper/c.txt" })
@@ -102,27 +102,27 @@ public class DocumentCloudTests : IDisposable
             using (var file = File.Create(Path.Combine(cache, new string((char)('0' + i), 64) + ".pdf"))) file.SetLength(100L << 20);
             File.SetLastWriteTimeUtc(Path.Combine(cache, new string((char)('0' + i), 64) + ".pdf"), new DateTime(2026, 1, i));
         }
-        using (var app = new DocumentSession(data))
+        using (var app = new CloudHost(data))
         {
-            app.Do(Connect(root));
-            var prompt = app.Do("click S0696", "click _groups/S0404", "wait 2", "type _limit 150\\n", "wait 2", "show");
+            app.Run(Connect(root));
+            var prompt = app.Run("click S0696", "click _groups/S0404", "wait 2", "type _limit 150\\n", "wait 2", "show");
             Assert.Contains("Label \"S1620\"", prompt);
-            Assert.Contains("#_status \"S0625\"", app.Do("click S1496", "wait 2", "show"));
+            Assert.Contains("#_status \"S0625\"", app.Run("click S1496", "wait 2", "show"));
             Assert.Equal([new string('3', 64) + ".pdf"], Directory.GetFiles(cache).Select(Path.GetFileName));
 
-            app.Do("click S0404", "click S1627", "file " + DocumentSession.Pdf(data, "kept.pdf", 1), "click S0992", "wait 2");
-            Assert.Contains("#_status \"S0537\"", app.Do("click S0696", "click _groups/S0404", "wait 1", "click S1034", "click S1030", "wait 2", "show"));
-            var files = app.Do("click S0404", "click S1627", "wait 1", "show");
+            app.Run("click S0404", "click S1627", "file " + DocumentFiles.Pdf(data, "kept.pdf", 1), "click S0992", "wait 2");
+            Assert.Contains("#_status \"S0537\"", app.Run("click S0696", "click _groups/S0404", "wait 1", "click S1034", "click S1030", "wait 2", "show"));
+            var files = app.Run("click S0404", "click S1627", "wait 1", "show");
             Assert.DoesNotContain("DocumentRow", files);
             Assert.Contains("#_empty \"S0972\"", files);
-            app.Do("click S0696", "click _groups/S0404", "wait 1", "click S0897", "wait 1", "toggle S1249", "toggle S1251");
+            app.Run("click S0696", "click _groups/S0404", "wait 1", "click S0897", "wait 1", "toggle S1249", "toggle S1251");
         }
         // The next start indexes the cloud's folders, so a file removed from the server afterwards still lists.
-        using (var app = new DocumentSession(data))
+        using (var app = new CloudHost(data))
         {
-            app.Do("wait 15");
+            app.Run("wait 15");
             File.Delete(Path.Combine(root, "Docs", "Sub", "kept.txt"));
-            var listed = app.Do([.. Browse, "click \"▸ Docs\"", "wait 3", "click \"▸ Sub\"", "wait 3", "show"]);
+            var listed = app.Run([.. Browse, "click \"▸ Docs\"", "wait 3", "click \"▸ Sub\"", "wait 3", "show"]);
             Assert.Contains("Button \"kept.txt\"", listed);
         }
     }
@@ -132,7 +132,7 @@ public class DocumentCloudTests : IDisposable
     {
         var subject = MailServer.Unique("D2mail");
         var data = AppHost.NewDataFolder();
-        MailServer.Send(subject, null, (subject + ".pdf", File.ReadAllBytes(DocumentSession.Pdf(data, "a.pdf", 1))));
+        MailServer.Send(subject, null, (subject + ".pdf", File.ReadAllBytes(DocumentFiles.Pdf(data, "a.pdf", 1))));
         var output = AppHost.Run(data, [.. MailServer.AddBob, "click " + subject, "wait 4", "click " + subject + ".pdf", "wait 4",
             "click S0404", "wait 2", "click " + subject + ".pdf", "wait 3", "click S0546", "wait 3", "show"]);
         var shown = MailServer.LastShow(output);

@@ -13,26 +13,26 @@ public class DocumentTests
     public void D1_PdfPagesZoomAndOfficeFileConvertedAfterSignInAndConsent()
     {
         var data = AppHost.NewDataFolder();
-        var pdf = DocumentSession.Pdf(data, "report.pdf", 3);
-        var docx = DocumentSession.Office(data, "memo.docx", "Quarterly memo");
-        using var app = new DocumentSession(data);
-        var shown = app.Do("click S0404", "click S1627", "file " + pdf, "click S0992", "wait 1", "show");
+        var pdf = DocumentFiles.Pdf(data, "report.pdf", 3);
+        var docx = DocumentFiles.Office(data, "memo.docx", "Quarterly memo");
+        using var app = new CloudHost(data);
+        var shown = app.Run("click S0404", "click S1627", "file " + pdf, "click S0992", "wait 1", "show");
         Assert.Contains("#_pages \"1 / 3\"", shown);
-        shown = app.Do("click S1426", "wait 1", "click +", "show");
+        shown = app.Run("click S1426", "wait 1", "click +", "show");
         Assert.Contains("#_pages \"2 / 3\"", shown);
         Assert.Matches(@"#_scale ""125\s?%""", shown);
-        shown = app.Do(Enumerable.Repeat("click +", 10).Append("show").ToArray());
+        shown = app.Run(Enumerable.Repeat("click +", 10).Append("show").ToArray());
         Assert.Matches(@"#_scale ""300\s?%""", shown);
 
         // Conversion needs the cloud account: first the sign-in offer, then consent, then pages.
-        shown = app.Do("file " + docx, "click S0992", "wait 1", "show");
+        shown = app.Run("file " + docx, "click S0992", "wait 1", "show");
         Assert.Contains("\"AUTH-EXPIRED\"", Viewer(shown));
         Assert.Contains("\"S0236\"", Viewer(shown));
-        app.Do("click S0247");
+        app.Run("click S0247");
         app.SignIn();
-        shown = app.Do("click S1136", "wait 1", "show");
+        shown = app.Run("click S1136", "wait 1", "show");
         Assert.Contains("\"S0984\"", Viewer(shown));
-        shown = app.Do("click S0982", "wait 15", "show");
+        shown = app.Run("click S0982", "wait 15", "show");
         Assert.Contains("#_pages \"1 / 1\"", Viewer(shown));
         Assert.Contains("Label \"memo.docx\"", shown);
     }
@@ -41,8 +41,8 @@ public class DocumentTests
     public void D1_RefusedFilesAndDeclinedConsent()
     {
         var data = AppHost.NewDataFolder();
-        using var app = new DocumentSession(data);
-        app.Do("click S0404", "click S1627");
+        using var app = new CloudHost(data);
+        app.Run("click S0404", "click S1627");
         (string Name, byte[] Bytes, string Message)[] cases =
         [
             ("tool.exe", [1], "S1660"),
@@ -52,14 +52,14 @@ public class DocumentTests
         ];
         foreach (var (name, bytes, message) in cases)
         {
-            var path = DocumentSession.Write(data, name, bytes);
-            var shown = app.Do("file " + path, "click S0992", "wait 1", "show");
+            var path = DocumentFiles.Write(data, name, bytes);
+            var shown = app.Run("file " + path, "click S0992", "wait 1", "show");
             File.Delete(path);
             Assert.Contains($"Label \"{message}\"", Viewer(shown));
         }
-        app.Do("file " + DocumentSession.Write(data, "notes.txt", "hello"u8.ToArray()), "click S0992", "click S0247");
+        app.Run("file " + DocumentFiles.Write(data, "notes.txt", "hello"u8.ToArray()), "click S0992", "click S0247");
         app.SignIn();
-        var declined = app.Do("click S1136", "wait 1", "click S0994", "show");
+        var declined = app.Run("click S1136", "wait 1", "click S0994", "show");
         Assert.Contains("Label \"S0980\"", Viewer(declined));
         Assert.Contains("Button \"S1135\"", Viewer(declined));
     }
@@ -68,21 +68,21 @@ public class DocumentTests
     public void D2_SavePdfCopySaveOriginalAndOpenInAnotherApp()
     {
         var data = AppHost.NewDataFolder();
-        var xlsx = DocumentSession.Office(data, "sheet.xlsx", "Total");
+        var xlsx = DocumentFiles.Office(data, "sheet.xlsx", "Total");
         var (copy, original) = (Path.Combine(data, "out", "sheet.pdf"), Path.Combine(data, "out", "sheet.xlsx"));
-        using var app = new DocumentSession(data);
-        app.Do("click S0404", "click S1627", "file " + xlsx, "click S0992", "wait 1", "click S0247");
+        using var app = new CloudHost(data);
+        app.Run("click S0404", "click S1627", "file " + xlsx, "click S0992", "wait 1", "click S0247");
         app.SignIn();
-        app.Do("click S1136", "wait 1", "click S0982", "wait 15");
-        var menu = app.Do("click S0359", "show");
+        app.Run("click S1136", "wait 1", "click S0982", "wait 15");
+        var menu = app.Run("click S0359", "show");
         Assert.Contains("Button \"S1493\"", menu);
-        app.Do("file " + copy, "click S1493", "file " + original, "click S1502");
+        app.Run("file " + copy, "click S1493", "file " + original, "click S1502");
         Assert.StartsWith("%PDF-", File.ReadAllText(copy));
         Assert.Equal(File.ReadAllBytes(xlsx), File.ReadAllBytes(original));
-        var asked = app.Do("click S0359", "click S0986", "show");
+        var asked = app.Run("click S0359", "click S0986", "show");
         Assert.Contains("Label \"S0988\"", asked);
         Assert.Contains("Label \"S0977\"", asked);
-        var opened = app.Do("click S0982");
+        var opened = app.Run("click S0982");
         Assert.Matches(@"open file: .*windows-external-copies.*sheet\.xlsx", opened);
     }
 
@@ -91,8 +91,8 @@ public class DocumentTests
     {
         var data = AppHost.NewDataFolder();
         var output = AppHost.Run(data, "click S0404", "click S1627",
-            "file " + DocumentSession.Pdf(data, "first.pdf", 1), "click S0992",
-            "file " + DocumentSession.Pdf(data, "second.pdf", 2), "click S0992", "click S0404", "click S1627",
+            "file " + DocumentFiles.Pdf(data, "first.pdf", 1), "click S0992",
+            "file " + DocumentFiles.Pdf(data, "second.pdf", 2), "click S0992", "click S0404", "click S1627",
             "click PDF", "click S0311", "show", "click S1146", "click S1581", "click S1572", "show");
         var shows = output.Split("window: ");
         Assert.Contains("#_count \"S0308\"", shows[1]);
@@ -106,30 +106,30 @@ public class DocumentTests
     public void D4_ConnectEachKindOfCloudRenameAndRemove()
     {
         var data = AppHost.NewDataFolder();
-        using var app = new DocumentSession(data);
-        app.Do("click S0404", "click S0896", "click S1176");
-        var trust = app.Do("click S0391", "click SFTP", "type _host files.example", "type _port 2222",
+        using var app = new CloudHost(data);
+        app.Run("click S0404", "click S0896", "click S1176");
+        var trust = app.Run("click S0391", "click SFTP", "type _host files.example", "type _port 2222",
             "type _remoteLogin velrilia", "type _remoteSecret velrilia-pass", "click _connect", "wait 3", "show");
         Assert.Contains("Label \"RemoteKeyTitle\"", trust);
         Assert.Matches(@"files\.example:2222\\nSHA256:\S+", trust);
-        app.Do("click RemoteTrust", "wait 3");
-        app.Do("click S0391", "click \"FTP / FTPS\"", "type _host files.example", "type _port 2121",
+        app.Run("click RemoteTrust", "wait 3");
+        app.Run("click S0391", "click \"FTP / FTPS\"", "type _host files.example", "type _port 2121",
             "type _remoteLogin velrilia", "type _remoteSecret velrilia-pass", "click _connect", "wait 3");
-        app.Do("click S0391", "click S3", "type _host https://s3.example:9000", "type _bucket velrilia-docs",
+        app.Run("click S0391", "click S3", "type _host https://s3.example:9000", "type _bucket velrilia-docs",
             "type _remoteLogin any-key", "type _remoteSecret any-secret", "click _connect", "wait 3");
-        app.Do("click S0391", "click S0899", "type _login eve@mail.ru", "type _password eve-app-pass", "click _connect", "wait 3");
-        var code = DocumentSession.CodeFrom(app.Do("click S0391", "click _authorize"));
-        var rows = app.Do($"type _code {code}", "click _connect", "wait 3", "show");
+        app.Run("click S0391", "click S0899", "type _login eve@mail.ru", "type _password eve-app-pass", "click _connect", "wait 3");
+        var code = CloudHost.CodeFrom(app.Run("click S0391", "click _authorize"));
+        var rows = app.Run($"type _code {code}", "click _connect", "wait 3", "show");
         foreach (var row in new[] { "SFTP", "FTP", "S3", "M", "S1695" }) Assert.Contains($"Label \"{row}\"", rows);
         Assert.Contains("Label \"ann@yandex.ru\"", rows);
         Assert.Contains("Label \"https://s3.example:9000\"", rows);
         Assert.Contains("Label \"eve@mail.ru\"", rows);
 
-        var renamed = app.Do("click files.example", "show");
+        var renamed = app.Run("click files.example", "show");
         Assert.Contains("Entry \"files.example\"", renamed);
-        renamed = app.Do("type files.example My files", "click S1500", "wait 1", "show");
+        renamed = app.Run("type files.example My files", "click S1500", "wait 1", "show");
         Assert.Contains("Label \"My files\"", renamed);
-        var removed = app.Do("click \"My files\"", "click S0969", "click S0964", "wait 1", "show");
+        var removed = app.Run("click \"My files\"", "click S0969", "click S0964", "wait 1", "show");
         Assert.DoesNotContain("My files", removed);
         Assert.DoesNotContain("Label \"SFTP\"", removed);
     }
@@ -138,25 +138,25 @@ public class DocumentTests
     public void D4_RefusedConnections()
     {
         var data = AppHost.NewDataFolder();
-        using var app = new DocumentSession(data);
+        using var app = new CloudHost(data);
         string Status(string printed) => Regex.Matches(printed, @"#_status ""([^""]*)""")[^1].Groups[1].Value;
         string[] Sftp(string port, string password) => ["click SFTP", "type _host files.example", $"type _port {port}",
             "type _remoteLogin velrilia", $"type _remoteSecret {password}", "click _connect", "wait 3"];
-        app.Do("click S0404", "click S0896", "click S1176", "click S0391");
-        Assert.Equal("S1444", Status(app.Do("click _connect", "show")));
-        Assert.Equal("S0189", Status(app.Do("click S0899", "type _login eve", "type _password eve-app-pass", "click _connect", "show")));
-        Assert.Equal("RemoteInvalid", Status(app.Do([.. Sftp("70000", "velrilia-pass"), "show"])));
-        Assert.Equal("RemoteConnectFailed", Status(app.Do("type _port 2222", "type _remoteSecret wrong-pass", "click _connect", "wait 3", "click RemoteTrust", "wait 3", "show")));
-        var ftp = app.Do("click \"FTP / FTPS\"", "type _host files.example", "type _port 2121", "type _remoteLogin velrilia",
+        app.Run("click S0404", "click S0896", "click S1176", "click S0391");
+        Assert.Equal("S1444", Status(app.Run("click _connect", "show")));
+        Assert.Equal("S0189", Status(app.Run("click S0899", "type _login eve", "type _password eve-app-pass", "click _connect", "show")));
+        Assert.Equal("RemoteInvalid", Status(app.Run([.. Sftp("70000", "velrilia-pass"), "show"])));
+        Assert.Equal("RemoteConnectFailed", Status(app.Run("type _port 2222", "type _remoteSecret wrong-pass", "click _connect", "wait 3", "click RemoteTrust", "wait 3", "show")));
+        var ftp = app.Run("click \"FTP / FTPS\"", "type _host files.example", "type _port 2121", "type _remoteLogin velrilia",
             "type _remoteSecret velrilia-pass", "toggle _tls", "click _connect", "show");
         Assert.Contains("Label \"RemoteFtpTitle\"", ftp);
-        Assert.Equal("S1152", Status(app.Do("click S0994", "show")));
+        Assert.Equal("S1152", Status(app.Run("click S0994", "show")));
 
         // The pinned key of files.example:2222 no longer matches what the server shows.
-        app.Do([.. Sftp("2222", "velrilia-pass"), "click RemoteTrust", "wait 3"]);
+        app.Run([.. Sftp("2222", "velrilia-pass"), "click RemoteTrust", "wait 3"]);
         var secrets = Directory.GetFiles(data, "securestorage.json", SearchOption.AllDirectories).Single();
         File.WriteAllText(secrets, File.ReadAllText(secrets).Replace("SHA256:", "SHA256:X"));
-        Assert.Equal("RemoteKeyChanged", Status(app.Do([.. Sftp("2222", "velrilia-pass").Prepend("click S0391"), "show"])));
+        Assert.Equal("RemoteKeyChanged", Status(app.Run([.. Sftp("2222", "velrilia-pass").Prepend("click S0391"), "show"])));
     }
 
     [Fact]
@@ -168,17 +168,17 @@ public class DocumentTests
         Directory.CreateDirectory(Path.Combine(app, "Data"));
         File.WriteAllText(Path.Combine(app, "Data", "recent-documents.json"), $"[{Row("lost.pdf", '1')},{Row("kept.pdf", '2')}]");
         var cache = Directory.CreateDirectory(Path.Combine(app, "Cache", "document-preview")).FullName;
-        File.Copy(DocumentSession.Pdf(data, "kept.pdf", 1), Path.Combine(cache, new string('2', 64) + ".pdf"));
-        using var session = new DocumentSession(data);
-        var lost = session.Do("click S0404", "click lost.pdf", "wait 1", "show");
+        File.Copy(DocumentFiles.Pdf(data, "kept.pdf", 1), Path.Combine(cache, new string('2', 64) + ".pdf"));
+        using var session = new CloudHost(data);
+        var lost = session.Run("click S0404", "click lost.pdf", "wait 1", "show");
         Assert.Contains("Label \"S1164\"", lost);
-        var kept = session.Do("click kept.pdf", "wait 1", "show");
+        var kept = session.Run("click kept.pdf", "wait 1", "show");
         Assert.Contains("#_mail \"S0546\"", Viewer(kept));
-        var gone = session.Do("click S0546", "wait 1", "show");
+        var gone = session.Run("click S0546", "wait 1", "show");
         Assert.Contains("Label \"S1104\"", gone);
         Assert.Contains("Label \"S0542\"", gone);
         File.Delete(Path.Combine(cache, new string('2', 64) + ".pdf"));
-        var missing = session.Do("click S0463", "file " + Path.Combine(data, "saved.pdf"), "click S1502", "show");
+        var missing = session.Run("click S0463", "file " + Path.Combine(data, "saved.pdf"), "click S1502", "show");
         Assert.Contains("Label \"S1635\"", missing);
         Assert.False(File.Exists(Path.Combine(data, "saved.pdf")));
     }
@@ -205,7 +205,7 @@ public class DocumentTests
 
         // Shared copies: clashing names get a number; over the limit nothing is left behind.
         var root = Path.Combine(AppHost.NewDataFolder(), "share");
-        var source = DocumentSession.Pdf(Path.GetDirectoryName(root)!, "x.pdf", 1);
+        var source = DocumentFiles.Pdf(Path.GetDirectoryName(root)!, "x.pdf", 1);
         RecentDocument[] documents = [new() { Name = "a.pdf" }, new() { Name = "A.pdf" }];
         var files = await DocumentShareFiles.PrepareAsync(root, documents, _ => Task.FromResult(source));
         Assert.Equal(["a.pdf", "A (1).pdf"], files.Select(Path.GetFileName));

@@ -136,7 +136,7 @@ public class MailComposeJobTests
         Assert.Contains("#MailAntivirusValue \"AntivirusModeDisabled\"", signedOut);
         string clean = Unique("M16"), eicar = Unique("M16v");
         Send(clean);
-        var data = AssistantHost.SignedIn();
+        var data = CloudHost.SignedIn();
         var output = Run(data, AddBob, ["click S0696", "click SettingsDirectory/S1233", "wait 1", "click MailAntivirusValueAnchor", "click AntivirusModeSuspicious",
             "click S1233", "wait 2", "click " + clean + "/MailSelectionAvatar", "click AntivirusTitle", "wait 30 AntivirusCleanTooltip", "show"]);
         Assert.Contains("ThinIconView \"AntivirusCleanTooltip\" [icon ShieldBug]", Shows(output)[^1].Split(clean)[0].Split("Grid [tap]")[^1]);
@@ -168,7 +168,7 @@ public class MailComposeJobTests
     {
         var subject = Unique("plan");
         Send(subject);
-        var output = Run(AssistantHost.SignedIn(), AddBob, ["click " + subject, "wait 4", "click MessageTranslationButton", "wait 1", "click TranslationTargetAnchor",
+        var output = Run(CloudHost.SignedIn(), AddBob, ["click " + subject, "wait 4", "click MessageTranslationButton", "wait 1", "click TranslationTargetAnchor",
             "click TranslationSelectOptions/TranslationRussian", "click TranslationEngineAnchor", "click TranslationServer", "wait 1", "click TranslationStartButton", "wait 5", "show"]);
         var shown = Shows(output)[^1];
         Assert.Contains("#TranslatedLanguageButton \"TranslationRussian\"", shown);

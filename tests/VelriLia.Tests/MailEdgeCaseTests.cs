@@ -76,7 +76,7 @@ public class MailEdgeCaseTests
     {
         string folder = Unique("M11uv"), subject = Unique("M11stale"), data = AppHost.NewDataFolder();
         MailBrowseTests.Append(folder, (Ann, subject, MailKit.MessageFlags.None, null));
-        using (var host = new MailErrorPathTests.LiveHost(data))
+        using (var host = new CloudHost(data))
         {
             host.Run([.. AddBob, "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "click " + folder, "wait 10", "click SearchIconLabel",
                 "type SearchEntry " + subject + "\\n", "wait 2", "click SearchFiltersButton", "toggle MailSearchGlobal", "click SearchButton", "wait 6"]);
@@ -96,7 +96,7 @@ public class MailEdgeCaseTests
     {
         string folder = Unique("M10gone"), subject = Unique("M10gone"), data = AppHost.NewDataFolder();
         MailBrowseTests.Append(folder, (Ann, subject, MailKit.MessageFlags.None, subject + ".zip"));
-        using (var host = new MailErrorPathTests.LiveHost(data))
+        using (var host = new CloudHost(data))
         {
             host.Run([.. AddBob, "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "click " + folder, "wait 10", "click " + subject, "wait 6"]);
             MailBrowseTests.Drop(folder, subject);

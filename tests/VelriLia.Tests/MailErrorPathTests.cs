@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Text;
 using MailKit;
 using VelriLia.Models;
 using VelriLia.Services;
@@ -18,7 +16,7 @@ public class MailErrorPathTests
     {
         string folder = Unique("M5uv"), subject = Unique("M5stale"), data = AppHost.NewDataFolder();
         Append(folder, (Ann, subject, MessageFlags.None, null));
-        using (var host = new LiveHost(data))
+        using (var host = new CloudHost(data))
         {
             host.Run([.. OpenFolder(folder), "click SearchIconLabel", "type SearchEntry " + subject + "\\n", "wait 2",
                 "click SearchFiltersButton", "toggle MailSearchGlobal", "click SearchButton", "wait 6"]);
@@ -54,7 +52,7 @@ public class MailErrorPathTests
     {
         string folder = Unique("M11gone"), subject = Unique("M11gone"), data = AppHost.NewDataFolder();
         Append(folder, (Ann, subject, MessageFlags.None, null));
-        using var host = new LiveHost(data);
+        using var host = new CloudHost(data);
         host.Run(OpenFolder(folder));
         Drop(folder, subject);
         var shown = host.Run("click " + subject + "/_hitTarget", "wait 8", "show");
@@ -62,47 +60,5 @@ public class MailErrorPathTests
         Assert.Contains("Label \"S1654\"", shown);
         Assert.Contains("Label \"S0780\"", shown);
         Assert.Contains("MailFlagView \"S1232\"", shown.Split(subject)[0].Split("Grid [tap]")[^1]);
-    }
-
-    /// <summary>The host driven command by command (its standard input), so a test can change the servers between steps.</summary>
-    internal sealed class LiveHost : IDisposable
-    {
-        private readonly Process _process;
-        private readonly StringBuilder _output = new();
-        private int _marks;
-
-        public LiveHost(string data)
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "WindowsHost.dll"));
-            start.Environment["VELRILIA_DATA"] = data;
-            _process = Process.Start(start)!;
-            _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.BeginOutputReadLine();
-        }
-
-        /// <summary>What the commands printed, once the host has done them all.</summary>
-        public string Run(params string[] commands)
-        {
-            var mark = "unknown command: mark" + ++_marks;
-            foreach (var command in commands.Append("mark" + _marks)) _process.StandardInput.WriteLine(command);
-            _process.StandardInput.Flush();
-            for (var waited = 0; waited < 180_000; waited += 200, Thread.Sleep(200))
-                lock (_output)
-                    if (_output.ToString() is var text && text.IndexOf(mark, StringComparison.Ordinal) is var at and >= 0)
-                    {
-                        _output.Clear();
-                        return text[..at];
-                    }
-            throw new TimeoutException(_output.ToString());
-        }
-
-        public void Dispose()
-        {
-            _process.StandardInput.WriteLine("quit");
-            _process.StandardInput.Flush();
-            if (!_process.WaitForExit(TimeSpan.FromMinutes(1))) _process.Kill(true);
-            _process.Dispose();
-        }
     }
 }

@@ -17,7 +17,7 @@ public class MailTranslationTests
         var output = AppHost.Run(AppHost.NewDataFolder(), [.. AddBob, "click " + subject, "wait 4", "click MessageTranslationButton", "wait 1", "click TranslationTargetAnchor",
             "click TranslationSelectOptions/TranslationRussian", "click TranslationStartButton", "wait 8", "show", "click TranslationStartButton", "wait 8", "show",
             "click " + other, "wait 3", "click " + subject, "wait 4", "show", "click TranslatedLanguageButton", "show"]);
-        var shows = AssistantHost.Shows(output);
+        var shows = AppHost.Shows(output);
         Assert.Contains("#TranslationStartButton \"TranslationStart\"", shows[^4]);
         Assert.Contains("#PlainBodyLabel \"Бодй оф план-", shows[^3]);
         Assert.Contains("#TranslatedLanguageButton \"TranslationRussian\"", shows[^2]);
@@ -41,7 +41,7 @@ public class MailTranslationErrorTests
         var output = AppHost.Run(AppHost.NewDataFolder(), [.. AddBob, "click " + longer, "wait 4", "click MessageTranslationButton", "wait 1", "click TranslationTargetAnchor",
             "click TranslationSelectOptions/TranslationEnglish", "show", "click TranslationOverlay/S0994", .. ServerToRussian, "click S0946",
             "click S0696", "click SettingsDirectory/S0605", "wait 1", "toggle PrivacyMaximum", "wait 3", "back", "wait 1", "click S1233", "wait 2", "click " + plain, "wait 4", .. ServerToRussian]);
-        var shows = AssistantHost.Shows(output);
+        var shows = AppHost.Shows(output);
         Assert.Contains("#TranslationHintLabel \"TranslationPairUnavailable\"", shows[^3]);
         Assert.Contains("#TranslationStartButton \"TranslationStart\" [disabled]", shows[^3]);
         Assert.Contains("Label \"TranslationTooLong\"", shows[^2]);

@@ -97,7 +97,7 @@ public class SettingsTests
     {
         var subject = MailServer.Unique("S2");
         MailServer.Send(subject);
-        var shows = Shows(AppHost.Run(AssistantHost.SignedIn(), [.. MailServer.AddBob, "click S0696", "click SettingsDirectory/S1233", "wait 1",
+        var shows = Shows(AppHost.Run(CloudHost.SignedIn(), [.. MailServer.AddBob, "click S0696", "click SettingsDirectory/S1233", "wait 1",
             "click MailAntivirusValueAnchor", "click AntivirusModeSuspicious", .. OpenPrivacy[1..], "toggle PrivacyMaximum", "click PrivacyConfirmCleanup", "wait 3", "back",
             "click S1233", "wait 3", "click " + subject, "wait 4", "click MessageTranslationButton", "wait 1", "click TranslationEngineAnchor", "click TranslationServer",
             "wait 1", "click TranslationStartButton", "wait 2", "show", "click S0946", "click " + subject + "/MailSelectionAvatar", "click AntivirusTitle", "wait 1", "show"]));

@@ -1,66 +1,11 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace VelriLia.Tests;
 
-/// <summary>
-/// Drives the host over standard input, as a person at the terminal does, so a step can use what
-/// an earlier one brought (an e-mail code from the servers' outbox, the code a sign-in page shows).
-/// </summary>
-internal sealed class DocumentSession : IDisposable
+/// <summary>Files a test gives the app to open: PDFs, office documents, any bytes.</summary>
+internal static class DocumentFiles
 {
-    private const string Outbox = "/var/log/velrilia-servers/cloud-outbox.log";
-    private readonly Process _process;
-    private readonly Task<string> _errors;
-    private int _mark;
-
-    public DocumentSession(string data)
-    {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "WindowsHost.dll"));
-        start.Environment["VELRILIA_DATA"] = data;
-        _process = Process.Start(start)!;
-        _errors = _process.StandardError.ReadToEndAsync();
-    }
-
-    /// <summary>Runs the commands and returns what they printed (a marker command ends each batch).</summary>
-    public string Do(params string[] commands)
-    {
-        var mark = "@@mark" + ++_mark;
-        foreach (var command in commands.Append(mark)) _process.StandardInput.WriteLine(command);
-        _process.StandardInput.Flush();
-        var output = new StringBuilder();
-        while (_process.StandardOutput.ReadLine() is { } line && !line.Contains(mark)) output.AppendLine(line);
-        return output.ToString();
-    }
-
-    /// <summary>Registers a new cloud account on the sign-in page shown, with the code e-mailed to it.</summary>
-    public void SignIn()
-    {
-        var email = $"j8-{Guid.NewGuid():N}@example.org";
-        Do("click _mode", $"type _email {email}", "type _password doc-pass-1", "type _confirm doc-pass-1", "toggle _consent", "click _submit", "wait 1");
-        var code = Regex.Matches(File.ReadAllText(Outbox), $@"to={Regex.Escape(email)} .*code (\d+)")[^1].Groups[1].Value;
-        Do($"type _code {code}", "click _confirm", "wait 2", "back");
-    }
-
-    /// <summary>Follows a link the app opened in the browser and reads the code the page shows.</summary>
-    public static string CodeFrom(string printed)
-    {
-        var url = Regex.Matches(printed, @"browser: (\S+[^\n]*)")[^1].Groups[1].Value.Trim().Replace(" ", "%20");
-        using var http = new HttpClient();
-        return Regex.Match(http.GetStringAsync(url).Result, @"id=result>(\d+)").Groups[1].Value;
-    }
-
-    public void Dispose()
-    {
-        try { _process.StandardInput.WriteLine("quit"); _process.StandardInput.Close(); } catch (IOException) { }
-        if (!_process.WaitForExit(TimeSpan.FromSeconds(30))) _process.Kill(true);
-        _ = _errors.Result;
-        _process.Dispose();
-    }
-
     /// <summary>A PDF of the given number of empty US Letter pages.</summary>
     public static string Pdf(string folder, string name, int pages)
     {
