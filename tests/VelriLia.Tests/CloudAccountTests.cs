@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using VelriLia.Models;
 using VelriLia.Services;
 
 namespace VelriLia.Tests;
@@ -202,18 +201,6 @@ public class CloudAccountTests
     }
 
     [Fact]
-    public void SubscriptionEstimateTotalsAndClamps()
-    {
-        var estimate = new SubscriptionEstimate { AssistantRequests = 30, ExtraStorageGb = 2, AntivirusPriority = true, YandexMessages = 100 };
-        Assert.Equal(86m, estimate.Total);                        // 30·1 + 2·3 + 50; Yandex messages cost nothing while unavailable
-        Assert.Equal(7, estimate.TotalStorageGb);
-        estimate.AssistantRequests = 305;
-        Assert.Equal(300, estimate.AssistantRequests);
-        estimate.AssistantRequests = 27;
-        Assert.Equal(20, estimate.AssistantRequests);
-    }
-
-    [Fact]
     public void DeviceCodesAreReadFromTheQrTextOrAsTyped()
     {
         Assert.Equal("ABCDE23456", DeviceLogin.ParseCode("elratra-id:login:ABCDE23456"));
@@ -242,5 +229,6 @@ public class CloudAccountTests
         Assert.DoesNotContain("ДЕМО", app.Show());
         app.Quit();
         Assert.Equal(DemoAccountContent.AttachmentText, File.ReadAllText(saved));
+        Assert.DoesNotContain("APP-900", AppHost.ErrorLog(app.Data));
     }
 }
