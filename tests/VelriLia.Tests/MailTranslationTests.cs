@@ -30,8 +30,8 @@ public class MailTranslationTests
     {
         var subject = Unique("plan");
         Send(subject);
-        var output = AppHost.Run(AssistantHost.SignedIn(), [.. AddBob, "click " + subject, "wait 4", .. MailTranslationErrorTests.ServerToRussian, "wait 20 TranslationRemaining", "show"]);
-        Assert.Contains("Label \"TranslationRemaining\"", AssistantHost.Shows(output)[^1]);
+        var output = AppHost.Run(CloudHost.SignedIn(), [.. AddBob, "click " + subject, "wait 4", .. MailTranslationErrorTests.ServerToRussian, "wait 20 TranslationRemaining", "show"]);
+        Assert.Contains("Label \"TranslationRemaining\"", AppHost.Shows(output)[^1]);
     }
 }
 
