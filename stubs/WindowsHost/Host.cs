@@ -18,7 +18,6 @@ public sealed class Host : IDisposable
 {
     private static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
     private readonly UiLoop _loop = new();
-    private readonly Queue<string> _pickedFiles = new();
     private readonly StringBuilder _printed = new();
     private readonly List<string> _errors = new();
     private readonly UiTree _tree;
@@ -39,7 +38,7 @@ public sealed class Host : IDisposable
         var folders = new HostFolders(dataFolder);
         folders.Apply();
         WindowsSurface.RegistryStore.DataFolder = folders.Registry;
-        Essentials.Install(_loop, folders, Print, NextFile);
+        Essentials.Install(_loop, folders, Print, WindowsSurface.PickerAnswers.Take);
         _loop.Unhandled += Unhandled;
         // Velopack finds the app installed as a Windows install would lay it out, under the data folder.
         Velopack.VelopackApp.Build().SetLocator(new VelopackInstall(Path.Combine(folders.Data, "Install", "VelriLia"),
@@ -134,11 +133,6 @@ public sealed class Host : IDisposable
     {
         lock (_printed) _printed.AppendLine(text);
         Echo?.Invoke(text);
-    }
-
-    private string? NextFile()
-    {
-        lock (_pickedFiles) return _pickedFiles.TryDequeue(out var path) ? path : null;
     }
 
     private (Element Element, Span? Span) Target(string target) =>
@@ -258,7 +252,7 @@ public sealed class Host : IDisposable
     {
         var (target, text) = Split(rest);
         var (element, _) = Target(target);
-        element = Nearest(element, x => x is InputView or DatePicker) ?? element;
+        element = Nearest(element, x => x is InputView or DatePicker or TimePicker) ?? element;
         var complete = text.EndsWith("\\n", StringComparison.Ordinal);
         if (complete) text = text[..^2];
         text = Unquote(text);
@@ -366,8 +360,7 @@ public sealed class Host : IDisposable
     private string File(string rest)
     {
         var path = Path.GetFullPath(Unquote(rest));
-        lock (_pickedFiles) _pickedFiles.Enqueue(path);
-        WindowsSurface.PickerAnswers.Next = path;
+        WindowsSurface.PickerAnswers.Add(path);
         return "next picker answers " + path;
     }
 

@@ -3,8 +3,8 @@
 // VELRILIA_DATA names the data folder (default ./velrilia-data) and VELRILIA_SCRIPT a file of
 // commands, else commands are read from standard input; each command's output is printed.
 // When the app restarts itself (a new process, then exit), the new process inherits the
-// environment and goes on after the script line that caused the restart, and this one waits
-// for it, so a script runs to its end across restarts.
+// environment and goes on after the script line that caused the restart (standard input: with
+// the lines not yet read), and this one waits for it, so a script runs to its end across restarts.
 using System.Diagnostics;
 using VelriLia.WindowsHost;
 
@@ -30,7 +30,7 @@ host.Start(HostFolders.Resolve(null));
 using var input = string.IsNullOrEmpty(script) ? Console.In : new StreamReader(script);
 for (var number = 1; !host.Quit && !exiting && input.ReadLine() is { } line; number++)
 {
-    if (number <= done) continue;
+    if (number <= done && !string.IsNullOrEmpty(script)) continue;
     Environment.SetEnvironmentVariable("VELRILIA_SCRIPT_LINE", number.ToString());
     if (!string.IsNullOrEmpty(script) && line.Trim().Length > 0) Console.WriteLine("> " + line.Trim());
     var output = host.Run(line);

@@ -1,16 +1,17 @@
 // Stands in for Windows.Storage (StorageFile, StorageFolder), Windows.Storage.Pickers and
-// WinRT.Interop: with no dialog, a picker answers with the path the host gave in
-// WindowsSurface.PickerAnswers.Next (null: the user cancelled); files and folders are local paths.
+// WinRT.Interop: with no dialog, a picker answers with the next path the host added to
+// WindowsSurface.PickerAnswers (none: the user cancelled); files and folders are local paths.
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 
 namespace WindowsSurface
 {
-    /// <summary>The host sets <see cref="Next"/> (its `file PATH` command); the next picker takes it.</summary>
+    /// <summary>The host adds one answer per `file PATH` command; the next picker that asks, of any kind, takes it.</summary>
     public static class PickerAnswers
     {
-        private static string? _next;
-        public static string? Next { get => Volatile.Read(ref _next); set => Volatile.Write(ref _next, value); }
-        internal static string? Take() => Interlocked.Exchange(ref _next, null);
+        private static readonly ConcurrentQueue<string> _answers = new();
+        public static void Add(string path) => _answers.Enqueue(path);
+        public static string? Take() => _answers.TryDequeue(out var path) ? path : null;
     }
 
     /// <summary>A picker that must be tied to a window handle before it is shown.</summary>
