@@ -250,6 +250,28 @@ public sealed class UiTree(Func<Window?> window)
         return output.ToString().TrimEnd();
     }
 
+    /// <summary>What a click at the middle of the element reaches: the topmost laid-out visible element there that takes input.</summary>
+    public VisualElement? Under(VisualElement element)
+    {
+        if (Top is not { } page || Bounds(element)?.Center is not { } middle) return null;
+        var visible = new List<VisualElement>();
+        Collect(page, visible, true);
+        return visible.LastOrDefault(e => !e.InputTransparent && Bounds(e) is { } b
+            && b.Left <= middle.X && middle.X <= b.Right && b.Top <= middle.Y && middle.Y <= b.Bottom);
+    }
+
+    /// <summary>The element's bounds on the page, or null when it or a container around it was not laid out.</summary>
+    private static Rect? Bounds(VisualElement element)
+    {
+        var bounds = element.Frame;
+        for (Element? e = element; e is VisualElement visual; e = e.Parent)
+        {
+            if (visual.Width < 0) return null;
+            if (visual != element) bounds = bounds.Offset(visual.X, visual.Y);
+        }
+        return bounds;
+    }
+
     /// <summary>The visible element a TARGET names: x:Name first, then exact text, then text ignoring case, then part of a text,
     /// then the last of that type ("Switch:9" the ninth). TEXT#N names the N-th element whose text is exactly TEXT.
     /// SCOPE/TARGET looks inside what SCOPE names (the whole row when it is in a list).</summary>
