@@ -153,7 +153,8 @@ public sealed class Host : IDisposable
     {
         var (element, span) = Target(Unquote(rest));
         if (span is not null) return Tap(span.GestureRecognizers, (View)element) ? "clicked " + span.Text : "nothing to click";
-        // An input-transparent element (a row's switch) lets the click through to what lies under it.
+        // An input-transparent element (a row's switch) lets the click through to what lies under it;
+        // one with gesture recognizers of its own (the app's tappable icons) still takes it here.
         if (element is VisualElement { InputTransparent: true } clear and not View { GestureRecognizers.Count: > 0 } && _tree.Under(clear) is { } under) element = under;
         // A link in a web view: the platform asks the view before it navigates.
         if (element is WebView web && Regex.Match(UiTree.TextOf(web), "href=\"([^\"]*" + Regex.Escape(Unquote(rest)) + "[^\"]*)\"") is { Success: true } link)
