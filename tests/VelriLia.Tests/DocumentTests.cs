@@ -85,7 +85,7 @@ public class DocumentTests
         var opened = app.Run("click S0982");
         Assert.Matches(@"open file: .*windows-external-copies.*sheet\.xlsx", opened);
         // Each `file` answers one picker: the saves took theirs, the next open gets the file given for it.
-        Assert.Contains("#_pages \"1 / 2\"", app.Do("file " + DocumentSession.Pdf(data, "next.pdf", 2), "click S0992", "wait 1", "show"));
+        Assert.Contains("#_pages \"1 / 2\"", app.Run("file " + DocumentFiles.Pdf(data, "next.pdf", 2), "click S0992", "wait 1", "show"));
     }
 
     [Fact]
