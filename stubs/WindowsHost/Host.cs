@@ -106,9 +106,11 @@ public sealed class Host : IDisposable
                 "back" => _loop.Invoke(Back),
                 "drag" => _loop.Invoke(() => Drag(rest)),
                 "scroll" => _loop.Invoke(() => Scroll(rest)),
+                "pull" => _loop.Invoke(() => Pull(rest)),
                 "file" => File(rest),
                 "quit" => _loop.Invoke(Close),
                 "close" => _loop.Invoke(CloseButton),
+                "tray" => _loop.Invoke(Tray),
                 _ => "unknown command: " + verb,
             };
         }
@@ -222,6 +224,20 @@ public sealed class Host : IDisposable
         list.SendScrolled(new ItemsViewScrolledEventArgs { VerticalDelta = 600, VerticalOffset = 600, LastVisibleItemIndex = last, CenterItemIndex = last });
         if (list.RemainingItemsThreshold >= 0) list.SendRemainingItemsThresholdReached();
         return "scrolled " + Describe(list) + " to item " + last;
+    }
+
+    /// <summary>The user pulls a list down to refresh it: the refresh view around it starts refreshing, as the platform's does.</summary>
+    private string Pull(string rest)
+    {
+        var (element, _) = Target(Unquote(rest));
+        for (Element? e = element; e is not null and not Page; e = e.Parent)
+            if (e is RefreshView refresh)
+            {
+                if (!refresh.IsEnabled || !refresh.IsRefreshEnabled) return "disabled";
+                ((IRefreshView)refresh).IsRefreshing = true;
+                return "pulled " + Describe(element);
+            }
+        return "nothing to pull: " + Describe(element);
     }
 
     private static object? Invoke(object on, string name, params object?[] args) =>
@@ -389,6 +405,11 @@ public sealed class Host : IDisposable
         Window?.Handler?.PlatformView is Microsoft.UI.Xaml.Window native && !native.AppWindow.CloseRequested()
             ? "window hidden, the app keeps running" : Close();
 
+    /// <summary>The user's click on the app's icon in the notification area.</summary>
+    private string Tray() =>
+        !WindowsSurface.NotificationArea.Click() ? "no notification-area icon"
+        : Window?.Handler?.PlatformView is Microsoft.UI.Xaml.Window { AppWindow.IsVisible: true } ? "window shown" : "clicked the notification-area icon";
+
     private string Describe(Element element)
     {
         var text = UiTree.TextOf(element);
@@ -405,9 +426,16 @@ public sealed class Host : IDisposable
 
     private sealed class CommandException(string message) : Exception(message);
 
-    /// <summary>The window's handler, whose PlatformView is the native window the code parents its pickers to.</summary>
+    /// <summary>The window's handler, whose PlatformView is the native window the code parents its pickers to.
+    /// Hiding and showing its frame stop and resume the window, as the platform's visibility change does.</summary>
     private sealed class SurfaceWindowHandler() : ElementHandler<IWindow, Microsoft.UI.Xaml.Window>(ElementMapper)
     {
         protected override Microsoft.UI.Xaml.Window CreatePlatformElement() => new();
+
+        protected override void ConnectHandler(Microsoft.UI.Xaml.Window platformView) => platformView.AppWindow.Changed += (frame, e) =>
+        {
+            if (e.DidVisibilityChange && frame.IsVisible) VirtualView.Resumed();
+            else if (e.DidVisibilityChange) VirtualView.Stopped();
+        };
     }
 }

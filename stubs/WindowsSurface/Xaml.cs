@@ -28,13 +28,24 @@ namespace Microsoft.UI.Windowing
 {
     public sealed class AppWindowClosingEventArgs : EventArgs { public bool Cancel { get; set; } }
 
-    /// <summary>The window's frame: the host's close button raises Closing through <see cref="CloseRequested"/>.</summary>
+    public sealed class AppWindowChangedEventArgs : EventArgs { public bool DidVisibilityChange { get; init; } }
+
+    /// <summary>The window's frame: the host's close button raises Closing through <see cref="CloseRequested"/>;
+    /// hiding and showing it raise Changed, which the host turns into the window's Stopped and Resumed.</summary>
     public sealed class AppWindow
     {
         public bool IsVisible { get; private set; } = true;
         public event Windows.Foundation.TypedEventHandler<AppWindow, AppWindowClosingEventArgs>? Closing;
-        public void Hide() => IsVisible = false;
-        public void Show() => IsVisible = true;
+        public event Windows.Foundation.TypedEventHandler<AppWindow, AppWindowChangedEventArgs>? Changed;
+        public void Hide() => SetVisible(false);
+        public void Show() => SetVisible(true);
+
+        private void SetVisible(bool visible)
+        {
+            if (IsVisible == visible) return;
+            IsVisible = visible;
+            Changed?.Invoke(this, new AppWindowChangedEventArgs { DidVisibilityChange = true });
+        }
 
         /// <summary>The user closed the window: true when the app let it close.</summary>
         public bool CloseRequested()

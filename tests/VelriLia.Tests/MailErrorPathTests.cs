@@ -11,7 +11,7 @@ namespace VelriLia.Tests;
 /// <summary>Error paths of M5, M10 and M11 on a server folder of bob's mailbox made for the test.</summary>
 public class MailErrorPathTests
 {
-    private static string[] OpenFolder(string folder) => [.. AddBob, "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "click " + folder, "wait 10"];
+    internal static string[] OpenFolder(string folder) => [.. AddBob, "click icon Menu", "click ServerFoldersList/" + Bob, "wait 8", "click " + folder, "wait 10"];
 
     [Fact]
     public void M5_SearchHitOfAFolderWhoseUidValidityChangedIsRefused()

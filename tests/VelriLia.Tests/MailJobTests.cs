@@ -39,6 +39,41 @@ public class MailJobTests
         Assert.Contains("Label \"" + subject + "\"", Shows(output)[^1]);
     }
 
+    /// <summary>Opens a new server folder of bob's in the running host, runs the commands, then appends a message there.</summary>
+    private static (string Folder, string Subject, string Output) DeliverToOpenFolder(MailErrorPathTests.LiveHost host, string prefix, params string[] commands)
+    {
+        string folder = Unique(prefix), subject = Unique(prefix);
+        MailBrowseTests.Append(folder);
+        var output = host.Run([.. MailErrorPathTests.OpenFolder(folder), .. commands]);
+        MailBrowseTests.Append(folder, (Ann, subject, MessageFlags.None, null));
+        return (folder, subject, output);
+    }
+
+    [Fact]
+    public void M3_S1_S6_TheTrayIconShowsTheHiddenWindowWithTheMailThatCameMeanwhileAndBehindThePin()
+    {
+        using var host = new MailErrorPathTests.LiveHost(AppHost.NewDataFolder());
+        var (folder, subject, hidden) = DeliverToOpenFolder(host, "M3tray", "close");
+        var shown = host.Run("tray", "wait 20 " + subject, "show");
+        MailBrowseTests.Drop(folder);
+        var locked = host.Run("click S0696", "click SettingsDirectory/S0149", "toggle S0494", "type S0890 123456", "type S1126 123456", "click S1491",
+            "close", "tray", "show");
+        Assert.EndsWith("window hidden, the app keeps running\n", hidden);
+        Assert.StartsWith("window shown", shown);
+        Assert.Contains("Label \"" + subject + "\"", LastShow(shown));
+        Assert.Contains("window shown\nwindow: PinUnlockPage", locked);
+    }
+
+    [Fact]
+    public void M3_PullToRefreshListsMailOfAFolderIdleDoesNotWatch()
+    {
+        using var host = new MailErrorPathTests.LiveHost(AppHost.NewDataFolder());
+        var (folder, subject, _) = DeliverToOpenFolder(host, "M3pull");
+        var output = host.Run("pull InboxCollection", "wait 20 " + subject, "show");
+        MailBrowseTests.Drop(folder);
+        Assert.Contains("Label \"" + subject + "\"", LastShow(output));
+    }
+
     [Fact]
     public void M5_HtmlBodyIsSanitisedReadOnTheServerLinksGoToTheLauncherAndTheBackgroundChanges()
     {
