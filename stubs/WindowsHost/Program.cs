@@ -30,7 +30,7 @@ host.Start(HostFolders.Resolve(null));
 using var input = string.IsNullOrEmpty(script) ? Console.In : new StreamReader(script);
 for (var number = 1; !host.Quit && !exiting && input.ReadLine() is { } line; number++)
 {
-    if (number <= done) continue;
+    if (!string.IsNullOrEmpty(script) && number <= done) continue;
     Environment.SetEnvironmentVariable("VELRILIA_SCRIPT_LINE", number.ToString());
     if (!string.IsNullOrEmpty(script) && line.Trim().Length > 0) Console.WriteLine("> " + line.Trim());
     var output = host.Run(line);

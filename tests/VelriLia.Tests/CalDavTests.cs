@@ -168,6 +168,20 @@ public class CalDavTests
     }
 
     [Fact]
+    public void C8_ReportAfterAFailedSyncOpensABannerThatAnswers()
+    {
+        var data = AppHost.NewDataFolder();
+        AppHost.Run(data, ["wait 2", "click S0564", "wait 1", .. Connect("ann@yandex.ru", "ann-app-pass", "Ann " + CalendarTests.Id())]);
+        // The server refuses the stored password from now on, so the next sync fails.
+        var store = Path.Combine(data, "User Name", "app.velrilia.client", "Settings", "securestorage.json");
+        File.WriteAllText(store, File.ReadAllText(store).Replace("ann-app-pass", "wrong-pass"));
+        var shows = Shows(AppHost.Run(data, "wait 2", "click S0696", "wait 1", "click S0564#2", "wait 1", "click S1394", "wait 2", "click S1219#3", "wait 1",
+            "click S1401", "wait 10 S0469", "click S0469", "wait 1", "click S1016", "wait 2", "show", "click S0469", "wait 1", "show"));
+        Assert.Contains("Button #_send \"S1010\"\n", shows[0]);
+        Assert.DoesNotContain("ErrorReportBanner", shows[1]);
+    }
+
+    [Fact]
     public void C8_ServerEditsAndDeletionsFollowBothWays()
     {
         var data = AppHost.NewDataFolder();

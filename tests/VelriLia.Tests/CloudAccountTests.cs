@@ -22,6 +22,20 @@ public class CloudAccountTests
     }
 
     [Fact]
+    public void K1_K6_RegisteringASecondAccountWithTheCodeRestartsOnItsProfile()
+    {
+        string first = CloudHost.NewEmail("k1a"), second = CloudHost.NewEmail("k1b");
+        using var app = new CloudHost(AppHost.NewDataFolder());
+        app.Register(first).Do("click S0322", "click S0321", "type _email " + second, "type _password secret123", "type _confirm secret123", "click _submit")
+            .Code(second, "register", "_code").Do("click S1188");
+        Assert.Contains("Label \"S0350\"", app.Await("S0350"));
+        app.Do("click S1310");
+        app.Quit();
+        Assert.Contains(SignedIn + second + "\"", AppHost.Run(app.Data, "click S0696", "click S0124", "show"));
+        Assert.Equal("", AppHost.ErrorLog(app.Data));
+    }
+
+    [Fact]
     public void SignInAndRecoveryErrorsShowTheirMessages()
     {
         var data = AppHost.NewDataFolder();

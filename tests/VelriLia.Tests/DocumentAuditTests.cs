@@ -9,7 +9,7 @@ using VelriLia.WindowsHost;
 
 namespace VelriLia.Tests;
 
-/// <summary>Issue 8's error paths that no job test takes: recent cloud rows (D3, D5), a silent S3 endpoint (D4), upload listings (D6), folder download (D7), refused cache changes (D8).</summary>
+/// <summary>Issue 8's error paths that no job test takes: a silent S3 endpoint (D4), upload listings (D6), folder download (D7), refused cache changes (D8).</summary>
 public class DocumentAuditTests : IDisposable
 {
     private readonly string _root = Path.Combine("/var/lib/velrilia-servers/files", "audit-" + Guid.NewGuid().ToString("N")[..8]);
@@ -19,37 +19,32 @@ public class DocumentAuditTests : IDisposable
     private static string Window(string output, int index) => output.Split("window: ")[index];
 
     [Fact]
-    public void D3_D4_D5_D6_D8_GoneCloudRowsSilentServerNoUploadTargetAndRefusedCacheChanges()
+    public void D4_D6_D8_SilentServerNoUploadTargetAndRefusedCacheChanges()
     {
         // An S3 endpoint that takes the connection and never answers.
         using var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
         var data = AppHost.NewDataFolder();
         var app = Path.Combine(data, "User Name", "app.velrilia.client");
-        string Row(string name, char hash, string account) => $$"""{"Id":"{{hash}}","Name":"{{name}}","Hash":"{{new string(hash, 64)}}","Bytes":10,"OpenedUtc":"2026-01-0{{hash}}T10:00:00Z","CloudAccountId":"{{account}}","CloudPath":"/{{name}}","CloudLabel":"SFTP · gone"}""";
         // A history that cannot be rewritten: clearing it fails.
         Directory.CreateDirectory(Path.Combine(app, "Data", "recent-documents.json.tmp"));
-        File.WriteAllText(Path.Combine(app, "Data", "recent-documents.json"), $"[{Row("signed.pdf", '1', "sovacloud:u1")},{Row("gone.pdf", '2', "sftp-gone")}]");
+        File.WriteAllText(Path.Combine(app, "Data", "recent-documents.json"), $$"""[{"Id":"1","Name":"local.pdf","Hash":"{{new string('1', 64)}}","Bytes":10,"OpenedUtc":"2026-01-01T10:00:00Z"}]""");
         var cache = Directory.CreateDirectory(Path.Combine(app, "Cache", "document-preview")).FullName;
         for (var i = 3; i <= 5; i++)
             using (var file = File.Create(Path.Combine(cache, new string((char)('0' + i), 64) + ".pdf"))) file.SetLength(100L << 20);
 
-        var output = AppHost.Run(data, "click S0404", "click S1627", "click signed.pdf", "wait 1", "show", "click gone.pdf", "wait 1", "show",
-            "click S0696", "click _groups/S0404", "wait 2", "type _limit 100\\n", "show", "type _limit 150\\n", "wait 2", "show", "click S0994", "wait 2", "show",
+        var output = AppHost.Run(data, "click S0696", "click _groups/S0404", "wait 2", "type _limit 100\\n", "show", "type _limit 150\\n", "wait 2", "show", "click S0994", "wait 2", "show",
             "click S1034", "click S1030", "wait 2", "show", "click S0404", "click S1627", "click S1419", "wait 2", "show", "click S0463", "wait 1",
             "click S0896", "click S1176", "click S0391", "click S3", $"type _host https://s3.example:{((IPEndPoint)silent.LocalEndpoint).Port}", "type _bucket b",
             "type _remoteLogin k", "type _remoteSecret s", "click _connect", "wait 50", "show");
-        Assert.Contains("Label \"SFTP · gone\"", Window(output, 1));
-        Assert.Contains("Label \"S0239\"", Window(output, 1));
-        Assert.Contains("Label \"S1163\"", Window(output, 2));
-        Assert.Contains("#_status \"S1614\"", Window(output, 3));
-        Assert.Contains("Label \"S1620\"", Window(output, 4));
-        Assert.Contains("#_status \"S0623\"", Window(output, 5));
-        Assert.DoesNotContain("#_limit \"150\"", Window(output, 5));
+        Assert.Contains("#_status \"S1614\"", Window(output, 1));
+        Assert.Contains("Label \"S1620\"", Window(output, 2));
+        Assert.Contains("#_status \"S0623\"", Window(output, 3));
+        Assert.DoesNotContain("#_limit \"150\"", Window(output, 3));
         Assert.Equal(3, Directory.GetFiles(cache).Length);
-        Assert.Contains("#_status \"S0738\"", Window(output, 6));
-        Assert.Contains("#_status \"S1166\"", Window(output, 7));
-        Assert.Contains("#_status \"RemoteTimeout\"", Window(output, 8));
+        Assert.Contains("#_status \"S0738\"", Window(output, 4));
+        Assert.Contains("#_status \"S1166\"", Window(output, 5));
+        Assert.Contains("#_status \"RemoteTimeout\"", Window(output, 6));
     }
 
     [Fact]

@@ -135,6 +135,22 @@ public class DocumentTests
     }
 
     [Fact]
+    public void D6_TheSelectedDocumentsUploadToYandexDisk()
+    {
+        var data = AppHost.NewDataFolder();
+        var names = new[] { "a", "b" }.Select(n => $"d6{n}-{Guid.NewGuid():N}.pdf").ToArray();
+        using var app = new CloudHost(data);
+        app.Do("click S0404", "click S0896", "click S1176", "click S0391", "click _authorize");
+        app.Until(@"browser: (https://oauth\.yandex\.ru/\S+)");
+        app.Do($"type _code {DocumentSession.CodeFrom(app.Output)}", "click _connect", "wait 3", "click S0404", "click S1627");
+        foreach (var name in names) app.Do("file " + DocumentSession.Pdf(data, name, 1), "click S0992", "wait 1", "click S0404", "click S1627");
+        app.Do("click PDF", "click S0311", "click S1420", "click \"S1703 · ann@yandex.ru\"", "wait 2", "click _upload");
+        app.Await("DocumentsPanel");
+        foreach (var name in names) Assert.True(File.Exists(Path.Combine("/var/lib/velrilia-servers/cloud/disk/ann@yandex.ru", name)), app.Output);
+        app.Quit();
+    }
+
+    [Fact]
     public void D4_RefusedConnections()
     {
         var data = AppHost.NewDataFolder();

@@ -10,19 +10,17 @@ public class HomeHelpBranchTests
     static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
 
     [Fact]
-    public void TwentyFirstWidgetDisplayNameAddressRateLimitAndLogsWithReportsOffAreRefused()
+    public void TwentyFirstWidgetDisplayNameAddressAndRateLimitAreRefused()
     {
         var data = AppHost.NewDataFolder();
         var shows = Shows(AppHost.Run(data, ["click S0333", "click S0219", .. Enumerable.Repeat<string[]>(["click S0387", "click S1491"], 18).SelectMany(c => c),
-            "click S0387", "show", "click S1226", "click S0664",
-            "click S0696", "click S1027", "click ErrorReportingValueAnchor", "click S0833", "click _settingsBack",
+            "click S0387", "show", "click S1226", "click S0664", "click S0696",
             "click S0878", "toggle S1214S1224", "click S0664", "click S1224",
             "type _email Me <me@example.org>", "type _message Sync stops", "click _consent", "click _send", "show",
-            "type _email me@example.org", "type _message Sync stops #status=429", "click _send", "wait 2", "show", "click _logs", "click S1010", "wait 1", "show"]));
+            "type _email me@example.org", "type _message Sync stops #status=429", "click _send", "wait 2", "show"]));
         Assert.Contains("Label \"S0647\"", shows[0]);
         Assert.Contains("#_status \"HelpInvalidEmail\"", shows[1]);
         Assert.Contains("#_status \"S1435\"", shows[2]);
-        Assert.Contains("#_status \"PrivacyReportsBlocked\"", shows[3]);
     }
 
     [Fact]

@@ -96,11 +96,11 @@ public sealed class CalendarSyncSettingsPage : CalendarConnectionPage
                 await Run(async (ct, valid) => await calendar.SynchronizeAsync(ct), false);
                 await Refresh();
             }, true);
-            var reportButton = DocumentUi.Button(L.Get("S1016"), async () =>
+            var reportButton = DocumentUi.Button(L.Get("S1016"), (Action)(async () =>
             {
                 if (calendar.LastSyncFailure is { } failure && !await ErrorReportPrompt.RequestCalendarReportAsync(failure))
                     await AppDialogs.AlertAsync(DialogOwner, L.Get("S1026"), L.Get("S1018"), L.Get("S1226"));
-            });
+            }));
             void RefreshSyncButton()
             {
                 syncButton.IsEnabled = !calendar.IsSynchronizing;

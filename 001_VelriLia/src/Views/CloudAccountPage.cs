@@ -533,9 +533,16 @@ public sealed class CloudAccountPage : EmbeddedSettingsPage
     private async Task<bool> VerifyAsync(string email, string purpose,
         Func<string?, string, Task> action)
     {
-        var page = new EmailCodePage(email, purpose, action);
+        // A sign-in that switches profile lets the code page close; the restart comes from RunAsync.
+        ProfileStorage.RestartRequiredException? restart = null;
+        var page = new EmailCodePage(email, purpose, async (id, code) =>
+        {
+            try { await action(id, code); }
+            catch (ProfileStorage.RestartRequiredException ex) { restart = ex; }
+        });
         await ActiveNavigation.PushModalAsync(page);
-        return await page.Completion;
+        var confirmed = await page.Completion;
+        return restart is null ? confirmed : throw restart;
     }
 
     /// <summary>

@@ -160,6 +160,7 @@ public sealed partial class DocumentCloudUploadPage : ContentPage
                     _rows.Add(DocumentUi.Button(DocumentCloudClient.ProviderName(account.Provider) + " · " + account.Label, () =>
                     {
                         _account = account;
+                        _path = DocumentCloudClient.Root(account.Provider);
                         _ = LoadAsync();
                     }));
                 _status.Text = accounts.Count == 0 ? L.Get("S1166") : L.Get("S0304");

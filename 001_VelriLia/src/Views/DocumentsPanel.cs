@@ -130,9 +130,10 @@ public sealed class DocumentsPanel : ContentView
         _clouds.IsVisible=_filter==2;
         _clouds.SetActive(IsVisible&&_filter==2);
         _empty.Text=_filter==0?L.Get("S0498"):L.Get("S0972");
-        // Filter 0 shows only mail attachments, filter 1 local and cloud files, and filter 2 leaves
-        // the list empty because the clouds view covers the same grid row.
-        _list.ItemsSource=_documents.Where(d=>(_filter==0&&d.FromMail)||(_filter==1&&!d.FromMail)).ToArray();
+        // Cloud items never appear in the list. Filter 0 shows only mail attachments, filter 1
+        // only local files, and filter 2 leaves the list empty because the clouds view covers the
+        // same grid row.
+        _list.ItemsSource=_documents.Where(d=>!d.FromCloud&&((_filter==0&&d.FromMail)||(_filter==1&&!d.FromMail))).ToArray();
         var visible=((IEnumerable<RecentDocument>)_list.ItemsSource).Select(d=>d.Id).ToHashSet();
         // Selected ids whose document is no longer visible are dropped. Without this, a hidden
         // document could still be deleted, shared or uploaded through the action bar after
@@ -169,7 +170,7 @@ public sealed class DocumentsPanel : ContentView
         };
         DocumentUi.Surface(_actions,true);
         _actions.Add(_count);
-        _actions.Add(DocumentUi.IconButton(ThinIcon.Cloud,L.Get("S1420"),()=>UploadDocumentsAsync(Selected())),4,0);
+        _actions.Add(DocumentUi.IconButton(ThinIcon.Cloud,L.Get("S1420"),()=>{_=UploadDocumentsAsync(Selected());}),4,0);
         _actions.Add(DocumentUi.IconButton(ThinIcon.Delete,L.Get("S1581"),()=>DeleteDocumentsAsync(Selected())),1,0);
         _actions.Add(DocumentUi.IconButton(ThinIcon.Share,L.Get("S1146"),ShareDocumentsAsync),2,0);
         _actions.Add(DocumentUi.IconButton(ThinIcon.Close,L.Get("S0996"),()=>

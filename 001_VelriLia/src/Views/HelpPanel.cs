@@ -298,10 +298,6 @@ public sealed class HelpPanel : ContentView
                     ? L.F("HelpLogsSent", sent)
                     : L.F("HelpLogsPartial", sent, total));
         }
-        catch (InvalidOperationException ex)
-        {
-            Status(ex.Message);
-        }
         catch
         {
             Status(L.Get("S0775"));
