@@ -228,10 +228,22 @@ http {
   client_max_body_size 0;
   ssl_certificate $CRT;
   ssl_certificate_key $KEY;
+  # A Yandex OAuth token ("Authorization: OAuth ...") on caldav.yandex.ru is checked by the OAuth stand-in (CloudStandIn)
+  # and reaches radicale as its user's password; passwords pass unchanged.
+  map \$http_authorization \$yandex_token { "~^OAuth\s+(?<t>\S+)\$" \$t; }
+  map "\$host \$yandex_user" \$caldav_authorization { default \$http_authorization;$(while IFS=: read -r u p; do
+    printf ' "caldav.yandex.ru %s" "Basic %s";' "$u" "$(printf '%s:%s' "$u" "$p" | base64 -w0)"; done <"$S/radicale.users") }
   server {
     listen 127.0.0.1:443 ssl;
     server_name caldav.yandex.ru calendar.mail.ru;
-    location / { proxy_pass http://127.0.0.1:5232; proxy_set_header Host \$host; proxy_set_header X-Forwarded-Proto https; }
+    location / {
+      auth_request /yandex-token; auth_request_set \$yandex_user \$upstream_http_x_email; proxy_set_header Authorization \$caldav_authorization;
+      proxy_pass http://127.0.0.1:5232; proxy_set_header Host \$host; proxy_set_header X-Forwarded-Proto https;
+    }
+    location = /yandex-token {
+      internal; if (\$yandex_token = "") { return 204; }
+      proxy_pass http://127.0.0.1:8088/oauth2/tokeninfo?access_token=\$yandex_token; proxy_pass_request_body off; proxy_set_header Content-Length "";
+    }
   }
   server {
     listen 127.0.0.1:443 ssl;
@@ -323,16 +335,21 @@ if [ -n "$MOTO" ]; then
   fi
 else echo "s3: moto_server not found (pip package moto), S3 skipped" >&2; fi
 
-# --- CloudStandIn (ASP.NET Core) on 127.0.0.1:8088 for every other HTTPS host
-proj=$(ls "$HERE"/CloudStandIn/*.csproj 2>/dev/null | head -1 || true); name=$(basename "${proj:-x}" .csproj)
+# --- CloudStandIn (ASP.NET Core) on 127.0.0.1:8088 for every other HTTPS host, restarted when its sources or the app's
+# files it reads (the consent document, the assistant's functions) differ from those it runs with; it is built beside
+# the running copy, so it is down only while it restarts
+proj=$(ls "$HERE"/CloudStandIn/*.csproj 2>/dev/null | head -1 || true); name=$(basename "${proj:-x}" .csproj); repo=$(cd "$HERE/../.." && pwd)
+stamp=$(cat "$HERE"/CloudStandIn/*.* "${CLOUD_STANDIN_CONSENT:-$repo/001_VelriLia/src/Resources/Raw/Legal/consent.json}" \
+  "$repo/001_VelriLia/src/Resources/AssistantFunctions.json" 2>/dev/null | sha256sum || true)
 if [ -z "$proj" ]; then echo "cloud: stubs/servers/CloudStandIn not present, the API hosts answer 502" >&2
-elif ! running cloud; then
-  if dotnet build -nologo -v q -c Release -nodeReuse:false -p:UseSharedCompilation=false --artifacts-path "$S/cloud-build" "$proj" >"$LOG/cloud-build.log" 2>&1; then
-    cd "$HERE/CloudStandIn"; ASPNETCORE_URLS=http://127.0.0.1:8088 CLOUD_STANDIN_DATA=$S/cloud CLOUD_STANDIN_LOG=$LOG/cloud-outbox.log \
-      CLOUD_STANDIN_REPO=$(cd ../../.. && pwd) start cloud dotnet "$S/cloud-build/bin/$name/release/$name.dll" --port 8088
-    port_up 8088 || echo "cloud: not listening on 8088, see $LOG/cloud.log" >&2
-  else echo "cloud: build failed, see $LOG/cloud-build.log" >&2; fi
-else echo "cloud: already running (pid $(cat "$RUN/cloud.pid"))"; fi
+elif running cloud && [ "$(cat "$RUN/cloud.stamp" 2>/dev/null)" = "$stamp" ]; then echo "cloud: already running (pid $(cat "$RUN/cloud.pid"))"
+elif dotnet build -nologo -v q -c Release -nodeReuse:false -p:UseSharedCompilation=false --artifacts-path "$S/cloud-next" "$proj" >"$LOG/cloud-build.log" 2>&1; then
+  if running cloud; then p=$(cat "$RUN/cloud.pid"); kill -- "-$p"; while kill -0 "$p" 2>/dev/null; do sleep 0.2; done; fi
+  rm -rf "$S/cloud-build"; mkdir -p "$S/cloud-build"; cp -a "$S/cloud-next/bin" "$S/cloud-build/"; echo "$stamp" >"$RUN/cloud.stamp"
+  cd "$HERE/CloudStandIn"; ASPNETCORE_URLS=http://127.0.0.1:8088 CLOUD_STANDIN_DATA=$S/cloud CLOUD_STANDIN_LOG=$LOG/cloud-outbox.log \
+    CLOUD_STANDIN_REPO=$repo start cloud dotnet "$S/cloud-build/bin/$name/release/$name.dll" --port 8088
+  port_up 8088 || echo "cloud: not listening on 8088, see $LOG/cloud.log" >&2
+else echo "cloud: build failed, see $LOG/cloud-build.log" >&2; fi
 
 # --- summary
 status() { (exec 3<>/dev/tcp/127.0.0.1/$2) 2>/dev/null && echo "  up    $1" || echo "  DOWN  $1"; }

@@ -1,7 +1,7 @@
 // Stands in for Yandex OAuth (oauth.yandex.ru: the consent page the user opens, /token), the Yandex profile
 // (login.yandex.ru/info), Yandex Disk (cloud-api.yandex.net/v1/disk/resources, with real files under <data>/disk
 // and its upload/download hosts), the VK ID and Telegram pages that a user opens in the browser, and a token-info
-// call for mail servers that check Yandex OAuth tokens (GET /oauth2/tokeninfo?access_token=...).
+// call for mail and CalDAV servers that check Yandex OAuth tokens (GET /oauth2/tokeninfo?access_token=...).
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -54,11 +54,15 @@ public static class Yandex
         app.MapGet("/info", (HttpContext c) => Owner(c) is { } email
             ? Results.Json(new { id = Store.Sha256(email)[..16], login = email.Split('@')[0], default_email = email, emails = new[] { email } })
             : Results.Json(new { error = "invalid_token" }, statusCode: 401)).RequireHost("login.yandex.ru");
-        app.MapGet("/oauth2/tokeninfo", (string? access_token) =>
+        // The CalDAV front (nginx auth_request) takes the token's user from the X-Email header.
+        app.MapGet("/oauth2/tokeninfo", (HttpContext c, string? access_token) =>
         {
             lock (Store.Gate)
-                return Store.Db.OAuthTokens.TryGetValue(access_token ?? "", out var g) && g.Expires > Store.Now
-                    ? Results.Json(new { active = true, email = g.Email }) : Results.Json(new { active = false }, statusCode: 401);
+            {
+                if (!Store.Db.OAuthTokens.TryGetValue(access_token ?? "", out var g) || g.Expires <= Store.Now) return Results.Json(new { active = false }, statusCode: 401);
+                c.Response.Headers["X-Email"] = g.Email;
+                return Results.Json(new { active = true, email = g.Email });
+            }
         });
 
         var disk = app.MapGroup("/v1/disk/resources").RequireHost("cloud-api.yandex.net");
