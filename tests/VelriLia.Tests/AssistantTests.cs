@@ -24,6 +24,14 @@ public class AssistantTests
     }
 
     [Fact]
+    public void A1_TaskInAnUnknownGroupIsRefused()
+    {
+        var data = AssistantHost.SignedIn();
+        var output = AppHost.Run(data, ["wait 2", "click S0135", "wait 1", .. Ask("create task \"pay rent\" in group \"Nowhere\""), "show"]);
+        Assert.Contains("Label #_status \"S0340\"", AssistantHost.Shows(output)[0]);
+    }
+
+    [Fact]
     public void A2_FoundMailIsListedAndOpensBesideTheChat()
     {
         var data = AssistantHost.SignedIn(withMail: true);

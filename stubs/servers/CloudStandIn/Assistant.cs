@@ -176,6 +176,9 @@ public static partial class Assistant
             args[key] = value;
         }
 
+        // A group the text names ("in group \"Work\"", "в группе «Работа»") is taken out before the title is read from the rest.
+        var group = name.StartsWith("create_", StringComparison.Ordinal) ? GroupName().Match(text) : Match.Empty;
+        if (group.Success) text = text.Remove(group.Index, group.Length);
         var date = IsoDate().Match(text) is { Success: true } iso && DateOnly.TryParseExact(iso.Value, "yyyy-MM-dd", out var d) ? d
             : Has(text, "послезавтра", "day after tomorrow") ? today.AddDays(2)
             : Has(text, "завтра", "tomorrow") ? today.AddDays(1)
@@ -190,6 +193,7 @@ public static partial class Assistant
             Set("date", dateText ?? today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             var title = quoted ?? (text.Contains(':') ? text[(text.IndexOf(':') + 1)..] : CommandWords().Replace(text, " "));
             Set("title", Regex.Replace(title, @"\s+", " ").Trim() is { Length: > 0 } t ? t : name);
+            if (group.Success) Set("group", group.Groups.Cast<Group>().Skip(1).First(g => g.Success).Value);
             if (Has(text, "еженедельно", "каждую неделю", "weekly", "every week")) Set("recurrence", "weekly");
             else if (Has(text, "ежемесячно", "каждый месяц", "monthly", "every month")) Set("recurrence", "monthly");
             else if (Has(text, "ежегодно", "каждый год", "yearly", "every year")) Set("recurrence", "yearly");
@@ -237,6 +241,7 @@ public static partial class Assistant
     [GeneratedRegex(@"\b(19|20)\d\d-\d\d-\d\d\b")] private static partial Regex IsoDate();
     [GeneratedRegex(@"[^\s@""'«»]+@[^\s@""'«»]+\.[^\s@""'«».,;]+")] private static partial Regex EmailAddress();
     [GeneratedRegex(@"«([^»]+)»|""([^""]+)""|“([^”]+)”|'([^']+)'")] private static partial Regex Quoted();
+    [GeneratedRegex(@"(?i)(?:\b(?:in|to|в)\s+)?\b(?:group|групп[аеуы]?)\s+(?:«([^»]+)»|""([^""]+)""|(\S+))")] private static partial Regex GroupName();
     [GeneratedRegex(@"(?i)(?:\b(?:top|last|limit)\s+|(?:первые|последние|лимит)\s+)(\d{1,3})\b")] private static partial Regex LimitNumber();
     [GeneratedRegex(@"(?i)(созда\w*|добав\w*|напомн\w*|запиш\w*|задач\w*|заметк\w*|\bcreate\b|\badd\b|\bremind( me)?\b|\bnew\b|\btask\b|\bnote\b|\ba\b|послезавтра|завтра|сегодня|вчера|\bday after tomorrow\b|\btomorrow\b|\btoday\b|\byesterday\b|\bto\b|\bon the\b|\b\d{1,2}(?:st|nd|rd|th|-?го)\b|\bна\b|\bо\b|\bпро\b|(19|20)\d\d-\d\d-\d\d|#\S+)")] private static partial Regex CommandWords();
 }
