@@ -209,5 +209,6 @@ public class SettingsTests
         Assert.Contains("browser: https://app.example/legal/privacy", output);
         Assert.Contains("LegalDocumentPage", shows[3]);
         Assert.Contains("Label \"S1346\"", shows[3]);
+        Assert.Matches("Label \"consent\"\\s+Label \"https://app.example/legal/consent\"", shows[3]);
     }
 }
