@@ -26,9 +26,9 @@ public class AssistantTests
     [Fact]
     public void A1_TaskInAnUnknownGroupIsRefused()
     {
-        var data = AssistantHost.SignedIn();
+        var data = CloudHost.SignedIn();
         var output = AppHost.Run(data, ["wait 2", "click S0135", "wait 1", .. Ask("create task \"pay rent\" in group \"Nowhere\""), "show"]);
-        Assert.Contains("Label #_status \"S0340\"", AssistantHost.Shows(output)[0]);
+        Assert.Contains("Label #_status \"S0340\"", AppHost.Shows(output)[0]);
     }
 
     [Fact]

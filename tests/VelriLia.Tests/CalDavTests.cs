@@ -80,9 +80,9 @@ public class CalDavTests
     [Fact]
     public void C6_YandexBrowserCodeConnectsTheCalendar()
     {
-        using var app = new DocumentSession(AppHost.NewDataFolder());
-        var code = DocumentSession.CodeFrom(app.Do("wait 2", "click S0564", "wait 1", "click S1175", "wait 1", "click S0390", "wait 1", "click S0250", "wait 1"));
-        var page = app.Do($"type S0595 {code}", "click S1170", "wait 3", "show");
+        using var app = new CloudHost(AppHost.NewDataFolder());
+        var code = CloudHost.CodeFrom(app.Run("wait 2", "click S0564", "wait 1", "click S1175", "wait 1", "click S0390", "wait 1", "click S0250", "wait 1"));
+        var page = app.Run($"type S0595 {code}", "click S1170", "wait 3", "show");
         Assert.DoesNotContain("S1709", page);
         Assert.Contains("Label \"ann@yandex.ru\"", page);
     }
