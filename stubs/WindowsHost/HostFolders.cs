@@ -18,7 +18,8 @@ public sealed class HostFolders
     public string AppData => Path.Combine(Root, "Data");
     public string Cache => Path.Combine(Root, "Cache");
     public string Settings => Path.Combine(Root, "Settings");
-    public string Registry => Path.Combine(Data, "registry");
+    /// <summary>Mono's registry in the home the host gives the Mono programs it starts (see Programs).</summary>
+    public string Registry => Path.Combine(Data, ".mono", "registry");
 
     public static string Resolve(string? option) =>
         option ?? Environment.GetEnvironmentVariable("VELRILIA_DATA") ?? "velrilia-data";

@@ -1,5 +1,6 @@
 // Stands in for the installed Windows app that Velopack finds (its folder with current\sq.version, packages
-// and Update.exe) and for Update.exe's apply step: the install lives under the data folder; "apply" takes the
+// and Update.exe) and for Update.exe's apply step: the install lives under the data folder, laid out by Velopack's
+// setup stand-in (VelopackSetup.exe, beside the host) on the data folder's first start; "apply" takes the
 // staged package's manifest as the installed version and starts the app again, as Update.exe does after
 // replacing the files.
 using System.Diagnostics;
@@ -16,11 +17,18 @@ public sealed class VelopackInstall : VelopackLocator, IProcessImpl
     public VelopackInstall(string root, string version)
     {
         _root = root;
-        Directory.CreateDirectory(PackagesDir);
-        Directory.CreateDirectory(AppContentDir);
-        if (!File.Exists(UpdateExePath)) File.WriteAllText(UpdateExePath, "host stand-in\n");
-        if (!File.Exists(Manifest))
+        // A fresh data folder gets its install as the installer lays one out: Velopack's setup (run by Mono with the
+        // data folder as its home, so the Uninstall key is in the registry the app reads) and, from this build's
+        // package, the app's version and the uninstaller the app copies beside Update.exe.
+        if (!File.Exists(UpdateExePath))
+        {
+            var setup = new ProcessStartInfo("mono", [Path.Combine(AppContext.BaseDirectory, "VelopackSetup.exe"), "--silent", "--installto", root])
+                { Environment = { ["HOME"] = Environment.GetEnvironmentVariable("VELRILIA_DATA") } };
+            System.Diagnostics.Process.Start(setup)!.WaitForExit();
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Uninstall.exe"), Path.Combine(root, "Uninstall.exe"), true);
             File.WriteAllText(Manifest, $"<package><metadata><id>{AppId}</id><version>{version}</version></metadata></package>");
+        }
+        Directory.CreateDirectory(PackagesDir);
     }
 
     private string Manifest => Path.Combine(AppContentDir, "sq.version");

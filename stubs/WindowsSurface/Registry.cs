@@ -1,38 +1,64 @@
-// Stands in for the Microsoft.Win32 registry, which .NET on Linux refuses: keys and values live in
-// registry.json under WindowsSurface.RegistryStore.DataFolder (the host sets it). Both registry
-// views read the same keys, as they do for HKEY_CURRENT_USER.
-using System.Text.Json;
-using System.Text.Json.Serialization;
+// Stands in for the Microsoft.Win32 registry, which .NET on Linux refuses: keys and values live where
+// Mono's registry keeps them under WindowsSurface.RegistryStore.DataFolder (the host sets it to the
+// .mono/registry folder of the home it gives the Mono programs it starts), so the app, Velopack's setup
+// and the uninstaller share one store: a folder per key under CurrentUser, its name in lower case, and
+// its values in values.xml. Both registry views read the same keys, as they do for HKEY_CURRENT_USER.
+using System.Xml.Linq;
 using Microsoft.Win32;
 
 namespace WindowsSurface
 {
     public static class RegistryStore
     {
+        private const string Root = "HKEY_CURRENT_USER";
         private static readonly object _gate = new();
-        private static readonly JsonSerializerOptions _json = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
 
         public static string DataFolder { get; set; } = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelriLia", "registry");
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "registry");
 
         internal sealed record Value(RegistryValueKind Kind, string Data);
+
+        private static string Hive => Path.Combine(DataFolder, "CurrentUser");
+
+        private static string Folder(string key) =>
+            Path.Combine(Hive, key[Root.Length..].TrimStart('\\').ToLowerInvariant().Replace('\\', '/'));
+
+        private static string Key(string folder) =>
+            folder == Hive ? Root : Root + "\\" + Path.GetRelativePath(Hive, folder).Replace('/', '\\');
 
         /// <summary>Reads the store, lets <paramref name="work"/> read or change it, and saves a change.</summary>
         internal static T Use<T>(Func<Dictionary<string, Dictionary<string, Value>>, (T Result, bool Changed)> work)
         {
             lock (_gate)
             {
-                var file = Path.Combine(DataFolder, "registry.json");
                 var keys = new Dictionary<string, Dictionary<string, Value>>(StringComparer.OrdinalIgnoreCase);
-                if (File.Exists(file))
-                    foreach (var (key, values) in JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, Value>>>(File.ReadAllText(file), _json)!)
-                        keys[key] = new(values, StringComparer.OrdinalIgnoreCase);
+                if (Directory.Exists(Hive))
+                    foreach (var folder in Directory.EnumerateDirectories(Hive, "*", SearchOption.AllDirectories).Prepend(Hive))
+                    {
+                        var file = Path.Combine(folder, "values.xml");
+                        keys[Key(folder)] = !File.Exists(file) ? new(StringComparer.OrdinalIgnoreCase) : XElement.Load(file).Elements("value").ToDictionary(
+                            v => (string)v.Attribute("name")!,
+                            v => new Value((string?)v.Attribute("type") == "int" ? RegistryValueKind.DWord : RegistryValueKind.String, v.Value),
+                            StringComparer.OrdinalIgnoreCase);
+                    }
+                var before = keys.Keys.ToList();
                 var (result, changed) = work(keys);
                 if (changed)
                 {
-                    Directory.CreateDirectory(DataFolder);
-                    File.WriteAllText(file + ".new", JsonSerializer.Serialize(keys, _json));
-                    File.Move(file + ".new", file, true);
+                    foreach (var gone in before.Where(k => !keys.ContainsKey(k)).Select(Folder).Where(Directory.Exists)) Directory.Delete(gone, true);
+                    foreach (var (key, values) in keys)
+                    {
+                        var file = Path.Combine(Directory.CreateDirectory(Folder(key)).FullName, "values.xml");
+                        var text = new XElement("values", values.Select(v => new XElement("value", new XAttribute("name", v.Key),
+                            new XAttribute("type", v.Value.Kind == RegistryValueKind.DWord ? "int" : "string"), v.Value.Data))) + "\n";
+                        // A key without values has no file, as Mono keeps it; an unchanged file is left as it is.
+                        if (values.Count == 0) File.Delete(file);
+                        else if (!File.Exists(file) || File.ReadAllText(file) != text)
+                        {
+                            File.WriteAllText(file + ".new", text);
+                            File.Move(file + ".new", file, true);
+                        }
+                    }
                 }
                 return result;
             }

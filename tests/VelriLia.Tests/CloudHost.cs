@@ -16,12 +16,14 @@ internal sealed class CloudHost : IDisposable
     readonly StringBuilder _output = new();
     int _marks;
 
-    public CloudHost(string data)
+    public CloudHost(string data, string? display = null)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "WindowsHost.dll"));
         start.Environment["VELRILIA_DATA"] = Data = data;
         start.Environment.Remove("VELRILIA_SCRIPT");
+        // The screen the programs the app starts open their windows on (else the host's own virtual display).
+        if (display is not null) start.Environment["DISPLAY"] = display;
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };

@@ -12,11 +12,9 @@ public class SettingsBranchTests
     public void DamagedMemoryLimitLanguageRestartRulesBackSameFormatAndShortPin()
     {
         var data = AppHost.NewDataFolder();
-        var registry = Path.Combine(Directory.CreateDirectory(Path.Combine(data, "registry")).FullName, "registry.json");
-        File.WriteAllText(registry, JsonSerializer.Serialize(new Dictionary<string, object>
-        {
-            [@"HKEY_CURRENT_USER\Software\VelriLia\Client"] = new { MemoryLimitMb = new { Kind = "DWord", Data = "5l2" } },
-        }));
+        // A damaged value in Mono's registry under the data folder, the store the app shares with the uninstaller.
+        var registry = Path.Combine(Directory.CreateDirectory(Path.Combine(data, ".mono/registry/CurrentUser/software/velrilia/client")).FullName, "values.xml");
+        File.WriteAllText(registry, "<values><value name=\"MemoryLimitMb\" type=\"int\">5l2</value></values>");
         string[] general = ["click S0696", "click SettingsDirectory/S0925"];
         var shows = Shows(AppHost.Run(data, ["wait 2", .. general, "show", "click MemoryLimitSummary", "type MemoryLimitEntry 0", "click S0392", "show",
             "click LanguageValueAnchor", "click SettingsSelectOptions/LanguageRussian", "show",
@@ -27,8 +25,6 @@ public class SettingsBranchTests
             "click _settingsBack", "click SettingsDirectory/S0149", "toggle S0494", "type S0890 12345", "click Entry:2", "show"]));
         Assert.Contains("#GeneralSettingsStatus \"S0790\"", shows[0]);
         Assert.Contains("#MemoryLimitSummary \"S1791\"", shows[0]);
-        // Without VelriLia.exe in the install folder autostart cannot be changed.
-        Assert.Contains("#AutoStartSwitch [disabled, off]", shows[0]);
         // Zero removes the limit without the confirmation.
         Assert.Contains("#GeneralSettingsStatus \"S1810\"", shows[1]);
         Assert.DoesNotContain("S1800", shows[1]);
@@ -51,15 +47,9 @@ public class SettingsBranchTests
     public void AutostartFailsWhenTheProgramLeftTheInstallFolder()
     {
         var data = AppHost.NewDataFolder();
-        var install = Directory.CreateDirectory(Path.Combine(data, "Programs", "VelriLia")).FullName;
-        foreach (var file in new[] { "Update.exe", "VelriLia.exe" }) File.WriteAllText(Path.Combine(install, file), "");
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(data, "registry")).FullName, "registry.json"), JsonSerializer.Serialize(new Dictionary<string, object>
-        {
-            [@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Uninstall\VelriLia"] = new { InstallLocation = new { Kind = "String", Data = install } },
-        }));
         using var app = new CloudHost(data);
         Assert.Contains("#AutoStartSwitch [off]", app.Do("wait 2", "click S0696", "click SettingsDirectory/S0925").Show());
-        File.Delete(Path.Combine(install, "VelriLia.exe"));
+        File.Delete(Path.Combine(data, "Install", "VelriLia", "VelriLia.exe"));
         app.Do("toggle AutoStartSwitch");
         var page = app.Await("S1796");
         app.Quit();

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace VelriLia.Tests;
@@ -8,6 +7,8 @@ namespace VelriLia.Tests;
 public class SettingsTests
 {
     private static readonly string Outbox = "/var/log/velrilia-servers/cloud-outbox.log";
+    /// <summary>The Run key's values in Mono's registry under the data folder, which the app and the uninstaller share.</summary>
+    private const string RunValues = ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml";
     private static readonly string[] OpenPrivacy = ["wait 2", "click S0696", "click SettingsDirectory/S0605", "wait 1"];
 
     /// <summary>Registers a cloud account through the account page, typing the e-mail code the server sent.</summary>
@@ -128,33 +129,45 @@ public class SettingsTests
     }
 
     [Fact]
-    public void S6_AutostartMemoryLimitAndUninstaller()
+    public void S6_AutostartAndMemoryLimit()
     {
         var data = AppHost.NewDataFolder();
-        var install = Path.Combine(data, "Programs", "VelriLia");
-        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        var setup = new ProcessStartInfo("mono", [Path.Combine(root, "stubs/VelopackSetup/bin/Debug/net48/VelopackSetup.exe"), "--silent", "--installto", install]) { Environment = { ["HOME"] = data } };
-        Process.Start(setup)!.WaitForExit();
-        File.Copy(Path.Combine(root, "002_VelriLiaMaintenance/bin/Debug/net48/Uninstall.exe"), Path.Combine(install, "Uninstall.exe"));
-        // The installer's registration, in the registry stand-in's store.
-        var registry = Path.Combine(Directory.CreateDirectory(Path.Combine(data, "registry")).FullName, "registry.json");
-        File.WriteAllText(registry, JsonSerializer.Serialize(new Dictionary<string, object>
-        {
-            [@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Uninstall\VelriLia"] = new { InstallLocation = new { Kind = "String", Data = install } },
-        }));
         var output = AppHost.Run(data, "wait 2", "click S0696", "click SettingsDirectory/S0925", "toggle AutoStartSwitch",
             "click MemoryLimitSummary", "type MemoryLimitEntry 20000", "click S0392", "show",
-            "type MemoryLimitEntry 512", "click S0392", "click S1491", "show", "click S1813", "click S1310", "wait 3");
+            "type MemoryLimitEntry 512", "click S0392", "click S1491", "show");
         var shows = Shows(output);
-        var run = JsonDocument.Parse(File.ReadAllText(registry)).RootElement.GetProperty(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run");
-        Assert.Equal($"\"{install}/VelriLia.exe\"", run.GetProperty("VelriLia").GetProperty("Data").GetString());
+        Assert.Contains($"\"{data}/Install/VelriLia/VelriLia.exe\"</value>", File.ReadAllText(Path.Combine(data, RunValues)));
         Assert.Contains("#GeneralSettingsStatus \"S1792\"", shows[0]);
         Assert.Contains("#GeneralSettingsStatus \"S1810\"", shows[1]);
         Assert.Contains("#MemoryLimitSummary \"S1789", shows[1]);
+        Assert.Contains("#MemoryLimitSummary \"S1789", AppHost.Run(data, "wait 2", "click S0696", "click SettingsDirectory/S0925", "show"));
+    }
+
+    [Fact]
+    public void S6_UninstallFromSettingsRemovesTheInstallItsKeyAndTheAutostart()
+    {
+        var data = AppHost.NewDataFolder();
+        var install = Path.Combine(data, "Install", "VelriLia");
+        // The uninstaller's window opens on the test's own screen, where the test clicks "Удалить" (280,222 in Uninstall.cs).
+        using var screen = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { RedirectStandardOutput = true })!;
+        var display = ":" + screen.StandardOutput.ReadLine();
+        using var app = new CloudHost(data, display);
+        try
+        {
+            app.Do("wait 2", "click S0696", "click SettingsDirectory/S0925", "toggle AutoStartSwitch", "click S1813", "click S1310");
+            var click = new ProcessStartInfo("xdotool", ["search", "--sync", "--maxdepth", "1", "--name", "VelriLia", "mousemove", "--window", "%1", "300", "238", "click", "1"]) { Environment = { ["DISPLAY"] = display } };
+            Process.Start(click)!.WaitForExit(60_000);
+            for (var i = 0; i < 60 && File.ReadAllText(Path.Combine(data, RunValues)).Contains("VelriLia.exe"); i++) Thread.Sleep(500);
+        }
+        // The uninstaller's closing message goes with its screen.
+        finally { screen.Kill(); }
+        var output = app.Quit();
         Assert.Contains($"started: mono \"{install}/Uninstall.exe\"", output);
         // The uninstaller copied itself to the profile's temporary folder and restarted from there.
         Assert.Single(Directory.GetFiles(Path.Combine(data, "Temp"), "Uninstall.exe", SearchOption.AllDirectories));
-        Assert.Contains("#MemoryLimitSummary \"S1789", AppHost.Run(data, "wait 2", "click S0696", "click SettingsDirectory/S0925", "show"));
+        Assert.False(Directory.Exists(install));
+        Assert.False(Directory.Exists(Path.Combine(data, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/velrilia")));
+        Assert.DoesNotContain("VelriLia", File.ReadAllText(Path.Combine(data, RunValues)));
     }
 
     [Fact]
