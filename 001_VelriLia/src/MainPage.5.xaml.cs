@@ -553,7 +553,17 @@ public partial class MainPage : ContentPage
     private async void OnDraftsTapped(object sender, TappedEventArgs e)
     {
         // Drafts are loaded only when the user explicitly opens them.
-        var drafts = await _mailDraftService.GetAllAsync();
+        IReadOnlyList<MailDraft> drafts;
+        try
+        {
+            drafts = await _mailDraftService.GetAllAsync();
+        }
+        catch (Exception exception)
+        {
+            var error = await ErrorLogService.LogAsync(exception, "mail.draft.list", null, true);
+            await AppDialogs.AlertAsync(this, L.Get("S1674"), error.DisplayText, L.Get("S0463"));
+            return;
+        }
         if (drafts.Count == 0)
         {
             await AppDialogs.AlertAsync(this, L.Get("S1674"), L.Get("S1508"), L.Get("S0463"));
