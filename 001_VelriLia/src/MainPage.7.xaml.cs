@@ -277,7 +277,9 @@ public partial class MainPage
         ClearHistoryButton.IsEnabled = false;
         try
         {
-            _cleanupEstimate = await _mailCacheService.GetCleanupEstimateAsync(email, 100);
+            var estimate = await _mailCacheService.GetCleanupEstimateAsync(email, 100);
+            if (_settingsProvider != provider) return;
+            _cleanupEstimate = estimate;
             CleanupDescriptionLabel.Text = _cleanupEstimate.MessageCount == 0
                 ? L.Get("S1377")
                 : L.F("S0159", _cleanupEstimate.MessageCount.ToString("N0", L.Culture), FormatDataSize(_cleanupEstimate.ApproximateBytes));
@@ -287,6 +289,7 @@ public partial class MainPage
         }
         catch
         {
+            if (_settingsProvider != provider) return;
             _cleanupEstimate = new(0, 0);
             CleanupDescriptionLabel.Text = L.Get("S0806");
         }
