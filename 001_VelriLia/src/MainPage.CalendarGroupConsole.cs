@@ -29,15 +29,11 @@ public partial class MainPage
         _bulkProgress.Progress = 0;
         _bulkStatus.Text = L.Get("S0230");
         var restored = 0;
-        var attempted = 0;
         try
         {
             foreach (var receipt in receipts)
             {
                 token.ThrowIfCancellationRequested();
-                // The counter goes up before any work that can fail. The catch block uses it to
-                // skip only the receipts that were already dealt with.
-                attempted++;
                 // A missing password throws, which ends the loop. The catch block then puts this
                 // receipt back on the undo list.
                 var password = await _credentialService.GetPasswordAsync(receipt.Provider)
@@ -74,7 +70,7 @@ public partial class MainPage
             // Receipts from the one that threw onward go back on the undo list, so a retry covers
             // the failed mailbox and the ones never reached. Receipts that already finished are
             // not re-added.
-            _bulkUndoMoves.AddRange(receipts.Skip(attempted));
+            _bulkUndoMoves.AddRange(receipts.Skip(restored));
             if (ex is not OperationCanceledException)
             {
                 await ErrorLogService.LogAsync(ex, "mail.bulk.undo", offerReport: true);
