@@ -18,7 +18,7 @@ public sealed class AssistantPlan
     /// Any integer in the JSON is clamped into 1..max, so 0 reads as 1 and 500 with max 50 reads as
     /// 50. The fallback is returned unclamped, and only when the key is missing or not an int32.
     /// </summary>
-    public int Number(string key, int fallback, int max) => Parameters.TryGetProperty(key, out var v) && v.TryGetInt32(out var n) ? Math.Clamp(n, 1, max) : fallback;
+    public int Number(string key, int fallback, int max) => Parameters.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? Math.Clamp(n, 1, max) : fallback;
     public bool? Flag(string key) => Parameters.TryGetProperty(key, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : null;
     /// <summary>
     /// Only exact yyyy-MM-dd is accepted. A value like "2024-1-5" or one with a time part gives
