@@ -10,7 +10,7 @@ public static class CalendarGroupSchedule
     {
         var original = entry.StartDate.Date;
         today = today.Date;
-        if (original >= today || entry.Recurrence == CalendarRecurrence.None) return original;
+        if (original >= today || entry.Recurrence == CalendarRecurrence.Once) return original;
         if (entry.Recurrence is CalendarRecurrence.EveryNDays or CalendarRecurrence.Weekly)
         {
             var interval = entry.Recurrence == CalendarRecurrence.Weekly ? 7 : Math.Max(1, entry.IntervalDays);

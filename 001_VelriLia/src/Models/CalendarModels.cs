@@ -8,7 +8,6 @@ public enum CalendarEntryKind { Task, DayMark, Note = DayMark, UserEvent = Task,
 public enum CalendarRecurrence
 {
     Once,
-    None = Once,
     EveryNDays,
     Yearly,
     Weekly,

@@ -57,7 +57,7 @@ public static class WidgetCalendarQuery
         if (from < first) from = first;
         switch (entry.Recurrence)
         {
-            case CalendarRecurrence.None:
+            case CalendarRecurrence.Once:
                 return first >= from ? first : null;
             case CalendarRecurrence.EveryNDays:
             case CalendarRecurrence.Weekly:
