@@ -92,6 +92,21 @@ public class UpdateReportTests
     }
 
     [Fact]
+    public void U2_TheCrashReportOfTheLastLaunchIsOfferedAndSent()
+    {
+        var data = AppHost.NewDataFolder();
+        var folder = Directory.CreateDirectory(Path.Combine(data, "User Name", "app.velrilia.client", "Data")).FullName;
+        var id = Guid.NewGuid().ToString("N");
+        File.WriteAllText(Path.Combine(folder, "diagnostic-fatal.json"), JsonSerializer.Serialize(
+            new ErrorReport(id, DateTime.UtcNow.ToString("O"), "APP-900", "app.unhandled", "1.0.0", "WinUI", "System.InvalidOperationException", "", null, null)));
+        var before = ReportCount();
+        var show = AppHost.Run(data, "wait 3", "show", "click _send", "wait 2");
+        Assert.Contains("#ErrorBanner", show);
+        Assert.Equal(before + 1, ReportCount());
+        Assert.Contains("\"id\":\"" + id + "\"", File.ReadAllLines(Reports)[^1]);
+    }
+
+    [Fact]
     public void FeedSignatureExpiryFileNamesAndPackageHashAreChecked()
     {
         var publicKey = File.ReadAllText(Path.Combine(Repo(), "001_VelriLia", "src", "Resources", "Raw", "windows-update-key.pem"));

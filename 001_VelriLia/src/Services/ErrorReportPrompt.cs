@@ -57,7 +57,7 @@ public static class ErrorReportPrompt
         {
             if (ErrorReportingSettings.Mode == ErrorReportingMode.Off) return;
             var report = CrashDiagnostics.ReadFatal();
-            if (report is null || report.Stage is "windows.ui" or "app.unhandled") return;
+            if (report is null || report.Stage is not ("windows.ui" or "app.unhandled")) return;
             // The stored id makes each restored fatal report prompt only once across launches.
             if (Preferences.Default.Get("diagnostics.last-fatal-prompt", "") == report.Id) return;
             Preferences.Default.Set("diagnostics.last-fatal-prompt", report.Id);
