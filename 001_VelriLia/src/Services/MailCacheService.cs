@@ -28,7 +28,7 @@ public sealed class MailCacheService
         CancellationToken token, IReadOnlyList<MailRoutingRule>? rules = null)
     {
         await InitializeAsync();
-        string[] selectedAccounts = accounts.Where(a =>
+        string[] selectedAccounts = accounts.Select(a => a.Trim().ToLowerInvariant()).Where(a =>
             p.Get("account") is not { } wanted || a.Equals(wanted, StringComparison.OrdinalIgnoreCase)).ToArray();
         if (selectedAccounts.Length == 0) return [];
         var where = new List<string> { "AccountEmail IN (" + string.Join(",", selectedAccounts.Select(_ => "?")) + ")" };
@@ -1263,8 +1263,9 @@ public sealed class MailCacheService
             foreach (var row in rows)
             {
                 var existingColumns = connection.Query<CachedMailMessage>(
-                    "SELECT LocalFolderCloudId, AntivirusStatus, AntivirusScannedAtUtcTicks FROM CachedMailMessage WHERE CacheKey=? LIMIT 1", row.CacheKey).FirstOrDefault();
+                    "SELECT LocalFolderCloudId, AntivirusStatus, AntivirusScannedAtUtcTicks, PendingMarkAsRead FROM CachedMailMessage WHERE CacheKey=? LIMIT 1", row.CacheKey).FirstOrDefault();
                 if (existingColumns != null) { row.LocalFolderCloudId = existingColumns.LocalFolderCloudId; row.AntivirusStatus = existingColumns.AntivirusStatus; row.AntivirusScannedAtUtcTicks = existingColumns.AntivirusScannedAtUtcTicks; }
+                if (existingColumns is { PendingMarkAsRead: true }) { row.PendingMarkAsRead = true; row.IsUnread = false; }
                 connection.InsertOrReplace(row);
                 if (row.SenderAddress.Length > 0)
                     connection.Execute(
