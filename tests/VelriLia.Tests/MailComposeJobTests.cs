@@ -36,7 +36,7 @@ public class MailComposeJobTests
         var plan = Unique("Plan");
         var forward = "Fwd: " + Unique("X");
         Send(plan);
-        Send(forward);
+        Send(forward, null, ("notes.txt", "Notes"u8.ToArray()));
         var reply = Shows(Run(AppHost.NewDataFolder(), AddBob, ["click " + plan, "wait 4", "click MessageActionsButton", "click S0960", "wait 3", "show"]))[^1];
         Assert.Contains("#ToEntry \"" + Ann + "\"", reply);
         Assert.Contains("#SubjectEntry \"Re: " + plan + "\"", reply);
@@ -46,6 +46,7 @@ public class MailComposeJobTests
         Assert.Contains("#SubjectEntry \"" + forward + "\"", Shows(output)[^2]);
         Assert.Contains("MessageDetailView #DesktopMessageDetail\n", Shows(output)[^1]);
         Assert.Equal(2, Find(forward).Count(f => f.Key is "INBOX" or "Sent"));
+        Assert.Equal(["notes.txt"], Attachments(forward, "Sent"));
     }
 
     [Fact]

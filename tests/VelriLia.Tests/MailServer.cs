@@ -48,6 +48,17 @@ internal static class MailServer
         return found;
     }
 
+    /// <summary>The attachments' file names of the message with this subject in one of bob's folders.</summary>
+    public static string[] Attachments(string subject, string folderName)
+    {
+        using var imap = new ImapClient { CheckCertificateRevocation = false };
+        imap.Connect("imap.gmail.com", 993, true);
+        imap.Authenticate(Bob, "bob-app-pass");
+        var folder = imap.GetFolder(folderName);
+        folder.Open(FolderAccess.ReadOnly);
+        return folder.GetMessage(folder.Search(SearchQuery.SubjectContains(subject))[0]).Attachments.Select(a => a.ContentDisposition.FileName).ToArray();
+    }
+
     public static bool FolderExists(string name)
     {
         using var imap = new ImapClient { CheckCertificateRevocation = false };

@@ -652,7 +652,7 @@ public sealed class MailOperationService
     }
 
     private static bool IsForwardableAttachment(MimeEntity entity) =>
-        entity is MimePart part ? !part.ContentType.MediaType.Equals("text", StringComparison.OrdinalIgnoreCase) :
+        entity is MimePart part ? part.IsAttachment || !part.ContentType.MediaType.Equals("text", StringComparison.OrdinalIgnoreCase) :
         entity is MessagePart;
 
     /// <summary>
