@@ -79,12 +79,16 @@ public class SettingsBranchTests
         app.Register(email).Do("wait 3", "back");
         EndSession();
         var first = app.Do("click SettingsDirectory/S0605").Await("PrivacyServerUnavailable");
-        app.Do("back", "click SettingsDirectory/S0124", "type _password secret123", "click _submit").Idle().Do("wait 3", "back", "click SettingsDirectory/S0605").Await("PrivacyScope");
+        void SignInAgain() => app.Do("back", "click SettingsDirectory/S0124", "type _password secret123", "click _submit").Idle().Do("wait 3", "back", "click SettingsDirectory/S0605").Await("PrivacyScope");
+        SignInAgain();
         EndSession();
         // The access history refuses the session too: turning it on flips back.
         var access = app.Do("click AccessTitle", "wait 2", "toggle _enabled").Await("#_enabled [off]");
-        // Coming back reads the privacy state again, which the server now refuses; the state read before stays.
+        // Coming back reads the privacy state again, which the server now refuses: the state read before is dropped.
         var reopened = app.Do("back").Await("PrivacyServerUnavailable");
+        // With a state read on a session the server then ends, the cleanup and the save are refused.
+        SignInAgain();
+        EndSession();
         app.Do("click PrivacyClearServer", "click PrivacyConfirmCleanup");
         var cleared = app.Await("S0825");
         app.Do("toggle PrivacyCalendar", "click PrivacyEnableConfirm");
@@ -93,7 +97,7 @@ public class SettingsBranchTests
         Assert.Matches(@"PrivacyCalendar""\s+Switch \[disabled, off\]", first);
         Assert.Contains("#_clearServer \"PrivacyClearServer\" [disabled]", first);
         Assert.Contains("#_enabled [off]", access);
-        Assert.Matches(@"PrivacyCalendar""\s+Switch \[off\]", reopened);
+        Assert.Matches(@"PrivacyCalendar""\s+Switch \[disabled, off\]", reopened);
         Assert.Contains("#_status \"S0825\"", cleared);
         Assert.Matches(@"PrivacyCalendar""\s+Switch \[off\]", saved);
     }

@@ -212,9 +212,10 @@ public sealed class PrivacySettingsPage : EmbeddedSettingsPage
         Apply();
         try
         {
+            // Any earlier _state is dropped first, so it is only set again after a successful
+            // fetch while signed in.
+            _state = null;
             await CloudAccountService.Current.InitializeAsync();
-            // Signed out leaves any earlier _state untouched; it is only replaced after a
-            // successful fetch.
             if (CloudAccountService.Current.IsSignedIn)
                 _state =
                     await CloudAccountService.Current.GetPrivacyAsync();
