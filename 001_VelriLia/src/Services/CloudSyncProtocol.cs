@@ -215,7 +215,7 @@ public sealed class CloudDocument
         // Values that are zero, negative, not Int64 or past DateTime.MaxValue read as 0, meaning
         // no usable stamp.
         if (document.RootElement.TryGetProperty("ModifiedAtUtcTicks", out var at) &&
-            at.TryGetInt64(out var ticks) && ticks > 0 && ticks <= DateTime.MaxValue.Ticks)
+            at.ValueKind == JsonValueKind.Number && at.TryGetInt64(out var ticks) && ticks > 0 && ticks <= DateTime.MaxValue.Ticks)
             return ticks;
         return 0;
     }
