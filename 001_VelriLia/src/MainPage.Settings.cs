@@ -85,9 +85,8 @@ public partial class MainPage
             CloseEmbeddedSettings();
             SetSettingsTitle(section.Title);
             _settingsBack.IsVisible = !UsesTabletSettingsLayout; SettingsDirectory.IsVisible = UsesTabletSettingsLayout;
-            // Diagnostics shows groups from two containers, GeneralSettingsContent and
-            // MailSettingsContent, because MailDiagnosticsSettingsGroup is set visible for it as
-            // well.
+            // Diagnostics also shows MailDiagnosticsSettingsGroup, which InitializeSettingsDirectory
+            // moves into DiagnosticsSettingsGroup.
             GeneralSettingsContent.IsVisible = id is "general" or "appearance" or "diagnostics" or "about";
             AppearanceSettingsGroup.IsVisible = id == "appearance";
             LanguageSettingsGroup.IsVisible = id == "general";

@@ -9,7 +9,7 @@ using VelriLia.WindowsHost;
 
 namespace VelriLia.Tests;
 
-/// <summary>Issue 8's error paths that no job test takes: a silent S3 endpoint (D4), upload listings (D6), folder download (D7), refused cache changes (D8).</summary>
+/// <summary>Document error paths that no job test takes: a silent S3 endpoint (D4), upload listings (D6), folder download (D7), refused cache changes (D8).</summary>
 public class DocumentAuditTests : IDisposable
 {
     private readonly string _root = Path.Combine("/var/lib/velrilia-servers/files", "audit-" + Guid.NewGuid().ToString("N")[..8]);

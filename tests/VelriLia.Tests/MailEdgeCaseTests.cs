@@ -2,7 +2,7 @@ using static VelriLia.Tests.MailServer;
 
 namespace VelriLia.Tests;
 
-/// <summary>Error cases of issue 5's mail jobs (M1–M19) that the job tests do not reach.</summary>
+/// <summary>Error cases of the mail jobs (M1–M19) that the job tests do not reach.</summary>
 public class MailEdgeCaseTests
 {
     private static string[] Shows(string output) => output.Split("window: ").Skip(1).ToArray();
