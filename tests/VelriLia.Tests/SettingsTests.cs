@@ -25,7 +25,7 @@ public class SettingsTests
             host.StandardInput.WriteLine(line);
         string? code = null;
         for (var i = 0; i < 60 && code is null; i++, Thread.Sleep(500))
-            code = File.ReadLines(Outbox).LastOrDefault(l => l.Contains($"to={email} ")) is { } sent ? Regex.Match(sent, @"code (\d{6})").Groups[1].Value : null;
+            code = (File.Exists(Outbox) ? File.ReadLines(Outbox) : []).LastOrDefault(l => l.Contains($"to={email} ")) is { } sent ? Regex.Match(sent, @"code (\d{6})").Groups[1].Value : null;
         host.StandardInput.WriteLine($"type _code {code}\nclick _confirm\nwait 3\nquit");
         Assert.True(host.WaitForExit(TimeSpan.FromMinutes(2)));
         Assert.Contains($"\"{email}\"", output.Result);
