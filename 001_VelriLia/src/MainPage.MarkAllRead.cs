@@ -69,7 +69,7 @@ public partial class MainPage : ContentPage
                         DeduplicationKey = "bulk-read:" + Guid.NewGuid().ToString("N"),
                         PayloadJson = JsonSerializer.Serialize(new MailOperationService.FolderReadRequest(
                             state.UidValidity, state.LastSeenUid,
-                            viewSenders, hasNormalRules ? rows.Where(r => r.FolderId == physicalFolder).Select(r => r.RemoteUid).ToArray() : null))
+                            viewSenders, hasNormalRules ? rows.Where(r => r.FolderId == physicalFolder && string.Equals(r.AccountEmail, provider.AccountEmail, StringComparison.OrdinalIgnoreCase)).Select(r => r.RemoteUid).ToArray() : null))
                     });
                     operationIds.Add(op.Id);
                 }

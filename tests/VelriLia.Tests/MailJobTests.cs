@@ -168,6 +168,21 @@ public class MailJobTests
     }
 
     [Fact]
+    public void M14_ALocalFolderWithASubjectRuleMarksOnlyItsOwnMessageInEachAccount()
+    {
+        string folder = Unique("News"), matching = Unique("M14rule"), other = Unique("M14other");
+        AppendUnderOneUid(("eve@mail.ru", matching), (Bob, other));
+        var output = Run(AppHost.NewDataFolder(), AddBob, ["click S0696", "click SettingsDirectory/S1233", "click S1177", "click +", "click Mail.ru",
+            "type AddAccountEmailEntry eve@mail.ru", "type AddAccountPasswordEntry eve-app-pass", "click AddAccountConnectButton", "wait 10",
+            "click S1233", "wait 1", "click ThinIconView:1", "click S1061", "wait 1", "click S1480", "type Entry " + folder, "click S1476", "wait 1",
+            "click +", "type RuleSubjectEntry " + matching, "click SaveMailRuleButton", "wait 2", "click S1233", "wait 1", "click ThinIconView:1", "click " + folder, "wait 2",
+            "show", "click MarkAllReadBanner", "click S1323", "wait 12"]);
+        Assert.Contains("Label \"" + matching + "\"", Shows(output)[0]);
+        Assert.True(Find(matching, "eve@mail.ru")["INBOX"].HasFlag(MessageFlags.Seen));
+        Assert.Equal(MessageFlags.None, Find(other)["INBOX"]);
+    }
+
+    [Fact]
     public void M19_CacheLimitsAreCheckedAndSaved()
     {
         var output = AppHost.Run(AppHost.NewDataFolder(), "wait 2", "click S0696", "click SettingsDirectory/S1233",

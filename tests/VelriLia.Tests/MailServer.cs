@@ -32,12 +32,12 @@ internal static class MailServer
         smtp.Disconnect(true);
     }
 
-    /// <summary>The folders of bob's mailbox that hold a message with this subject, with its flags there.</summary>
-    public static Dictionary<string, MessageFlags> Find(string subject)
+    /// <summary>The folders of bob's (or another user's) mailbox that hold a message with this subject, with its flags there.</summary>
+    public static Dictionary<string, MessageFlags> Find(string subject, string user = Bob)
     {
         using var imap = new ImapClient { CheckCertificateRevocation = false };
-        imap.Connect("imap.gmail.com", 993, true);
-        imap.Authenticate(Bob, "bob-app-pass");
+        imap.Connect("imap." + user.Split('@')[1], 993, true);
+        imap.Authenticate(user, user.Split('@')[0] + "-app-pass");
         var found = new Dictionary<string, MessageFlags>();
         foreach (var folder in imap.GetFolders(imap.PersonalNamespaces[0]))
         {
@@ -57,6 +57,30 @@ internal static class MailServer
         var folder = imap.GetFolder(folderName);
         folder.Open(FolderAccess.ReadOnly);
         return folder.GetMessage(folder.Search(SearchQuery.SubjectContains(subject))[0]).Attachments.Select(a => a.ContentDisposition.FileName).ToArray();
+    }
+
+    /// <summary>Appends one unread message to the INBOX of each (user, subject), all under one UID: an INBOX that lags gets read messages first.</summary>
+    public static void AppendUnderOneUid(params (string User, string Subject)[] messages)
+    {
+        var clients = messages.Select(m => { var imap = new ImapClient { CheckCertificateRevocation = false }; imap.Connect("imap." + m.User.Split('@')[1], 993, true);
+            imap.Authenticate(m.User, m.User.Split('@')[0] + "-app-pass"); return imap; }).ToArray();
+        var boxes = clients.Select(c => c.Inbox).ToArray();
+        MimeMessage Message(string subject)
+        {
+            var message = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "Body of " + subject } };
+            message.From.Add(MailboxAddress.Parse("news@shop.example"));
+            return message;
+        }
+        for (var round = 0; round < 5; round++)
+        {
+            foreach (var box in boxes) box.Open(FolderAccess.ReadWrite);
+            var top = boxes.Max(b => b.UidNext!.Value.Id);
+            foreach (var box in boxes) for (var uid = box.UidNext!.Value.Id; uid < top; uid++) box.Append(Message("filler"), MessageFlags.Seen);
+            var uids = boxes.Select((b, i) => b.Append(Message(messages[i].Subject), MessageFlags.None)!.Value).ToArray();
+            if (uids.All(u => u.Id == uids[0].Id)) { foreach (var imap in clients) imap.Dispose(); return; }
+            for (var i = 0; i < boxes.Length; i++) boxes[i].AddFlags(uids[i], MessageFlags.Seen, true);
+        }
+        throw new InvalidOperationException("The INBOXes took no common UID.");
     }
 
     public static bool FolderExists(string name)
