@@ -32,12 +32,19 @@ internal static class MailServer
         smtp.Disconnect(true);
     }
 
+    /// <summary>A signed-in IMAP session of a test user on the local dovecot.</summary>
+    private static ImapClient Connect(string user)
+    {
+        var imap = new ImapClient { CheckCertificateRevocation = false };
+        imap.Connect("imap." + user.Split('@')[1], 993, true);
+        imap.Authenticate(user, user.Split('@')[0] + "-app-pass");
+        return imap;
+    }
+
     /// <summary>The folders of bob's (or another user's) mailbox that hold a message with this subject, with its flags there.</summary>
     public static Dictionary<string, MessageFlags> Find(string subject, string user = Bob)
     {
-        using var imap = new ImapClient { CheckCertificateRevocation = false };
-        imap.Connect("imap." + user.Split('@')[1], 993, true);
-        imap.Authenticate(user, user.Split('@')[0] + "-app-pass");
+        using var imap = Connect(user);
         var found = new Dictionary<string, MessageFlags>();
         foreach (var folder in imap.GetFolders(imap.PersonalNamespaces[0]))
         {
@@ -62,8 +69,7 @@ internal static class MailServer
     /// <summary>Appends one unread message to the INBOX of each (user, subject), all under one UID: an INBOX that lags gets read messages first.</summary>
     public static void AppendUnderOneUid(params (string User, string Subject)[] messages)
     {
-        var clients = messages.Select(m => { var imap = new ImapClient { CheckCertificateRevocation = false }; imap.Connect("imap." + m.User.Split('@')[1], 993, true);
-            imap.Authenticate(m.User, m.User.Split('@')[0] + "-app-pass"); return imap; }).ToArray();
+        var clients = messages.Select(m => Connect(m.User)).ToArray();
         var boxes = clients.Select(c => c.Inbox).ToArray();
         MimeMessage Message(string subject)
         {
