@@ -35,7 +35,7 @@ public class AssistantTests
     public void A2_FoundMailIsListedAndOpensBesideTheChat()
     {
         var data = CloudHost.SignedIn(withMail: true);
-        var output = AppHost.Run(data, ["wait 2", "click S0135", "wait 1", .. Ask("mail from bob@gmail.com \"Report attached\""), "show",
+        var output = AppHost.Run(data, ["wait 2", "click S0135", "wait 1", .. Ask("mail from bob@gmail.com \"Report attached\""), "wait 20 S0684", "show",
             "click \"_assistantResults/Report attached\"", "wait 3", "show"]);
         var shows = AppHost.Shows(output);
         Assert.Contains("Label \"S1097\"", shows[0]);

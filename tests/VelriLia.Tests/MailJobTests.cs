@@ -127,7 +127,7 @@ public class MailJobTests
         var data = AppHost.NewDataFolder();
         var output = Run(data, AddBob, [
             "click " + deleted, "wait 3", "click MessageSettingsButton", "click S1572", "click MailFilterOption", "click S1572", "wait 3",
-            "click " + spam, "wait 3", "click MessageSettingsButton", "click S1480", "type Entry " + folder, "click S1476", "wait 3", "show",
+            "click " + spam, "wait 3", "click MessageSettingsButton", "click S1480", "type Entry " + folder, "click S1476", "wait 20 S1048", "show",
             "click S0463", "click MessageSettingsButton", "click S1082", "click S1082", "wait 8", "show"]);
         var shows = Shows(output);
         Assert.Contains("Label \"S1048\"", shows[^2]);

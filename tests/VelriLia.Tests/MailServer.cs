@@ -83,7 +83,13 @@ internal static class MailServer
             var top = boxes.Max(b => b.UidNext!.Value.Id);
             foreach (var box in boxes) for (var uid = box.UidNext!.Value.Id; uid < top; uid++) box.Append(Message("filler"), MessageFlags.Seen);
             var uids = boxes.Select((b, i) => b.Append(Message(messages[i].Subject), MessageFlags.None)!.Value).ToArray();
-            if (uids.All(u => u.Id == uids[0].Id)) { foreach (var imap in clients) imap.Dispose(); return; }
+            if (uids.All(u => u.Id == uids[0].Id))
+            {
+                // The fillers go again (their UIDs stay used), so the INBOX other tests sync keeps its seeded mail in view.
+                foreach (var box in boxes) { box.AddFlags(box.Search(SearchQuery.SubjectContains("filler")), MessageFlags.Deleted, true); box.Expunge(); }
+                foreach (var imap in clients) imap.Dispose();
+                return;
+            }
             for (var i = 0; i < boxes.Length; i++) boxes[i].AddFlags(uids[i], MessageFlags.Seen, true);
         }
         throw new InvalidOperationException("The INBOXes took no common UID.");

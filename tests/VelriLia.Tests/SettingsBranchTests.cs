@@ -83,7 +83,7 @@ public class SettingsBranchTests
         SignInAgain();
         EndSession();
         // The access history refuses the session too: turning it on flips back.
-        var access = app.Do("click AccessTitle", "wait 2", "toggle _enabled").Await("#_enabled [off]");
+        var access = app.Do("click AccessTitle", "wait 20 AccessUnavailable", "toggle _enabled").Await("#_enabled [off]");
         // Coming back reads the privacy state again, which the server now refuses: the state read before is dropped.
         var reopened = app.Do("back").Await("PrivacyServerUnavailable");
         // With a state read on a session the server then ends, the cleanup and the save are refused.

@@ -43,7 +43,7 @@ public class SettingsTests
             "type S0890 12345", "type S1126 12345", "click S1491", "show",
             "type S0890 123456", "type S1126 654321", "click S1491", "show",
             "toggle S0483", "toggle S0151", "type S1126 123456", "click S1491", "show",
-            "toggle S0483", "click S1491", "show"));
+            "toggle S0483", "click S1491", "wait 20 S0711", "show"));
         Assert.Contains("Label \"S0187\"", set[0]);
         Assert.Contains("Label \"S0058\"", set[1]);
         Assert.Contains("Label \"S0303\"", set[2]);
