@@ -74,11 +74,13 @@ public sealed class Host : IDisposable
         var verb = space < 0 ? line : line[..space];
         var rest = space < 0 ? "" : line[(space + 1)..].Trim();
         string result;
-        // As a user, a command waits a while for its target to appear (a dialog or a page still opening).
+        // As a user, a command waits a while for its target to appear (a dialog or a page still opening),
+        // and typing waits for a field that work still running has disabled.
         for (var deadline = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(250))
         {
             result = Act(verb, rest);
-            if (verb is "show" or "wait" or "file" || !result.StartsWith("not found: ", StringComparison.Ordinal) || DateTime.UtcNow > deadline) break;
+            if (verb is "show" or "wait" or "file" || !(result.StartsWith("not found: ", StringComparison.Ordinal) || verb == "type" && result == "disabled")
+                || DateTime.UtcNow > deadline) break;
         }
         if (verb is not ("show" or "quit")) Settle();
         lock (_printed)

@@ -57,7 +57,7 @@ public class MailJobTests
         var shown = host.Run("tray", "wait 20 " + subject, "show");
         MailBrowseTests.Drop(folder);
         var locked = host.Run("click S0696", "click SettingsDirectory/S0149", "toggle S0494", "type S0890 123456", "type S1126 123456", "click S1491",
-            "close", "tray", "show");
+            "wait 20 S0711", "close", "tray", "show");
         Assert.EndsWith("window hidden, the app keeps running\n", hidden);
         Assert.StartsWith("window shown", shown);
         Assert.Contains("Label \"" + subject + "\"", LastShow(shown));

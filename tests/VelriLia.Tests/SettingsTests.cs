@@ -48,13 +48,13 @@ public class SettingsTests
         Assert.Contains("Label \"S0058\"", set[1]);
         Assert.Contains("Label \"S0303\"", set[2]);
         Assert.Contains("Label \"S0711\"", set[3]);
-        var unlock = Shows(AppHost.Run(data, "wait 2", "show", "type S0056 111111", "show", "type S0056 123456", "show"));
+        var unlock = Shows(AppHost.Run(data, "wait 2", "show", "type S0056 111111", "wait 20 S0836", "show", "type S0056 123456", "wait 20 HomeDashboard", "show"));
         Assert.StartsWith("PinUnlockPage", unlock[0]);
         Assert.Contains("Label \"S0275\"", unlock[0]);
         Assert.Contains("Label \"S0836\"", unlock[1]);
         Assert.Contains("#HomeDashboard", unlock[2]);
         var lockout = Shows(AppHost.Run(data, "wait 2", "type S0056 111111", "type S0056 111111", "type S0056 111111",
-            "type S0056 111111", "type S0056 111111", "show", "type S0056 123456", "show"));
+            "type S0056 111111", "type S0056 111111", "wait 20 S0837", "show", "type S0056 123456", "wait 20 S1134", "show"));
         Assert.Contains("Label \"S0837\"", lockout[0]);
         // Locked out for 30 s: even the right PIN is refused with the countdown.
         Assert.Contains("Label \"S1134", lockout[1]);
