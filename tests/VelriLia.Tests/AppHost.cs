@@ -17,9 +17,9 @@ internal static class AppHost
         start.Environment["VELRILIA_SCRIPT"] = script;
         using var process = Process.Start(start)!;
         var errors = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        if (!process.WaitForExit(TimeSpan.FromMinutes(3))) { process.Kill(true); throw new TimeoutException(output); }
-        return output + errors.Result;
+        var output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(TimeSpan.FromMinutes(3))) { process.Kill(true); throw new TimeoutException(output.Result); }
+        return output.Result + errors.Result;
     }
 
     /// <summary>The screens that `show` printed, in order.</summary>

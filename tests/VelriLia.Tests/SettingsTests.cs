@@ -65,8 +65,10 @@ public class SettingsTests
     public void S2_S3_S4_PrivacyExternalDataCleanupAndAccessHistory()
     {
         var data = AppHost.NewDataFolder();
-        var signedOut = Shows(AppHost.Run(data, [.. OpenPrivacy, "click AccessTitle", "wait 2", "show"]));
+        var signedOut = Shows(AppHost.Run(data, [.. OpenPrivacy, "click AccessTitle", "wait 2", "show", "toggle _enabled", "wait 1", "show"]));
         Assert.Contains("#_status \"AccessSignIn\"", signedOut[0]);
+        // Signed out, turning the history on fails at once and the switch flips back (before: Toggled again without end).
+        Assert.Contains("#_enabled [off]", signedOut[1]);
         var email = SignUp(data);
         // A second device session of the same account, to revoke.
         var other = AppHost.NewDataFolder();

@@ -74,6 +74,9 @@ public sealed class AccessHistoryPage : ContentPage
 			if (_updating || _busy) return;
 			await RunAsync(async () =>
 			{
+				// The save starts once the switch's own change is over: a rollback set inside that change
+				// would be applied after it, past the flag, and raise Toggled again.
+				await Task.Yield();
 				try { await AccessHistory.SetEnabledAsync(e.Value); }
 				catch { _updating = true; _enabled.IsToggled = !e.Value; _updating = false; throw; }
 			});
